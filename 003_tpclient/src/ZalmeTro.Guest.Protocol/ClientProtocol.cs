@@ -1,0 +1,10 @@
+namespace ZalmeTro.Guest.Protocol
+{
+    /// <summary>
+    /// Result produced by one protocol parsing operation.
+    /// </summary>
+    public readonly record struct ClientProtocolParseResult(
+    ClientProtocolCommandKind Kind,
+    long? UniqueId,
+    bool IsValid);
+}

@@ -1,0 +1,10 @@
+namespace ZalmeTro.Guest.Logging
+{
+    public enum LogLevel
+    {
+        Debug,
+        Info,
+        Warning,
+        Error
+    }
+}

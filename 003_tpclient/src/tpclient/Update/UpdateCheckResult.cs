@@ -1,0 +1,9 @@
+namespace ZalmeTro.Guest.Update
+{
+    public enum UpdateCheckResult
+    {
+        UpToDate,
+        UpdateStarted,
+        CheckFailed
+    }
+}
