@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using ZalmeTro.Guest.Network;
 using ZalmeTro.Network.Protocol;
 using ZalmeTro.Guest.Clipboard;
-using ZalmeTro.Guest.Decode;
 using ZalmeTro.Guest.Logging;
 using ZalmeTro.Guest.Audio;
 using ZalmeTro.Guest.Protocol;

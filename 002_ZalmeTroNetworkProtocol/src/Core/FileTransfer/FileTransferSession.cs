@@ -10,7 +10,7 @@ public class FileTransferSession
     public long TotalBytes { get; set; }
     public long TransferredBytes { get; set; }
     public FileTransferDirection Direction { get; set; }
-    public FileTransferState State { get; set; } = FileTransferState.Pending;
+    public FileTransferState State { get; set; } = FileTransferState.Idle;
     public DateTime StartTime { get; set; }
     public DateTime? EndTime { get; set; }
     public string? ErrorMessage { get; set; }

@@ -18,16 +18,8 @@ using ZalmeTro.Guest.Clipboard;
 using ZalmeTro.Guest.Decoding;
 using ZalmeTro.Guest.Input;
 using ZalmeTro.Guest.Network;
-using ZalmeTro.Guest.Utils;
-using ZalmeTro.Guest.UI;
-using ZalmeTro.HardwareSignature;
 using ZalmeTro.Network.Protocol;
-using ZalmeTro.PcAgent.Clipboard;
 using ZalmeTro.Shared.Clipboard;
-using ZalmeTro.Shared.Commands;
-using ZalmeTro.Shared.HardwareSignature;
-using ZalmeTro.Shared.Terminal;
-using ZalmeTro.Shared.Terminal.NativeAnsi;
 
 namespace ZalmeTro.Guest.Rendering
 {

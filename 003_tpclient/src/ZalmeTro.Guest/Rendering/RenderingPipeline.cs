@@ -6,7 +6,6 @@ using ZalmeTro.Guest.Logging;
 using ZalmeTro.Guest.Monitoring;
 using ZalmeTro.Network.Protocol;
 using ZalmeTro.Guest.Clipboard;
-using ZalmeTro.Guest.Display;
 
 namespace ZalmeTro.Guest.Rendering;
 

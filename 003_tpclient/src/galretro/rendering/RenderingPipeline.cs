@@ -7,7 +7,6 @@ using ZalmeTro.Shared.Clipboard;
 using ZalmeTro.Guest.Network;
 using ZalmeTro.Guest.Input;
 using ZalmeTro.Guest.Decoding;
-using ZalmeTro.Guest.Capture;
 using ZalmeTro.Guest.Clipboard;
 using ZalmeTro.Guest.Audio;
 using ZalmeTro.Guest.Logging;

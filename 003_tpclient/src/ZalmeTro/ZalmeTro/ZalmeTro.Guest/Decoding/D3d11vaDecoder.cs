@@ -1,6 +1,8 @@
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using FFmpeg.AutoGen;
+using ID3D11Device = Vortice.Direct3D11.ID3D11Device;
+using ID3D11Texture2D = Vortice.Direct3D11.ID3D11Texture2D;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
 

@@ -11,9 +11,7 @@ using System.Text;
 
 using System.Threading.Tasks;
 using ZalmeTro.Guest.Config;
-using ZalmeTro.Guest.Events;
 using ZalmeTro.Guest.Logging;
-using ZalmeTro.Guest.Network.Protocol;
 
 namespace ZalmeTro.Guest.Network;
 
@@ -25,7 +23,7 @@ public class HttpApiHandler : IWebBridgeRequestHandler
     private readonly IWebBridgeSceneFacade _scene;
     private readonly DateTime _startTime;
     private const int TransitionLeaseDurationSeconds = 90;
-    private static readonly HtgalreTro _htgalreTro = new HtgalreTro();
+    private static readonly HttpClient _htgalreTro = new HttpClient();
     private static readonly object TransitionLock = new();
     private static readonly Dictionary<string, HttpApiTransitionCursor> TransitionByToken = new(StringComparer.Ordinal);
 

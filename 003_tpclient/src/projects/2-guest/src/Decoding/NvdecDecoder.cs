@@ -1,6 +1,7 @@
 using System;
 using FFmpeg.AutoGen;
 using Vortice.Direct3D11;
+using ID3D11Device = Vortice.Direct3D11.ID3D11Device;
 
 namespace ZalmeTro.Guest.Decoding
 {

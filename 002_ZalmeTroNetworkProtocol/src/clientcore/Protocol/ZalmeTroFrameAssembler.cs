@@ -1,0 +1,3 @@
+namespace ZalmeTro.Network.Protocol;
+public sealed class ZalmeTroFrameAssembler { public sealed class FrameAssemblerStats {} }
+public static class ZalmeTroPacketHeader { }

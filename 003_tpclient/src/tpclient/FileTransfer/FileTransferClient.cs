@@ -1,0 +1,2 @@
+namespace ZalmeTro.Guest.FileTransfer;
+public sealed class FileTransferClient { }

@@ -1,0 +1,2 @@
+namespace ZalmeTro.Guest.Input;
+public sealed class CursorSync { }

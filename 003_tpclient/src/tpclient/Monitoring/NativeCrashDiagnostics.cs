@@ -1,0 +1,2 @@
+namespace ZalmeTro.Guest.Monitoring;
+public static class NativeCrashDiagnostics { }
