@@ -271,7 +271,7 @@ namespace ZalmeTro.Guest.Rendering
             TimeSpan waitTimeout = TimeSpan.FromSeconds(10);
             while (DateTime.UtcNow - waitStart < waitTimeout)
             {
-                if (_connection.AuthResponseResult != AuthResult.None)
+                if (_connection.AuthResponseResult != AuthResult.Pending)
                 {
                     Console.WriteLine($"Response received: {_connection.AuthResponseResult}");
                     break;
@@ -280,7 +280,7 @@ namespace ZalmeTro.Guest.Rendering
                 await Task.Delay(50);
             }
 
-            if (_connection.AuthResponseResult == AuthResult.None)
+            if (_connection.AuthResponseResult == AuthResult.Pending)
             {
                 TransitionControlReconnectStage(ControlReconnectStage.Failed, reconnectGeneration, "control_response_timeout");
                 OnError?.Invoke("Connection timeout - no response from server");
@@ -290,7 +290,7 @@ namespace ZalmeTro.Guest.Rendering
                 return false;
             }
 
-            if (_connection.AuthResponseResult != AuthResult.Success)
+            if (_connection.AuthResponseResult != AuthResult.Accept)
             {
                 TransitionControlReconnectStage(
                     ControlReconnectStage.Failed,
@@ -310,7 +310,7 @@ namespace ZalmeTro.Guest.Rendering
             {
                 ScreenInfo screenInfo = initialScreenInfo.Value;
                 byte[] screenInfoPayload = ScreenInfoSerializer.Serialize(ref screenInfo);
-                await SendPacketAsync(PacketType.ScreenInfo, screenInfoPayload);
+                await SendPacketAsync(PacketType.ScreenInfoRequest, screenInfoPayload);
                 MarkStartupMilestone(
                     "initial_screeninfo_sent",
                     $"size={initialScreenInfo.Value._pic_width}x{initialScreenInfo.Value._pic_height} sound={initialScreenInfo.Value._sound}");

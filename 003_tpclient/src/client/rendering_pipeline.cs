@@ -537,7 +537,7 @@ namespace ZalmeTro.Guest.Rendering
             reason = string.Empty;
             queueDepth = _queuedFrames + 1;
             queueLatencyMs = 0L;
-            if (incomingPacket.IsKeyframe || incomingPacket.FrameKind == VideoFrameKind.IDR || IsWaitingForFirstFramePresentation() || _queuedFrames < maxQueueSize)
+            if (incomingPacket.IsKeyframe || incomingPacket.FrameKind == VideoFrameKind.Idr || IsWaitingForFirstFramePresentation() || _queuedFrames < maxQueueSize)
             {
                 return false;
             }
@@ -621,7 +621,7 @@ namespace ZalmeTro.Guest.Rendering
                 int backlog = 0;
                 foreach (VideoFramePacket queued in _frameQueue)
                 {
-                    if (queued.FrameKind != VideoFrameKind.IDR)
+                    if (queued.FrameKind != VideoFrameKind.Idr)
                     {
                         backlog++;
                     }

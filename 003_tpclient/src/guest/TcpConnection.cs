@@ -170,7 +170,7 @@ namespace ZalmeTro.Guest.Network
 
                 var authBytes = Encoding.UTF8.GetBytes(authMessage);
 
-                await SendPacketAsync(PacketType.Auth, authBytes).ConfigureAwait(false);
+                await SendPacketAsync(PacketType.StartAuth, authBytes).ConfigureAwait(false);
 
                 // Wait for auth response
                 var smartAuthTask = Task.Delay(startAuthTimeout ?? TimeSpan.FromSeconds(2));
@@ -277,7 +277,7 @@ namespace ZalmeTro.Guest.Network
         private void HandleFrame(PacketType type, byte[] payload)
         {
             // First auth response
-            if (type == PacketType.Auth && !IsAuthenticated)
+            if (type == PacketType.StartAuth && !IsAuthenticated)
             {
                 var result = Encoding.ASCII.GetString(payload);
                 IsAuthenticated = result == "1";
@@ -286,17 +286,17 @@ namespace ZalmeTro.Guest.Network
             }
 
             // Connection accept/reject response
-            if (type == PacketType.InvitationResponse)
+            if (type == PacketType.AuthResponse)
             {
                 var response = AuthResponsePacket.Deserialize(payload);
                 AuthResponseResult = response.Result;
 
-                if (response.Result == AuthResult.Approved)
+                if (response.Result == AuthResult.Accept)
                 {
                     Guest.Logging.Log.Info($"Connection accepted: {response.Reason}");
 
                 }
-                else if (response.Result == AuthResult.Rejected)
+                else if (response.Result == AuthResult.Reject)
                 {
                     Guest.Logging.Log.Warning($"Connection rejected: {response.Reason} (retry after {response.RetryAfter}ms)");
 
@@ -307,8 +307,8 @@ namespace ZalmeTro.Guest.Network
                 return;
             }
 
-            // Pre-Auth: Only accept PacketType.Auth before authentication
-            if (!IsAuthenticated && type != PacketType.Auth)
+            // Pre-Auth: Only accept PacketType.StartAuth before authentication
+            if (!IsAuthenticated && type != PacketType.StartAuth)
             {
                 return; // Silently ignore packets before auth
             }

@@ -82,7 +82,7 @@ namespace ZalmeTro.Guest.Network
                     byte packetType = result.Buffer[0];
 
                     // Handle Audio packet (type 3)
-                    if (packetType == (byte)PacketType.AudioData)
+                    if (packetType == (byte)PacketType.Audio)
                     {
                         if (result.Buffer.Length < 3)
                             continue;
@@ -119,7 +119,7 @@ namespace ZalmeTro.Guest.Network
                         OnAudioReceived?.Invoke(audioData);
                     }
                     // Handle Standard Cursor (type 4)
-                    else if (packetType == (byte)PacketType.CursorStandard)
+                    else if (packetType == (byte)PacketType.StandardCursor)
                     {
                         if (result.Buffer.Length >= 3)
                         {
@@ -128,7 +128,7 @@ namespace ZalmeTro.Guest.Network
                         }
                     }
                     // Handle Custom Cursor (type 5)
-                    else if (packetType == (byte)PacketType.CursorCustom)
+                    else if (packetType == (byte)PacketType.CustomCursorFull)
                     {
                         byte[] cursorData = new byte[result.Buffer.Length - 1];
                         Buffer.BlockCopy(result.Buffer, 1, cursorData, 0, cursorData.Length);
@@ -158,7 +158,7 @@ namespace ZalmeTro.Guest.Network
             }
             try
             {
-                byte[] pingData = new byte[] { (byte)PacketType.UdpPing };
+                byte[] pingData = new byte[] { (byte)PacketType.Ping };
                 _udpClient.Send(pingData, pingData.Length, _serverEndpoint);
                 Console.WriteLine($"[UDP Input] Ping sent to {_serverEndpoint}");
             }
@@ -175,7 +175,7 @@ namespace ZalmeTro.Guest.Network
             try
             {
                 var data = InputPacketSerializer.SerializeMouse(packet);
-                _mouseBuffer[0] = (byte)PacketType.MouseInput;
+                _mouseBuffer[0] = (byte)PacketType.MouseEvent;
                 Buffer.BlockCopy(data, 0, _mouseBuffer, 1, data.Length);
 
                 // Fire-and-forget for low latency
@@ -194,7 +194,7 @@ namespace ZalmeTro.Guest.Network
             {
                 var data = ClipboardPacketSerializer.Serialize(packet);
                 byte[] buffer = new byte[data.Length + 1];
-                buffer[0] = (byte)PacketType.ClipboardData;
+                buffer[0] = (byte)PacketType.Clipboard;
                 Buffer.BlockCopy(data, 0, buffer, 1, data.Length);
 
                 _udpClient.Send(buffer, buffer.Length, _serverEndpoint);
@@ -212,7 +212,7 @@ namespace ZalmeTro.Guest.Network
             try
             {
                 var data = InputPacketSerializer.SerializeKeyboard(packet);
-                _keyboardBuffer[0] = (byte)PacketType.KeyboardInput;
+                _keyboardBuffer[0] = (byte)PacketType.KeyboardEvent;
                 Buffer.BlockCopy(data, 0, _keyboardBuffer, 1, data.Length);
                 _udpClient.Send(_keyboardBuffer, data.Length + 1, _serverEndpoint);
             }

@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("ZalmeTro.Guest.Client")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+68426c6352b6c8765b17bbc7911b07981a78dcd2")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+dfb91b04fa5f1fc1fdd9f1c506f0c5bca8a85edc")]
 [assembly: System.Reflection.AssemblyProductAttribute("ZalmeTro.Guest.Client")]
 [assembly: System.Reflection.AssemblyTitleAttribute("ZalmeTro.Guest.Client")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]

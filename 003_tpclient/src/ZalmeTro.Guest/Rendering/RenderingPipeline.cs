@@ -327,11 +327,11 @@ public sealed partial class RenderingPipeline : IClipboardLoopGuard, IDisposable
         VideoFrameKind candidateKind;
         if (nalType == 5)
         {
-            candidateKind = VideoFrameKind.Keyframe;
+            candidateKind = VideoFrameKind.Idr;
         }
         else if (nalType == 1)
         {
-            candidateKind = nalRefIdc > 0 ? VideoFrameKind.DeltaReference : VideoFrameKind.DeltaNonReference;
+            candidateKind = nalRefIdc > 0 ? VideoFrameKind.Reference : VideoFrameKind.NonReference;
         }
         else
         {
@@ -345,9 +345,9 @@ public sealed partial class RenderingPipeline : IClipboardLoopGuard, IDisposable
 
     private static int GetFrameKindPriority(VideoFrameKind kind) => kind switch
     {
-        VideoFrameKind.Keyframe => 3,
-        VideoFrameKind.DeltaReference => 2,
-        VideoFrameKind.DeltaNonReference => 1,
+        VideoFrameKind.Idr => 3,
+        VideoFrameKind.Reference => 2,
+        VideoFrameKind.NonReference => 1,
         _ => 0
     };
 
@@ -400,7 +400,7 @@ public sealed partial class RenderingPipeline : IClipboardLoopGuard, IDisposable
 
     public void NotifyFramePresented()
     {
-        if (!_connection.IsAuthenticated || _connection.AuthResponseResult != AuthResult.Success)
+        if (!_connection.IsAuthenticated || _connection.AuthResponseResult != AuthResult.Accept)
             return;
 
         if (!_firstFrameDecoded)

@@ -29,7 +29,7 @@ namespace ZalmeTro.Guest.Rendering
                 return;
             }
 
-            if (type == PacketType.TimeSyncResponse)
+            if (type == PacketType.TimeSync)
             {
                 HandleTimeSyncResponse(data);
                 return;
@@ -329,7 +329,7 @@ namespace ZalmeTro.Guest.Rendering
                     OnServerInfoReceived?.Invoke(info);
                 }
             }
-            else if (type == PacketType.Video)
+            else if (type == PacketType.Screen)
             {
                 _packetsReceived++;
                 _bytesReceived += data.Length;

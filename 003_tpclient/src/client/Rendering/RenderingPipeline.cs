@@ -162,14 +162,14 @@ namespace ZalmeTro.Guest.Rendering
                     }
                 }
 
-                if (packet.FrameKind == VideoFrameKind.Disposable && _queuedFrames > 0 && !IsWaitingForFirstFramePresentation())
+                if (packet.FrameKind == VideoFrameKind.NonReference && _queuedFrames > 0 && !IsWaitingForFirstFramePresentation())
                 {
                     var retainedFrames = new List<VideoFramePacket>();
                     var droppedDisposableFrames = 0;
 
                     while (_frameQueue.TryDequeue(out var queuedPacket))
                     {
-                        if (queuedPacket.FrameKind == VideoFrameKind.Disposable && !queuedPacket.IsKeyframe)
+                        if (queuedPacket.FrameKind == VideoFrameKind.NonReference && !queuedPacket.IsKeyframe)
                         {
                             droppedDisposableFrames++;
                             continue;
@@ -410,7 +410,7 @@ namespace ZalmeTro.Guest.Rendering
         {
             hasParameterSets = false;
 
-            if (!packet.IsKeyframe && packet.FrameKind != VideoFrameKind.Key)
+            if (!packet.IsKeyframe && packet.FrameKind != VideoFrameKind.Idr)
                 return false;
 
             if (packet.Data.Length == 0 ||
@@ -418,12 +418,12 @@ namespace ZalmeTro.Guest.Rendering
                 packet.Length <= 0 ||
                 packet.Offset >= packet.Data.Length)
             {
-                return packet.IsKeyframe || packet.FrameKind == VideoFrameKind.Key;
+                return packet.IsKeyframe || packet.FrameKind == VideoFrameKind.Idr;
             }
 
             var safeLength = Math.Min(packet.Length, packet.Data.Length - packet.Offset);
             if (safeLength <= 0)
-                return packet.IsKeyframe || packet.FrameKind == VideoFrameKind.Key;
+                return packet.IsKeyframe || packet.FrameKind == VideoFrameKind.Idr;
 
             AnalyzeH264Prefix(
                 new ReadOnlySpan<byte>(packet.Data, packet.Offset, safeLength),
@@ -434,7 +434,7 @@ namespace ZalmeTro.Guest.Rendering
                 out _);
             hasParameterSets = hasSps || hasPps;
 
-            return isRecoveryFrame || packet.IsKeyframe || packet.FrameKind == VideoFrameKind.Key;
+            return isRecoveryFrame || packet.IsKeyframe || packet.FrameKind == VideoFrameKind.Idr;
         }
 
         /// <summary>
@@ -456,7 +456,7 @@ namespace ZalmeTro.Guest.Rendering
             try
             {
                 var timeBytes = BitConverter.GetBytes(clientUnixMs);
-                await _connection.SendPacketAsync(PacketType.TimeSyncRequest, timeBytes);
+                await _connection.SendPacketAsync(PacketType.TimeSync, timeBytes);
                 Console.WriteLine($"⏰ TimeSync sent: {clientUnixMs} ms");
             }
             catch (Exception ex)
@@ -780,7 +780,7 @@ namespace ZalmeTro.Guest.Rendering
             try
             {
                 var json = JsonSerializer.SerializeToUtf8Bytes(payload);
-                await _connection.SendPacketAsync(PacketType.PlannedDisconnectCommand, json).ConfigureAwait(false);
+                await _connection.SendPacketAsync(PacketType.PlannedDisconnectIntent, json).ConfigureAwait(false);
 
                 using var timeoutCts = new CancellationTokenSource(timeoutMs);
                 using var registration = timeoutCts.Token.Register(() => tcs.TrySetCanceled(timeoutCts.Token));

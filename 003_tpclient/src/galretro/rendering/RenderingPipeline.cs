@@ -68,7 +68,7 @@ public sealed partial class RenderingPipeline : IClipboardLoopGuard, IDisposable
         // (decoder reinit, keyframe request). Reading stale values for 0-1 update cycle is acceptable.
         if (_decoderReinitializing)
         {
-            flags |= StreamFeedbackFlags.DecoderReinitValid;
+            flags |= StreamFeedbackFlags.DecoderReinitializing;
         }
         
         if (_waitingForKeyframe)
@@ -200,7 +200,7 @@ public sealed partial class RenderingPipeline : IClipboardLoopGuard, IDisposable
             if (decodeQueueLatencyMs > decodeQueueDropThresholdMs && !packet.IsKeyframe)
             {
                 queuePrepMs = Stopwatch.GetElapsedTime(stageStartTicks).TotalMilliseconds;
-                if (packet.FrameKind == VideoFrameKind.Disposable)
+                if (packet.FrameKind == VideoFrameKind.NonReference)
                 {
                     _droppedFramesByLatency++;
                     _totalFramesDropped++;
@@ -233,7 +233,7 @@ public sealed partial class RenderingPipeline : IClipboardLoopGuard, IDisposable
                     }
                 }
 
-                if (packet.FrameKind == VideoFrameKind.Disposable)
+                if (packet.FrameKind == VideoFrameKind.NonReference)
                 {
                     return;
                 }
@@ -366,13 +366,13 @@ public sealed partial class RenderingPipeline : IClipboardLoopGuard, IDisposable
         byte[] data = InputPacketSerializer.SerializeMouse(packet);
         if (_inputChannelAttached && _inputConnection.IsConnected)
         {
-            _ = _inputConnection.SendPacketAsync(PacketType.MouseInput, data);
+            _ = _inputConnection.SendPacketAsync(PacketType.MouseEvent, data);
             return;
         }
 
         if (_connection.IsConnected)
         {
-            _ = _connection.SendPacketAsync(PacketType.MouseInput, data);
+            _ = _connection.SendPacketAsync(PacketType.MouseEvent, data);
             return;
         }
 
@@ -384,13 +384,13 @@ public sealed partial class RenderingPipeline : IClipboardLoopGuard, IDisposable
         byte[] data = InputPacketSerializer.SerializeKeyboard(packet);
         if (_inputChannelAttached && _inputConnection.IsConnected)
         {
-            _ = _inputConnection.SendPacketAsync(PacketType.KeyboardInput, data);
+            _ = _inputConnection.SendPacketAsync(PacketType.KeyboardEvent, data);
             return;
         }
 
         if (_connection.IsConnected)
         {
-            _ = _connection.SendPacketAsync(PacketType.KeyboardInput, data);
+            _ = _connection.SendPacketAsync(PacketType.KeyboardEvent, data);
             return;
         }
 

@@ -85,6 +85,7 @@ namespace ZalmeTro.Network.Protocol
         FirstFrameRendered = 139,        // 최초 화면 렌더 완료
         PlannedDisconnectIntent = 140,   // 예정된 연결 종료 알림
         PlannedDisconnectAck = 141,      // 예정된 연결 종료 알림 확인
+        InputBootstrap = 142,            // 입력 채널 부트스트랩 (client ignores it)
 
         // 화질/FPS/GPU 옵션
         SetOption = 80,              // 화질/FPS/GPU 변경 요청

@@ -625,7 +625,7 @@ namespace ZalmeTro.Guest.Rendering
 
                 while ((DateTime.UtcNow - startTime) < timeout)
                 {
-                    if (connection.AuthResponseResult != AuthResult.None)
+                    if (connection.AuthResponseResult != AuthResult.Pending)
                     {
                         break;
                     }
@@ -633,10 +633,10 @@ namespace ZalmeTro.Guest.Rendering
                     await Task.Delay(50);
                 }
 
-                if (connection.AuthResponseResult != AuthResult.Accepted)
+                if (connection.AuthResponseResult != AuthResult.Accept)
                 {
                     Console.WriteLine($"[PIPELINE] {channelLabel} TCP attach skipped: response={connection.AuthResponseResult}");
-                    var failureReason = connection.AuthResponseResult == AuthResult.None
+                    var failureReason = connection.AuthResponseResult == AuthResult.Pending
                         ? "response_timeout"
                         : "response_" + connection.AuthResponseResult.ToString().ToLowerInvariant();
                     LogChannelConnectFailure(channelType, failureReason, $"host={host} port={port}");
@@ -834,7 +834,7 @@ namespace ZalmeTro.Guest.Rendering
             {
                 var idrRequest = Array.Empty<byte>();
                 Interlocked.Increment(ref _requestedIdrCount);
-                await _connection.SendPacketAsync(ZalmeTro.Network.Protocol.PacketType.IDRRequest, idrRequest);
+                await _connection.SendPacketAsync(ZalmeTro.Network.Protocol.PacketType.RequestIDR, idrRequest);
                 Console.WriteLine("[IDR] Request sent to server via TCP");
             }
             catch (Exception ex)
@@ -856,7 +856,7 @@ namespace ZalmeTro.Guest.Rendering
                 }
 
                 var refreshRequest = new byte[] { 0x01 };
-                await _connection.SendPacketAsync(ZalmeTro.Network.Protocol.PacketType.IDRRequest, refreshRequest);
+                await _connection.SendPacketAsync(ZalmeTro.Network.Protocol.PacketType.RequestIDR, refreshRequest);
 
                 Console.WriteLine("[REFRESH] RequestIDR packet sent");
 

@@ -558,7 +558,7 @@ public sealed class ClientRemoteRuntime : IDisposable
         if (isKeyUp)
             flags |= KeyEventFlags.KeyUp;
         if (IsExtendedKey((ushort)virtualKey))
-            flags |= KeyEventFlags.Extended;
+            flags |= KeyEventFlags.ExtendedKey;
 
         SendKeyboardInput(new KeyboardInputPacket
         {
