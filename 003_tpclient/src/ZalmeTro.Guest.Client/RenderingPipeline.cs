@@ -360,11 +360,11 @@ namespace ZalmeTro.Guest.Rendering
                 _audioPlayer?.Stop();
             }
 
-            _timeSyncTimer = new System.Threading.Timer(OnTimeSyncTimerTick, null, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
+            _timeSyncTimer = new System.Threading.Timer(OnTimeSyncTimer, null, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
 
             _lastFrameReceivedTime = DateTime.UtcNow;
             _watchdogEnabled = true;
-            _frameWatchdogTimer = new System.Threading.Timer(OnFrameWatchdogTimerTick, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+            _frameWatchdogTimer = new System.Threading.Timer(OnFrameWatchdogTimer, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
 
             _ = Task.Run(UpdateStatsLoop);
 

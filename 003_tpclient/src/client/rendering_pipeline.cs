@@ -178,7 +178,7 @@ namespace ZalmeTro.Guest.Rendering
 
         public void NotifyGraphicsDeviceLossDetected(string reason = "gpu_device_removed")
         {
-            PrepareDecoderForGraphicsDeviceRecovery(reason, preserveGraphicsHealth: false);
+            PrepareDecoderForGraphicsDeviceRecovery(reason, disableNvdecForSession: false);
             Console.WriteLine($"[PIPELINE] Graphics device loss detected, pausing decoder input (reason={reason})");
         }
 
@@ -195,7 +195,7 @@ namespace ZalmeTro.Guest.Rendering
 
             if (IsCurrentGraphicsDeviceRemoved(out string removedReason))
             {
-                PrepareDecoderForGraphicsDeviceRecovery(reason + ":await_graphics_recovery", preserveGraphicsHealth: true);
+                PrepareDecoderForGraphicsDeviceRecovery(reason + ":await_graphics_recovery", disableNvdecForSession: true);
                 Console.WriteLine($"[PIPELINE] Decoder failover deferred until graphics device recovery completes " +
                                   $"(reason={reason}, removedReason={removedReason}, target={targetWidth}x{targetHeight})");
                 RequestGraphicsDeviceRecovery(reason, targetWidth, targetHeight);
@@ -208,7 +208,7 @@ namespace ZalmeTro.Guest.Rendering
             }
 
             Console.WriteLine($"[PIPELINE] Triggering decoder failover to D3D11VA (reason={reason})");
-            PrepareDecoderForGraphicsDeviceRecovery(reason, preserveGraphicsHealth: true);
+            PrepareDecoderForGraphicsDeviceRecovery(reason, disableNvdecForSession: true);
 
             // Replace the failed NVDEC zero-copy decoder. This is a true fallback path
             // for device-removal failures, not just a "rebind".
@@ -850,21 +850,24 @@ namespace ZalmeTro.Guest.Rendering
             ZalmeTro.Network.Protocol.ScreenInfo? initialScreenInfo = null)
         {
             Console.WriteLine($"[PIPELINE]  Connecting to server {host}...");
-            await _connection.ConnectAsync(
+            if (!await ConnectAsync(
                 host, port,
+                reconnectGeneration,
+                reconnectReason,
+                initialScreenInfo,
                 sessionToken,
                 pcSessionId,
+                guestUniqueId,
                 leaseId,
                 leaseExpiresAt,
                 deviceEpoch,
                 producerVersion,
                 capabilityDeviceEpoch,
                 capabilityStructuredDecision,
-                capabilityPlannedDisconnectV1,
-                guestUniqueId,
-                reconnectGeneration,
-                reconnectReason,
-                initialScreenInfo);
+                capabilityPlannedDisconnectV1))
+            {
+                return false;
+            }
             if (_connection.ProtocolVersion >= 22)
             {
                 await _connection.EnterModeAsync(transportRole: 2).ConfigureAwait(false);

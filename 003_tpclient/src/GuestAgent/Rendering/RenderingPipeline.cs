@@ -80,7 +80,7 @@ namespace ZalmeTro.Guest.Rendering
         private CancellationTokenSource _auxiliaryChannelRetryCts = new CancellationTokenSource();
         private readonly object _auxiliaryRetryLock = new object();
         private readonly object _controlReconnectStateLock = new object();
-        private ControlReconnectStage _controlReconnectStage = ControlReconnectStage.Normal;
+        private ControlReconnectStage _controlReconnectStage = ControlReconnectStage.Connected;
         private int _controlReconnectGeneration;
         private DateTime _lastControlTransportFaultUtc = DateTime.MinValue;
         private DateTime _lastAuxiliaryTransportFaultUtc = DateTime.MinValue;
@@ -140,7 +140,7 @@ namespace ZalmeTro.Guest.Rendering
         private readonly object _renderMetricsLock = new object();
         private readonly object _decodeTimingLock = new object();
         private readonly Dictionary<long, VideoFrameDecodeMetadata> _decodeMetadataByCaptureUs = new Dictionary<long, VideoFrameDecodeMetadata>();
-        private readonly Queue<(long CaptureUs, long Sequence)> _decodeMetadataOrder = new Queue<(long CaptureUs, long Sequence)>();
+        private readonly Queue<(long CaptureUnixUs, long Sequence)> _decodeMetadataOrder = new Queue<(long CaptureUnixUs, long Sequence)>();
         private long _serverTimeOffset = 0;
         private double _currentE2ELatencyMs = 0;
         private double _currentUserVisibleLatencyMs = 0;
@@ -462,7 +462,7 @@ namespace ZalmeTro.Guest.Rendering
                 if (_isReceiving)
                 {
                     _lastAuxiliaryTransportFaultUtc = DateTime.UtcNow;
-                    LogChannelConnectFailure("video", "disconnected", exception: null);
+                    LogChannelConnectFailure("video", "disconnected");
                     HandleAuxiliaryChannelDisconnected("video");
                 }
             };
@@ -515,7 +515,7 @@ namespace ZalmeTro.Guest.Rendering
                     else
                     {
                         _lastAuxiliaryTransportFaultUtc = DateTime.UtcNow;
-                        LogChannelConnectFailure("audio", "disconnected", exception: null);
+                        LogChannelConnectFailure("audio", "disconnected");
                         HandleAuxiliaryChannelDisconnected("audio");
                     }
                 }
@@ -545,7 +545,7 @@ namespace ZalmeTro.Guest.Rendering
                 if (_isReceiving)
                 {
                     _lastAuxiliaryTransportFaultUtc = DateTime.UtcNow;
-                    LogChannelConnectFailure("input", "disconnected", exception: null);
+                    LogChannelConnectFailure("input", "disconnected");
                     HandleAuxiliaryChannelDisconnected("input");
                 }
             };
@@ -633,7 +633,7 @@ namespace ZalmeTro.Guest.Rendering
             return targetWidth > 0 && targetHeight > 0;
         }
 
-        private void ClearPendingNvdecZeroCopyRearm(bool resetBackoff)
+        private void ClearPendingNvdecZeroCopyRearm(bool restoreDecodeBlocked)
         {
             lock (_nvdecZeroCopyRearmLock)
             {
@@ -643,7 +643,7 @@ namespace ZalmeTro.Guest.Rendering
                 _pendingNvdecZeroCopyRearmWidth = 0;
                 _pendingNvdecZeroCopyRearmHeight = 0;
                 _lastNvdecZeroCopyRearmWaitLogUtc = DateTime.MinValue;
-                if (resetBackoff)
+                if (restoreDecodeBlocked)
                 {
                     _nvdecZeroCopyRecoveryBackoffStep = 0;
                 }
@@ -656,7 +656,7 @@ namespace ZalmeTro.Guest.Rendering
             int targetWidth,
             int targetHeight,
             TimeSpan delay,
-            bool useBackoff)
+            bool useBackoff = false)
         {
             if (targetWidth <= 0 || targetHeight <= 0)
             {

@@ -267,7 +267,7 @@ namespace ZalmeTro.Guest.Rendering
             string reason,
             uint frameNumber,
             int queueDepth,
-            long? queueLatencyMs)
+            long? queueLatencyMs = null)
         {
             lock (_frameQueueLock)
             {
@@ -279,7 +279,7 @@ namespace ZalmeTro.Guest.Rendering
             string reason,
             uint frameNumber,
             int queueDepth,
-            long? queueLatencyMs)
+            long? queueLatencyMs = null)
         {
             _droppedFramesByQueue++;
             _totalFramesDropped++;

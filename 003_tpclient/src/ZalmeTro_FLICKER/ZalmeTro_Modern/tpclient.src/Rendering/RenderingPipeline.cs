@@ -50,7 +50,7 @@ namespace ZalmeTro.Guest.Rendering
                 _udpAudioInitialized = true;
                 _lastUdpAudioPacketReceivedUtc = DateTime.UtcNow;
                 StartUdpAudioPingLoop();
-                await SendUdpPingAsync();
+                await SendUdpAudioPingAsync();
                 MarkStartupMilestone("udp_audio_initialized", $"host={host} port={AppConstants.DirectAudioConnectionPort}");
 
                 if (disconnectTcpFallbackOnSuccess && _audioChannelAttached)
@@ -599,11 +599,11 @@ namespace ZalmeTro.Guest.Rendering
                     capabilityDeviceEpoch,
                     capabilityStructuredDecision,
                     channelType,
-                    requestDirectVideoChannel: true,
-                    requestDirectAudioChannel: true,
-                    requestDirectInputChannel: true,
-                    requestPlannedDisconnectChannel: _attachCapabilityPlannedDisconnectV1,
-                    authResponseTimeout: AuxiliaryChannelAuthHandshakeTimeout,
+                    capabilityMultiChannelTcp: true,
+                    capabilityTcpVideoEnvelope: true,
+                    capabilityStreamFeedback: true,
+                    capabilityPlannedDisconnectV1: _attachCapabilityPlannedDisconnectV1,
+                    startAuthTimeout: AuxiliaryChannelAuthHandshakeTimeout,
                     guestUniqueId: _attachGuestUniqueId);
 
                 if (!authSent)

@@ -146,7 +146,7 @@ namespace ZalmeTro.Guest.Rendering
 
                             if (_consecutiveNoDecodeSeconds >= 2 && _waitingForKeyframe && !_decoderReinitializing)
                             {
-                                TrySendRecoveryIdrRequest($"waiting_keyframe_timeout:{_consecutiveNoDecodeSeconds}s", bypassThrottle: false);
+                                TrySendRecoveryIdrRequest($"waiting_keyframe_timeout:{_consecutiveNoDecodeSeconds}s", force: false);
                             }
 
                             if (_consecutiveNoDecodeSeconds >= 2 &&
