@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using NAudio.Wave;
 using Concentus.Structs;
 using ZalmeTro.Guest.Logging;
@@ -15,6 +16,8 @@ namespace ZalmeTro.Guest.Audio
         private readonly int _channels = 2;
         private readonly int _frameSize = 960;
         private int _packetCount;
+        private string? _streamHost;
+        private static readonly TimeSpan FirstPacketTimeout = TimeSpan.FromSeconds(5);
 
         public event Action<string>? OnError;
 
@@ -86,6 +89,50 @@ namespace ZalmeTro.Guest.Audio
             catch (Exception ex)
             {
                 OnError?.Invoke($"Failed to stop audio playback: {ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// Marks the start of the audio stream from <paramref name="host"/>; the packets themselves come in
+        /// through <see cref="ProcessAudioPacket"/> (UDP audio or TCP audio channel of the pipeline).
+        /// Opus decoding is stateful per stream, so after an earlier stream the decoder is made anew and
+        /// the audio left in the buffer is dropped. Completes once the stream's first packet arrived
+        /// (or the wait timed out) while playing.
+        /// </summary>
+        public async Task StartReceivingAsync(string host)
+        {
+            if (_decoder == null || _waveProvider == null)
+                return;
+
+            if (_streamHost != null)
+            {
+                _decoder = new OpusDecoder(_sampleRate, _channels);
+                _waveProvider.ClearBuffer();
+                _packetCount = 0;
+                Console.WriteLine($"[AUDIO] New audio stream from {host} (previous: {_streamHost}): decoder reset");
+            }
+
+            _streamHost = host;
+            if (!_isPlaying)
+                return;
+
+            int packetsAtStart = _packetCount;
+            var waitStart = DateTime.UtcNow;
+            while (_decoder != null && _packetCount == packetsAtStart && DateTime.UtcNow - waitStart < FirstPacketTimeout)
+            {
+                await Task.Delay(50).ConfigureAwait(false);
+            }
+
+            if (_decoder == null)
+                return;
+
+            if (_packetCount != packetsAtStart)
+            {
+                Console.WriteLine($"[AUDIO] Receiving audio from {host} ({(DateTime.UtcNow - waitStart).TotalMilliseconds:F0}ms)");
+            }
+            else
+            {
+                Log.Warning($"[AUDIO] No audio received from {host} within {FirstPacketTimeout.TotalSeconds:F0}s");
             }
         }
 

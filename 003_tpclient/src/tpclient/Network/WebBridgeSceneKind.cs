@@ -5,6 +5,8 @@ namespace ZalmeTro.Guest.Network
         None = 0,
         Lobby = 1,
         Screen = 2,
-        Other = 3
+        Other = 3,
+        Session = Screen,
+        Unknown = Other
     }
 }

@@ -4,6 +4,8 @@ namespace ZalmeTro.Guest.Update
     {
         UpToDate,
         UpdateStarted,
-        CheckFailed
+        CheckFailed,
+        Available = UpdateStarted,
+        Unavailable = CheckFailed
     }
 }

@@ -136,8 +136,8 @@ public class HttpApiHandler : IWebBridgeRequestHandler
             }
 
             _productRuntime.ResetRemoteSessionState(
-                clearToken: true,
-                cancelRetryTimer: true,
+                clearActiveSessionToken: true,
+                preserveLoginIdForWebSession: true,
                 reason: $"http_connect:{uniqueId}");
 
             if (!await _productRuntime.EnsureUpdateReadyBeforeConnectAsync($"http_connect:{uniqueId}").ConfigureAwait(false))
