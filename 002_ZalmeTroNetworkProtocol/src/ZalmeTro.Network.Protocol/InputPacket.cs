@@ -3,6 +3,26 @@ namespace ZalmeTro.Network.Protocol;
 
 public static class InputPacketSerializer
 {
+    public static unsafe byte[] SerializeMouse(MouseInputPacket packet)
+    {
+        var data = new byte[16];
+        fixed (byte* dataPtr = data)
+        {
+            *(MouseInputPacket*)dataPtr = packet;
+        }
+        return data;
+    }
+
+    public static unsafe byte[] SerializeKeyboard(KeyboardInputPacket packet)
+    {
+        var data = new byte[8];
+        fixed (byte* dataPtr = data)
+        {
+            *(KeyboardInputPacket*)dataPtr = packet;
+        }
+        return data;
+    }
+
     public static unsafe MouseInputPacket DeserializeMouse(ReadOnlySpan<byte> data)
     {
         if (data.Length < 16)

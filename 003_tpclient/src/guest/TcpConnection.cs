@@ -37,6 +37,7 @@ namespace ZalmeTro.Guest.Network
         public bool IsConnected => _tcpClient?.Connected == true;
         public bool IsAuthenticated { get; private set; } = false;
         public AuthResult AuthResponseResult { get; private set; }
+        public int ProtocolVersion { get; private set; }
 
         public IPEndPoint? RemoteEndPoint => _tcpClient?.Client?.RemoteEndPoint as IPEndPoint;
         public bool IsControlChannel => string.Equals(_channelName, ControlChannelType, StringComparison.OrdinalIgnoreCase);
@@ -76,6 +77,7 @@ namespace ZalmeTro.Guest.Network
                     _running = true;
                     IsAuthenticated = false;
                     AuthResponseResult = default;
+                    ProtocolVersion = 0;
                     assignedToCurrent = true;
                 }
 
@@ -191,7 +193,7 @@ namespace ZalmeTro.Guest.Network
         {
             Console.WriteLine(">> Receive loop started (ZalmeTro) - with reusable buffers");
 
-            var header = default(ZalmeTroPacketHeader);
+            var header = default(PacketHeader);
             try
             {
                 while (IsConnectionCurrent(generation))
@@ -200,7 +202,7 @@ namespace ZalmeTro.Guest.Network
                     if (!ReadExact(stream, _headerBuffer, 12) || !IsConnectionCurrent(generation))
                         break;
 
-                    if (!ZalmeTroPacketHeader.TryParse(_headerBuffer, out header))
+                    if (!PacketProtocol.TryParseHeader(_headerBuffer, out header))
                     {
                         // Shouldn't happen with TcpClient if stream is in sync, 
                         // but let's be defensive
@@ -209,18 +211,18 @@ namespace ZalmeTro.Guest.Network
                     }
 
                     // 2. Ensure payload buffer is large enough
-                    if (header.PayloadLength > _payloadBuffer.Length)
+                    if (header.PayloadSize > _payloadBuffer.Length)
                     {
-                        _payloadBuffer = new byte[header.PayloadLength];
-                        Guest.Logging.Log.Info($"[TCP] Expanded payload buffer to {header.PayloadLength} bytes");
+                        _payloadBuffer = new byte[header.PayloadSize];
+                        Guest.Logging.Log.Info($"[TCP] Expanded payload buffer to {header.PayloadSize} bytes");
                     }
 
                     // 3. Read payload for THIS chunk
-                    if (!ReadExact(stream, _payloadBuffer, header.PayloadLength) || !IsConnectionCurrent(generation))
+                    if (!ReadExact(stream, _payloadBuffer, header.PayloadSize) || !IsConnectionCurrent(generation))
                         break;
 
                     // 4. Add chunk to assembler
-                    var payload = _frameAssembler.ProcessChunk(header, _payloadBuffer.AsSpan(0, (int)header.PayloadLength));
+                    var payload = _frameAssembler.ProcessChunk(header, _payloadBuffer.AsSpan(0, (int)header.PayloadSize));
 
                     if (payload != null)
                     {
@@ -289,6 +291,7 @@ namespace ZalmeTro.Guest.Network
             if (type == PacketType.AuthResponse)
             {
                 var response = AuthResponsePacket.Deserialize(payload);
+                ProtocolVersion = response.ProtocolVersion;
                 AuthResponseResult = response.Result;
 
                 if (response.Result == AuthResult.Accept)
@@ -335,11 +338,12 @@ namespace ZalmeTro.Guest.Network
 
             try
             {
-                var chunks = ZalmeTroPacketHeader.CreateChunks(type, payload, comNumber);
+                var chunks = PacketProtocol.CreateChunkedPacketsWithSize(type, payload.ToArray(), PacketProtocol.GenerateTimestamp(), comNumber);
 
-                foreach (var chunk in chunks)
+                foreach (var (chunk, chunkSize) in chunks)
                 {
-                    await stream.WriteAsync(chunk, 0, chunk.Length).ConfigureAwait(false);
+                    await stream.WriteAsync(chunk, 0, chunkSize).ConfigureAwait(false);
+                    PacketPool.Return(chunk);
                 }
             }
             catch (Exception ex)
@@ -357,6 +361,15 @@ namespace ZalmeTro.Guest.Network
         public void Disconnect() => DisconnectGeneration(null, null, null);
 
         public ZalmeTroFrameAssembler.FrameAssemblerStats GetAssemblerStats() => _frameAssembler.GetStats();
+
+        /// <summary>
+        /// Asks the host (protocol 22+) to enter streaming mode for one transport role; the payload is the role byte.
+        /// </summary>
+        public async Task EnterModeAsync(int transportRole)
+        {
+            Guest.Logging.Log.Info($"[TCP:{_channelName}] Enter mode: transportRole={transportRole} (host protocol {ProtocolVersion})");
+            await SendPacketAsync(PacketType.EnterMode, new[] { (byte)transportRole }).ConfigureAwait(false);
+        }
 
         public async Task RequestIDRAsync()
         {

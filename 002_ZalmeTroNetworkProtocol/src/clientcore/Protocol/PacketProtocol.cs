@@ -63,16 +63,18 @@ namespace ZalmeTro.Network.Protocol
         public AuthResult Result { get; set; }
         public string Reason { get; set; } = string.Empty;
         public int RetryAfter { get; set; }
+        public int ProtocolVersion { get; set; } // host protocol version (trailing Int32, optional: 0 when absent)
         
         public byte[] Serialize()
         {
             var reasonBytes = System.Text.Encoding.UTF8.GetBytes(Reason ?? string.Empty);
-            var data = new byte[1 + 2 + 4 + reasonBytes.Length];
+            var data = new byte[1 + 2 + 4 + reasonBytes.Length + 4];
             
             data[0] = (byte)Result;
             BitConverter.GetBytes((ushort)reasonBytes.Length).CopyTo(data, 1);
             BitConverter.GetBytes(RetryAfter).CopyTo(data, 3);
             reasonBytes.CopyTo(data, 7);
+            BitConverter.GetBytes(ProtocolVersion).CopyTo(data, 7 + reasonBytes.Length);
             
             return data;
         }
@@ -89,12 +91,16 @@ namespace ZalmeTro.Network.Protocol
             string reason = reasonLength > 0 && data.Length >= 7 + reasonLength
                 ? System.Text.Encoding.UTF8.GetString(data, 7, reasonLength)
                 : string.Empty;
+            var protocolVersion = data.Length >= 7 + reasonLength + 4
+                ? BitConverter.ToInt32(data, 7 + reasonLength)
+                : 0;
             
             return new AuthResponsePacket
             {
                 Result = result,
                 Reason = reason,
-                RetryAfter = retryAfter
+                RetryAfter = retryAfter,
+                ProtocolVersion = protocolVersion
             };
         }
     }
@@ -442,7 +448,7 @@ namespace ZalmeTro.Network.Protocol
         /// Calculate total chunks needed
         /// </summary>
         public static int CalculateChunkCount(int payloadSize)
-            => (payloadSize + PacketHeader.MaxPayloadSize - 1) / PacketHeader.MaxPayloadSize;
+            => Math.Max(1, (payloadSize + PacketHeader.MaxPayloadSize - 1) / PacketHeader.MaxPayloadSize); // empty payload: one header-only packet
 
         /// <summary>
         /// Create packet with header

@@ -86,6 +86,7 @@ namespace ZalmeTro.Network.Protocol
         PlannedDisconnectIntent = 140,   // 예정된 연결 종료 알림
         PlannedDisconnectAck = 141,      // 예정된 연결 종료 알림 확인
         InputBootstrap = 142,            // 입력 채널 부트스트랩 (client ignores it)
+        EnterMode = 143,                 // 전송 역할별 모드 진입 요청 (protocol 22+, payload: 1 byte transportRole)
 
         // 화질/FPS/GPU 옵션
         SetOption = 80,              // 화질/FPS/GPU 변경 요청
@@ -156,7 +157,8 @@ namespace ZalmeTro.Network.Protocol
         XUp = 0x0100,
         Wheel = 0x0800,
         HWheel = 0x1000,
-        Absolute = 0x8000
+        Absolute = 0x8000,
+        PreserveCoordinates = 0x10000 // 좌표 무시: 호스트가 현재 커서 위치에서 버튼 이벤트만 적용 (SendInput 전에 제거)
     }
 
     /// <summary>
