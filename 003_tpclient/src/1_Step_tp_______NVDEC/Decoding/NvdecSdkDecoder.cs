@@ -408,7 +408,7 @@ namespace ZalmeTro.Guest.Decoding
                 return false;
 
             var result = NvdecWrapperApi.Nvdec_GetVideoFormatInfo(_handle, out formatInfo);
-            return result == NvdecWrapperApi.NvdecResult.Ok
+            return result == NvdecWrapperApi.NvdecResult.Success
                 && formatInfo.codedWidth > 0
                 && formatInfo.codedHeight > 0;
         }
@@ -575,7 +575,7 @@ namespace ZalmeTro.Guest.Decoding
             if (_handle != IntPtr.Zero)
             {
                 var res = NvdecWrapperApi.Nvdec_SetD3D11Device(_handle, device.NativePointer);
-                if (res != NvdecWrapperApi.NvdecResult.Ok)
+                if (res != NvdecWrapperApi.NvdecResult.Success)
                 {
                     var priorMode = _gpuOutputMode;
                     _useGpuOutput = false;
@@ -717,8 +717,8 @@ namespace ZalmeTro.Guest.Decoding
                         i,
                         _planeYTextures[i].NativePointer,
                         _planeUvTextures[i].NativePointer,
-                        miscFlags.HasFlag(ResourceOptionFlags.SharedKeyedMutex) ? NvdecWrapperApi.NvdecPlaneRegistrationFlags.SharedKeyedMutex : NvdecWrapperApi.NvdecPlaneRegistrationFlags.None);
-                    if (resY != NvdecWrapperApi.NvdecResult.Ok)
+                        miscFlags.HasFlag(ResourceOptionFlags.SharedKeyedMutex) ? NvdecWrapperApi.NvdecPlaneRegistrationFlags.RequireKeyedMutex : NvdecWrapperApi.NvdecPlaneRegistrationFlags.None);
+                    if (resY != NvdecWrapperApi.NvdecResult.Success)
                     {
                         success = false;
                         _fallbackReason = $"RegPlaneFail({miscFlags}): {resY}";
@@ -807,7 +807,7 @@ namespace ZalmeTro.Guest.Decoding
                     _handle,
                     i,
                     _gpuTextures[i].NativePointer);
-                if (res != NvdecWrapperApi.NvdecResult.Ok)
+                if (res != NvdecWrapperApi.NvdecResult.Success)
                 {
                     success = false;
                     _fallbackReason = $"RegTexFail({miscFlags}): {res}";
@@ -945,7 +945,7 @@ namespace ZalmeTro.Guest.Decoding
             }
 
             var res = NvdecWrapperApi.Nvdec_Create(_codecName == "hevc" ? 2 : 1, out _handle);
-            if (res != NvdecWrapperApi.NvdecResult.Ok || _handle == IntPtr.Zero)
+            if (res != NvdecWrapperApi.NvdecResult.Success || _handle == IntPtr.Zero)
             {
                 OnLog?.Invoke($"[NVDEC-SDK] Nvdec_Create failed: {res}");
                 return false;
@@ -976,7 +976,7 @@ namespace ZalmeTro.Guest.Decoding
                 fixed (byte* ptr = data)
                 {
                     var res = NvdecWrapperApi.Nvdec_Decode(_handle, (IntPtr)ptr, (uint)length, (ulong)captureUtcTicks);
-                    if (res != NvdecWrapperApi.NvdecResult.Ok) 
+                    if (res != NvdecWrapperApi.NvdecResult.Success) 
                     {
                         _decodeErrors++;
                         if (_decodeAttempts <= 3)
@@ -1014,7 +1014,7 @@ namespace ZalmeTro.Guest.Decoding
                             break;
                         }
 
-                        if (res != NvdecWrapperApi.NvdecResult.Ok)
+                        if (res != NvdecWrapperApi.NvdecResult.Success)
                         {
                             _decodeErrors++;
                             break;
@@ -1174,7 +1174,7 @@ namespace ZalmeTro.Guest.Decoding
                             fixed (byte* dataPtr = rentedBuffer)
                             {
                                 var resGet = NvdecWrapperApi.Nvdec_GetFrame(_handle, (IntPtr)dataPtr, (uint)rentedBuffer.Length, out frameInfo);
-                                if (resGet != NvdecWrapperApi.NvdecResult.Ok) {
+                                if (resGet != NvdecWrapperApi.NvdecResult.Success) {
                                     _decodeErrors++;
                                     break;
                                 }

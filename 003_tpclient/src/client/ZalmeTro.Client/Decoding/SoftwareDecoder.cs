@@ -71,7 +71,7 @@ namespace ZalmeTro.Guest.Decoding
         /// <returns>True if frame decoded successfully</returns>
         public bool DecodePacket(byte[] data, int length, long captureUtcTicks)
         {
-            return DecodeFrame(data, captureUtcTicks);
+            return DecodeFrame(data, length, captureUtcTicks);
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ using Vortice.DXGI;
 using FFmpeg.AutoGen;
 using ID3D11Device = Vortice.Direct3D11.ID3D11Device;
 using ID3D11Texture2D = Vortice.Direct3D11.ID3D11Texture2D;
+using SharedResourceFlags = Vortice.DXGI.SharedResourceFlags;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
 
@@ -253,7 +254,7 @@ public sealed partial class D3d11vaDecoder : IVideoDecoder, IDisposable
                 DeviceCreationFlags.BgraSupport,
                 null,
                 out var createdDevice,
-                out var createdContext);
+                out Vortice.Direct3D11.ID3D11DeviceContext createdContext);
 
             if (!createResult.Success || createdDevice == null)
             {
@@ -1472,14 +1473,11 @@ public sealed partial class D3d11vaDecoder : IVideoDecoder, IDisposable
                     frameHeight,
                     frameWidth,
                     frameHeight,
-                    flipVertical: false,
-                    swapRedBlue: false,
-                    cropX: 0,
-                    cropY: 0,
-                    cropWidth: 0,
-                    cropHeight: 0,
-                    renderOwnedFinalOutput: false,
-                    traceContext: $"d3d11va_final seq={_decodeSuccess + 1}");
+                    visibleLeft: 0,
+                    visibleTop: 0,
+                    visibleWidth: 0,
+                    visibleHeight: 0,
+                    diagnosticsLabel: $"d3d11va_final seq={_decodeSuccess + 1}");
             });
 
             if (!convertSucceeded)

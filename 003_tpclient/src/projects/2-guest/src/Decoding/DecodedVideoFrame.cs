@@ -185,7 +185,7 @@ namespace ZalmeTro.Guest.Decoding
         public double RenderPickupClientHighPrecisionMs { get; set; }
         public double RenderCompleteClientHighPrecisionMs { get; set; }
         public uint SourceFrameNumber { get; set; }
-        public DecodedVideoFrameFormat FrameFormat { get; init; } = DecodedVideoFrameFormat.StreamPixels;
+        public DecodedVideoFrameFormat FrameFormat { get; init; } = DecodedVideoFrameFormat.Bgra32;
         public bool PreferLowLatencyScaling { get; init; }
     }
 }

@@ -40,7 +40,7 @@ namespace ZalmeTro.Guest.Decoding
                 Console.WriteLine("[FACTORY] Attempting NVDEC SDK decoder (Priority 0, NVIDIA fast path)...");
                 try
                 {
-                    var nvdecSdk = new NvdecSdkDecoder(codecName, isDedicatedPath: true);
+                    var nvdecSdk = new NvdecSdkDecoder(codecName);
                     if (nvdecSdk.Initialize())
                     {
                         Console.WriteLine("[FACTORY] NVDEC SDK decoder initialized (dedicated, NVIDIA)");

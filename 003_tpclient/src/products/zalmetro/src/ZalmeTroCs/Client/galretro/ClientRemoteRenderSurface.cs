@@ -430,12 +430,12 @@ public sealed class ClientRemoteRenderSurface : IDisposable
         EnsureVideoConverters();
 
         var pumpStart = Stopwatch.GetTimestamp();
-        var pumpStats = runtime.PumpVideoDecodeOnRenderThread(
+        var (pumpDequeueMs, pumpDecodeMs) = runtime.PumpVideoDecodeOnRenderThread(
             maxPackets: 3,
-            timeSliceMilliseconds: 5.0);
+            maxBudgetMs: 5.0);
         metrics.VideoPumpLatencyMs += ElapsedMs(pumpStart);
-        metrics.VideoPumpDequeueLatencyMs += pumpStats.DequeueMillis;
-        metrics.VideoPumpDecodeLatencyMs += pumpStats.DecodeMillis;
+        metrics.VideoPumpDequeueLatencyMs += pumpDequeueMs;
+        metrics.VideoPumpDecodeLatencyMs += pumpDecodeMs;
         if (!_host.CanRenderFrameOutput)
         {
             return;
@@ -635,7 +635,7 @@ public sealed class ClientRemoteRenderSurface : IDisposable
         double videoComposeStartMs)
     {
         if (!frame.IsGpuFrame ||
-            frame.FrameFormat != DecodedVideoFrameFormat.BgraD3D11Texture ||
+            frame.FrameFormat != DecodedVideoFrameFormat.Bgra32 ||
             frame.Texture == null ||
             frame.TextureSRV == null)
         {
