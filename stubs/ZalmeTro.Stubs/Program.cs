@@ -1,0 +1,93 @@
+// Command line for the server stand-ins (stands in for the gateway and the web site while the client runs on this machine):
+//   dotnet run --project stubs/ZalmeTro.Stubs -- gateway [--port N] [--data DIR] [--host-ip IP] [--host-port N]
+//   dotnet run --project stubs/ZalmeTro.Stubs -- http    [--port N] [--data DIR] [--store DIR] [--gateway-host H] [--gateway-port N]
+//   dotnet run --project stubs/ZalmeTro.Stubs -- all     [--port N] [--gateway-port N] [--data DIR] [--store DIR] [--host-ip IP] [--host-port N]
+// Port 0 (the default) lets the OS choose; the bound ports are printed. Lines on standard input (gateway/all):
+//   disconnect [uniqueId|all] [reason] [message...]   ping   quit
+using System.Runtime.InteropServices;
+
+namespace ZalmeTro.Stubs;
+
+internal static class Program
+{
+    public static async Task<int> Main(string[] args)
+    {
+        if (args.Length == 0 || args[0] is not ("gateway" or "http" or "all"))
+        {
+            Console.Error.WriteLine("usage: ZalmeTro.Stubs gateway|http|all [--port N] [--gateway-port N] [--data DIR] [--store DIR] [--host-ip IP] [--host-port N] [--gateway-host H]");
+            return 2;
+        }
+
+        var mode = args[0];
+        var options = new Dictionary<string, string>(StringComparer.Ordinal);
+        for (var i = 1; i + 1 < args.Length; i += 2)
+        {
+            options[args[i]] = args[i + 1];
+        }
+
+        string Option(string name, string fallback) => options.TryGetValue(name, out var value) ? value : fallback;
+        int? IntOption(string name) => options.TryGetValue(name, out var value) ? int.Parse(value) : null;
+
+        var data = Path.GetFullPath(Option("--data", Path.Combine(AppContext.BaseDirectory, "data")));
+        var store = Path.GetFullPath(Option("--store", Path.Combine(Path.GetTempPath(), "zalmetro-stubs")));
+
+        GatewayStub? gateway = null;
+        HttpStub? http = null;
+        if (mode is "gateway" or "all")
+        {
+            gateway = new GatewayStub(data, IntOption(mode == "all" ? "--gateway-port" : "--port") ?? 0)
+            {
+                HostIp = options.GetValueOrDefault("--host-ip"),
+                HostPort = IntOption("--host-port"),
+            };
+            gateway.Start();
+        }
+        if (mode is "http" or "all")
+        {
+            http = new HttpStub(data, store, IntOption("--port") ?? 0)
+            {
+                GatewayHost = options.GetValueOrDefault("--gateway-host") ?? (gateway != null ? "127.0.0.1" : null),
+                GatewayPort = gateway?.Port ?? IntOption("--gateway-port"),
+            };
+            http.Start();
+        }
+
+        var done = new TaskCompletionSource();
+        Console.CancelKeyPress += (_, e) => { e.Cancel = true; done.TrySetResult(); };
+        using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, ctx => { ctx.Cancel = true; done.TrySetResult(); });
+
+        // Standard input drives the gateway; at its end (no terminal) the stand-ins keep running until a signal.
+        _ = Task.Run(() =>
+        {
+            string? line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length == 0) continue;
+                switch (words[0])
+                {
+                    case "quit":
+                        done.TrySetResult();
+                        return;
+                    case "ping" when gateway != null:
+                        Console.WriteLine($"ping sent to {gateway.Ping()} guest(s)");
+                        break;
+                    case "disconnect" when gateway != null:
+                        long? target = words.Length > 1 && long.TryParse(words[1], out var id) ? id : null;
+                        var reason = words.Length > 2 ? words[2] : "admin";
+                        var message = words.Length > 3 ? string.Join(' ', words[3..]) : "Disconnected by the operator.";
+                        Console.WriteLine($"forceDisconnect sent to {gateway.ForceDisconnect(target, reason, message)} guest(s)");
+                        break;
+                    default:
+                        Console.WriteLine("commands: disconnect [uniqueId|all] [reason] [message...], ping, quit");
+                        break;
+                }
+            }
+        });
+
+        await done.Task.ConfigureAwait(false);
+        gateway?.Stop();
+        http?.Stop();
+        return 0;
+    }
+}
