@@ -106,8 +106,8 @@ namespace ZalmeTro.Guest.Network
                     connectInfo.LeaseExpiresAt,
                     connectInfo.DeviceEpoch,
                     request.ProductVersion,
-                    backgroundReconnectOnFailure: true,
-                    slaveLockEnabled: true,
+                    guestCapabilityDeviceEpoch: true,
+                    guestCapabilityStructuredDecision: true,
                     pcName,
                     scheduleDisconnectEpoch));
             });

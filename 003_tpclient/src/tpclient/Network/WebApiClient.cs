@@ -1,6 +1,5 @@
 using System.Text;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace ZalmeTro.Guest.Network
 {
@@ -34,6 +33,11 @@ namespace ZalmeTro.Guest.Network
         [JsonProperty("success")] public bool Success { get; set; }
         [JsonProperty("message")] public string? Message { get; set; }
         [JsonProperty("token")] public string? Token { get; set; }
-        [JsonProperty("user")] public JObject? User { get; set; }
+        [JsonProperty("user")] public WebApiUser? User { get; set; }
+    }
+
+    public sealed class WebApiUser
+    {
+        [JsonProperty("loginId")] public string? LoginId { get; set; }
     }
 }

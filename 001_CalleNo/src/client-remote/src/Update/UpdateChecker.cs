@@ -17,7 +17,7 @@ namespace ObneFen.Client.Services {
                     if (executable is null) return ZalmeTro.Guest.Update.UpdateCheckResult.Unavailable;
                     var baseDirectory = AppContext.BaseDirectory;
                     var updater = Path.Combine(baseDirectory, "autoupdate.exe");
-                    var manifestUrl = new Uri(new Uri("https://updates.example/"), "/new/client/ver.txt");
+                    var manifestUrl = new Uri(ZalmeTro.Guest.Config.AppConstants.UpdateVersionUrl);
                     var content = Http.GetStringAsync(manifestUrl).GetAwaiter().GetResult();
                     using var manifest = new StringReader(content);
                     if (!Version.TryParse(manifest.ReadLine()?.Trim(), out var latest)
