@@ -3,6 +3,7 @@ using ImGuiNET;
 using ZalmeTro.Guest.App;
 using ZalmeTro.Guest.Audio;
 using ZalmeTro.Guest.Network;
+using ConnectInfo = ZalmeTro.Shared.Gateway.ConnectInfo;
 using GatewayServerInfo = ZalmeTro.Shared.Gateway.ServerInfo;
 
 namespace ZalmeTro.Guest.Scenes
