@@ -264,7 +264,7 @@ public partial class ScreenScene : IScene
             remoteRuntime.OnClipboardFileNotification += SetClipboardFiles;
             remoteRuntime.OnClipboardPasteComplete += OnPasteCompleted;
             remoteRuntime.OnDisconnected += OnRemoteConnectionClosed;
-            remoteRuntime.OnGraphicsDeviceRecoveryRequested += HandlePipelineRecoveryRequest;
+            remoteRuntime.OnGraphicsDeviceRecoveryRequested += RequestGraphicsRecovery;
             remoteRuntime.OnError += RecordPipelineError;
 
             fileTransferSession = remoteRuntime.CreateFileTransferSession();
@@ -403,11 +403,11 @@ public partial class ScreenScene : IScene
                         imGuiApp?.ExecuteOnMainThread(ShowRemainingTime);
                     }
 
-                    await RetryConnectionAsync();
+                    await RefreshScreenAsync();
                 }
                 else
                 {
-                    await RunBackgroundWorkAsync();
+                    await CleanupStartupFailureAsync();
 
                     Log.Warning("연결 실패");
 
@@ -415,8 +415,8 @@ public partial class ScreenScene : IScene
                     hotkeyArmed = false;
                     Program.NotifyRemoteDisconnected("connect_failed", remainingMinutes);
                     Program.ResetRemoteSessionState(
-                        recreateConnection: true,
-                        keepAutoConnectGuard: true,
+                        clearActiveSessionToken: true,
+                        preserveLoginIdForWebSession: true,
                         reason: "screen_connect_failed");
                     if (!Program.IsDevDebugMode)
                     {
@@ -434,7 +434,7 @@ public partial class ScreenScene : IScene
         {
             if (!isConnected)
             {
-                await RunBackgroundWorkAsync();
+                await CleanupStartupFailureAsync();
             }
 
             Log.Error($"Initialization error: {ex.Message}");
@@ -443,8 +443,8 @@ public partial class ScreenScene : IScene
             hotkeyArmed = false;
             Program.NotifyRemoteDisconnected("init_failed", remainingMinutes);
             Program.ResetRemoteSessionState(
-                recreateConnection: true,
-                keepAutoConnectGuard: true,
+                clearActiveSessionToken: true,
+                preserveLoginIdForWebSession: true,
                 reason: "screen_init_failed");
             if (!Program.IsDevDebugMode)
             {

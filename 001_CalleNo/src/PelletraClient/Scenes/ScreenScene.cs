@@ -89,7 +89,7 @@ namespace ZalmeTro.Guest.Scenes
             // Draw title
             var font = ImGui.GetFont();
             var titleFontSize = font.FontSize * 1.5f;
-            var titleSize = font.CalcTextSizeA(titleFontSize, float.MaxValue, 0, notificationTitle);
+            var titleSize = ImGui.CalcTextSize(notificationTitle) * (titleFontSize / ImGui.GetFontSize());
             var titlePos = new Vector2(boxMin.X + (boxWidth - titleSize.X) / 2, boxMin.Y + (60 - titleSize.Y) / 2);
             drawList.AddText(font, titleFontSize, titlePos, ImGui.ColorConvertFloat4ToU32(new Vector4(1, 1, 1, 1)), notificationTitle);
 
@@ -222,13 +222,15 @@ namespace ZalmeTro.Guest.Scenes
             for (int i = 0; i < lines.Length; i++)
             {
                 var linePos = new Vector2(boxMin.X + boxPadding, currentY);
-                drawList.AddText(
-                    font,
-                    ImGui.GetFontSize(),
-                    linePos,
-                    ImGui.ColorConvertFloat4ToU32(textColor),
-                    lines[i],
-                    maxTextWidth);
+                byte[] lineUtf8 = System.Text.Encoding.UTF8.GetBytes(lines[i]);
+                unsafe
+                {
+                    fixed (byte* text = lineUtf8)
+                    {
+                        ImGuiNative.ImDrawList_AddText_FontPtr(drawList.NativePtr, font.NativePtr, ImGui.GetFontSize(), linePos,
+                            ImGui.ColorConvertFloat4ToU32(textColor), text, text + lineUtf8.Length, maxTextWidth, null);
+                    }
+                }
                 currentY += measuredLines[i].Y + lineSpacing;
             }
         }
@@ -525,7 +527,7 @@ namespace ZalmeTro.Guest.Scenes
             };
 
             lastConnectionTime = null;
-            _ = Task.Run(() => uploader.QueueCurrentSessionAsync(logPath, manifest));
+            _ = Task.Run(() => uploader.QueueAndUploadAsync(manifest, new[] { logPath }));
         }
 
         private SessionLogBundleSummary BuildSessionSummary(string disconnectReason)
@@ -578,7 +580,7 @@ namespace ZalmeTro.Guest.Scenes
 
             if (hostInfoTask == null)
             {
-                hostInfoTask = LoadHostInfoAsync();
+                hostInfoTask = LoadGuestConnectionMessageOverrideAsync();
             }
 
             if (!HasDisplayedFrame() || !hostInfoTask.IsCompleted)

@@ -1,4 +1,3 @@
-using CalleNo.Scenes;
 using ObneFen.Client.Runtime;
 using ImGuiNET;
 using System.Buffers;
@@ -22,20 +21,20 @@ public partial class ScreenScene : IScene
 {
     private async Task RefreshScreenAsync(bool forceSendPreference = false)
     {
-        if (remoteRuntime is null)
+        if (imGuiApp == null || remoteRuntime is null)
         {
             return;
         }
 
         try
         {
-            var screenInfo = BuildScreenInfo(captureDisplaySnapshot: true, updateDisplaySnapshot: true, includePreferences: true, out bool hasPreference);
+            var screenInfo = BuildScreenInfo(commitSentResolution: true, notifyPipelineOnResolutionChange: true, logDetails: true, out bool hasPreference);
             if (!forceSendPreference && !hasPreference)
             {
                 return;
             }
             var info = ZalmeTro.Network.Protocol.ScreenInfoSerializer.Serialize(in screenInfo);
-            await remoteRuntime.SendPacketAsync(PacketType.ScreenInfo, info);
+            await remoteRuntime.SendPacketAsync(PacketType.ScreenInfoRequest, info);
         }
         catch (Exception ex)
         {
@@ -209,7 +208,7 @@ public partial class ScreenScene : IScene
         }
     }
 
-    private async void RefreshWelcomeMessageAsync(ServerInfo info)
+    private async Task RefreshWelcomeMessageAsync(ZalmeTro.Network.Protocol.ServerInfo info)
     {
         try
         {

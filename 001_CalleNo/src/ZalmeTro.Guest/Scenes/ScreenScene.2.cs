@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using ImGuiNET;
 using ZalmeTro.Network.Protocol;
-using ZalmeTro.Guest.Core;
 using ZalmeTro.Guest.App;
 using ZalmeTro.Guest.Config;
 using ZalmeTro.Guest.Network;
@@ -225,7 +224,7 @@ public partial class ScreenScene : IScene
         };
     }
 
-    private async void ApplyServerInfo(ServerInfo serverInfo)
+    private async void ApplyServerInfo(ZalmeTro.Network.Protocol.ServerInfo serverInfo)
     {
         RemoteSessionRunOptions options = new()
         {
@@ -293,19 +292,6 @@ public partial class ScreenScene : IScene
                 Console.WriteLine("[ERROR] RunSessionAsync: " + ex.Message);
             }
         }
-
-    private async Task RefreshScreenAsync(bool force = false)
-    {
-        if (imGuiApp == null) return;
-
-        BuildScreenInfo(
-            commitSentResolution: true,
-            notifyPipelineOnResolutionChange: true,
-            logDetails: true,
-            out bool _);
-
-        await Task.CompletedTask;
-    }
 
     private async Task SetSessionEnabledAsync(bool enabled)
     {
@@ -707,7 +693,7 @@ public partial class ScreenScene : IScene
                 reconnectAttempt++;
                 Console.WriteLine($"[SESSION] Reconnection attempt {reconnectAttempt}/5...");
 
-                bool success = await TryReconnectAsync();
+                bool success = await TryReconnectAsync(hostCloseCode, ClampAttemptTimeout(ControlTimeout));
                 
                 if (success)
                 {

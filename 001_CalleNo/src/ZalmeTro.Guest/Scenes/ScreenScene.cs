@@ -72,8 +72,8 @@ public partial class ScreenScene : IScene
         Vector2 end = start + new Vector2(w, h);
         backgroundColor = new Vector4(start.X, start.Y, w, h);
         
-        ImGui.SetNextItemAllowOverlap();
         ImGui.InvisibleButton("##ShutdownDropdownBg", new Vector2(w, h));
+        ImGui.SetItemAllowOverlap();
         drawList.AddRectFilled(start + new Vector2(0, 5), end + new Vector2(0, 8), ImGui.ColorConvertFloat4ToU32(new Vector4(0f, 0f, 0f, 0.2f)), 10f);
         drawList.AddRectFilled(start, end, ImGui.ColorConvertFloat4ToU32(new Vector4(0.035f, 0.04f, 0.05f, 0.95f)), 10f);
         drawList.AddRect(start, end, ImGui.ColorConvertFloat4ToU32(new Vector4(0.965f, 0.718f, 0.235f, 0.28f)), 10f, ImDrawFlags.None, 1f);
@@ -180,7 +180,7 @@ public partial class ScreenScene : IScene
                 PlayClickSound();
                 fpsIndex = i;
                 Console.WriteLine("[Settings] FPS: " + options[i]);
-                RunSessionAsync();
+                RefreshScreenAsync(true);
                 SaveSettings();
                 fpsPopupOpen = false;
             }
@@ -289,7 +289,7 @@ public partial class ScreenScene : IScene
 
         gatewayManager?.ClearActiveRemoteSession("screen_exit:" + disconnectReason);
         gatewayManager?.ResetTransientConnectState("screen_exit:" + disconnectReason);
-        CalleNo.Program.ResetRemoteSessionState(resetBeforeConnect: false, keepTransientConnectState: true,
+        CalleNo.Program.ResetRemoteSessionState(clearActiveSessionToken: false, preserveLoginIdForWebSession: true,
             reason: "screen_exit:" + disconnectReason);
         remoteRuntime?.StopSystemKeyboardInterceptor();
         imGuiApp?.SetMouseConfine(false);
@@ -336,7 +336,7 @@ public partial class ScreenScene : IScene
             remoteRuntime.OnPlannedDisconnectStateChanged -= ApplyPlannedDisconnectState;
             remoteRuntime.OnCursorPositionReceived -= OnRemoteCursorMoved;
             remoteRuntime.OnDisconnected -= OnRemoteConnectionClosed;
-            remoteRuntime.OnGraphicsDeviceRecoveryRequested -= HandlePipelineRecoveryRequest;
+            remoteRuntime.OnGraphicsDeviceRecoveryRequested -= RequestGraphicsRecovery;
         }
 
         remoteRuntime?.Dispose();

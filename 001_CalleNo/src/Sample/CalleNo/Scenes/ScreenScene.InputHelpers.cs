@@ -663,18 +663,18 @@ public partial class ScreenScene
         string reason = minimized ? "window_minimized" : "window_restore_settle";
         TimeSpan lease = minimized ? TimeSpan.FromSeconds(30) : TimeSpan.FromSeconds(3);
 
-        remoteRuntime?.NotifyWindowInteractionStateChanged(reason, isOccluded: minimized, graceLease: lease);
+        remoteRuntime?.NotifyWindowInteractionStateChanged(reason, minimized: minimized, settleWindow: lease);
         
         if (minimized)
         {
-            remoteRuntime?.SetSystemKeyboardInterceptorEnabled(hook: false);
+            remoteRuntime?.SetSystemKeyboardInterceptorEnabled(enabled: false);
             Console.WriteLine("[ScreenScene] Window minimized: keyboard hook disabled");
         }
         else
         {
             if (isConnected && isInterceptingKeyboard)
             {
-                remoteRuntime?.SetSystemKeyboardInterceptorEnabled(hook: true);
+                remoteRuntime?.SetSystemKeyboardInterceptorEnabled(enabled: true);
                 Console.WriteLine("[ScreenScene] Window restored: keyboard hook enabled");
             }
         }

@@ -204,7 +204,7 @@ namespace ZalmeTro.Guest.Scenes
             }
 
             isReconnecting = true;
-            imGuiApp?.ExecuteOnMainThread(Teardown);
+            imGuiApp?.ExecuteOnMainThread(() => _ = AfterInitializeStuff());
         }
 
         // OnRender - called every frame for rendering
@@ -411,7 +411,7 @@ namespace ZalmeTro.Guest.Scenes
 
             DrawWelcomePopup(viewport);
 
-            if (isErrorVisible)
+            if (isErrorWindowOpen)
             {
                 DrawErrorWindow();
             }
@@ -504,8 +504,8 @@ namespace ZalmeTro.Guest.Scenes
 
             System.Numerics.Vector2 panelPos = new System.Numerics.Vector2(_panelX, _panelY);
             ImGui.SetCursorPos(panelPos);
-            ImGui.SetNextItemAllowOverlap();
             ImGui.InvisibleButton("##TopPanelDrag", new System.Numerics.Vector2(_panelTotalW, _panelTotalH));
+            ImGui.SetItemAllowOverlap();
 
             if (ImGui.IsItemActive() && ImGui.IsMouseDragging(ImGuiMouseButton.Left))
             {
@@ -634,8 +634,8 @@ namespace ZalmeTro.Guest.Scenes
             leftPanelRect = new System.Numerics.Vector4(origin.X, origin.Y, 224f, dropdownHeight);
 
             // Swallow clicks on the dropdown background
-            ImGui.SetNextItemAllowOverlap();
             ImGui.InvisibleButton("##DropdownBackground", new System.Numerics.Vector2(224f, dropdownHeight));
+            ImGui.SetItemAllowOverlap();
             ImGui.SetCursorScreenPos(origin);
 
             ImDrawListPtr drawList = ImGui.GetWindowDrawList();
@@ -724,7 +724,7 @@ namespace ZalmeTro.Guest.Scenes
             if (ImGui.Checkbox("소리", ref audioValue))
             {
                 isStreamReady = audioValue;
-                SetSessionEnabledAsync(isStreamReady);
+                SetSoundEnabledAsync(isStreamReady);
                 SaveSettings();
             }
 
@@ -816,7 +816,7 @@ namespace ZalmeTro.Guest.Scenes
         // Schedule shutdown after specified minutes
         private void UpdateRemainingMinutes(int minutes)
         {
-            ScheduleShutdown(minutes);
+            SendScheduledDisconnectAsync(minutes);
         }
     }
 }
