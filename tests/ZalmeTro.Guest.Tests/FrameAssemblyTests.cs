@@ -1,0 +1,59 @@
+using ZalmeTro.Network.Protocol;
+
+namespace ZalmeTro.Guest.Tests;
+
+/// <summary>ZalmeTroFrameAssembler (002), the reassembly TcpConnection runs on every chunk it reads.</summary>
+public class FrameAssemblyTests
+{
+    private static byte[] Bytes(int length, int seed)
+    {
+        var data = new byte[length];
+        new Random(seed).NextBytes(data);
+        return data;
+    }
+
+    private static (PacketHeader Header, byte[] Payload)[] Chunks(PacketType type, byte[] frame, ushort timestamp) =>
+        PacketProtocol.CreateChunkedPacketsWithSize(type, frame, timestamp)
+            .Select(c =>
+            {
+                Assert.True(PacketProtocol.TryParseHeader(c.Packet.AsSpan(0, c.ActualSize), out var header));
+                return (header, c.Packet.AsSpan(PacketHeader.Size, c.ActualSize - PacketHeader.Size).ToArray());
+            })
+            .ToArray();
+
+    [Fact]
+    public void ChunksReassembleInAnyOrderAndDuplicateOrStrayChunksAreCountedAndDropped()
+    {
+        var screen = Bytes(40_000, 1);
+        var file = Bytes(20_000, 2);
+        var ping = Bytes(10, 3);
+        var screenChunks = Chunks(PacketType.Screen, screen, 7);
+        var fileChunks = Chunks(PacketType.FileTransferChunk, file, 7);   // same timestamp, other type: another frame
+        var pingChunk = Chunks(PacketType.Ping, ping, 8).Single();
+        Assert.Equal(3, screenChunks.Length);
+        Assert.Equal(2, fileChunks.Length);
+        var stray = (Header: screenChunks[0].Header with { Sequence = 3 }, screenChunks[0].Payload);
+
+        var assembler = new ZalmeTroFrameAssembler();
+        var arrival = new[] { screenChunks[2], fileChunks[1], screenChunks[0], screenChunks[0], stray, pingChunk, fileChunks[0], screenChunks[1] };
+        var completed = arrival.Select(c => assembler.ProcessChunk(c.Header, c.Payload)).Where(f => f != null).ToList();
+
+        Assert.Equal(new[] { ping, file, screen }, completed);
+        var stats = assembler.GetStats();
+        Assert.Equal((3L, 1L, 1L), (stats.CompletedFrames, stats.DuplicateChunks, stats.OutOfRangeChunks));
+    }
+
+    [Fact]
+    public void AChunkCountChangeForTheSameTimestampStartsTheFrameAfresh()
+    {
+        var abandoned = Chunks(PacketType.Screen, Bytes(40_000, 4), 9);
+        var resent = Bytes(30_000, 5);
+        var resentChunks = Chunks(PacketType.Screen, resent, 9);
+        Assert.Equal(2, resentChunks.Length);
+
+        var assembler = new ZalmeTroFrameAssembler();
+        Assert.Null(assembler.ProcessChunk(abandoned[1].Header, abandoned[1].Payload));
+        Assert.Null(assembler.ProcessChunk(resentChunks[0].Header, resentChunks[0].Payload));
+        Assert.Equal(resent, assembler.ProcessChunk(resentChunks[1].Header, resentChunks[1].Payload));
+    }
+}
