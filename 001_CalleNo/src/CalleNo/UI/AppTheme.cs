@@ -50,6 +50,50 @@ namespace ZalmeTro.Guest.App
         public static readonly Vector4 Orange = C(0xFF, 0x7A, 0x45);
         public static readonly Vector4 OrangeSubtle = C(0xFF, 0x7A, 0x45, 0x1A);
         public static readonly Vector4 OrangeMuted = C(0xFF, 0x7A, 0x45, 0x4D);
+
+        /// <summary>
+        /// 토큰으로 ImGui 스타일(색, 둥글기)을 설정한다.
+        /// </summary>
+        public static void Apply()
+        {
+            var style = ImGuiNET.ImGui.GetStyle();
+            style.WindowRounding = SizeLarge;
+            style.ChildRounding = SizeMedium;
+            style.PopupRounding = SizeMedium;
+            style.FrameRounding = SizeSmall;
+            style.ScrollbarRounding = SizeFull;
+            style.WindowPadding = new Vector2(SizeMedium, SizeMedium);
+            style.WindowBorderSize = 1f;
+            style.PopupBorderSize = 1f;
+            style.FrameBorderSize = 0f;
+
+            var colors = style.Colors;
+            colors[(int)ImGuiNET.ImGuiCol.Text] = TextPrimary;
+            colors[(int)ImGuiNET.ImGuiCol.TextDisabled] = TextMuted;
+            colors[(int)ImGuiNET.ImGuiCol.WindowBg] = Background;
+            colors[(int)ImGuiNET.ImGuiCol.PopupBg] = SurfaceRaised;
+            colors[(int)ImGuiNET.ImGuiCol.Border] = Border;
+            colors[(int)ImGuiNET.ImGuiCol.FrameBg] = Surface;
+            colors[(int)ImGuiNET.ImGuiCol.FrameBgHovered] = SurfaceRaised;
+            colors[(int)ImGuiNET.ImGuiCol.FrameBgActive] = BorderStrong;
+            colors[(int)ImGuiNET.ImGuiCol.ScrollbarBg] = BackgroundAlt;
+            colors[(int)ImGuiNET.ImGuiCol.ScrollbarGrab] = Border;
+            colors[(int)ImGuiNET.ImGuiCol.ScrollbarGrabHovered] = BorderStrong;
+            colors[(int)ImGuiNET.ImGuiCol.ScrollbarGrabActive] = TextMuted;
+            colors[(int)ImGuiNET.ImGuiCol.CheckMark] = Accent;
+            colors[(int)ImGuiNET.ImGuiCol.Button] = SurfaceRaised;
+            colors[(int)ImGuiNET.ImGuiCol.ButtonHovered] = BorderStrong;
+            colors[(int)ImGuiNET.ImGuiCol.ButtonActive] = AccentDark;
+            colors[(int)ImGuiNET.ImGuiCol.Header] = AccentSubtle;
+            colors[(int)ImGuiNET.ImGuiCol.HeaderHovered] = AccentGlow;
+            colors[(int)ImGuiNET.ImGuiCol.HeaderActive] = AccentDark;
+            colors[(int)ImGuiNET.ImGuiCol.Separator] = Border;
+            colors[(int)ImGuiNET.ImGuiCol.SeparatorHovered] = BorderStrong;
+            colors[(int)ImGuiNET.ImGuiCol.SeparatorActive] = Accent;
+            colors[(int)ImGuiNET.ImGuiCol.TextSelectedBg] = AccentGlow;
+            colors[(int)ImGuiNET.ImGuiCol.NavHighlight] = Accent;
+            colors[(int)ImGuiNET.ImGuiCol.ModalWindowDimBg] = Scrim;
+        }
     }
 
     /// <summary>
@@ -57,7 +101,7 @@ namespace ZalmeTro.Guest.App
     /// </summary>
     internal static class FontRegistry
     {
-        public enum Role { Body, BodyMedium, BodySemiBold, BodyBold, Mono, MonoBold, DisplayBold }
+        public enum Role { Body, BodyMedium, BodySemiBold, BodyBold, Mono, MonoBold, DisplayBold, Display, Hint, Subtitle }
 
         public record struct FontKey(Role FontRole, float Size);
 
@@ -71,6 +115,10 @@ namespace ZalmeTro.Guest.App
         private static readonly float[] monoSizes = { 14f, 16f, 18f, 20f, 22f };
         private static readonly float[] monoBoldSizes = { 13f, 16f, 18f };
         private static readonly float[] displayBoldSizes = { 22f, 34f, 40f, 48f };
+        private static readonly float[] displaySizes = { 14f, 16f, 18f };
+        private static readonly float[] hintSizes = { 12f, 14f };
+        private static readonly float[] subtitleSizes = { 16f, 18f, 20f };
+        private static nint builtAtlas;
 
         // NotoSansKR 복합 폰트(Basic Latin + 한글)를 병합하는 조합.
         private static readonly HashSet<(Role, float)> koreanCompositeSizes = new()
@@ -79,6 +127,9 @@ namespace ZalmeTro.Guest.App
             (Role.BodyMedium, 14f), (Role.BodyMedium, 16f), (Role.BodyMedium, 18f),
             (Role.Mono, 14f), (Role.Mono, 16f), (Role.Mono, 18f), (Role.Mono, 20f), (Role.Mono, 22f),
             (Role.DisplayBold, 22f), (Role.DisplayBold, 34f), (Role.DisplayBold, 40f), (Role.DisplayBold, 48f),
+            (Role.Display, 14f), (Role.Display, 16f), (Role.Display, 18f),
+            (Role.Hint, 12f), (Role.Hint, 14f),
+            (Role.Subtitle, 16f), (Role.Subtitle, 18f), (Role.Subtitle, 20f),
         };
 
         /// <summary>
@@ -95,6 +146,9 @@ namespace ZalmeTro.Guest.App
                 Role.Mono => monoSizes,
                 Role.MonoBold => monoBoldSizes,
                 Role.DisplayBold => displayBoldSizes,
+                Role.Display => displaySizes,
+                Role.Hint => hintSizes,
+                Role.Subtitle => subtitleSizes,
                 _ => bodySizes,
             };
             float best = sizes[0];
@@ -107,6 +161,23 @@ namespace ZalmeTro.Guest.App
             return fonts[new FontKey(role, best)];
         }
 
+        /// <summary>
+        /// 현재 ImGui 컨텍스트의 폰트 아틀라스에 제품 폰트를 한 번 등록한다(아틀라스는 텍스처 생성 때 구워진다).
+        /// </summary>
+        public static unsafe void EnsureFontAtlas()
+        {
+            var io = ImGuiNET.ImGui.GetIO();
+            nint atlas = (nint)io.Fonts.NativePtr;
+            if (builtAtlas == atlas)
+            {
+                return;
+            }
+
+            fonts.Clear();
+            Build(io);
+            builtAtlas = atlas;
+        }
+
         public static unsafe void Build(ImGuiNET.ImGuiIOPtr io)
         {
             var baseFontPtr = LoadEmbedded("NotoSans-Regular.ttf", out int baseLen);
@@ -116,6 +187,7 @@ namespace ZalmeTro.Guest.App
             ushort[] koreanRanges = { 0x0009, 0x0014, 0x0020, 0x0020, 0x007C, 0x007C, 0x2000, 0x2FFF, 0xFF0C, 0xFF09, 0 };
             var koreanRangesPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(koreanRanges.Length * sizeof(ushort));
             System.Runtime.InteropServices.Marshal.Copy((short[])(object)koreanRanges, 0, koreanRangesPtr, koreanRanges.Length);
+            koreanRangesPtr = AddUiStringGlyphs(koreanRangesPtr);
 
             RegisterRole(io, Role.Body, baseFontPtr, baseLen, bodySizes, notoFontPtr, notoLen, koreanRangesPtr);
             RegisterRole(io, Role.BodyMedium, baseFontPtr, baseLen, bodyMediumSizes, notoFontPtr, notoLen, koreanRangesPtr);
@@ -124,6 +196,50 @@ namespace ZalmeTro.Guest.App
             RegisterRole(io, Role.Mono, baseFontPtr, baseLen, monoSizes, notoFontPtr, notoLen, koreanRangesPtr);
             RegisterRole(io, Role.MonoBold, baseFontPtr, baseLen, monoBoldSizes, notoFontPtr, notoLen, koreanRangesPtr);
             RegisterRole(io, Role.DisplayBold, baseFontPtr, baseLen, displayBoldSizes, notoFontPtr, notoLen, koreanRangesPtr);
+            RegisterRole(io, Role.Display, baseFontPtr, baseLen, displaySizes, notoFontPtr, notoLen, koreanRangesPtr);
+            RegisterRole(io, Role.Hint, baseFontPtr, baseLen, hintSizes, notoFontPtr, notoLen, koreanRangesPtr);
+            RegisterRole(io, Role.Subtitle, baseFontPtr, baseLen, subtitleSizes, notoFontPtr, notoLen, koreanRangesPtr);
+        }
+
+        /// <summary>
+        /// UI 문자열(앱과 클라이언트 코어 어셈블리의 문자열 리터럴)에 쓰인 한글을 기본 KR 범위에 더한다.
+        /// 한글 전체(11,172자)를 크기마다 구우면 아틀라스가 텍스처 한계를 넘으므로 쓰이는 글자만 넣는다.
+        /// 범위 버퍼는 아틀라스가 살아 있는 동안 유지된다(해제하지 않음).
+        /// </summary>
+        private static unsafe nint AddUiStringGlyphs(nint baseRanges)
+        {
+            var builder = new ImGuiNET.ImFontGlyphRangesBuilderPtr(ImGuiNET.ImGuiNative.ImFontGlyphRangesBuilder_ImFontGlyphRangesBuilder());
+            builder.AddRanges(baseRanges);
+            var assemblies = new[] { typeof(FontRegistry).Assembly, typeof(ZalmeTro.Guest.Runtime.IClientImGuiD3DHost).Assembly };
+            foreach (var asm in assemblies)
+            {
+                if (!System.Reflection.Metadata.AssemblyExtensions.TryGetRawMetadata(asm, out byte* blob, out int length))
+                {
+                    continue;
+                }
+
+                var reader = new System.Reflection.Metadata.MetadataReader(blob, length);
+                if (System.Reflection.Metadata.Ecma335.MetadataReaderExtensions.GetHeapSize(reader, System.Reflection.Metadata.Ecma335.HeapIndex.UserString) <= 1)
+                {
+                    continue;
+                }
+
+                var handle = System.Reflection.Metadata.Ecma335.MetadataTokens.UserStringHandle(1);
+                while (!handle.IsNil)
+                {
+                    foreach (char c in reader.GetUserString(handle))
+                    {
+                        if (c >= 0x1100 && !char.IsSurrogate(c))
+                        {
+                            builder.AddChar(c);
+                        }
+                    }
+                    handle = System.Reflection.Metadata.Ecma335.MetadataReaderExtensions.GetNextHandle(reader, handle);
+                }
+            }
+
+            builder.BuildRanges(out ImGuiNET.ImVector ranges);
+            return ranges.Data;
         }
 
         private static unsafe void RegisterRole(ImGuiNET.ImGuiIOPtr io, Role role, nint baseFont, int baseLen, float[] sizes, nint noto, int notoLen, nint koreanRanges)

@@ -55,7 +55,7 @@ public sealed class ConnectingScene : IScene
             reconnecting ? "SESSION STANDBY" : "CALLENO",
             reconnecting ? "원격 화면 준비 중" : "대기 중",
             identity,
-            reconnecting ? "곧 원격 화면이 시작됩니다" + dots[dotIndex] : "트레이에서 실행 중입니다" + dots[dotIndex]);
+            reconnecting ? "곧 원격 화면이 시작됩니다" + dots[dotIndex] : "트레이에서 실행 중입니다" + dots[dotIndex], null);
         ImGui.End();
         ImGui.PopStyleVar(2);
     }
