@@ -2,6 +2,7 @@ using System.Diagnostics;
 using ObneFen.Client.Runtime;
 using ObneFen.Client.Services;
 using ZalmeTro.Guest.App;
+using ZalmeTro.Guest.Audio;
 using ZalmeTro.Guest.Config;
 using ZalmeTro.Guest.Logging;
 using ZalmeTro.Guest.Network;
@@ -65,6 +66,7 @@ public static class Program
         Log.Open(CurrentLogFilePath);
         Log.Info($"[Program] {ProductConfiguration.ProductName} {typeof(Program).Assembly.GetName().Version} starting (debug={IsDevDebugMode}, direct={IsDirectTestMode})");
 
+        SoundManager.Initialize();
         var app = _app = new ImGuiApp();
         try
         {
@@ -81,6 +83,7 @@ public static class Program
         {
             StopServices();
             app.Dispose();
+            SoundManager.Shutdown();
             Log.Info("[Program] Exit");
             Log.Close();
         }
