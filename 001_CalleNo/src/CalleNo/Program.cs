@@ -90,21 +90,12 @@ public static class Program
     }
 
     /// <summary>
-    /// Everything the window relies on: session-log spool, web bridge, update check, runtime config and gateway.
+    /// Everything the window relies on: web bridge, update check, then (once the runtime config is primed) the
+    /// session-log uploader and the gateway.
     /// </summary>
     private static void StartServices(ImGuiApp app)
     {
         _app = app;
-        var opsWriteUrl = AppConstants.OpsWriteUrl;
-        if (!string.IsNullOrWhiteSpace(opsWriteUrl))
-        {
-            SessionLogUploader = new SessionLogUploader(
-                opsWriteUrl,
-                AppConstants.OpsWriteToken,
-                Path.Combine(AppContext.BaseDirectory, "log", "spool"));
-            _ = SessionLogUploader.UploadPendingAsync();
-        }
-
         _gatewayManager = new GatewayManager();
         _gatewayManager.OnForceDisconnect += HandleForceDisconnect;
 
@@ -126,6 +117,16 @@ public static class Program
         {
             await _runtimeSession.StartRuntimeAsync(connectGateway: false).ConfigureAwait(false);
             Log.Info("[Program] " + _runtimeSession.StatusMessage);
+            var opsWriteUrl = AppConstants.OpsWriteUrl;
+            if (!string.IsNullOrWhiteSpace(opsWriteUrl))
+            {
+                SessionLogUploader = new SessionLogUploader(
+                    opsWriteUrl,
+                    AppConstants.OpsWriteToken,
+                    Path.Combine(AppContext.BaseDirectory, "log", "spool"));
+                await SessionLogUploader.UploadPendingAsync().ConfigureAwait(false);
+            }
+
             if (ProductConfiguration.GatewayEnabled)
             {
                 await InitializeGatewayAnonymous().ConfigureAwait(false);
