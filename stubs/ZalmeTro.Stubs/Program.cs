@@ -1,9 +1,12 @@
-// Command line for the server stand-ins (stands in for the gateway and the web site while the client runs on this machine):
+// Command line for the server stand-ins (stands in for the gateway, the web site and a PC's host agent while the client runs on this machine):
 //   dotnet run --project stubs/ZalmeTro.Stubs -- gateway [--port N] [--data DIR] [--host-ip IP] [--host-port N]
 //   dotnet run --project stubs/ZalmeTro.Stubs -- http    [--port N] [--data DIR] [--store DIR] [--gateway-host H] [--gateway-port N]
-//   dotnet run --project stubs/ZalmeTro.Stubs -- all     [--port N] [--gateway-port N] [--data DIR] [--store DIR] [--host-ip IP] [--host-port N]
-// Port 0 (the default) lets the OS choose; the bound ports are printed. Lines on standard input (gateway/all):
-//   disconnect [uniqueId|all] [reason] [message...]   ping   quit
+//   dotnet run --project stubs/ZalmeTro.Stubs -- host    [--port N] [--video-port N] [--audio-port N] [--input-port N] [--data DIR] [--store DIR]
+//   dotnet run --project stubs/ZalmeTro.Stubs -- all     [--port N] [--gateway-port N] [--host-port N] [--video-port N] [--audio-port N] [--input-port N] [--data DIR] [--store DIR]
+// Port 0 (the default) lets the OS choose; the bound ports are printed. In "all" the gateway's connectInfo points at the
+// host stand-in (127.0.0.1:<host port>). The host keeps its records and disk in <store>/host. The guest finds the video,
+// audio and input channels through Guest3.ini [Streaming] Direct*ConnectionPort (printed). Lines on standard input:
+//   disconnect [uniqueId|all] [reason] [message...]   ping   (gateway)      clipboard <text>   drop   (host)      quit
 using System.Runtime.InteropServices;
 
 namespace ZalmeTro.Stubs;
@@ -12,9 +15,9 @@ internal static class Program
 {
     public static async Task<int> Main(string[] args)
     {
-        if (args.Length == 0 || args[0] is not ("gateway" or "http" or "all"))
+        if (args.Length == 0 || args[0] is not ("gateway" or "http" or "host" or "all"))
         {
-            Console.Error.WriteLine("usage: ZalmeTro.Stubs gateway|http|all [--port N] [--gateway-port N] [--data DIR] [--store DIR] [--host-ip IP] [--host-port N] [--gateway-host H]");
+            Console.Error.WriteLine("usage: ZalmeTro.Stubs gateway|http|host|all [--port N] [--gateway-port N] [--host-port N] [--video-port N] [--audio-port N] [--input-port N] [--data DIR] [--store DIR] [--host-ip IP] [--gateway-host H]");
             return 2;
         }
 
@@ -33,12 +36,25 @@ internal static class Program
 
         GatewayStub? gateway = null;
         HttpStub? http = null;
+        HostAgentStub? host = null;
+        if (mode is "host" or "all")
+        {
+            host = new HostAgentStub(data, Path.Combine(store, "host"), IntOption(mode == "all" ? "--host-port" : "--port") ?? 0)
+            {
+                VideoPort = IntOption("--video-port"),
+                AudioPort = IntOption("--audio-port"),
+                InputPort = IntOption("--input-port"),
+            };
+            host.Start();
+            Console.WriteLine($"host: Guest3.ini [Streaming] DirectControlConnectionPort={host.Port} DirectVideoConnectionPort={host.VideoPort} " +
+                              $"DirectAudioConnectionPort={host.AudioPort} DirectInputConnectionPort={host.InputPort}");
+        }
         if (mode is "gateway" or "all")
         {
             gateway = new GatewayStub(data, IntOption(mode == "all" ? "--gateway-port" : "--port") ?? 0)
             {
-                HostIp = options.GetValueOrDefault("--host-ip"),
-                HostPort = IntOption("--host-port"),
+                HostIp = options.GetValueOrDefault("--host-ip") ?? (host != null ? "127.0.0.1" : null),
+                HostPort = host?.Port ?? IntOption("--host-port"),
             };
             gateway.Start();
         }
@@ -56,7 +72,7 @@ internal static class Program
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; done.TrySetResult(); };
         using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, ctx => { ctx.Cancel = true; done.TrySetResult(); });
 
-        // Standard input drives the gateway; at its end (no terminal) the stand-ins keep running until a signal.
+        // Standard input drives the gateway and the host; at its end (no terminal) the stand-ins keep running until a signal.
         _ = Task.Run(() =>
         {
             string? line;
@@ -72,6 +88,12 @@ internal static class Program
                     case "ping" when gateway != null:
                         Console.WriteLine($"ping sent to {gateway.Ping()} guest(s)");
                         break;
+                    case "clipboard" when host != null:
+                        Console.WriteLine(host.SetClipboardText(line.Trim()["clipboard".Length..].Trim()) ? "clipboard sent to the guest" : "no guest connected");
+                        break;
+                    case "drop" when host != null:
+                        Console.WriteLine($"closed {host.DropGuests()} guest connection(s)");
+                        break;
                     case "disconnect" when gateway != null:
                         long? target = words.Length > 1 && long.TryParse(words[1], out var id) ? id : null;
                         var reason = words.Length > 2 ? words[2] : "admin";
@@ -79,7 +101,7 @@ internal static class Program
                         Console.WriteLine($"forceDisconnect sent to {gateway.ForceDisconnect(target, reason, message)} guest(s)");
                         break;
                     default:
-                        Console.WriteLine("commands: disconnect [uniqueId|all] [reason] [message...], ping, quit");
+                        Console.WriteLine("commands: disconnect [uniqueId|all] [reason] [message...], ping, clipboard <text>, drop, quit");
                         break;
                 }
             }
@@ -88,6 +110,7 @@ internal static class Program
         await done.Task.ConfigureAwait(false);
         gateway?.Stop();
         http?.Stop();
+        host?.Stop();
         return 0;
     }
 }

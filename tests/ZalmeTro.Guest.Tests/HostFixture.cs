@@ -1,0 +1,150 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using System.Threading.Channels;
+using ZalmeTro.Guest.Config;
+using ZalmeTro.Guest.Decoding;
+using ZalmeTro.Guest.Network;
+using ZalmeTro.Network.Protocol;
+using ZalmeTro.Stubs;
+using Vortice.Direct3D11;
+
+namespace ZalmeTro.Guest.Tests;
+
+/// <summary>
+/// One host-agent stand-in on 127.0.0.1 for the streaming tests. A host serves one guest session at a time, so the
+/// tests that use it are one collection and run one after another.
+/// </summary>
+public sealed class HostFixture : IDisposable
+{
+    public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
+    private readonly string _store = Path.Combine(Path.GetTempPath(), "zt-host-" + Guid.NewGuid().ToString("N"));
+
+    public HostFixture()
+    {
+        // RenderingPipeline attaches video/audio/input at AppConstants.Direct*ConnectionPort, which Guest3.ini beside
+        // the binaries sets: give them free ports once, and have the host listen where they point.
+        var ini = Path.Combine(AppContext.BaseDirectory, "Guest3.ini");
+        if (!File.Exists(ini) || !File.ReadAllText(ini).Contains("[Streaming]"))
+        {
+            File.AppendAllText(ini, $"\n[Streaming]\nDirectVideoConnectionPort={FreePort()}\nDirectAudioConnectionPort={FreePort()}\nDirectInputConnectionPort={FreePort()}\n");
+        }
+
+        var data = Path.Combine(AppContext.BaseDirectory, "data");
+        Host = new HostAgentStub(data, _store)
+        {
+            VideoPort = AppConstants.DirectVideoConnectionPort,
+            AudioPort = AppConstants.DirectAudioConnectionPort,
+            InputPort = AppConstants.DirectInputConnectionPort,
+        };
+        Host.Start();
+        SessionToken = JsonNode.Parse(File.ReadAllText(Path.Combine(data, "pcs.json")))!["host"]!["token"]!.GetValue<string>();
+    }
+
+    public HostAgentStub Host { get; }
+
+    /// <summary>The token the gateway stand-in hands out in connectInfo for this host.</summary>
+    public string SessionToken { get; }
+
+    public void Dispose()
+    {
+        Host.Dispose();
+        Directory.Delete(_store, recursive: true);
+    }
+
+    public static TaskCompletionSource<T> Expect<T>() => new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    /// <summary>Completes once <paramref name="condition"/> holds, checked whenever the host has handled a packet.</summary>
+    public async Task WaitForHostAsync(Func<bool> condition)
+    {
+        var done = Expect<bool>();
+        void Check(string channel, PacketType type)
+        {
+            if (condition()) done.TrySetResult(true);
+        }
+
+        Host.PacketReceived += Check;
+        try
+        {
+            Check(string.Empty, PacketType.None);
+            await done.Task.WaitAsync(Timeout);
+        }
+        finally
+        {
+            Host.PacketReceived -= Check;
+        }
+    }
+
+    /// <summary>A control channel authenticated with the session token, as the pipeline opens it.</summary>
+    public async Task<TcpConnection> ConnectControlAsync()
+    {
+        var connection = new TcpConnection("control");
+        Assert.True(await connection.ConnectAsync("127.0.0.1", Host.Port));
+        Assert.True(await connection.AuthenticateAsync(sessionToken: SessionToken, pcSessionId: 501, startAuthTimeout: Timeout));
+        return connection;
+    }
+
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+}
+
+[CollectionDefinition("host")]
+public sealed class HostCollection : ICollectionFixture<HostFixture>
+{
+}
+
+/// <summary>
+/// Takes the place of the GPU/FFmpeg decoders (Direct3D, NVDEC, FFmpeg: none on Linux) behind the pipeline:
+/// records the access units and capture times the pipeline hands over.
+/// </summary>
+internal sealed class RecordingDecoder : IVideoDecoder
+{
+    private readonly Channel<(byte[] Data, long CaptureUnixUs)> _frames = Channel.CreateUnbounded<(byte[], long)>();
+
+    public async Task<List<(byte[] Data, long CaptureUnixUs)>> TakeAsync(int count)
+    {
+        var frames = new List<(byte[], long)>();
+        while (frames.Count < count)
+        {
+            frames.Add(await _frames.Reader.ReadAsync().AsTask().WaitAsync(HostFixture.Timeout));
+        }
+        return frames;
+    }
+
+    public bool DecodePacket(byte[] data, int length, long captureUtcTicks) => _frames.Writer.TryWrite((data[..length], captureUtcTicks));
+
+    public bool DecodeFrame(byte[] data, long captureUtcTicks) => DecodePacket(data, data.Length, captureUtcTicks);
+
+    public bool Initialize() => true;
+
+    public void Flush()
+    {
+    }
+
+    public void SetD3D11Device(ID3D11Device device, int width, int height)
+    {
+    }
+
+    public void Dispose() => _frames.Writer.TryComplete();
+
+    public event Action<DecodedVideoFrame> OnFrameDecoded { add { } remove { } }
+    public event Action<string> OnError { add { } remove { } }
+    public event Action<string> OnLog { add { } remove { } }
+
+    public int Width => 0;
+    public int Height => 0;
+    public string CodecName => "h264";
+    public string HardwareAccel => "none";
+    public string PixelFormat => "nv12";
+    public string DecodePath => "software_cpu";
+    public int DecodeAttempts => 0;
+    public int DecodeSuccess => 0;
+    public int DecodeErrors => 0;
+    public double DecodeSuccessRate => 0;
+}
