@@ -220,6 +220,12 @@ public sealed partial class HostAgentStub : IDisposable
                 session.Closeables().ForEach(c => c.Close());
                 if (ReferenceEquals(_session, session)) _session = null;
             }
+            else if (session != null)
+            {
+                if (ReferenceEquals(session.Video, connection)) session.Video = null;
+                if (ReferenceEquals(session.AudioTcp, connection)) session.AudioTcp = null;
+                if (ReferenceEquals(session.Input, connection)) session.Input = null;
+            }
             Log($"{connection.Channel} channel closed");
         }
     }
@@ -236,9 +242,10 @@ public sealed partial class HostAgentStub : IDisposable
             }
             Handle(connection, connection.Session!, type, payload);
         }
-        catch (Exception ex) when (ex is ArgumentException or IndexOutOfRangeException or JsonException or FormatException or InvalidOperationException)
+        catch (Exception ex)
         {
-            Log($"bad {type} from {connection.Channel}: {ex.Message}");
+            // A malformed packet or a failed file operation: report it, keep the channel.
+            Log($"{type} from {connection.Channel} failed: {ex.Message}");
         }
         PacketReceived?.Invoke(connection.Channel, type);
     }
@@ -602,10 +609,7 @@ public sealed partial class HostAgentStub : IDisposable
         VideoFrameEnvelope.TryWrite(envelope, frameNumber, frameNumber, frameNumber, keyframe ? VideoFrameKind.Idr : VideoFrameKind.Reference,
             isReference: true, isDisposable: false, temporalLayer: 0, isKeyframe: keyframe, isBootstrap: false,
             captureUs, HostNowUs(), payload, out _);
-        if (!video.Send(PacketType.Screen, envelope) && ReferenceEquals(session.Video, video))
-        {
-            session.Video = null;
-        }
+        video.Send(PacketType.Screen, envelope);
     }
 
     /// <summary>Annex-B H.264 access unit (not decodable): SPS+PPS+IDR slice for a keyframe, one P slice otherwise;

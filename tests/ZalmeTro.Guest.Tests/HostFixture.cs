@@ -49,7 +49,7 @@ public sealed class HostFixture : IDisposable
     public void Dispose()
     {
         Host.Dispose();
-        Directory.Delete(_store, recursive: true);
+        try { Directory.Delete(_store, recursive: true); } catch (IOException) { }
     }
 
     public static TaskCompletionSource<T> Expect<T>() => new(TaskCreationOptions.RunContinuationsAsynchronously);

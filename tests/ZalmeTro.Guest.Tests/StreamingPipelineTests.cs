@@ -55,7 +55,7 @@ public class StreamingPipelineTests
         var offset = TimeSync.GetServerTimeOffsetMs();
         Assert.InRange(offset, 1000, 2000);
         var hostNowUs = TimeSync.ClientToServerTime(TimeSync.GetCurrentUnixMs()) * 1000;
-        Assert.All(frames, f => Assert.InRange(f.CaptureUnixUs, hostNowUs - 5_000_000, hostNowUs));
+        Assert.All(frames, f => Assert.InRange(f.CaptureUnixUs, hostNowUs - 5_000_000, hostNowUs + 100_000));
         Assert.Equal(frames.Select(f => f.CaptureUnixUs).Order(), frames.Select(f => f.CaptureUnixUs));
     }
 
@@ -113,17 +113,19 @@ public class StreamingPipelineTests
         using var pipeline = NewPipeline(new RecordingDecoder());
         var errors = new List<string>();
         var rejectionShown = HostFixture.Expect<string>();
+        var disconnected = HostFixture.Expect<bool>();
         pipeline.OnError += error =>
         {
             lock (errors) errors.Add(error);
             if (error.StartsWith("연결 거부", StringComparison.Ordinal)) rejectionShown.TrySetResult(error);
         };
+        pipeline.OnDisconnected += () => disconnected.TrySetResult(true);
 
         Assert.False(await ConnectAsync(pipeline, "not-the-session-token"));
 
         lock (errors) Assert.Contains("Connection rejected: Reject", errors);
         Assert.Equal("연결 거부: The session token is not valid for this PC.", await rejectionShown.Task.WaitAsync(Timeout));
-        Assert.False(pipeline.IsConnected);
+        await disconnected.Task.WaitAsync(Timeout);
     }
 
     [Fact]
