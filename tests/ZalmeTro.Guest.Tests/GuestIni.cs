@@ -1,14 +1,18 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
+using ZalmeTro.Guest.Config;
 using ZalmeTro.Stubs;
 
 namespace ZalmeTro.Guest.Tests;
 
 /// <summary>
-/// The Guest3.ini the client core reads beside its binaries. AppConstants loads it once per process, on first use,
-/// so it is written when the test assembly loads, before any test runs: the local web bridge and the web site
-/// stand-in get free ports chosen here.
+/// The Guest3.ini the client core reads beside its binaries, written when the test assembly loads, before any test
+/// runs: the local web bridge, the web site stand-in and the host's streaming channels get free ports chosen here.
+/// The app's module initializer (ProductConfiguration) writes the packaged product settings into that file and hands
+/// them to AppConstants whenever an app type is first touched: it is run first, then the file is rewritten and
+/// AppConstants reloads it on its next use.
 /// </summary>
 public static class GuestIni
 {
@@ -27,14 +31,12 @@ public static class GuestIni
     [ModuleInitializer]
     internal static void Write()
     {
-        var first = new TcpListener(IPAddress.Loopback, 0);
-        var second = new TcpListener(IPAddress.Loopback, 0);
-        first.Start();
-        second.Start();
-        BridgePort = ((IPEndPoint)first.LocalEndpoint).Port;
-        SitePort = ((IPEndPoint)second.LocalEndpoint).Port;
-        first.Stop();
-        second.Stop();
+        RuntimeHelpers.RunModuleConstructor(typeof(CalleNo.Program).Module.ModuleHandle);
+        var ports = Enumerable.Range(0, 5).Select(_ => new TcpListener(IPAddress.Loopback, 0)).ToList();
+        ports.ForEach(listener => listener.Start());
+        var free = ports.Select(listener => ((IPEndPoint)listener.LocalEndpoint).Port).ToArray();
+        ports.ForEach(listener => listener.Stop());
+        (BridgePort, SitePort) = (free[0], free[1]);
 
         File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Guest3.ini"), $"""
             ; Guest3 configuration for the tests
@@ -53,7 +55,13 @@ public static class GuestIni
 
             [Update]
             VersionUrl={VersionUrl}
+
+            [Streaming]
+            DirectVideoConnectionPort={free[2]}
+            DirectAudioConnectionPort={free[3]}
+            DirectInputConnectionPort={free[4]}
             """);
+        typeof(AppConstants).GetField("_loaded", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
     }
 }
 

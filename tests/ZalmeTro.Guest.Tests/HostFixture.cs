@@ -22,14 +22,8 @@ public sealed class HostFixture : IDisposable
 
     public HostFixture()
     {
-        // RenderingPipeline attaches video/audio/input at AppConstants.Direct*ConnectionPort, which Guest3.ini beside
-        // the binaries sets: give them free ports once, and have the host listen where they point.
-        var ini = Path.Combine(AppContext.BaseDirectory, "Guest3.ini");
-        if (!File.Exists(ini) || !File.ReadAllText(ini).Contains("[Streaming]"))
-        {
-            File.AppendAllText(ini, $"\n[Streaming]\nDirectVideoConnectionPort={FreePort()}\nDirectAudioConnectionPort={FreePort()}\nDirectInputConnectionPort={FreePort()}\n");
-        }
-
+        // RenderingPipeline attaches video/audio/input at AppConstants.Direct*ConnectionPort (Guest3.ini [Streaming],
+        // free ports written by GuestIni): the host listens where they point.
         var data = Path.Combine(AppContext.BaseDirectory, "data");
         Host = new HostAgentStub(data, _store)
         {
@@ -84,14 +78,6 @@ public sealed class HostFixture : IDisposable
         return connection;
     }
 
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 }
 
 [CollectionDefinition("host")]
