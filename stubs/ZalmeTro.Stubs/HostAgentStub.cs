@@ -4,7 +4,8 @@
 // which one (control / video / audio / input). UDP on the audio port: guest pings, Opus audio, UDP input.
 //   StartAuth {authToken, sessionToken, channelType, pcSessionId, ...}
 //       -> StartAuth "1"/"0" (authToken), then AuthResponse Accept (+ protocol version) or Reject + ConnectionRejected;
-//          the session token accepted is the one the gateway stand-in hands out (<data>/pcs.json host.token)
+//          the session token accepted is the one the gateway stand-in hands out (<data>/pcs.json host.token), or none
+//          (the client's legacy direct connection)
 //   control: StandardCursor and SessionRuntimeStatus after auth (status again every statusIntervalSeconds),
 //            ScreenInfoRequest -> ServerInfo, TimeSync -> TimeSync (host clock), MouseEvent -> CursorPosition,
 //            PlannedDisconnectIntent -> PlannedDisconnectAck, Clipboard text both ways, RequestIDR -> next frame IDR,
@@ -316,8 +317,8 @@ public sealed partial class HostAgentStub : IDisposable
         connection.Send(PacketType.StartAuth, "1"u8.ToArray());
 
         var session = connection.Channel == "control" ? null : _session;
-        var refusal = sessionToken.Length == 0 ? "A session token is required."
-            : sessionToken != LoadSessionToken() ? "The session token is not valid for this PC."
+        // No session token is the client's legacy direct connection (--direct/--debug); a token must be this PC's.
+        var refusal = sessionToken.Length > 0 && sessionToken != LoadSessionToken() ? "The session token is not valid for this PC."
             : connection.Channel != "control" && (session == null || session.Token != sessionToken) ? "No control session to attach to."
             : null;
         if (refusal != null)
