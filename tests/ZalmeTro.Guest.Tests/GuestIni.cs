@@ -67,7 +67,7 @@ public static class GuestIni
 
 /// <summary>
 /// The web site stand-in on the port Guest3.ini names, with its own data: an update folder whose ver.txt a test
-/// rewrites, and a guest runtime config.
+/// rewrites, a guest runtime config, and the sign-in accounts of the shared stand-in data.
 /// </summary>
 public sealed class GuestSite : IDisposable
 {
@@ -88,6 +88,7 @@ public sealed class GuestSite : IDisposable
               }
             }
             """);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "data", "accounts.json"), Path.Combine(DataDirectory, "accounts.json"));
 
         Stub = new HttpStub(DataDirectory, StoreDirectory, GuestIni.SitePort);
         Stub.Start();

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -9,7 +8,8 @@ namespace ZalmeTro.Guest.Tests;
 
 /// <summary>
 /// The local web bridge (003): LocalWebSocketServer on Guest3.ini [Server] LocalBridgePort, driving HttpApiHandler.
-/// The app's scene, gateway, runtime and host adapters (001) are stood in for by the small recorders below.
+/// The app's scene, gateway, runtime and host adapters (001) are stood in for by the small recorders below, for the
+/// rules the app's real adapters can't show here (AppWebBridgeTests runs the bridge over those).
 /// </summary>
 [Collection(ProcessWideCollection.Name)]
 public class WebBridgeTests : IDisposable
@@ -33,14 +33,14 @@ public class WebBridgeTests : IDisposable
 
     public void Dispose() => _server.Dispose();
 
-    private static async Task<ClientWebSocket> OpenAsync(string query = "")
+    internal static async Task<ClientWebSocket> OpenAsync(string query = "")
     {
         var ws = new ClientWebSocket();
         await ws.ConnectAsync(new Uri($"ws://localhost:{GuestIni.BridgePort}/{query}"), CancellationToken.None).WaitAsync(Timeout);
         return ws;
     }
 
-    private static async Task<JsonObject> AskAsync(ClientWebSocket ws, string message)
+    internal static async Task<JsonObject> AskAsync(ClientWebSocket ws, string message)
     {
         await ws.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, CancellationToken.None).WaitAsync(Timeout);
         var buffer = new byte[16384];
@@ -55,36 +55,18 @@ public class WebBridgeTests : IDisposable
         return JsonNode.Parse(buffer.AsSpan(0, length))!.AsObject();
     }
 
-    private static (bool?, string?) Error(JsonObject reply) => (reply["success"]?.GetValue<bool>(), reply["error"]?.GetValue<string>());
+    internal static (bool?, string?) Error(JsonObject reply) => (reply["success"]?.GetValue<bool>(), reply["error"]?.GetValue<string>());
 
     [Fact]
-    public async Task BridgeAnswersBrowserEventsOverWebSocketAndRefusesPlainHttp()
+    public async Task ConnectedScreenStatusAndFocusRequestsReachTheSceneAndHost()
     {
-        using (var http = new HttpClient())
-        {
-            var plain = await http.GetAsync($"http://localhost:{GuestIni.BridgePort}/health").WaitAsync(Timeout);
-            Assert.Equal(HttpStatusCode.BadRequest, plain.StatusCode);
-            Assert.Equal("WebSocket connection required", await plain.Content.ReadAsStringAsync());
-        }
-
         using var ws = await OpenAsync();
-        var health = await AskAsync(ws, """{"event":"health"}""");
-        Assert.Equal("ok", health["status"]?.GetValue<string>());
 
-        var idle = await AskAsync(ws, """{"event":"status"}""");
-        Assert.Equal((true, false), (idle["success"]?.GetValue<bool>(), idle["connected"]?.GetValue<bool>()));
         _scene.Snapshot = new WebBridgeConnectedStatusSnapshot { PcName = "PC-01", UniqueId = "7001", Ip = "127.0.0.1", Port = 8555, SessionToken = "tok", RemainingMinutes = 42 };
         var busy = await AskAsync(ws, """{"event":"status"}""");
         Assert.True(busy["connected"]?.GetValue<bool>());
         Assert.Equal(("PC-01", "7001", 8555), (busy["connectionInfo"]?["pcName"]?.GetValue<string>(), busy["connectionInfo"]?["uniqueId"]?.GetValue<string>(), busy["connectionInfo"]?["port"]?.GetValue<int>()));
         Assert.Equal(("tok", 42), (busy["sessionInfo"]?["sessionToken"]?.GetValue<string>(), busy["sessionInfo"]?["remainingMinutes"]?.GetValue<int>()));
-
-        var info = await AskAsync(ws, """{"event":"getClientInfo"}""");
-        Assert.Equal(("1.0.0.5", "1000001", true), (info["version"]?.GetValue<string>(), info["uniqueId"]?.GetValue<string>(), info["gatewayConnected"]?.GetValue<bool>()));
-
-        Assert.Equal((false, "NOT_CONNECTED"), Error(await AskAsync(ws, """{"event":"disconnect"}""")));
-        Assert.Equal((false, "UNKNOWN_EVENT"), Error(await AskAsync(ws, """{"event":"reboot"}""")));
-        Assert.Equal((false, "PROCESSING_ERROR"), Error(await AskAsync(ws, "not json")));
 
         Assert.True((await AskAsync(ws, """{"event":"focus_request"}"""))["success"]?.GetValue<bool>());
         Assert.Equal(1, _host.WindowShown);
@@ -153,17 +135,9 @@ public class WebBridgeTests : IDisposable
     }
 
     [Fact]
-    public async Task GatewayRefusalsComeBackByTheirDecisionCode()
+    public async Task NoTimeBalanceRefusalOpensTheChargePage()
     {
         using var ws = await OpenAsync();
-
-        _gateway.Answer = (_, onError, onDetail) =>
-        {
-            onDetail(new WebBridgeGatewayDecisionError { Error = "pc_unavailable", CanonicalBlockReason = "in-use", Message = "PC PC-02 is in-use." });
-            onError("PC PC-02 is in-use.");
-        };
-        var busy = await AskAsync(ws, """{"event":"connect","data":{"uniqueId":"7002"}}""");
-        Assert.Equal((false, "in-use", "PC PC-02 is in-use."), (busy["success"]?.GetValue<bool>(), busy["error"]?.GetValue<string>(), busy["message"]?.GetValue<string>()));
 
         _gateway.Answer = (_, onError, _) => onError("NO_TIME_BALANCE");
         Assert.Equal((false, "NO_TIME_BALANCE"), Error(await AskAsync(ws, """{"event":"connect","data":{"uniqueId":"7001"}}""")));

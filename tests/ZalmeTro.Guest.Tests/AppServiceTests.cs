@@ -1,0 +1,118 @@
+using System.Reflection;
+using CalleNo;
+using ObneFen.Client.Runtime;
+using ObneFen.Client.Services;
+using ZalmeTro.Guest.App;
+using ZalmeTro.Guest.Config;
+using ZalmeTro.Guest.Network;
+using ZalmeTro.Guest.Services;
+using ZalmeTro.Shared.RuntimeConfig;
+using ZalmeTro.Stubs;
+
+namespace ZalmeTro.Guest.Tests;
+
+/// <summary>
+/// The app's update scheduler (001) as Program starts it: AutoUpdateRuntimeAdapter reads Program's remote-session
+/// state, UpdateChecker reads the site stand-in's ver.txt (Guest3.ini [Update] VersionUrl). No autoupdate.exe lies
+/// beside the test binaries or the test host, so no updater can start and the adapter's RequestApplicationExit
+/// (Environment.Exit) is never reached.
+/// </summary>
+[Collection(ProcessWideCollection.Name)]
+public class UpdateSchedulerTests
+{
+    private readonly GuestSite _site;
+
+    public UpdateSchedulerTests(GuestSite site) => _site = site;
+
+    private sealed class Broadcasts : IUpdateStatusBroadcaster
+    {
+        public readonly List<string> Statuses = new();
+
+        public void BroadcastUpdateStatus(string status, string message, int progress = 0)
+        {
+            lock (Statuses) Statuses.Add(status);
+        }
+    }
+
+    [Fact]
+    public void UpdateCheckWaitsWhileARemoteSessionIsActive()
+    {
+        Assert.False(File.Exists(Path.Combine(AppContext.BaseDirectory, "autoupdate.exe")));
+        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(Environment.ProcessPath)!, "autoupdate.exe")));
+        _site.SetVersion("99.0.0.0");
+        var broadcasts = new Broadcasts();
+        using var scheduler = new UpdateScheduler(new AutoUpdateRuntimeAdapter(new ImGuiApp()), broadcasts);
+        scheduler.Start();
+        // The timer's tick, without waiting the 10 s for it.
+        void Tick() => typeof(UpdateScheduler).GetMethod("CheckForUpdate", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(scheduler, new object?[] { null });
+
+        try
+        {
+            Program.NotifyRemoteConnecting("guest1", "PC-01", 1, 120);
+            Tick();
+            lock (broadcasts.Statuses) Assert.Empty(broadcasts.Statuses);
+
+            Program.ResetRemoteSessionState(clearActiveSessionToken: true, preserveLoginIdForWebSession: false, reason: "test");
+            Tick();
+            // The installed version is the host process's file version, which the dotnet host lacks here: the
+            // check runs and reports that it could not decide.
+            lock (broadcasts.Statuses) Assert.Equal(new[] { "checking", "error" }, broadcasts.Statuses);
+        }
+        finally
+        {
+            Program.ResetRemoteSessionState(clearActiveSessionToken: true, preserveLoginIdForWebSession: false, reason: "test");
+            _site.SetVersion("0.0.0.0");
+        }
+    }
+}
+
+/// <summary>
+/// ProductConfiguration (001): the product settings over Guest3.ini and the endpoint check that keeps a build whose
+/// endpoints drifted off the gateway. GuestIni rewrote Guest3.ini after the packaged settings, so here every endpoint
+/// has drifted.
+/// </summary>
+[Collection(ProcessWideCollection.Name)]
+public class ProductConfigurationTests
+{
+    private readonly GuestSite _site;
+
+    public ProductConfigurationTests(GuestSite site) => _site = site;
+
+    [Fact]
+    public void ConfigManagerIsReadFromGuest3IniWithTheStatsPanelOff()
+    {
+        var config = ProductConfiguration.CreateConfigManager();
+
+        Assert.Equal((GuestIni.SiteOrigin, GuestIni.GatewayHost, GuestIni.BridgePort),
+            (config.GetString("Server", "WebsiteUrl"), config.GetString("Server", "GatewayHost"), config.GetInt("Server", "LocalBridgePort")));
+        // Guest3.ini has no [UI] ShowStats of its own: the panel is off.
+        Assert.False(config.GetBool("UI", "ShowStats"));
+    }
+
+    [Fact]
+    public async Task DriftedEndpointsKeepProgramOffAReachableGateway()
+    {
+        var programGateway = typeof(Program).GetField("_gatewayManager", BindingFlags.NonPublic | BindingFlags.Static)!;
+        using var gateway = new GatewayStub(Path.Combine(AppContext.BaseDirectory, "data"));
+        gateway.Start();
+        using var manager = new GatewayManager();
+        _site.Stub.GatewayPort = gateway.Port;
+        try
+        {
+            await RuntimeConfigBootstrap.PrimeAsync("guest", GuestIni.SiteOrigin);
+            Assert.Equal(("127.0.0.1", gateway.Port), (AppConstants.GatewayHost, AppConstants.GatewayPort));
+            programGateway.SetValue(null, manager);
+
+            await Program.InitializeGatewayAnonymous();
+
+            Assert.False(manager.IsConnected);
+            Assert.Equal(0, gateway.Ping());
+        }
+        finally
+        {
+            programGateway.SetValue(null, null);
+            _site.Stub.GatewayPort = null;
+            await RuntimeConfigBootstrap.TryRefreshAsync();
+        }
+    }
+}
