@@ -7,6 +7,7 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Diagnostics;
+using System.Management;
 using System.Collections.Concurrent;
 using ZalmeTro.Guest.Config;
 using ZalmeTro.Guest.Logging;
@@ -896,48 +897,20 @@ namespace ZalmeTro.Guest.Network
         }
 
         /// <summary>
-        /// Get the SMBIOS system UUID (the one WMI shows as Win32_ComputerSystemProduct.UUID).
+        /// Get the system UUID from WMI (Win32_ComputerSystemProduct.UUID).
         /// </summary>
         private static string GetSystemUUID()
         {
             try
             {
-                const uint RSMB = 0x52534D42; // 'RSMB': raw SMBIOS firmware table
-                uint size = GetSystemFirmwareTable(RSMB, 0, null, 0);
-                if (size == 0)
-                    return "";
-
-                byte[] raw = new byte[size];
-                if (GetSystemFirmwareTable(RSMB, 0, raw, size) != size)
-                    return "";
-
-                // RawSMBIOSData: 4 bytes of version info, DWORD table length, then the structures.
-                int tableLength = BitConverter.ToInt32(raw, 4);
-                int offset = 8;
-                int end = Math.Min(raw.Length, 8 + tableLength);
-                while (offset + 4 <= end)
+                using var searcher = new ManagementObjectSearcher("SELECT UUID FROM Win32_ComputerSystemProduct");
+                using var products = searcher.Get();
+                foreach (ManagementBaseObject product in products)
                 {
-                    byte type = raw[offset];
-                    byte length = raw[offset + 1];
-                    if (length < 4)
-                        break;
-
-                    // Type 1 (System Information): UUID at offset 8, 16 bytes.
-                    if (type == 1 && length >= 0x19 && offset + 0x18 <= end)
+                    using (product)
                     {
-                        byte[] uuid = new byte[16];
-                        Buffer.BlockCopy(raw, offset + 8, uuid, 0, 16);
-                        return new Guid(uuid).ToString("D").ToUpperInvariant();
+                        return product["UUID"]?.ToString() ?? "";
                     }
-
-                    if (type == 127) // end of table
-                        break;
-
-                    // Skip the formatted area and the string set (ends with two zero bytes).
-                    int next = offset + length;
-                    while (next + 1 < end && (raw[next] != 0 || raw[next + 1] != 0))
-                        next++;
-                    offset = next + 2;
                 }
             }
             catch (Exception ex)
@@ -946,9 +919,6 @@ namespace ZalmeTro.Guest.Network
             }
             return "";
         }
-
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
-        private static extern uint GetSystemFirmwareTable(uint firmwareTableProviderSignature, uint firmwareTableId, byte[]? firmwareTableBuffer, uint bufferSize);
         #endregion
 
         #region Broadcasting
