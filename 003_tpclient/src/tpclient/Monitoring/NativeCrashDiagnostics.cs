@@ -14,7 +14,6 @@ namespace ZalmeTro.Guest.Monitoring
         private static readonly object SyncRoot = new();
         private static readonly Dictionary<string, DecoderStateSnapshot> LastStates = new(StringComparer.Ordinal);
         private static readonly Dictionary<string, string> LastLoggedStates = new(StringComparer.Ordinal);
-        private static readonly Dictionary<string, int> DumpCounts = new(StringComparer.Ordinal);
 
         private sealed record DecoderStateSnapshot(
             string Component,
@@ -91,27 +90,17 @@ namespace ZalmeTro.Guest.Monitoring
         }
 
         /// <summary>
-        /// Writes a managed crash dump (process info, managed stack, last decoder states) into the log
+        /// Writes a managed crash dump (managed stack, last decoder states) into the log
         /// directory. One file per reason and session; a repeated reason rewrites it with the latest state.
         /// </summary>
         public static bool TryWriteManagedCrashDump(string reason)
         {
             try
             {
-                string safeReason = string.IsNullOrWhiteSpace(reason) ? "unknown" : reason;
-                foreach (char invalid in Path.GetInvalidFileNameChars())
-                {
-                    safeReason = safeReason.Replace(invalid, '_');
-                }
-
                 List<DecoderStateSnapshot> states;
-                int dumpCount;
                 lock (SyncRoot)
                 {
                     states = LastStates.Values.OrderByDescending(s => s.RecordedUtc).ToList();
-                    DumpCounts.TryGetValue(safeReason, out dumpCount);
-                    dumpCount++;
-                    DumpCounts[safeReason] = dumpCount;
                 }
 
                 using var process = Process.GetCurrentProcess();
@@ -119,16 +108,6 @@ namespace ZalmeTro.Guest.Monitoring
                 builder.AppendLine("ZalmeTro Guest managed crash dump");
                 builder.AppendLine($"Reason: {reason}");
                 builder.AppendLine($"TimeUtc: {DateTime.UtcNow:O}");
-                builder.AppendLine($"Occurrence: {dumpCount}");
-                builder.AppendLine($"ProcessId: {process.Id}");
-                builder.AppendLine($"ProcessStart: {process.StartTime:O}");
-                builder.AppendLine($"OS: {Environment.OSVersion}");
-                builder.AppendLine($"Runtime: {Environment.Version}");
-                builder.AppendLine($"Is64BitProcess: {Environment.Is64BitProcess}");
-                builder.AppendLine($"WorkingSetBytes: {process.WorkingSet64}");
-                builder.AppendLine($"ManagedHeapBytes: {GC.GetTotalMemory(false)}");
-                builder.AppendLine($"ThreadCount: {process.Threads.Count}");
-                builder.AppendLine($"CurrentThreadId: {Environment.CurrentManagedThreadId}");
                 builder.AppendLine();
                 builder.AppendLine("Last decoder states (newest first):");
                 if (states.Count == 0)
@@ -145,11 +124,9 @@ namespace ZalmeTro.Guest.Monitoring
                 builder.AppendLine("Managed stack:");
                 builder.AppendLine(Environment.StackTrace);
 
-                string directory = GetLogDirectory();
-                Directory.CreateDirectory(directory);
                 string filePath = Path.Combine(
-                    directory,
-                    $"managed_crash_{process.StartTime:yyyyMMdd_HHmmss}_{process.Id}_{safeReason}.txt");
+                    Path.GetDirectoryName(Path.GetFullPath(Log.FilePath!))!,
+                    $"managed_crash_{process.StartTime:yyyyMMdd_HHmmss}_{process.Id}_{reason}.txt");
                 File.WriteAllText(filePath, builder.ToString(), new UTF8Encoding(false));
 
                 Log.Warning($"[CRASH-DIAG] Managed crash dump written ({reason}): {filePath}");
@@ -160,21 +137,6 @@ namespace ZalmeTro.Guest.Monitoring
                 Log.Warning($"[CRASH-DIAG] Failed to write managed crash dump ({reason}): {ex.Message}");
                 return false;
             }
-        }
-
-        private static string GetLogDirectory()
-        {
-            string? logFilePath = Log.FilePath;
-            if (!string.IsNullOrWhiteSpace(logFilePath))
-            {
-                string? directory = Path.GetDirectoryName(Path.GetFullPath(logFilePath));
-                if (!string.IsNullOrWhiteSpace(directory))
-                {
-                    return directory;
-                }
-            }
-
-            return Path.Combine(AppContext.BaseDirectory, "logs");
         }
 
         private static string Describe(DecoderStateSnapshot state)
