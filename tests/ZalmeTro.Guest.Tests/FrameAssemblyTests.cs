@@ -42,18 +42,4 @@ public class FrameAssemblyTests
         var stats = assembler.GetStats();
         Assert.Equal((3L, 1L, 1L), (stats.CompletedFrames, stats.DuplicateChunks, stats.OutOfRangeChunks));
     }
-
-    [Fact]
-    public void AChunkCountChangeForTheSameTimestampStartsTheFrameAfresh()
-    {
-        var abandoned = Chunks(PacketType.Screen, Bytes(40_000, 4), 9);
-        var resent = Bytes(30_000, 5);
-        var resentChunks = Chunks(PacketType.Screen, resent, 9);
-        Assert.Equal(2, resentChunks.Length);
-
-        var assembler = new ZalmeTroFrameAssembler();
-        Assert.Null(assembler.ProcessChunk(abandoned[1].Header, abandoned[1].Payload));
-        Assert.Null(assembler.ProcessChunk(resentChunks[0].Header, resentChunks[0].Payload));
-        Assert.Equal(resent, assembler.ProcessChunk(resentChunks[1].Header, resentChunks[1].Payload));
-    }
 }

@@ -29,10 +29,7 @@ namespace ZalmeTro.Network.Protocol
             public byte[]?[] Chunks { get; }
             public int ReceivedChunks { get; set; }
             public int TotalLength { get; set; }
-            public DateTime LastChunkAt { get; set; } = DateTime.UtcNow;
         }
-
-        private const int StaleFrameTimeoutMs = 1000;
 
         private readonly Dictionary<(ushort Timestamp, PacketType Type), PendingFrame> _pending = new();
         private readonly object _lock = new();
@@ -65,15 +62,7 @@ namespace ZalmeTro.Network.Protocol
                 else
                 {
                     var key = (header.Timestamp, header.Type);
-                    RemoveStaleFrames(key);
-
-                    if (_pending.TryGetValue(key, out var frame) && frame.Chunks.Length != header.TotalChunks)
-                    {
-                        diagnostic = $"Chunk count mismatch {frame.Chunks.Length} -> {header.TotalChunks}, discarding partial frame ts={header.Timestamp} type={header.Type}";
-                        frame = null;
-                    }
-
-                    if (frame == null)
+                    if (!_pending.TryGetValue(key, out var frame))
                     {
                         frame = new PendingFrame(header.TotalChunks);
                         _pending[key] = frame;
@@ -89,7 +78,6 @@ namespace ZalmeTro.Network.Protocol
                         frame.Chunks[header.Sequence] = payload.ToArray();
                         frame.ReceivedChunks++;
                         frame.TotalLength += payload.Length;
-                        frame.LastChunkAt = DateTime.UtcNow;
 
                         if (frame.ReceivedChunks == frame.Chunks.Length)
                         {
@@ -125,36 +113,6 @@ namespace ZalmeTro.Network.Protocol
                     DuplicateChunks = _duplicateChunks,
                     OutOfRangeChunks = _outOfRangeChunks
                 };
-            }
-        }
-
-        /// <summary>
-        /// Drops partial frames (other than the current one) that got no chunk for StaleFrameTimeoutMs,
-        /// e.g. left over from a dropped connection.
-        /// </summary>
-        private void RemoveStaleFrames((ushort Timestamp, PacketType Type) currentKey)
-        {
-            if (_pending.Count == 0)
-                return;
-
-            var now = DateTime.UtcNow;
-            List<(ushort, PacketType)>? staleKeys = null;
-            foreach (var entry in _pending)
-            {
-                if (entry.Key != currentKey && (now - entry.Value.LastChunkAt).TotalMilliseconds > StaleFrameTimeoutMs)
-                {
-                    (staleKeys ??= new()).Add(entry.Key);
-                }
-            }
-
-            if (staleKeys == null)
-                return;
-
-            foreach (var key in staleKeys)
-            {
-                var frame = _pending[key];
-                _pending.Remove(key);
-                OnDiagnostic?.Invoke($"Dropping stale partial frame ts={key.Item1} type={key.Item2} ({frame.ReceivedChunks}/{frame.Chunks.Length} chunks)");
             }
         }
     }
