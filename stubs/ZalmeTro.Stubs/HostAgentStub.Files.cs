@@ -65,16 +65,6 @@ public sealed partial class HostAgentStub
                     Log($"download {complete.SessionId}: guest {(complete.Success ? "verified" : "could not verify")} the file");
                 }
                 break;
-
-            case PacketType.FileTransferCancel:
-            case PacketType.FileTransferError:
-                var abort = FileTransferChunkPacket.Deserialize(payload);
-                if (_uploads.TryRemove(abort.SessionId, out upload))
-                {
-                    File.Delete(upload.TempPath);
-                }
-                Log($"transfer {abort.SessionId} aborted by the guest: {Encoding.UTF8.GetString(abort.Data)}");
-                break;
         }
     }
 

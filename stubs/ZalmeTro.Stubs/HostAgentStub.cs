@@ -278,8 +278,6 @@ public sealed partial class HostAgentStub : IDisposable
             case PacketType.FileTransferChunk:
             case PacketType.FileTransferAck:
             case PacketType.FileTransferComplete:
-            case PacketType.FileTransferCancel:
-            case PacketType.FileTransferError:
                 HandleFileTransfer(connection, type, payload);
                 break;
             case PacketType.RequestFileList:

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Text;
-using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using ZalmeTro.FileTransfer;
@@ -23,12 +22,10 @@ namespace ZalmeTro.Guest.FileTransfer
     ///           host → FileTransferChunk(i), guest → FileTransferAck(i)
     ///           host → FileTransferComplete(SHA-256), guest → FileTransferComplete(Success = hash verified)
     /// Ack, Cancel and Error use the FileTransferChunkPacket layout (SessionId, ChunkIndex, Data = UTF-8 error message).
-    /// Either side may send FileTransferError / FileTransferCancel to abort a session.
+    /// The host may send FileTransferError / FileTransferCancel to abort a session.
     /// </summary>
     public sealed class FileTransferClient
     {
-        private static readonly TimeSpan ResponseTimeout = TimeSpan.FromSeconds(30);
-
         private readonly ConcurrentDictionary<string, Channel<(PacketType Type, byte[] Payload)>> _inboxes = new();
         private readonly object _connectionLock = new();
         private TcpConnection _connection;
@@ -59,7 +56,7 @@ namespace ZalmeTro.Guest.FileTransfer
             oldConn.OnPacketReceived -= HandlePacketReceived;
         }
 
-        public async Task<bool> UploadFileAsync(string filePath, string? destinationPath, Action<FileTransferSession>? onProgress)
+        public async Task<bool> UploadFileAsync(string filePath, string? destinationPath)
         {
             var session = new FileTransferSession
             {
@@ -107,7 +104,7 @@ namespace ZalmeTro.Guest.FileTransfer
 
                         session.CurrentChunk = chunkIndex + 1;
                         session.TransferredBytes += read;
-                        ReportProgress(session, onProgress);
+                        OnProgressUpdate?.Invoke(session);
                     }
                 }
 
@@ -130,7 +127,7 @@ namespace ZalmeTro.Guest.FileTransfer
             }
             catch (Exception ex)
             {
-                await FailSessionAsync(session, ex.Message).ConfigureAwait(false);
+                FailSession(session, ex.Message);
                 return false;
             }
             finally
@@ -139,7 +136,7 @@ namespace ZalmeTro.Guest.FileTransfer
             }
         }
 
-        public async Task<bool> DownloadFileAsync(string remoteFilePath, string localSavePath, Action<FileTransferSession>? onProgress)
+        public async Task<bool> DownloadFileAsync(string remoteFilePath, string localSavePath)
         {
             var session = new FileTransferSession
             {
@@ -150,7 +147,6 @@ namespace ZalmeTro.Guest.FileTransfer
                 StartTime = DateTime.UtcNow
             };
             var inbox = OpenInbox(session);
-            bool fileCreated = false;
 
             try
             {
@@ -174,7 +170,6 @@ namespace ZalmeTro.Guest.FileTransfer
                 FileTransferCompletePacket complete;
                 using (var stream = new FileStream(localSavePath, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
-                    fileCreated = true;
                     while (true)
                     {
                         var (type, payload) = await ReceiveAsync(inbox).ConfigureAwait(false);
@@ -199,7 +194,7 @@ namespace ZalmeTro.Guest.FileTransfer
 
                         session.CurrentChunk = chunk.ChunkIndex + 1;
                         session.TransferredBytes += chunk.Data.Length;
-                        ReportProgress(session, onProgress);
+                        OnProgressUpdate?.Invoke(session);
                     }
                 }
 
@@ -224,11 +219,7 @@ namespace ZalmeTro.Guest.FileTransfer
             }
             catch (Exception ex)
             {
-                if (fileCreated)
-                {
-                    try { File.Delete(localSavePath); } catch { }
-                }
-                await FailSessionAsync(session, ex.Message).ConfigureAwait(false);
+                FailSession(session, ex.Message);
                 return false;
             }
             finally
@@ -256,22 +247,15 @@ namespace ZalmeTro.Guest.FileTransfer
                 return;
             }
 
-            try
-            {
-                // Every FileTransfer* payload starts with [2-byte SessionId length][SessionId].
-                var span = payload.Span;
-                int sessionLength = BitConverter.ToUInt16(span.Slice(0, 2));
-                var sessionId = Encoding.UTF8.GetString(span.Slice(2, sessionLength));
+            // Every FileTransfer* payload starts with [2-byte SessionId length][SessionId].
+            var span = payload.Span;
+            int sessionLength = BitConverter.ToUInt16(span.Slice(0, 2));
+            var sessionId = Encoding.UTF8.GetString(span.Slice(2, sessionLength));
 
-                // Packets of sessions this client doesn't run (finished, or another client's) are ignored.
-                if (_inboxes.TryGetValue(sessionId, out var inbox))
-                {
-                    inbox.Writer.TryWrite((type, payload.ToArray()));
-                }
-            }
-            catch (Exception ex)
+            // Packets of sessions this client doesn't run (finished, or another client's) are ignored.
+            if (_inboxes.TryGetValue(sessionId, out var inbox))
             {
-                Log.Warning($"[FileTransfer] Malformed {type} packet: {ex.Message}");
+                inbox.Writer.TryWrite((type, payload.ToArray()));
             }
         }
 
@@ -283,26 +267,12 @@ namespace ZalmeTro.Guest.FileTransfer
                 connection = _connection;
             }
 
-            if (!connection.IsConnected)
-                throw new IOException("Control connection is not connected");
-
             await connection.SendPacketAsync(type, payload).ConfigureAwait(false);
         }
 
         private static async Task<(PacketType Type, byte[] Payload)> ReceiveAsync(Channel<(PacketType Type, byte[] Payload)> inbox)
         {
-            (PacketType Type, byte[] Payload) item;
-            using (var timeout = new CancellationTokenSource(ResponseTimeout))
-            {
-                try
-                {
-                    item = await inbox.Reader.ReadAsync(timeout.Token).ConfigureAwait(false);
-                }
-                catch (OperationCanceledException)
-                {
-                    throw new TimeoutException($"No response from host within {ResponseTimeout.TotalSeconds:F0}s");
-                }
-            }
+            var item = await inbox.Reader.ReadAsync().ConfigureAwait(false);
 
             if (item.Type == PacketType.FileTransferError || item.Type == PacketType.FileTransferCancel)
             {
@@ -336,12 +306,6 @@ namespace ZalmeTro.Guest.FileTransfer
             }
         }
 
-        private void ReportProgress(FileTransferSession session, Action<FileTransferSession>? onProgress)
-        {
-            OnProgressUpdate?.Invoke(session);
-            onProgress?.Invoke(session);
-        }
-
         private void CompleteSession(FileTransferSession session)
         {
             session.State = FileTransferState.Completed;
@@ -350,28 +314,12 @@ namespace ZalmeTro.Guest.FileTransfer
             OnTransferComplete?.Invoke(session);
         }
 
-        private async Task FailSessionAsync(FileTransferSession session, string message)
+        private void FailSession(FileTransferSession session, string message)
         {
             session.State = FileTransferState.Error;
             session.ErrorMessage = message;
             session.EndTime = DateTime.UtcNow;
             Log.Warning($"[FileTransfer] {session.Direction} failed: {session.FileName}: {message}");
-
-            try
-            {
-                // Let the host drop its side of the session.
-                await SendAsync(PacketType.FileTransferCancel, new FileTransferChunkPacket
-                {
-                    SessionId = session.SessionId,
-                    ChunkIndex = session.CurrentChunk,
-                    Data = Encoding.UTF8.GetBytes(message)
-                }.Serialize()).ConfigureAwait(false);
-            }
-            catch (Exception ex)
-            {
-                Log.Warning($"[FileTransfer] Cancel notice not sent: {ex.Message}");
-            }
-
             OnTransferError?.Invoke(session, message);
         }
     }

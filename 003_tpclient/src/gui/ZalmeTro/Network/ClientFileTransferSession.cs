@@ -48,12 +48,12 @@ public sealed class ClientFileTransferSession : IClientFileTransferSession, IDis
 
     public Task<bool> UploadFileAsync(string filePath, string? destinationPath = null)
     {
-        return _client.UploadFileAsync(filePath, destinationPath, null);
+        return _client.UploadFileAsync(filePath, destinationPath);
     }
 
     public Task<bool> DownloadFileAsync(string remoteFilePath, string localSavePath)
     {
-        return _client.DownloadFileAsync(remoteFilePath, localSavePath, null);
+        return _client.DownloadFileAsync(remoteFilePath, localSavePath);
     }
 
     public ValueTask SendPacketAsync(PacketType type, ReadOnlyMemory<byte> payload)
