@@ -17,7 +17,6 @@ namespace ZalmeTro.Guest.Audio
         private readonly int _frameSize = 960;
         private int _packetCount;
         private string? _streamHost;
-        private static readonly TimeSpan FirstPacketTimeout = TimeSpan.FromSeconds(5);
 
         public event Action<string>? OnError;
 
@@ -96,13 +95,12 @@ namespace ZalmeTro.Guest.Audio
         /// Marks the start of the audio stream from <paramref name="host"/>; the packets themselves come in
         /// through <see cref="ProcessAudioPacket"/> (UDP audio or TCP audio channel of the pipeline).
         /// Opus decoding is stateful per stream, so after an earlier stream the decoder is made anew and
-        /// the audio left in the buffer is dropped. Completes once the stream's first packet arrived
-        /// (or the wait timed out) while playing.
+        /// the audio left in the buffer is dropped.
         /// </summary>
-        public async Task StartReceivingAsync(string host)
+        public Task StartReceivingAsync(string host)
         {
             if (_decoder == null || _waveProvider == null)
-                return;
+                return Task.CompletedTask;
 
             if (_streamHost != null)
             {
@@ -113,27 +111,7 @@ namespace ZalmeTro.Guest.Audio
             }
 
             _streamHost = host;
-            if (!_isPlaying)
-                return;
-
-            int packetsAtStart = _packetCount;
-            var waitStart = DateTime.UtcNow;
-            while (_decoder != null && _packetCount == packetsAtStart && DateTime.UtcNow - waitStart < FirstPacketTimeout)
-            {
-                await Task.Delay(50).ConfigureAwait(false);
-            }
-
-            if (_decoder == null)
-                return;
-
-            if (_packetCount != packetsAtStart)
-            {
-                Console.WriteLine($"[AUDIO] Receiving audio from {host} ({(DateTime.UtcNow - waitStart).TotalMilliseconds:F0}ms)");
-            }
-            else
-            {
-                Log.Warning($"[AUDIO] No audio received from {host} within {FirstPacketTimeout.TotalSeconds:F0}s");
-            }
+            return Task.CompletedTask;
         }
 
         public void ProcessAudioPacket(byte[] opusData)
