@@ -28,9 +28,6 @@ public static class Program
     private static UpdateScheduler? _updateScheduler;
     private static AutoUpdateRuntimeAdapter? _updateRuntime;
     private static ImGuiApp? _app;
-    private static string? _remoteLoginId;
-    private static string? _webLoginId;
-    private static int _remoteRemainingMinutes;
 
     public static bool IsDevDebugMode { get; private set; }
     public static bool IsDirectTestMode { get; private set; }
@@ -223,16 +220,9 @@ public static class Program
             IsRemoteConnected = false;
             CurrentServerName = string.Empty;
             CurrentPcNumber = 0;
-            _remoteRemainingMinutes = 0;
-            _remoteLoginId = null;
             if (clearActiveSessionToken)
             {
                 LastActiveSessionToken = string.Empty;
-            }
-
-            if (!preserveLoginIdForWebSession)
-            {
-                _webLoginId = null;
             }
         }
 
@@ -242,13 +232,13 @@ public static class Program
 
     public static void NotifyRemoteConnecting(string loginId, string serverName, int pcNumber, int remainingMinutes)
     {
-        SetRemoteState(connecting: true, connected: false, loginId, serverName, pcNumber, remainingMinutes);
+        SetRemoteState(connecting: true, connected: false, serverName, pcNumber);
         Log.Info($"[Program] Remote connecting: {serverName} PC #{pcNumber} ({remainingMinutes} min)");
     }
 
     public static void NotifyRemoteConnected(string? loginId, string serverName, int pcNumber, int remainingMinutes)
     {
-        SetRemoteState(connecting: false, connected: true, loginId, serverName, pcNumber, remainingMinutes);
+        SetRemoteState(connecting: false, connected: true, serverName, pcNumber);
         Log.Info($"[Program] Remote connected: {serverName} PC #{pcNumber} ({remainingMinutes} min)");
     }
 
@@ -258,7 +248,6 @@ public static class Program
         {
             IsRemoteConnecting = false;
             IsRemoteConnected = false;
-            _remoteRemainingMinutes = remainingMinutes;
         }
 
         Log.Info($"[Program] Remote disconnected ({reason}), {remainingMinutes} min left");
@@ -267,10 +256,6 @@ public static class Program
 
     public static void UpdateRemoteRemainingMinutes(int remainingMinutes)
     {
-        lock (StateLock)
-        {
-            _remoteRemainingMinutes = remainingMinutes;
-        }
     }
 
     /// <summary>
@@ -281,7 +266,6 @@ public static class Program
         lock (StateLock)
         {
             IsUiSuppressed = true;
-            _webLoginId = loginId ?? _webLoginId;
         }
 
         Log.Info($"[Program] Web session started (login={loginId ?? "-"}, balance={timeBalanceMinutes} min, session={sessionId ?? "-"})");
@@ -292,22 +276,19 @@ public static class Program
         lock (StateLock)
         {
             IsUiSuppressed = false;
-            _webLoginId = null;
         }
 
         Log.Info("[Program] Web session ended");
     }
 
-    private static void SetRemoteState(bool connecting, bool connected, string? loginId, string serverName, int pcNumber, int remainingMinutes)
+    private static void SetRemoteState(bool connecting, bool connected, string serverName, int pcNumber)
     {
         lock (StateLock)
         {
             IsRemoteConnecting = connecting;
             IsRemoteConnected = connected;
-            _remoteLoginId = loginId ?? _remoteLoginId;
             CurrentServerName = serverName ?? string.Empty;
             CurrentPcNumber = pcNumber;
-            _remoteRemainingMinutes = remainingMinutes;
         }
 
         _app?.RequestRender();
