@@ -157,20 +157,13 @@ public partial class ScreenScene
             return;
         }
 
-        try
+        _ = server.BroadcastAsync("connected", new WebBridgeConnectedEventData
         {
-            _ = server.BroadcastAsync("connected", new WebBridgeConnectedEventData
-            {
-                LoginNum = loginCount,
-                UniqueId = connectedUniqueId,
-                ServerName = serverName,
-                Timestamp = DateTime.Now
-            });
-        }
-        catch (Exception ex)
-        {
-            Console.WriteLine("[ScreenScene] Connected event broadcast failed: " + ex.Message);
-        }
+            LoginNum = loginCount,
+            UniqueId = connectedUniqueId,
+            ServerName = serverName,
+            Timestamp = DateTime.Now
+        });
     }
 
     private void BroadcastDisconnectedEvent()
@@ -181,18 +174,11 @@ public partial class ScreenScene
             return;
         }
 
-        try
+        _ = server.BroadcastAsync("disconnected", new WebBridgeDisconnectedEventData
         {
-            _ = server.BroadcastAsync("disconnected", new WebBridgeDisconnectedEventData
-            {
-                Timestamp = DateTime.Now,
-                Message = disconnectReason
-            });
-        }
-        catch (Exception ex)
-        {
-            Console.WriteLine("[ScreenScene] Disconnected event broadcast failed: " + ex.Message);
-        }
+            Timestamp = DateTime.Now,
+            Message = disconnectReason
+        });
     }
 
     /// <summary>Ends the session on request of the web bridge.</summary>
