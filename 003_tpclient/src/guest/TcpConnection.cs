@@ -367,7 +367,7 @@ namespace ZalmeTro.Guest.Network
         /// </summary>
         public async Task EnterModeAsync(int transportRole)
         {
-            Guest.Logging.Log.Info($"[TCP:{_channelName}] Enter mode: transportRole={transportRole} (host protocol {ProtocolVersion})");
+            Guest.Logging.Log.Info($"[TCP] Enter mode: transportRole={transportRole} (host protocol {ProtocolVersion})");
             await SendPacketAsync(PacketType.EnterMode, new[] { (byte)transportRole }).ConfigureAwait(false);
         }
 
