@@ -1,8 +1,9 @@
-// HostAgentStub, part two: file transfer with FileTransferClient (003; protocol in its header comment) and the
-// remote file manager (RequestFileList -> FileListData; FileRename / FileDelete / FileCreateFolder ->
-// FileOperationResult), both on the host's disk <store>/disk, where the Windows path "C:\Users\x" is <disk>/C/Users/x.
+// HostAgentStub, part two: file transfer with FileTransferClient (003; protocol in its header comment) and the files
+// copied on the host (RequestClipboard -> ClipboardFileNotification / ClipboardPasteFiles), both on the host's disk
+// <store>/disk, where the Windows path "C:\Users\x" is <disk>/C/Users/x.
 using System.Collections.Concurrent;
 using System.Text;
+using System.Text.Json.Nodes;
 using ZalmeTro.FileTransfer;
 using ZalmeTro.Network.Protocol;
 
@@ -137,104 +138,26 @@ public sealed partial class HostAgentStub
         connection.Send(PacketType.FileTransferError, new FileTransferChunkPacket { SessionId = sessionId, Data = Encoding.UTF8.GetBytes(message) }.Serialize());
     }
 
-    private void HandleFileManager(Connection connection, PacketType type, byte[] payload)
+    /// <summary>RequestClipboard: the files copied on the host are host.json clipboardFiles (read on every request) that
+    /// are on its disk. Without a destination (the guest at session start) it answers their paths in a
+    /// ClipboardFileNotification; with one (the guest's paste into that folder) their contents in a ClipboardPasteFiles.</summary>
+    private void AnswerClipboardRequest(Connection connection, byte[] payload)
     {
-        string? error;
-        try
+        var destination = RequestClipboardPacket.Deserialize(payload).DestinationPath;
+        var config = JsonNode.Parse(File.ReadAllText(Path.Combine(_dataDirectory, "host.json")))!;
+        var copied = (config["clipboardFiles"]?.AsArray() ?? new JsonArray()).Select(p => (string)p!).Where(p => MapPath(p) is { } path && File.Exists(path)).ToList();
+        if (destination.Length == 0)
         {
-            switch (type)
-            {
-                case PacketType.RequestFileList:
-                    var path = RequestFileListPacket.Deserialize(payload).Path;
-                    var list = ListFiles(path);
-                    if (list != null)
-                    {
-                        connection.Send(PacketType.FileListData, list.Serialize());
-                        return;
-                    }
-                    error = $"Folder not found: {path}";
-                    break;
-
-                case PacketType.FileRename:
-                    var rename = FileRenamePacket.Deserialize(payload);
-                    var source = MapPath(rename.FilePath);
-                    var renamed = source == null || rename.NewName.IndexOfAny(['\\', '/', ':']) >= 0 || rename.NewName.Trim('.', ' ').Length == 0
-                        ? null
-                        : Path.Combine(Path.GetDirectoryName(source)!, rename.NewName);
-                    error = source == null || !Exists(source) ? $"Not found: {rename.FilePath}"
-                        : renamed == null ? $"Invalid name: {rename.NewName}"
-                        : Exists(renamed) ? $"Already exists: {rename.NewName}"
-                        : null;
-                    if (error == null)
-                    {
-                        if (Directory.Exists(source)) Directory.Move(source!, renamed!); else File.Move(source!, renamed!);
-                    }
-                    break;
-
-                case PacketType.FileDelete:
-                    var deletePath = FileDeletePacket.Deserialize(payload).FilePath;
-                    var target = MapPath(deletePath);
-                    error = target == null || !Exists(target) ? $"Not found: {deletePath}" : null;
-                    if (error == null)
-                    {
-                        if (Directory.Exists(target)) Directory.Delete(target!, recursive: true); else File.Delete(target!);
-                    }
-                    break;
-
-                default:
-                    var folderPath = FileCreateFolderPacket.Deserialize(payload).FolderPath;
-                    var folder = MapPath(folderPath);
-                    error = folder == null || !Directory.Exists(Path.GetDirectoryName(folder)) ? $"Parent folder not found: {folderPath}"
-                        : Exists(folder) ? $"Already exists: {folderPath}"
-                        : null;
-                    if (error == null)
-                    {
-                        Directory.CreateDirectory(folder!);
-                    }
-                    break;
-            }
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            error = ex.Message;
+            Log($"clipboard holds {copied.Count} file(s)");
+            connection.Send(PacketType.ClipboardFileNotification, new ClipboardFileNotificationPacket { FileNames = copied }.Serialize());
+            return;
         }
 
-        Log($"{type}: {error ?? "done"}");
-        connection.Send(PacketType.FileOperationResult, new FileOperationResultPacket { Success = error == null, Message = error ?? string.Empty }.Serialize());
+        var paste = new ClipboardPastePacket { DestinationPath = destination };
+        paste.Files.AddRange(copied.Select(MapPath).Select(path => new ClipboardFileInfo { RelativePath = Path.GetFileName(path!), Content = File.ReadAllBytes(path!) }));
+        Log($"paste of {paste.Files.Count} file(s) into {destination}");
+        connection.Send(PacketType.ClipboardPasteFiles, paste.Serialize());
     }
-
-    /// <summary>Folder listing (folders first, then files, by name); the empty path lists the drives. Null if no such folder.</summary>
-    private FileListDataPacket? ListFiles(string path)
-    {
-        var list = new FileListDataPacket { Path = path };
-        if (path.Trim().Length == 0)
-        {
-            foreach (var drive in Directory.GetDirectories(DiskDirectory).Order(StringComparer.Ordinal))
-            {
-                list.Files.Add(new FileItemInfo { Filename = Path.GetFileName(drive) + ":", IsDirectory = true, LastWriteTime = Stamp(Directory.GetLastWriteTime(drive)) });
-            }
-            return list;
-        }
-
-        var folder = MapPath(path);
-        if (folder == null || !Directory.Exists(folder))
-        {
-            return null;
-        }
-        foreach (var directory in new DirectoryInfo(folder).GetDirectories().OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase))
-        {
-            list.Files.Add(new FileItemInfo { Filename = directory.Name, IsDirectory = true, IsHidden = directory.Name.StartsWith('.'), LastWriteTime = Stamp(directory.LastWriteTime) });
-        }
-        foreach (var file in new DirectoryInfo(folder).GetFiles().Where(f => !f.Name.Contains(".part-")).OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase))
-        {
-            list.Files.Add(new FileItemInfo { Filename = file.Name, IsHidden = file.Name.StartsWith('.'), Size = file.Length, LastWriteTime = Stamp(file.LastWriteTime) });
-        }
-        return list;
-    }
-
-    private static string Stamp(DateTime time) => time.ToString("yyyy-MM-dd HH:mm");
-
-    private static bool Exists(string path) => File.Exists(path) || Directory.Exists(path);
 
     /// <summary>"C:\Users\guest" -> &lt;disk&gt;/C/Users/guest; null for a path that is not absolute or climbs out.</summary>
     private string? MapPath(string windowsPath)

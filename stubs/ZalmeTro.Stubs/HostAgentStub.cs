@@ -282,11 +282,8 @@ public sealed partial class HostAgentStub : IDisposable
             case PacketType.FileTransferError:
                 HandleFileTransfer(connection, type, payload);
                 break;
-            case PacketType.RequestFileList:
-            case PacketType.FileRename:
-            case PacketType.FileDelete:
-            case PacketType.FileCreateFolder:
-                HandleFileManager(connection, type, payload);
+            case PacketType.RequestClipboard:
+                AnswerClipboardRequest(connection, payload);
                 break;
             case PacketType.ScreenEnd:
                 Log($"guest ended the screen: {Encoding.UTF8.GetString(payload)}");
