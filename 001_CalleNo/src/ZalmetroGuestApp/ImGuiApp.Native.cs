@@ -49,6 +49,7 @@ public sealed partial class ImGuiApp
     private const uint WM_MOUSEHWHEEL = 0x020E;
     private const uint WM_ENTERSIZEMOVE = 0x0231;
     private const uint WM_EXITSIZEMOVE = 0x0232;
+    private const uint WM_DROPFILES = 0x0233;
     private const uint WM_MOUSELEAVE = 0x02A3;
     private const uint WM_DPICHANGED = 0x02E0;
     private const uint WM_APP = 0x8000;
@@ -425,6 +426,15 @@ public sealed partial class ImGuiApp
 
     [DllImport("user32.dll")]
     private static extern IntPtr CallNextHookEx(IntPtr hhk, int nCode, IntPtr wParam, IntPtr lParam);
+
+    [DllImport("shell32.dll")]
+    private static extern void DragAcceptFiles(IntPtr hWnd, bool fAccept);
+
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+    private static extern uint DragQueryFile(IntPtr hDrop, uint iFile, System.Text.StringBuilder? lpszFile, uint cch);
+
+    [DllImport("shell32.dll")]
+    private static extern void DragFinish(IntPtr hDrop);
 
     private static int LowWord(IntPtr value) => (int)((long)value & 0xFFFF);
     private static int HighWord(IntPtr value) => (int)(((long)value >> 16) & 0xFFFF);

@@ -68,6 +68,7 @@ public sealed partial class ImGuiApp
         }
 
         s_windowHandle = hwnd;
+        DragAcceptFiles(hwnd, true);
         if (GetClientRect(hwnd, out RECT client))
         {
             clientWidth = client.Right - client.Left;
@@ -161,6 +162,10 @@ public sealed partial class ImGuiApp
                 UpdateCursorClip();
                 OnResizeLoopActiveChanged?.Invoke(false);
                 RequestRender();
+                return IntPtr.Zero;
+
+            case WM_DROPFILES:
+                HandleDroppedFiles(wParam);
                 return IntPtr.Zero;
 
             case WM_TIMER:
@@ -472,6 +477,27 @@ public sealed partial class ImGuiApp
         appliedTopmost = topmost;
         SetWindowPos(hwnd, topmost ? HWND_TOPMOST : HWND_NOTOPMOST, 0, 0, 0, 0, SWP_NOMOVE | SWP_NOSIZE | SWP_NOACTIVATE);
         Log.Info($"[ImGuiApp] Topmost: {topmost}");
+    }
+
+    /// <summary>
+    /// Files dropped on the window during a remote session go up to the host (ScreenScene.UploadDroppedFiles).
+    /// </summary>
+    private void HandleDroppedFiles(IntPtr hDrop)
+    {
+        var paths = new string[DragQueryFile(hDrop, 0xFFFFFFFF, null, 0)];
+        for (uint i = 0; i < paths.Length; i++)
+        {
+            var path = new System.Text.StringBuilder((int)DragQueryFile(hDrop, i, null, 0) + 1);
+            DragQueryFile(hDrop, i, path, (uint)path.Capacity);
+            paths[i] = path.ToString();
+        }
+        DragFinish(hDrop);
+
+        if (SceneManager.CurrentScene is ScreenScene screenScene)
+        {
+            Log.Info($"[ImGuiApp] {paths.Length} file(s) dropped on the remote window");
+            screenScene.UploadDroppedFiles(paths);
+        }
     }
 
     /// <summary>

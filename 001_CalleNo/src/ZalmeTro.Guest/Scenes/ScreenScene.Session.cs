@@ -449,6 +449,12 @@ public partial class ScreenScene
                 runtime.SetAudioEnabled(isStreamReady);
             }
 
+            if (options.StartClipboardInitialDownloadFromGuestThread)
+            {
+                // No destination folder: the host answers with the files copied on it (SetClipboardFiles).
+                SendRequestClipboard(string.Empty);
+            }
+
             // The host's screen size is known now: request the fitting resolution if it changed.
             await RefreshScreenAsync();
 
@@ -757,12 +763,51 @@ public partial class ScreenScene
         }
     }
 
+    /// <summary>
+    /// Files dropped on the remote window (ImGuiApp, WM_DROPFILES) go up one after another into the host's upload
+    /// folder, shown in TransferProgressForm; its cancel button stops them.
+    /// </summary>
+    public async void UploadDroppedFiles(string[] paths)
+    {
+        if (fileTransferSession == null)
+        {
+            return;
+        }
+
+        var form = transferProgressForm = new TransferProgressForm();
+        transferSessionId = null;
+        form.Show();
+        bool uploaded = true;
+        foreach (var path in paths)
+        {
+            uploaded = !form.IsCancelled && await fileTransferSession.UploadFileAsync(path);
+            if (!uploaded)
+            {
+                break;
+            }
+        }
+
+        if (form.IsCancelled)
+        {
+            form.Close();
+        }
+        else if (uploaded)
+        {
+            form.Complete();
+        }
+    }
+
     private void OnFileTransferProgress(FileTransferSession session)
     {
         var form = transferProgressForm;
         if (form == null || form.IsDisposed)
         {
             return;
+        }
+
+        if (form.IsCancelled)
+        {
+            session.State = FileTransferState.Cancelled;
         }
 
         if (!string.Equals(transferSessionId, session.SessionId, StringComparison.Ordinal))

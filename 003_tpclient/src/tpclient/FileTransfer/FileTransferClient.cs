@@ -92,6 +92,10 @@ namespace ZalmeTro.Guest.FileTransfer
                 {
                     for (int chunkIndex = 0; chunkIndex < session.TotalChunks; chunkIndex++)
                     {
+                        // The progress handler marks the session Cancelled (TransferProgressForm's cancel button).
+                        if (session.State == FileTransferState.Cancelled)
+                            throw new OperationCanceledException("Cancelled by the user");
+
                         int read = await stream.ReadAtLeastAsync(buffer, buffer.Length, throwOnEndOfStream: false).ConfigureAwait(false);
                         if (read == 0)
                             throw new IOException("File ended before its announced size");

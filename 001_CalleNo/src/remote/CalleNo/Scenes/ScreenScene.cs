@@ -630,7 +630,7 @@ namespace ZalmeTro.Guest.Scenes
 
             float frameHeight = ImGui.GetFrameHeight();
             float buttonHeight = MathF.Max(24f, frameHeight);
-            float dropdownHeight = MathF.Ceiling(5f * buttonHeight + 7f * frameHeight + 12f + 56f + 20f);
+            float dropdownHeight = MathF.Ceiling((hasClipboardFiles ? 6f : 5f) * buttonHeight + 7f * frameHeight + 12f + 56f + 20f);
             leftPanelRect = new System.Numerics.Vector4(origin.X, origin.Y, 224f, dropdownHeight);
 
             // Swallow clicks on the dropdown background
@@ -768,6 +768,21 @@ namespace ZalmeTro.Guest.Scenes
                 isMessageShown = false;
             }
             if (ImGui.IsItemHovered()) ImGui.SetMouseCursor(ImGuiMouseCursor.Hand);
+
+            if (hasClipboardFiles)
+            {
+                if (ImGui.Button($"원격 파일 붙여넣기 ({clipboardFileNames.Count}개)##PasteFiles", new System.Numerics.Vector2(itemWidth, buttonHeight)))
+                {
+                    PlayClickSound();
+                    fpsMouseStartFailed = false;
+                    RequestPaste();
+                }
+                if (ImGui.IsItemHovered())
+                {
+                    ImGui.SetMouseCursor(ImGuiMouseCursor.Hand);
+                    ImGui.SetTooltip("원격 PC에서 복사한 파일을 탐색기에 열려 있는 폴더에 저장합니다.");
+                }
+            }
 
             if (ImGui.Button("닫기", new System.Numerics.Vector2(itemWidth, buttonHeight)))
             {

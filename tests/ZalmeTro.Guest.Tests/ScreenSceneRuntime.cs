@@ -1,0 +1,85 @@
+using System.Reflection;
+using Vortice.Direct3D11;
+using ZalmeTro.Guest.FileTransfer;
+using ZalmeTro.Guest.Rendering;
+using ZalmeTro.Guest.Runtime;
+using ZalmeTro.Network.Protocol;
+
+namespace ZalmeTro.Guest.Tests;
+
+/// <summary>
+/// ClientRemoteRuntime built and wired as ScreenScene does it: its constructor (remote/CalleNo/Scenes/ScreenScene.cs:
+/// "h264", graphics acceleration on, cursor streaming on, video protocol 0), then AfterInitializeStuff
+/// (Scenes/ScreenScene.cs: the file-transfer session that follows the control connection, Initialize, ConnectAsync with
+/// the scene's arguments). Replaced, because they need Windows: the window host (no window, no Direct3D device), the
+/// decoder Initialize builds (Direct3D/NVDEC/FFmpeg: a RecordingDecoder; no AudioPlayer, its output is WinMM), and
+/// SetupInputCapture / the system keyboard interceptor (WinForms clipboard polling, a Win32 keyboard hook).
+/// </summary>
+internal sealed class ScreenSceneRuntime : IDisposable
+{
+    public ScreenSceneRuntime()
+    {
+        Runtime = new ClientRemoteRuntime(new WindowlessHost(), "h264", useGpuPipe: true);
+        Runtime.SetCursorStreamingEnabled(true);
+        Runtime.SetVideoProtocol(0);
+
+        FileTransfer = Runtime.CreateFileTransferSession();
+        Runtime.OnControlConnectionChanged += FileTransfer.SetControlConnection;
+
+        // What Initialize() does, minus building the GPU/FFmpeg decoder: set the decoder and start the decoder thread.
+        var pipeline = typeof(ClientRemoteRuntime).GetField("_pipeline", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Runtime);
+        typeof(RenderingPipeline).GetField("_decoder", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(pipeline, Decoder);
+        typeof(RenderingPipeline).GetMethod("RefreshDecoderExecutionMode", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(pipeline, null);
+    }
+
+    public ClientRemoteRuntime Runtime { get; }
+
+    /// <summary>ScreenScene's fileTransferSession.</summary>
+    public IClientFileTransferSession FileTransfer { get; }
+
+    public RecordingDecoder Decoder { get; } = new();
+
+    /// <summary>ConnectAsync as ScreenScene calls it for a direct connection (no lease, device epoch or producer version).</summary>
+    public Task<bool> ConnectAsync(HostFixture host, string? sessionToken, ScreenInfo? screen = null) =>
+        Runtime.ConnectAsync("127.0.0.1", host.Host.Port, sessionToken, 501, null, null, null, null, false, false, true, 1_000_001, 0, "connect", screen);
+
+    public void Dispose()
+    {
+        ((IDisposable)FileTransfer).Dispose();
+        Runtime.Dispose();
+    }
+
+    /// <summary>ImGuiApp without its Win32 window and Direct3D device.</summary>
+    private sealed class WindowlessHost : IClientImGuiD3DHost
+    {
+        public IntPtr WindowHandle => IntPtr.Zero;
+        public ID3D11Device Device => null!;
+        public ID3D11DeviceContext Context => null!;
+        public ID3D11RenderTargetView RenderTargetView => null!;
+        public object RenderDeviceLock { get; } = new();
+        public bool CanRenderFrameOutput => false;
+        public bool IsFullscreen => false;
+
+        public void RequestRender()
+        {
+        }
+
+        public void SignalFrameReady()
+        {
+        }
+
+        public void SetCurrentCursor(IntPtr hCursor)
+        {
+        }
+
+        public void ClearCurrentCursorOverride()
+        {
+        }
+
+        public void SetRemoteCursorOverlayEnabled(bool enabled)
+        {
+        }
+
+        public bool TryRecoverGraphicsDevice(string reason) => false;
+    }
+}
