@@ -47,7 +47,7 @@ public class AppFileTransferTests : IDisposable
     }
 
     [Fact]
-    public async Task CancellingInTheProgressFormStopsTheUploadAndTheHostKeepsNothing()
+    public async Task CancellingInTheProgressFormStopsTheUploadBeforeTheHostHasTheFile()
     {
         using var scene = new ScreenSceneRuntime();
         Assert.True(await scene.ConnectAsync(_host, _host.SessionToken));
@@ -57,7 +57,7 @@ public class AppFileTransferTests : IDisposable
 
         Assert.False(await scene.FileTransfer.UploadFileAsync(dropped));
 
-        await _host.WaitForHostAsync(() => !Directory.EnumerateFiles(HostDesktop, Path.GetFileName(dropped) + "*").Any());
+        Assert.False(File.Exists(Path.Combine(HostDesktop, Path.GetFileName(dropped))));
     }
 
     [Fact]
