@@ -116,3 +116,36 @@ public class ProductConfigurationTests
         }
     }
 }
+
+/// <summary>
+/// RuntimeSession (001) as Program starts it: over the packaged runtime config it writes, it fetches the one of the
+/// web site that Guest3.ini names (AppConstants.WebsiteUrl), the site stand-in, and refreshes from there too.
+/// </summary>
+[Collection(ProcessWideCollection.Name)]
+public class RuntimeSessionTests
+{
+    private readonly GuestSite _site;
+
+    public RuntimeSessionTests(GuestSite site) => _site = site;
+
+    [Fact]
+    public async Task RuntimeConfigComesFromTheConfiguredSiteAtStartAndOnRefresh()
+    {
+        using var session = new RuntimeSession();
+        _site.Stub.GatewayPort = 17901;
+        try
+        {
+            await session.StartRuntimeAsync(connectGateway: false);
+            Assert.Equal("runtime-config ready: 127.0.0.1:17901", session.StatusMessage);
+
+            _site.Stub.GatewayPort = 17902;
+            Assert.True(await RuntimeConfigBootstrap.TryRefreshAsync());
+            Assert.Equal(17902, AppConstants.GatewayPort);
+        }
+        finally
+        {
+            _site.Stub.GatewayPort = null;
+            await RuntimeConfigBootstrap.TryRefreshAsync();
+        }
+    }
+}

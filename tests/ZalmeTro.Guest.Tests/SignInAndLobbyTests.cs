@@ -1,3 +1,5 @@
+using System.Reflection;
+using CalleNo;
 using ZalmeTro.Guest.App;
 using ZalmeTro.Guest.Config;
 using ZalmeTro.Guest.Network;
@@ -89,5 +91,67 @@ public class LobbyTests : IDisposable
         // In use: the gateway's refusal ends the wait, well before the lobby's own 10 s gateway timeout would.
         Assert.False(await lobby.ConnectToServerByUniqueIdAsync(7002).WaitAsync(TimeSpan.FromSeconds(5)));
         Assert.False(await lobby.ConnectToServerByUniqueIdAsync(9999).WaitAsync(HostFixture.Timeout));   // not in the list
+    }
+}
+
+/// <summary>
+/// LoginScene's sign-in as its Login button runs it: the site stand-in's account, then its own gateway session with
+/// the gateway stand-in (the runtime config's 127.0.0.1 and the port the site hands out), handed on to the lobby.
+/// A forced disconnect the gateway sends that session reaches Program's handler, which logs it and queues the end of
+/// the remote screen for the window's main thread (never run here).
+/// </summary>
+[Collection(ProcessWideCollection.Name)]
+public class LoginSceneTests
+{
+    private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+    private readonly GuestSite _site;
+
+    public LoginSceneTests(GuestSite site) => _site = site;
+
+    private sealed class ConsoleWatch(string expected) : StringWriter
+    {
+        public TaskCompletionSource<bool> Seen { get; } = HostFixture.Expect<bool>();
+
+        public override void WriteLine(string? value)
+        {
+            if (value?.Contains(expected) == true) Seen.TrySetResult(true);
+        }
+    }
+
+    [Fact]
+    public async Task AForcedDisconnectOnTheSignInGatewayReachesProgramsHandler()
+    {
+        using var gatewayStub = new GatewayStub(Path.Combine(AppContext.BaseDirectory, "data"));
+        gatewayStub.Start();
+        _site.Stub.GatewayPort = gatewayStub.Port;
+        var programApp = typeof(Program).GetField("_app", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var app = new ImGuiApp();
+        var console = Console.Out;
+        var watch = new ConsoleWatch("[Program] Forced disconnect from gateway: admin (PC maintenance), grace 0s");
+        GatewayManager? gateway = null;
+        try
+        {
+            await RuntimeConfigBootstrap.PrimeAsync("guest", GuestIni.SiteOrigin);
+            programApp.SetValue(null, app);
+            var login = new LoginScene(app.SceneManager, app);
+            typeof(LoginScene).GetField("_loginId", Private)!.SetValue(login, "guest1");
+            typeof(LoginScene).GetField("_loginPwd", Private)!.SetValue(login, "guest1-pass");
+            await (Task)typeof(LoginScene).GetMethod("LoginAsync", Private)!.Invoke(login, null)!;
+            app.SceneManager.ProcessPendingTransition();
+            gateway = (GatewayManager)typeof(LobbyScene).GetField("_gatewayManager", Private)!.GetValue(Assert.IsType<LobbyScene>(app.SceneManager.CurrentScene))!;
+            Console.SetOut(watch);
+
+            Assert.Equal(1, gatewayStub.ForceDisconnect(gateway.UniqueId, "admin", "PC maintenance", gracePeriodSeconds: 0));
+
+            Assert.True(await watch.Seen.Task.WaitAsync(HostFixture.Timeout));
+        }
+        finally
+        {
+            Console.SetOut(console);
+            programApp.SetValue(null, null);
+            gateway?.Dispose();
+            _site.Stub.GatewayPort = null;
+            await RuntimeConfigBootstrap.TryRefreshAsync();
+        }
     }
 }

@@ -316,7 +316,7 @@ public static class Program
     /// <summary>
     /// The gateway ends the running session: tell the user, then disconnect after the grace period.
     /// </summary>
-    private static void HandleForceDisconnect(ForceDisconnectData data)
+    internal static void HandleForceDisconnect(ForceDisconnectData data)
     {
         var app = _app;
         if (app == null)

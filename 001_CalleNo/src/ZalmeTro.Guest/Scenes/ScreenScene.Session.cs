@@ -66,6 +66,7 @@ public partial class ScreenScene
         InvalidateAutoReconnect("disconnect:" + reason);
         CalleNo.Program.NotifyRemoteDisconnected(reason, remainingMinutes);
         BroadcastDisconnectedEvent();
+        ZalmeTro.Guest.Audio.SoundManager.PlayDisconnected();
 
         imGuiApp?.ExecuteOnMainThread(() =>
         {

@@ -43,7 +43,7 @@ namespace ObneFen.Client.Runtime
                 PrepareEnvironment();
                 IsConfigReady = await RuntimeConfigBootstrap.PrimeAsync(
                     "guest",
-                    WebsiteUrl,
+                    AppConstants.WebsiteUrl,
                     cancellationToken: cancellationToken).ContinueWith(static task => !task.IsFaulted && !task.IsCanceled, cancellationToken).ConfigureAwait(false);
                 StatusMessage = IsConfigReady
                     ? $"runtime-config ready: {AppConstants.GatewayHost}:{AppConstants.GatewayPort}"

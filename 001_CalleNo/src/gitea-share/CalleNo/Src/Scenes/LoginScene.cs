@@ -163,6 +163,7 @@ namespace ZalmeTro.Guest.Scenes
                 Console.WriteLine("[Login] Connecting to Gateway...");
 
                 var gatewayManager = new GatewayManager();
+                gatewayManager.OnForceDisconnect += CalleNo.Program.HandleForceDisconnect;
                 var connected = await gatewayManager.ConnectAndRegisterAsync(
                     AppConstants.GatewayHost,
                     AppConstants.GatewayPort,
