@@ -71,6 +71,10 @@ public static class Program
         try
         {
             StartServices(app);
+            if (!IsDevDebugMode)
+            {
+                app.HideWindowToTray(); // the home scene (ConnectingScene) runs in the tray until a connect
+            }
             app.Run(window => SceneFactory.CreateHome(window.SceneManager, window, _gatewayManager!));
             return 0;
         }

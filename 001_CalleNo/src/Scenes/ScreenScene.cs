@@ -371,6 +371,7 @@ public partial class ScreenScene : IScene
                     isConnected = true;
                     isInterceptingKeyboard = true;
                     remoteRuntime?.SetSystemKeyboardInterceptorEnabled(true);
+                    imGuiApp?.SetRemoteTopmost(true);
 
                     isHostSecure = false;
                     isScheduledShutdownPending = false;

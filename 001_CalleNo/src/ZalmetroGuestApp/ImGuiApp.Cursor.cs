@@ -11,31 +11,31 @@ namespace ZalmeTro.Guest.App;
 /// </summary>
 public sealed partial class ImGuiApp
 {
-    private static IntPtr s_windowHandle;
-    private static IntPtr s_remoteCursor;
-    private static IntPtr s_imguiCursor;
-    private static IntPtr s_arrowCursor;
-    private static volatile bool s_remoteCursorOverlayEnabled;
-    private static volatile bool s_localCursorHidden;
-    private static volatile bool s_windowFrameCursorActive;
+    private static IntPtr _windowHandle;
+    private static IntPtr _remoteCursor;
+    private static IntPtr _imguiCursor;
+    private static IntPtr _arrowCursor;
+    private static volatile bool _remoteCursorOverlayEnabled;
+    private static volatile bool _localCursorHidden;
+    private static volatile bool _windowFrameCursorActive;
 
     // Cursor state shared with the renderer and the remote cursor sync (static: handed in as callbacks).
-    public static bool IsRemoteCursorOverlayEnabled => s_remoteCursorOverlayEnabled;
-    public static bool HasRemoteCursorOverride => Volatile.Read(ref s_remoteCursor) != IntPtr.Zero;
-    public static bool IsWindowFrameCursorActive => s_windowFrameCursorActive;
+    public static bool IsRemoteCursorOverlayEnabled => _remoteCursorOverlayEnabled;
+    public static bool HasRemoteCursorOverride => Volatile.Read(ref _remoteCursor) != IntPtr.Zero;
+    public static bool IsWindowFrameCursorActive => _windowFrameCursorActive;
 
     /// <summary>
     /// The remote PC's cursor shape (from CursorSync, any thread).
     /// </summary>
     public static void SetCurrentCursor(IntPtr hCursor)
     {
-        Volatile.Write(ref s_remoteCursor, hCursor);
+        Volatile.Write(ref _remoteCursor, hCursor);
         RequestCursorRefresh();
     }
 
     public static void ClearCurrentCursorOverride()
     {
-        Volatile.Write(ref s_remoteCursor, IntPtr.Zero);
+        Volatile.Write(ref _remoteCursor, IntPtr.Zero);
         RequestCursorRefresh();
     }
 
@@ -44,18 +44,18 @@ public sealed partial class ImGuiApp
     /// </summary>
     public static void SetRemoteCursorOverlayEnabled(bool enabled)
     {
-        if (s_remoteCursorOverlayEnabled == enabled)
+        if (_remoteCursorOverlayEnabled == enabled)
         {
             return;
         }
 
-        s_remoteCursorOverlayEnabled = enabled;
+        _remoteCursorOverlayEnabled = enabled;
         RequestCursorRefresh();
     }
 
     public static bool TryGetRemoteCursorHandle(out nint cursorHandle)
     {
-        cursorHandle = Volatile.Read(ref s_remoteCursor);
+        cursorHandle = Volatile.Read(ref _remoteCursor);
         return cursorHandle != IntPtr.Zero;
     }
 
@@ -64,23 +64,23 @@ public sealed partial class ImGuiApp
     /// </summary>
     public static void SetImGuiCursor(IntPtr hCursor)
     {
-        if (Volatile.Read(ref s_imguiCursor) == hCursor)
+        if (Volatile.Read(ref _imguiCursor) == hCursor)
         {
             return;
         }
 
-        Volatile.Write(ref s_imguiCursor, hCursor);
+        Volatile.Write(ref _imguiCursor, hCursor);
         ApplyCursorIfOverClientArea();
     }
 
     public static void ClearTransientImGuiCursor()
     {
-        if (Volatile.Read(ref s_imguiCursor) == IntPtr.Zero)
+        if (Volatile.Read(ref _imguiCursor) == IntPtr.Zero)
         {
             return;
         }
 
-        Volatile.Write(ref s_imguiCursor, IntPtr.Zero);
+        Volatile.Write(ref _imguiCursor, IntPtr.Zero);
         ApplyCursorIfOverClientArea();
     }
 
@@ -93,7 +93,7 @@ public sealed partial class ImGuiApp
     /// </summary>
     private static void RequestCursorRefresh()
     {
-        IntPtr window = s_windowHandle;
+        IntPtr window = _windowHandle;
         if (window != IntPtr.Zero)
         {
             PostMessage(window, WM_APP_APPLY_CURSOR, IntPtr.Zero, IntPtr.Zero);
@@ -106,8 +106,8 @@ public sealed partial class ImGuiApp
     /// </summary>
     private static bool HandleSetCursor(int hitTest)
     {
-        s_windowFrameCursorActive = hitTest != HTCLIENT;
-        if (s_windowFrameCursorActive)
+        _windowFrameCursorActive = hitTest != HTCLIENT;
+        if (_windowFrameCursorActive)
         {
             return false;
         }
@@ -118,8 +118,8 @@ public sealed partial class ImGuiApp
 
     private static void ApplyCursorIfOverClientArea()
     {
-        IntPtr window = s_windowHandle;
-        if (window == IntPtr.Zero || s_windowFrameCursorActive || !GetCursorPos(out POINT point))
+        IntPtr window = _windowHandle;
+        if (window == IntPtr.Zero || _windowFrameCursorActive || !GetCursorPos(out POINT point))
         {
             return;
         }
@@ -138,24 +138,24 @@ public sealed partial class ImGuiApp
     private static void ApplyClientCursor()
     {
         IntPtr cursor;
-        if (s_remoteCursorOverlayEnabled || s_localCursorHidden)
+        if (_remoteCursorOverlayEnabled || _localCursorHidden)
         {
             cursor = IntPtr.Zero;
         }
         else
         {
-            cursor = Volatile.Read(ref s_imguiCursor);
+            cursor = Volatile.Read(ref _imguiCursor);
             if (cursor == IntPtr.Zero)
             {
-                cursor = Volatile.Read(ref s_remoteCursor);
+                cursor = Volatile.Read(ref _remoteCursor);
             }
             if (cursor == IntPtr.Zero)
             {
-                if (s_arrowCursor == IntPtr.Zero)
+                if (_arrowCursor == IntPtr.Zero)
                 {
-                    s_arrowCursor = LoadCursor(IntPtr.Zero, new IntPtr(IDC_ARROW));
+                    _arrowCursor = LoadCursor(IntPtr.Zero, new IntPtr(IDC_ARROW));
                 }
-                cursor = s_arrowCursor;
+                cursor = _arrowCursor;
             }
         }
 

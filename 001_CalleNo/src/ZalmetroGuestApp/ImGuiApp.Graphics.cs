@@ -2,6 +2,7 @@ using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using ZalmeTro.Guest.Logging;
+using ZalmeTro.Guest.Scenes;
 
 namespace ZalmeTro.Guest.App;
 
@@ -12,7 +13,6 @@ public sealed partial class ImGuiApp
 {
     private const uint SwapChainBufferCount = 2;
     private const Format SwapChainFormat = Format.B8G8R8A8_UNorm;
-    private const SwapChainFlags SwapChainCreateFlags = SwapChainFlags.FrameLatencyWaitableObject;
 
     private static readonly FeatureLevel[] FeatureLevels =
     {
@@ -27,8 +27,6 @@ public sealed partial class ImGuiApp
     private IDXGISwapChain1? swapChain;
     private ID3D11RenderTargetView? renderTargetView;
     private ImGuiRenderer? renderer;
-    private IntPtr frameLatencyWaitHandle;
-    private bool frameLatencyTokenHeld;
     private volatile bool graphicsDeviceLost;
     private bool rendererRecreatePending;
 
@@ -39,15 +37,8 @@ public sealed partial class ImGuiApp
     private void CreateGraphicsDevice()
     {
         const DeviceCreationFlags creationFlags = DeviceCreationFlags.BgraSupport;
-        var result = D3D11.D3D11CreateDevice(null, DriverType.Hardware, creationFlags, FeatureLevels,
-            out ID3D11Device createdDevice, out ID3D11DeviceContext createdContext);
-        if (result.Failure || createdDevice == null)
-        {
-            Log.Warning($"[ImGuiApp] Hardware D3D11 device creation failed ({result}), using WARP");
-            result = D3D11.D3D11CreateDevice(null, DriverType.Warp, creationFlags, FeatureLevels,
-                out createdDevice, out createdContext);
-            result.CheckError();
-        }
+        D3D11.D3D11CreateDevice(null, DriverType.Hardware, creationFlags, FeatureLevels,
+            out ID3D11Device createdDevice, out ID3D11DeviceContext createdContext).CheckError();
 
         using (var multithread = createdDevice.QueryInterface<ID3D11Multithread>())
         {
@@ -71,20 +62,12 @@ public sealed partial class ImGuiApp
             SampleDescription = new SampleDescription(1, 0),
             Scaling = Scaling.Stretch,
             SwapEffect = SwapEffect.FlipDiscard,
-            AlphaMode = AlphaMode.Ignore,
-            Flags = SwapChainCreateFlags
+            AlphaMode = AlphaMode.Ignore
         };
 
         swapChain = factory.CreateSwapChainForHwnd(createdDevice, hwnd, description, null, null);
         // Fullscreen is the app's own borderless mode; DXGI must not switch modes on Alt+Enter.
         factory.MakeWindowAssociation(hwnd, WindowAssociationFlags.IgnoreAltEnter);
-
-        using (var swapChain2 = swapChain.QueryInterface<IDXGISwapChain2>())
-        {
-            swapChain2.MaximumFrameLatency = 1;
-            frameLatencyWaitHandle = swapChain2.FrameLatencyWaitableObject;
-        }
-        frameLatencyTokenHeld = false;
 
         CreateRenderTarget();
         Log.Info($"[ImGuiApp] D3D11 device ready (feature level {createdDevice.FeatureLevel}, {clientWidth}x{clientHeight})");
@@ -100,28 +83,13 @@ public sealed partial class ImGuiApp
     {
         renderTargetView?.Dispose();
         renderTargetView = null;
-
-        if (frameLatencyWaitHandle != IntPtr.Zero)
-        {
-            CloseHandle(frameLatencyWaitHandle);
-            frameLatencyWaitHandle = IntPtr.Zero;
-        }
-
         swapChain?.Dispose();
         swapChain = null;
 
         if (context != null)
         {
-            try
-            {
-                context.ClearState();
-                context.Flush();
-            }
-            catch (Exception ex)
-            {
-                Log.Warning($"[ImGuiApp] Context cleanup failed: {ex.Message}");
-            }
-
+            context.ClearState();
+            context.Flush();
             context.Dispose();
             context = null;
         }
@@ -150,7 +118,7 @@ public sealed partial class ImGuiApp
                 renderTargetView = null;
                 context.Flush();
 
-                var result = swapChain.ResizeBuffers(SwapChainBufferCount, (uint)width, (uint)height, SwapChainFormat, SwapChainCreateFlags);
+                var result = swapChain.ResizeBuffers(SwapChainBufferCount, (uint)width, (uint)height, SwapChainFormat, SwapChainFlags.None);
                 if (result.Failure)
                 {
                     deviceLostReason = "resize:" + DescribeDeviceLoss(result);
@@ -168,30 +136,30 @@ public sealed partial class ImGuiApp
 
         if (deviceLostReason != null)
         {
-            Log.Warning($"[ImGuiApp] Swap chain resize failed ({deviceLostReason})");
-            TryRecoverGraphicsDevice(deviceLostReason);
+            HandleGraphicsDeviceLoss(deviceLostReason);
         }
     }
 
     /// <summary>
-    /// Waits (outside RenderDeviceLock) until the swap chain can take a new frame, so Present does not block
-    /// while holding the lock the decoders share.
+    /// A device loss found at Present or ResizeBuffers. With a remote session shown, the scene recovers it
+    /// (its decoder, render surface and cursor texture follow the new device), as the pipeline's own request
+    /// does; the remote resolution follows the client size.
     /// </summary>
-    private void WaitForFrameLatency()
+    private void HandleGraphicsDeviceLoss(string reason)
     {
-        if (frameLatencyTokenHeld || frameLatencyWaitHandle == IntPtr.Zero)
+        Log.Warning($"[ImGuiApp] Graphics device lost ({reason})");
+        if (SceneManager.CurrentScene is ScreenScene screenScene)
         {
-            return;
+            screenScene.RequestGraphicsRecovery(reason, clientWidth, clientHeight);
         }
-
-        WaitForSingleObjectEx(frameLatencyWaitHandle, 100, true);
-        frameLatencyTokenHeld = true;
+        else
+        {
+            TryRecoverGraphicsDevice(reason);
+        }
     }
 
     /// <summary>
-    /// Recreates the device, swap chain, render target and renderer resources after a device loss.
-    /// Called on the UI thread it recovers at once; from another thread the recovery runs on the UI thread
-    /// and the caller waits for it (unless it holds RenderDeviceLock, which the UI thread needs).
+    /// Recreates the device, swap chain, render target and renderer resources after a device loss (UI thread).
     /// </summary>
     public bool TryRecoverGraphicsDevice(string reason)
     {
@@ -200,49 +168,13 @@ public sealed partial class ImGuiApp
             return false;
         }
 
-        if (!IsOnMainThread)
-        {
-            bool recovered = false;
-            using var done = new ManualResetEventSlim(false);
-            ExecuteOnMainThread(() =>
-            {
-                try
-                {
-                    recovered = RecoverGraphicsDevice(reason);
-                }
-                finally
-                {
-                    done.Set();
-                }
-            });
-
-            if (Monitor.IsEntered(RenderDeviceLock))
-            {
-                return false;
-            }
-
-            return done.Wait(TimeSpan.FromSeconds(5)) && recovered;
-        }
-
-        return RecoverGraphicsDevice(reason);
-    }
-
-    private bool RecoverGraphicsDevice(string reason)
-    {
         Log.Warning($"[ImGuiApp] Recovering graphics device (reason: {reason})");
         lock (RenderDeviceLock)
         {
             graphicsDeviceLost = true;
-            try
+            if (device != null)
             {
-                if (device != null)
-                {
-                    Log.Info($"[ImGuiApp] Device removed reason: {device.DeviceRemovedReason}");
-                }
-            }
-            catch
-            {
-                // The reason is diagnostic only.
+                Log.Info($"[ImGuiApp] Device removed reason: {device.DeviceRemovedReason}");
             }
 
             ReleaseGraphicsDevice();
@@ -303,13 +235,6 @@ public sealed partial class ImGuiApp
 
     private string DescribeDeviceLoss(SharpGen.Runtime.Result result)
     {
-        try
-        {
-            return $"{result} removed_reason={device?.DeviceRemovedReason}";
-        }
-        catch
-        {
-            return result.ToString();
-        }
+        return $"{result} removed_reason={device?.DeviceRemovedReason}";
     }
 }

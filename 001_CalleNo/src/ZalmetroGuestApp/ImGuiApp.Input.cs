@@ -1,6 +1,7 @@
 using System.Numerics;
 using System.Runtime.InteropServices;
 using ImGuiNET;
+using ZalmeTro.Guest.Input;
 using ZalmeTro.Guest.Logging;
 using ZalmeTro.Guest.Scenes;
 
@@ -8,13 +9,15 @@ namespace ZalmeTro.Guest.App;
 
 /// <summary>
 /// Input of the window host: ImGui IO from window messages (mouse, keys, characters), mouse confinement,
-/// FPS-mouse raw input and the FPS-mouse hotkey (Ctrl+Shift+F10).
+/// FPS-mouse raw input and the FPS-mouse hotkey (Ctrl+Shift+F10). While a remote session is shown, mouse
+/// input off its UI also goes to the host (ScreenScene sends the keyboard from ImGui's key state).
 /// </summary>
 public sealed partial class ImGuiApp
 {
     private bool imguiReady;
     private bool mouseTracked;
     private int mouseButtonsDown;
+    private int remoteMouseButtonsDown;
 
     // Mouse confinement: the scene's "confine mouse" policy and the FPS-mouse click guard both clip the
     // cursor to the client area while the window has focus.
@@ -27,26 +30,14 @@ public sealed partial class ImGuiApp
     private int lastAbsoluteMouseX;
     private int lastAbsoluteMouseY;
 
-    // FPS-mouse hotkey hook (own thread with a message loop, like KeyboardHook).
-    private readonly object hotkeyLock = new();
-    private LowLevelKeyboardProc? hotkeyProc;
-    private Thread? hotkeyThread;
-    private uint hotkeyThreadId;
-    private IntPtr hotkeyHookHandle;
-    private bool hotkeyF10Swallowed;
+    // FPS-mouse hotkeys (Ctrl+F10, Ctrl+Shift+F10), taken by a low-level keyboard hook.
+    private KeyboardHook? hotkeyHook;
+    private bool hotkeyF10Down;
 
     private void ConfigureImGuiBackend()
     {
         var io = ImGui.GetIO();
         io.BackendFlags |= ImGuiBackendFlags.HasMouseCursors;
-        unsafe
-        {
-            // The default IME handler positions the composition window through the main viewport's handle.
-            var viewport = ImGui.GetMainViewport().NativePtr;
-            viewport->PlatformHandle = (void*)hwnd;
-            viewport->PlatformHandleRaw = (void*)hwnd;
-        }
-
         imguiReady = true;
     }
 
@@ -80,6 +71,7 @@ public sealed partial class ImGuiApp
                     mouseTracked = true;
                 }
                 io.AddMousePosEvent(SignedLowWord(lParam), SignedHighWord(lParam));
+                RemoteMouseTarget(SignedLowWord(lParam), SignedHighWord(lParam))?.SendMouseMoveImmediate(SignedLowWord(lParam), SignedHighWord(lParam));
                 MarkInputActivity();
                 return true;
 
@@ -97,7 +89,7 @@ public sealed partial class ImGuiApp
             case WM_MBUTTONDBLCLK:
             case WM_XBUTTONDOWN:
             case WM_XBUTTONDBLCLK:
-                HandleMouseButton(io, msg, wParam, true);
+                HandleMouseButton(io, msg, wParam, lParam, true);
                 result = msg >= WM_XBUTTONDOWN ? new IntPtr(1) : IntPtr.Zero;
                 return true;
 
@@ -105,12 +97,16 @@ public sealed partial class ImGuiApp
             case WM_RBUTTONUP:
             case WM_MBUTTONUP:
             case WM_XBUTTONUP:
-                HandleMouseButton(io, msg, wParam, false);
+                HandleMouseButton(io, msg, wParam, lParam, false);
                 result = msg == WM_XBUTTONUP ? new IntPtr(1) : IntPtr.Zero;
                 return true;
 
             case WM_MOUSEWHEEL:
                 io.AddMouseWheelEvent(0f, SignedHighWord(wParam) / 120f);
+                if (TryGetCursorClientPosition(out Vector2 wheelAt))
+                {
+                    RemoteMouseTarget((int)wheelAt.X, (int)wheelAt.Y)?.SendMouseWheelImmediate((int)wheelAt.X, (int)wheelAt.Y, SignedHighWord(wParam));
+                }
                 MarkInputActivity();
                 return true;
 
@@ -150,7 +146,15 @@ public sealed partial class ImGuiApp
         return false;
     }
 
-    private void HandleMouseButton(ImGuiIOPtr io, uint msg, IntPtr wParam, bool down)
+    /// <summary>
+    /// The remote session's scene when the point (client coordinates) is not over its own UI.
+    /// </summary>
+    private ScreenScene? RemoteMouseTarget(int x, int y)
+    {
+        return SceneManager.CurrentScene is ScreenScene screenScene && !screenScene.IsMouseOverAnyUI(x, y) ? screenScene : null;
+    }
+
+    private void HandleMouseButton(ImGuiIOPtr io, uint msg, IntPtr wParam, IntPtr lParam, bool down)
     {
         int button = msg switch
         {
@@ -179,9 +183,22 @@ public sealed partial class ImGuiApp
 
         io.AddMouseButtonEvent(button, down);
         MarkInputActivity();
+
+        // Left, right and middle go to the host too: a press off the scene's UI, and the release of such a press.
+        int x = SignedLowWord(lParam);
+        int y = SignedHighWord(lParam);
+        int bit = 1 << button;
+        var remote = down ? RemoteMouseTarget(x, y) : (remoteMouseButtonsDown & bit) != 0 ? SceneManager.CurrentScene as ScreenScene : null;
+        if (remote != null && button <= 2)
+        {
+            remoteMouseButtonsDown = down ? remoteMouseButtonsDown | bit : remoteMouseButtonsDown & ~bit;
+            remote.SendMouseInputImmediate(x, y, button == 0 && down, button == 0 && !down,
+                button == 1 && down, button == 1 && !down, button == 2 && down, button == 2 && !down);
+        }
     }
 
     private static bool IsVkDown(int vk) => (GetKeyState(vk) & 0x8000) != 0;
+    private static bool IsAsyncKeyDown(int vk) => (GetAsyncKeyState(vk) & 0x8000) != 0;
 
     private static void HandleKey(ImGuiIOPtr io, bool down, IntPtr wParam, IntPtr lParam)
     {
@@ -212,18 +229,26 @@ public sealed partial class ImGuiApp
         // The generic Shift/Ctrl/Alt messages stand for either side: submit the side(s) whose state matches.
         if (vk == VK_SHIFT)
         {
-            if (IsVkDown(VK_LSHIFT) == down) AddKeyEvent(io, ImGuiKey.LeftShift, down, VK_LSHIFT, scancode);
-            if (IsVkDown(VK_RSHIFT) == down) AddKeyEvent(io, ImGuiKey.RightShift, down, VK_RSHIFT, scancode);
+            AddSideKeyEvent(io, ImGuiKey.LeftShift, down, VK_LSHIFT, scancode);
+            AddSideKeyEvent(io, ImGuiKey.RightShift, down, VK_RSHIFT, scancode);
         }
         else if (vk == VK_CONTROL)
         {
-            if (IsVkDown(VK_LCONTROL) == down) AddKeyEvent(io, ImGuiKey.LeftCtrl, down, VK_LCONTROL, scancode);
-            if (IsVkDown(VK_RCONTROL) == down) AddKeyEvent(io, ImGuiKey.RightCtrl, down, VK_RCONTROL, scancode);
+            AddSideKeyEvent(io, ImGuiKey.LeftCtrl, down, VK_LCONTROL, scancode);
+            AddSideKeyEvent(io, ImGuiKey.RightCtrl, down, VK_RCONTROL, scancode);
         }
         else if (vk == VK_MENU)
         {
-            if (IsVkDown(VK_LMENU) == down) AddKeyEvent(io, ImGuiKey.LeftAlt, down, VK_LMENU, scancode);
-            if (IsVkDown(VK_RMENU) == down) AddKeyEvent(io, ImGuiKey.RightAlt, down, VK_RMENU, scancode);
+            AddSideKeyEvent(io, ImGuiKey.LeftAlt, down, VK_LMENU, scancode);
+            AddSideKeyEvent(io, ImGuiKey.RightAlt, down, VK_RMENU, scancode);
+        }
+    }
+
+    private static void AddSideKeyEvent(ImGuiIOPtr io, ImGuiKey key, bool down, int vk, int scancode)
+    {
+        if (IsVkDown(vk) == down)
+        {
+            AddKeyEvent(io, key, down, vk, scancode);
         }
     }
 
@@ -233,24 +258,24 @@ public sealed partial class ImGuiApp
         io.SetKeyEventNativeData(key, nativeKeycode, nativeScancode);
     }
 
-    /// <summary>
-    /// Key-up events Windows tends to drop (both Shifts released together, Win key combinations).
-    /// </summary>
-    private static void ProcessKeyEventsWorkarounds()
-    {
-        var io = ImGui.GetIO();
-        if (ImGui.IsKeyDown(ImGuiKey.LeftShift) && !IsVkDown(VK_LSHIFT)) AddKeyEvent(io, ImGuiKey.LeftShift, false, VK_LSHIFT, -1);
-        if (ImGui.IsKeyDown(ImGuiKey.RightShift) && !IsVkDown(VK_RSHIFT)) AddKeyEvent(io, ImGuiKey.RightShift, false, VK_RSHIFT, -1);
-        if (ImGui.IsKeyDown(ImGuiKey.LeftSuper) && !IsVkDown(VK_LWIN)) AddKeyEvent(io, ImGuiKey.LeftSuper, false, VK_LWIN, -1);
-        if (ImGui.IsKeyDown(ImGuiKey.RightSuper) && !IsVkDown(VK_RWIN)) AddKeyEvent(io, ImGuiKey.RightSuper, false, VK_RWIN, -1);
-    }
-
     private static ImGuiKey VirtualKeyToImGuiKey(int vk)
     {
-        if (vk >= '0' && vk <= '9') return ImGuiKey._0 + (vk - '0');
-        if (vk >= 'A' && vk <= 'Z') return ImGuiKey.A + (vk - 'A');
-        if (vk >= VK_F1 && vk <= VK_F12) return ImGuiKey.F1 + (vk - VK_F1);
-        if (vk >= VK_NUMPAD0 && vk <= VK_NUMPAD9) return ImGuiKey.Keypad0 + (vk - VK_NUMPAD0);
+        if (vk >= '0' && vk <= '9')
+        {
+            return ImGuiKey._0 + (vk - '0');
+        }
+        if (vk >= 'A' && vk <= 'Z')
+        {
+            return ImGuiKey.A + (vk - 'A');
+        }
+        if (vk >= VK_F1 && vk <= VK_F12)
+        {
+            return ImGuiKey.F1 + (vk - VK_F1);
+        }
+        if (vk >= VK_NUMPAD0 && vk <= VK_NUMPAD9)
+        {
+            return ImGuiKey.Keypad0 + (vk - VK_NUMPAD0);
+        }
 
         return vk switch
         {
@@ -491,7 +516,7 @@ public sealed partial class ImGuiApp
     /// </summary>
     public void SetFpsMouseLocalCursorHidden(bool hidden)
     {
-        s_localCursorHidden = hidden;
+        _localCursorHidden = hidden;
         RequestCursorRefresh();
     }
 
@@ -552,125 +577,33 @@ public sealed partial class ImGuiApp
     /// </summary>
     public void InstallFpsMouseHotkeyHook()
     {
-        lock (hotkeyLock)
-        {
-            if (hotkeyThread is { IsAlive: true })
-            {
-                return;
-            }
-
-            hotkeyProc ??= HotkeyHookCallback;
-            using var started = new ManualResetEventSlim(false);
-            hotkeyThread = new Thread(() => HotkeyThreadMain(started))
-            {
-                IsBackground = true,
-                Name = "FpsMouseHotkeyHook"
-            };
-            hotkeyThread.Start();
-            started.Wait();
-        }
-    }
-
-    public void UninstallFpsMouseHotkeyHook()
-    {
-        Thread? thread;
-        lock (hotkeyLock)
-        {
-            thread = hotkeyThread;
-            hotkeyThread = null;
-        }
-
-        if (thread == null)
+        if (hotkeyHook != null)
         {
             return;
         }
 
-        if (hotkeyThreadId != 0)
-        {
-            PostThreadMessage(hotkeyThreadId, WM_QUIT, IntPtr.Zero, IntPtr.Zero);
-        }
-
-        thread.Join(1000);
-        hotkeyThreadId = 0;
+        hotkeyHook = new KeyboardHook(OnHotkey, (vkCode, _) => vkCode == VK_F10 && IsAsyncKeyDown(VK_CONTROL) && !IsAsyncKeyDown(VK_MENU));
+        hotkeyHook.SetTargetWindow(hwnd);
+        hotkeyHook.SetEnabled(true);
+        hotkeyHook.Start();
     }
 
-    private void HotkeyThreadMain(ManualResetEventSlim started)
+    public void UninstallFpsMouseHotkeyHook()
     {
-        try
-        {
-            hotkeyThreadId = GetCurrentThreadId();
-            hotkeyHookHandle = SetWindowsHookEx(WH_KEYBOARD_LL, hotkeyProc!, GetModuleHandle(null), 0);
-            if (hotkeyHookHandle == IntPtr.Zero)
-            {
-                Log.Warning($"[ImGuiApp] Hotkey hook failed (error {Marshal.GetLastWin32Error()})");
-                hotkeyThreadId = 0;
-                return;
-            }
-        }
-        finally
-        {
-            started.Set();
-        }
-
-        Log.Info("[ImGuiApp] FPS mouse hotkey hook installed (Ctrl+Shift+F10, Ctrl+F10)");
-        try
-        {
-            while (GetMessage(out MSG msg, IntPtr.Zero, 0, 0) > 0)
-            {
-                TranslateMessage(ref msg);
-                DispatchMessage(ref msg);
-            }
-        }
-        finally
-        {
-            UnhookWindowsHookEx(hotkeyHookHandle);
-            hotkeyHookHandle = IntPtr.Zero;
-            hotkeyF10Swallowed = false;
-            Log.Info("[ImGuiApp] FPS mouse hotkey hook removed");
-        }
+        hotkeyHook?.Dispose();
+        hotkeyHook = null;
     }
 
-    private IntPtr HotkeyHookCallback(int nCode, IntPtr wParam, IntPtr lParam)
+    /// <summary>
+    /// Hook thread: a hotkey press (not its auto-repeat or release) runs its toggle on the UI thread.
+    /// </summary>
+    private void OnHotkey(int vkCode, bool isKeyDown)
     {
-        if (nCode >= 0)
+        if (isKeyDown && !hotkeyF10Down)
         {
-            try
-            {
-                var info = Marshal.PtrToStructure<KBDLLHOOKSTRUCT>(lParam);
-                uint message = (uint)(long)wParam;
-                if (info.vkCode == VK_F10 && (info.flags & LLKHF_INJECTED) == 0)
-                {
-                    if (message == WM_KEYDOWN || message == WM_SYSKEYDOWN)
-                    {
-                        if (hotkeyF10Swallowed)
-                        {
-                            return new IntPtr(1); // auto-repeat of a hotkey press
-                        }
-
-                        bool ctrl = (GetAsyncKeyState(VK_CONTROL) & 0x8000) != 0;
-                        bool shift = (GetAsyncKeyState(VK_SHIFT) & 0x8000) != 0;
-                        bool alt = (GetAsyncKeyState(VK_MENU) & 0x8000) != 0;
-                        if (ctrl && !alt && hwnd != IntPtr.Zero && GetForegroundWindow() == hwnd)
-                        {
-                            hotkeyF10Swallowed = true;
-                            ExecuteOnMainThread(shift ? ToggleFpsMouseFromHotkey : ToggleRemoteStatusPanelFromHotkey);
-                            return new IntPtr(1);
-                        }
-                    }
-                    else if ((message == WM_KEYUP || message == WM_SYSKEYUP) && hotkeyF10Swallowed)
-                    {
-                        hotkeyF10Swallowed = false;
-                        return new IntPtr(1);
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                Log.Warning($"[ImGuiApp] Hotkey hook error: {ex.Message}");
-            }
+            ExecuteOnMainThread(IsAsyncKeyDown(VK_SHIFT) ? ToggleFpsMouseFromHotkey : ToggleRemoteStatusPanelFromHotkey);
         }
-
-        return CallNextHookEx(hotkeyHookHandle, nCode, wParam, lParam);
+        hotkeyF10Down = isKeyDown;
     }
 
     private void ToggleFpsMouseFromHotkey()

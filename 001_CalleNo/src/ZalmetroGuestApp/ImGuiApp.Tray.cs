@@ -65,9 +65,6 @@ public sealed partial class ImGuiApp
             trayStatusTimer.Stop();
             trayStatusForm?.Hide();
         };
-
-        // Environment.Exit (auto update) skips the loop's shutdown: take the icon out of the tray anyway.
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => RemoveTrayIcon();
     }
 
     private void UpdateTrayText()
@@ -83,19 +80,12 @@ public sealed partial class ImGuiApp
 
     private void RemoveTrayIcon()
     {
-        try
+        trayStatusTimer?.Stop();
+        if (trayIcon != null)
         {
-            trayStatusTimer?.Stop();
-            if (trayIcon != null)
-            {
-                trayIcon.Visible = false;
-                trayIcon.Dispose();
-                trayIcon = null;
-            }
-        }
-        catch (Exception ex)
-        {
-            Log.Warning($"[ImGuiApp] Tray icon cleanup failed: {ex.Message}");
+            trayIcon.Visible = false;
+            trayIcon.Dispose();
+            trayIcon = null;
         }
     }
 
@@ -149,37 +139,11 @@ public sealed partial class ImGuiApp
                 ShowWindow(hwnd, IsIconic(hwnd) ? SW_RESTORE : SW_SHOW);
             }
 
-            BringToForeground();
+            SetForegroundWindow(hwnd);
             UpdateCursorClip();
             RequestRender();
             Log.Info("[ImGuiApp] Window shown from tray");
         });
-    }
-
-    /// <summary>
-    /// The request to show the window usually comes from the browser (web bridge), which owns the
-    /// foreground: join its input queue for the moment so Windows lets this window come to the front.
-    /// </summary>
-    private void BringToForeground()
-    {
-        IntPtr foreground = GetForegroundWindow();
-        uint foregroundThread = foreground != IntPtr.Zero ? GetWindowThreadProcessId(foreground, IntPtr.Zero) : 0;
-        uint currentThread = GetCurrentThreadId();
-        bool attached = foregroundThread != 0 && foregroundThread != currentThread
-            && AttachThreadInput(currentThread, foregroundThread, true);
-        try
-        {
-            BringWindowToTop(hwnd);
-            SetForegroundWindow(hwnd);
-            SetFocus(hwnd);
-        }
-        finally
-        {
-            if (attached)
-            {
-                AttachThreadInput(currentThread, foregroundThread, false);
-            }
-        }
     }
 
     public void ShowTrayBalloon(string title, string text, ToolTipIcon icon, int timeoutMs)

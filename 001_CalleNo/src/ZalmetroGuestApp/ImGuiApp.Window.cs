@@ -15,7 +15,6 @@ public sealed partial class ImGuiApp
     // Default client size: the reference size the title card and scenes are laid out for.
     private const int DefaultClientWidth = 1200;
     private const int DefaultClientHeight = 675;
-    private static readonly IntPtr SizeMoveTimerId = new(1);
 
     private WndProcDelegate? wndProc;
     private IntPtr hwnd;
@@ -67,7 +66,7 @@ public sealed partial class ImGuiApp
             throw new Win32Exception(Marshal.GetLastWin32Error(), "CreateWindowEx failed");
         }
 
-        s_windowHandle = hwnd;
+        _windowHandle = hwnd;
         if (GetClientRect(hwnd, out RECT client))
         {
             clientWidth = client.Right - client.Left;
@@ -79,7 +78,7 @@ public sealed partial class ImGuiApp
     {
         if (hwnd != IntPtr.Zero)
         {
-            s_windowHandle = IntPtr.Zero;
+            _windowHandle = IntPtr.Zero;
             DestroyWindow(hwnd);
             hwnd = IntPtr.Zero;
             UnregisterClass(WindowClassName, hInstance);
@@ -149,31 +148,15 @@ public sealed partial class ImGuiApp
             case WM_ENTERSIZEMOVE:
                 inSizeMove = true;
                 UpdateCursorClip();
-                // DefWindowProc runs its own modal loop while the window is dragged: keep actions and
-                // frames going from a timer meanwhile.
-                SetTimer(hWnd, SizeMoveTimerId, 16, IntPtr.Zero);
                 OnResizeLoopActiveChanged?.Invoke(true);
                 return IntPtr.Zero;
 
             case WM_EXITSIZEMOVE:
                 inSizeMove = false;
-                KillTimer(hWnd, SizeMoveTimerId);
                 UpdateCursorClip();
                 OnResizeLoopActiveChanged?.Invoke(false);
                 RequestRender();
                 return IntPtr.Zero;
-
-            case WM_TIMER:
-                if (wParam == SizeMoveTimerId)
-                {
-                    RunQueuedActions();
-                    if (Interlocked.Exchange(ref renderRequested, 0) != 0 || SceneManager.RequiresContinuousRendering())
-                    {
-                        RenderFrame();
-                    }
-                    return IntPtr.Zero;
-                }
-                break;
 
             case WM_SETCURSOR:
                 if (HandleSetCursor(LowWord(lParam)))
@@ -198,28 +181,10 @@ public sealed partial class ImGuiApp
                 CloseToTray();
                 return IntPtr.Zero;
 
-            case WM_QUERYENDSESSION:
-                return new IntPtr(1);
-
-            case WM_ENDSESSION:
-                if (wParam != IntPtr.Zero)
-                {
-                    RequestExit("end_session");
-                }
-                return IntPtr.Zero;
-
             case WM_ERASEBKGND:
                 return new IntPtr(1);
 
             case WM_PAINT:
-                RequestRender();
-                break;
-
-            case WM_DISPLAYCHANGE:
-                if (isFullscreen)
-                {
-                    FitToMonitor();
-                }
                 RequestRender();
                 break;
 
@@ -236,7 +201,7 @@ public sealed partial class ImGuiApp
                 }
 
             case WM_DESTROY:
-                s_windowHandle = IntPtr.Zero;
+                _windowHandle = IntPtr.Zero;
                 return IntPtr.Zero;
         }
 

@@ -5,13 +5,14 @@ using ImGuiNET;
 using Vortice.Direct3D11;
 using ZalmeTro.Guest.Logging;
 using ZalmeTro.Guest.Runtime;
+using ZalmeTro.Guest.Scenes;
 
 namespace ZalmeTro.Guest.App;
 
 /// <summary>
 /// The app's window host: a Win32 window with a Direct3D 11 flip-model swap chain, the ImGui renderer
 /// and the scene manager. Renders on demand: continuous scenes every vsync, others when input arrives or
-/// RequestRender/SignalFrameReady/ExecuteOnMainThread wake the loop. The app lives in the tray
+/// RequestRender/SignalFrameReady/ExecuteOnMainThread/SceneManager.SwitchTo wake the loop. The app lives in the tray
 /// (ImGuiApp.Tray.cs); closing the window hides it there.
 /// </summary>
 public sealed partial class ImGuiApp : IClientImGuiD3DHost, IDisposable
@@ -85,6 +86,7 @@ public sealed partial class ImGuiApp : IClientImGuiD3DHost, IDisposable
         ConfigureImGuiBackend();
         CreateTrayIcon();
 
+        SceneManager.SwitchRequested += RequestRender;
         SceneManager.SwitchTo(createFirstScene(this));
 
         if (isHiddenToTray)
@@ -198,8 +200,17 @@ public sealed partial class ImGuiApp : IClientImGuiD3DHost, IDisposable
             bool canPresent = CanRenderFrameOutput;
             bool requested = Interlocked.Exchange(ref renderRequested, 0) != 0;
             bool settling = settleFrames > 0;
+            // Remote video decoded on this thread: nothing signals a queued packet, so the loop presents it at
+            // the stream's frame interval (at once while the pipeline waits for a first/key frame) and gives
+            // the scene a keep-alive frame for its spinner and timeouts.
+            var remoteScene = SceneManager.CurrentScene as ScreenScene;
+            bool remotePaced = remoteScene?.RequiresUnthrottledRemoteRendering == true;
+            double sinceFrameMs = (frameClock.Elapsed.TotalSeconds - lastFrameSeconds) * 1000.0;
+            bool remoteDue = remotePaced && (sinceFrameMs >= remoteScene!.RemoteKeepAliveIntervalMs
+                || (remoteScene.HasQueuedVideoPackets && canPresent && !presentOccluded
+                    && (remoteScene.RequiresImmediatePresentOnFrameReady || sinceFrameMs >= remoteScene.RemoteVideoPresentIntervalMs)));
 
-            if (requested || settling || (continuous && canPresent && !presentOccluded))
+            if (requested || settling || (continuous && canPresent && !presentOccluded) || remoteDue)
             {
                 if (settling)
                 {
@@ -211,8 +222,16 @@ public sealed partial class ImGuiApp : IClientImGuiD3DHost, IDisposable
             }
 
             // Nothing to draw now: sleep until input, a queued action, RequestRender or SignalFrameReady.
-            // Continuous scenes keep ticking slowly while nothing can be presented.
-            uint timeout = continuous ? HiddenTickMs : INFINITE;
+            // Continuous scenes keep ticking slowly while nothing can be presented; render-thread video is
+            // decoded without drawing meanwhile, and checked again after one frame interval.
+            if (remotePaced && remoteScene!.HasQueuedVideoPackets && (!canPresent || presentOccluded))
+            {
+                remoteScene.PumpRenderThreadDecodeOnly();
+            }
+
+            uint timeout = continuous ? HiddenTickMs
+                : remotePaced ? (uint)Math.Min(remoteScene!.RemoteVideoPresentIntervalMs, remoteScene.RemoteKeepAliveIntervalMs)
+                : INFINITE;
             WaitForWork(timeout);
             if (continuous && !canPresent)
             {
@@ -275,11 +294,6 @@ public sealed partial class ImGuiApp : IClientImGuiD3DHost, IDisposable
         inFrame = true;
         try
         {
-            if (CanRenderFrameOutput)
-            {
-                WaitForFrameLatency();
-            }
-
             // Render queue latency: from the first SignalFrameReady since the last frame until this frame starts.
             long frameStart = Stopwatch.GetTimestamp();
             long frameReady = Interlocked.Exchange(ref pendingFrameReadyTimestamp, 0);
@@ -297,7 +311,6 @@ public sealed partial class ImGuiApp : IClientImGuiD3DHost, IDisposable
             io.DisplaySize = lastDisplaySize;
             io.DisplayFramebufferScale = Vector2.One;
             io.DeltaTime = deltaTime;
-            ProcessKeyEventsWorkarounds();
 
             ImGui.NewFrame();
             try
@@ -340,7 +353,6 @@ public sealed partial class ImGuiApp : IClientImGuiD3DHost, IDisposable
                     }
                     else
                     {
-                        frameLatencyTokenHeld = false;
                         presented = true;
                     }
                 }
@@ -352,8 +364,7 @@ public sealed partial class ImGuiApp : IClientImGuiD3DHost, IDisposable
 
             if (deviceLostReason != null)
             {
-                Log.Warning($"[ImGuiApp] Graphics device lost ({deviceLostReason})");
-                TryRecoverGraphicsDevice(deviceLostReason);
+                HandleGraphicsDeviceLoss(deviceLostReason);
                 // ImGui.Render has ended the frame, so the renderer can follow the new device right away.
                 CompletePendingRendererRecreate();
                 return;

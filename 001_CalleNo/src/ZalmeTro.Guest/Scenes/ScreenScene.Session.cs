@@ -616,7 +616,7 @@ public partial class ScreenScene
         remoteRuntime?.RenderSurface.RecreateVideoResourcesForCurrentDevice();
     }
 
-    private void RequestGraphicsRecovery(string reason, int width, int height)
+    public void RequestGraphicsRecovery(string reason, int width, int height)
     {
         if (isGpuRecovering || imGuiApp == null)
         {

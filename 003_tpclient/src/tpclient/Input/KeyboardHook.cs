@@ -9,8 +9,8 @@ namespace ZalmeTro.Guest.Input
     /// <summary>
     /// Low-level keyboard hook (WH_KEYBOARD_LL). While enabled and while the target window is in the
     /// foreground, it takes the system keys that Windows would act on locally (Win keys, Alt+Tab, Alt+Esc,
-    /// Ctrl+Esc), hands them to the callback (virtual key, key down) and swallows them locally.
-    /// The hook runs on its own thread with a message loop.
+    /// Ctrl+Esc), or the keys the owner's filter names, hands them to the callback (virtual key, key down)
+    /// and swallows them locally. The hook runs on its own thread with a message loop.
     /// </summary>
     public sealed class KeyboardHook : IDisposable
     {
@@ -31,6 +31,7 @@ namespace ZalmeTro.Guest.Input
         private const int VK_RWIN = 0x5C;
 
         private readonly Action<int, bool> _onSystemKey;
+        private readonly Func<int, uint, bool> _isHookedKey;
         private readonly LowLevelKeyboardProc _hookProc;
         private readonly HashSet<int> _forwardedKeysDown = new();
         private readonly object _lock = new();
@@ -41,9 +42,11 @@ namespace ZalmeTro.Guest.Input
         private volatile bool _enabled;
         private bool _disposed;
 
-        public KeyboardHook(Action<int, bool> onSystemKey)
+        /// <param name="isHookedKey">Filter (virtual key, LLKHF flags) of the presses to take; the system keys if null.</param>
+        public KeyboardHook(Action<int, bool> onSystemKey, Func<int, uint, bool>? isHookedKey = null)
         {
             _onSystemKey = onSystemKey ?? throw new ArgumentNullException(nameof(onSystemKey));
+            _isHookedKey = isHookedKey ?? IsSystemKey;
             _hookProc = HookCallback; // kept in a field so the GC does not collect the delegate
         }
 
@@ -189,7 +192,7 @@ namespace ZalmeTro.Guest.Input
                 if (_forwardedKeysDown.Contains(vkCode))
                     return true; // auto-repeat
 
-                if (!_enabled || !IsTargetWindowForeground() || !IsSystemKey(vkCode, flags))
+                if (!_enabled || !IsTargetWindowForeground() || !_isHookedKey(vkCode, flags))
                     return false;
 
                 _forwardedKeysDown.Add(vkCode);

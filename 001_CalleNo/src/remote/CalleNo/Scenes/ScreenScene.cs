@@ -366,6 +366,12 @@ namespace ZalmeTro.Guest.Scenes
                 remoteCursorMs = ElapsedMilliseconds(remoteCursorStopwatch);
             }
 
+            // Keys go to the host under the same rule as the system keys the keyboard hook takes.
+            if (!isConnecting && IsInterceptingKeyboard())
+            {
+                PollKeyboardState();
+            }
+
             CheckScheduledShutdown();
             NotifyScheduledShutdownCountdown();
 
