@@ -1,9 +1,13 @@
 // Stand-in for the ZalmeTro gateway server that GatewayClient (002, zennonex/gateway/GatewayClient.cs) talks to:
 // TCP on 127.0.0.1, one JSON object per line, {"event": name, "data": ..., "meta": ...} in both directions.
 // Handles what GatewayManager (003) sends: device registration (-> uniqueId, publicip), heartbeat, pong,
-// timeRequest, requestServerList, requestPcsByFranchise, tryConnectLogin (-> connectInfo or error),
-// guestSessionRebind and broadcastUpdate; sends ping and forceDisconnect on command.
-// PCs and the host they point at come from <data>/pcs.json, read on every request.
+// requestServerList, requestPcsByFranchise, tryConnectLogin (-> connectInfo or error), guestSessionRebind and
+// broadcastUpdate; sends ping and forceDisconnect on command.
+// PCs and the host they point at come from <data>/pcs.json, read on every request. Tokens, paid minutes and PCs in use
+// are the store's it shares with the web site and host stand-ins (StubStore): a list or connect needs a token the site
+// issued (for that login), a connect needs paid minutes (else NO_TIME_BALANCE) and puts the PC in use until its session
+// ends: the host agent ends it when its guest leaves, the site on HttpApiHandler's disconnect_tcp callback, and the
+// gateway itself when the guest's gateway connection ends before a host took the session up.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -16,6 +20,7 @@ namespace ZalmeTro.Stubs;
 public sealed class GatewayStub : IDisposable
 {
     private readonly string _dataDirectory;
+    private readonly StubStore _store;
     private readonly int _requestedPort;
     private readonly ConcurrentDictionary<int, Session> _sessions = new();
     private readonly ConcurrentDictionary<string, long> _uniqueIdByDevice = new(StringComparer.Ordinal);
@@ -24,11 +29,11 @@ public sealed class GatewayStub : IDisposable
     private CancellationTokenSource? _cts;
     private long _nextUniqueId = 1_000_001;
     private int _nextSessionId;
-    private int _nextPcSessionId = 500;
 
-    public GatewayStub(string dataDirectory, int port = 0)
+    public GatewayStub(string dataDirectory, string storeDirectory, int port = 0)
     {
         _dataDirectory = dataDirectory;
+        _store = new StubStore(storeDirectory);
         _requestedPort = port;
     }
 
@@ -58,6 +63,7 @@ public sealed class GatewayStub : IDisposable
         foreach (var session in _sessions.Values)
         {
             session.Close();
+            EndUntakenSessions(session);
         }
         _sessions.Clear();
     }
@@ -148,6 +154,7 @@ public sealed class GatewayStub : IDisposable
         {
             _sessions.TryRemove(session.Id, out _);
             session.Close();
+            EndUntakenSessions(session);
             Log($"guest #{session.Id} gone");
         }
     }
@@ -168,11 +175,8 @@ public sealed class GatewayStub : IDisposable
             case "pong":
                 Log($"pong from {session.UniqueId}");
                 break;
-            case "timeRequest":
-                session.Send("timeResponse", new JsonObject { ["gateUtcTicks"] = DateTime.UtcNow.Ticks });
-                break;
             case "requestServerList":
-                SendServerList(session);
+                SendServerList(session, Text(data, "userId"), Text(data, "token"));
                 break;
             case "requestPcsByFranchise":
                 SendPcsByFranchise(session, Text(data, "franchiseId"));
@@ -209,12 +213,19 @@ public sealed class GatewayStub : IDisposable
         Log($"registered device {deviceId} (login '{session.LoginId}') as {session.UniqueId}");
     }
 
-    private void SendServerList(Session session)
+    private void SendServerList(Session session, string userId, string token)
     {
+        if (_store.LoginOf(token) != userId)
+        {
+            SendRefusal(session, "unauthorized", $"The token was not issued for '{userId}'.", null, false);
+            return;
+        }
+
         var (host, pcs) = LoadPcs();
         var servers = new JsonArray();
         foreach (var pc in pcs)
         {
+            var inUse = _store.InUse(pc.UniqueId);
             servers.Add(new JsonObject
             {
                 ["uniqueId"] = pc.UniqueId,
@@ -222,12 +233,12 @@ public sealed class GatewayStub : IDisposable
                 ["ipAddress"] = HostIp ?? pc.Ip ?? host.Ip,
                 ["privateIp"] = HostIp ?? pc.InsideIp ?? host.InsideIp,
                 ["port"] = HostPort ?? pc.Port ?? host.Port,
-                ["status"] = pc.Status,
+                ["status"] = inUse ? "in-use" : pc.Status,
                 ["pcNumber"] = pc.PcNumber,
                 ["storeName"] = pc.StoreName,
                 ["region"] = pc.Region,
                 ["gpuName"] = pc.GpuName,
-                ["allocationState"] = pc.AllocationState,
+                ["allocationState"] = inUse ? "allocated" : pc.AllocationState,
             });
         }
         session.Send("serverListResponse", new JsonObject { ["servers"] = servers });
@@ -239,14 +250,15 @@ public sealed class GatewayStub : IDisposable
         var list = new JsonArray();
         foreach (var pc in pcs.Where(p => string.Equals(p.FranchiseId, franchiseId, StringComparison.Ordinal)))
         {
+            var inUse = _store.InUse(pc.UniqueId);
             list.Add(new JsonObject
             {
                 ["uniqueId"] = pc.UniqueId,
                 ["publicIp"] = HostIp ?? pc.Ip ?? host.Ip,
                 ["port"] = HostPort ?? pc.Port ?? host.Port,
                 ["loginNum"] = pc.LoginNum,
-                ["isInUse"] = pc.Status == "in-use",
-                ["allocationState"] = pc.AllocationState,
+                ["isInUse"] = inUse || pc.Status == "in-use",
+                ["allocationState"] = inUse ? "allocated" : pc.AllocationState,
             });
         }
         session.Send("pcsByFranchiseResponse", new JsonObject { ["franchiseId"] = franchiseId, ["pcs"] = list });
@@ -261,9 +273,10 @@ public sealed class GatewayStub : IDisposable
             SendRefusal(session, "not_registered", "Register the device before connecting.", null, true);
             return;
         }
-        if (sessionToken.Length == 0)
+        var loginId = _store.LoginOf(sessionToken);
+        if (loginId == null)
         {
-            SendRefusal(session, "unauthorized", "A session token is required.", null, false);
+            SendRefusal(session, "unauthorized", "The session token was not issued by the web site.", null, false);
             return;
         }
 
@@ -274,13 +287,22 @@ public sealed class GatewayStub : IDisposable
             SendRefusal(session, "pc_not_found", $"PC {targetUniqueId} does not exist.", null, false);
             return;
         }
-        if (pc.Status != "online")
+        var status = _store.InUse(pc.UniqueId) ? "in-use" : pc.Status;
+        if (status != "online")
         {
-            SendRefusal(session, "pc_unavailable", $"PC {pc.Name} is {pc.Status}.", pc.Status, pc.Status == "in-use");
+            SendRefusal(session, "pc_unavailable", $"PC {pc.Name} is {status}.", status, status == "in-use");
+            return;
+        }
+        // HttpApiHandler looks for NO_TIME_BALANCE in the message of this error.
+        var minutes = _store.Minutes(loginId);
+        if (minutes <= 0)
+        {
+            SendRefusal(session, "NO_TIME_BALANCE", $"NO_TIME_BALANCE: '{loginId}' has no paid minutes left.", null, false);
             return;
         }
 
-        var pcSessionId = Interlocked.Increment(ref _nextPcSessionId);
+        var pcSessionId = _store.OpenSession(pc.UniqueId, loginId);
+        session.PcSessionIds.Add(pcSessionId);
         var lease = new Lease($"lease-{pc.UniqueId}-{pcSessionId}", DateTimeOffset.UtcNow.AddSeconds(host.LeaseSeconds), host.LeaseSeconds);
         _leases[pcSessionId] = lease;
         var info = new JsonObject
@@ -292,7 +314,7 @@ public sealed class GatewayStub : IDisposable
             ["loginNum"] = pc.LoginNum,
             ["name"] = pc.Name,
             ["token"] = host.Token,
-            ["allowedMinutes"] = pc.AllowedMinutes,
+            ["allowedMinutes"] = minutes,
             ["sessionId"] = pcSessionId,
             ["leaseId"] = lease.Id,
             ["leaseExpiresAt"] = lease.ExpiresAt.ToString("o"),
@@ -302,7 +324,19 @@ public sealed class GatewayStub : IDisposable
             ["capabilities"] = new JsonObject { ["deviceEpoch"] = true, ["structuredDecision"] = true, ["rebootLatch"] = false },
         };
         session.Send("connectInfo", info);
-        Log($"guest {session.UniqueId} -> PC {pc.UniqueId} at {info["ip"]}:{info["port"]}, pcSessionId={pcSessionId}");
+        Log($"guest {session.UniqueId} ('{loginId}', {minutes} min) -> PC {pc.UniqueId} at {info["ip"]}:{info["port"]}, pcSessionId={pcSessionId}");
+    }
+
+    /// <summary>A guest that leaves the gateway before its PC's host took the session up gives the PC free again.</summary>
+    private void EndUntakenSessions(Session session)
+    {
+        foreach (var pcSessionId in session.PcSessionIds)
+        {
+            if (_store.EndSession(pcSessionId, unlessTakenUp: true))
+            {
+                Log($"pcSessionId={pcSessionId} ended: guest #{session.Id} left before the host took it up");
+            }
+        }
     }
 
     private void Rebind(Session session, JsonObject? data)
@@ -375,7 +409,6 @@ public sealed class GatewayStub : IDisposable
         public string GpuName { get; set; } = string.Empty;
         public string Status { get; set; } = "online";
         public string AllocationState { get; set; } = string.Empty;
-        public int AllowedMinutes { get; set; }
         public int? DeviceEpoch { get; set; }
         public string? Ip { get; set; }
         public string? InsideIp { get; set; }
@@ -400,6 +433,7 @@ public sealed class GatewayStub : IDisposable
         public string RemoteAddress { get; }
         public long UniqueId { get; set; }
         public string LoginId { get; set; } = string.Empty;
+        public ConcurrentBag<int> PcSessionIds { get; } = new();
 
         public void Send(string eventName, JsonNode? data)
         {

@@ -1,18 +1,20 @@
 // Stand-in for the host agent on a remote PC, the peer of the guest's streaming client (003: TcpConnection,
 // RenderingPipeline, UdpInputClient, FileTransferClient). TCP on 127.0.0.1, the 12-byte PacketHeader framing of
 // 002 PacketProtocol with chunking; every listener takes every channel, the channelType of the StartAuth JSON says
-// which one (control / video / audio / input). UDP on the audio port: guest pings, Opus audio, UDP input.
+// which one (control / video / audio / input). UDP on the audio port: guest pings, Opus audio.
 //   StartAuth {authToken, sessionToken, channelType, pcSessionId, ...}
 //       -> StartAuth "1"/"0" (authToken), then AuthResponse Accept (+ protocol version) or Reject + ConnectionRejected;
 //          the session token accepted is the one the gateway stand-in hands out (<data>/pcs.json host.token), or none
-//          (the client's legacy direct connection)
+//          (the client's legacy direct connection); with a store (Store) the host takes the gateway's session
+//          pcSessionId up, and ends it (the PC is free again) when the control channel closes after the guest said it
+//          leaves (PlannedDisconnectIntent "disconnect", ScreenEnd) or the host ended the session (time up, scheduled)
 //   control: StandardCursor and SessionRuntimeStatus after auth (status again every statusIntervalSeconds),
 //            ScreenInfoRequest -> ServerInfo, TimeSync -> TimeSync (host clock), MouseEvent -> CursorPosition,
 //            PlannedDisconnectIntent -> PlannedDisconnectAck, Clipboard text both ways, RequestIDR -> next frame IDR,
 //            FileTransfer* and the file-manager requests (HostAgentStub.Files.cs)
-//   video:   VideoFrameEnvelope-wrapped synthetic H.264 (SPS+PPS+IDR / P slices) at the configured fps
+//   video:   VideoFrameEnvelope-wrapped H.264 of a picture drawn from the session (HostAgentStub.Video.cs) at the configured fps
 //   audio:   a sine tone, Opus-encoded (Concentus), 20 ms packets over UDP to the pinging endpoint and/or the TCP audio channel
-//   input:   MouseEvent / KeyboardEvent (also over UDP)
+//   input:   MouseEvent / KeyboardEvent
 // Settings come from <data>/host.json; the host's disk is <store>/disk (first filled from <data>/<disk>); what the
 // guest sends is recorded in <store>: packets.log (one line per packet), input.jsonl, clipboard.txt.
 using System.Collections.Concurrent;
@@ -68,6 +70,9 @@ public sealed partial class HostAgentStub : IDisposable
 
     /// <summary>Extra listener for the input channel (AppConstants.DirectInputConnectionPort); null = Port. Bound value after Start.</summary>
     public int? InputPort { get; set; }
+
+    /// <summary>The store the gateway stand-in keeps its PC sessions in (null: none, e.g. the direct connection only).</summary>
+    public StubStore? Store { get; set; }
 
     /// <summary>The host PC's disk: the file manager and file transfers work here ("C:\x" is &lt;disk&gt;/C/x).</summary>
     public string DiskDirectory => Path.Combine(_storeDirectory, "disk");
@@ -217,6 +222,9 @@ public sealed partial class HostAgentStub : IDisposable
             var session = connection.Session;
             if (session != null && ReferenceEquals(session.Control, connection))
             {
+                // The guest said it leaves (planned disconnect, ScreenEnd) or the host ended the session; a transport
+                // reconnect closes without either and keeps the PC in use.
+                if (session.Terminating && Store?.EndSession(session.PcSessionId) == true) Log($"pcSessionId={session.PcSessionId} ended");
                 session.Cts.Cancel();
                 session.Closeables().ForEach(c => c.Close());
                 if (ReferenceEquals(_session, session)) _session = null;
@@ -289,6 +297,7 @@ public sealed partial class HostAgentStub : IDisposable
                 HandleFileManager(connection, type, payload);
                 break;
             case PacketType.ScreenEnd:
+                session.Terminating = true;
                 Log($"guest ended the screen: {Encoding.UTF8.GetString(payload)}");
                 break;
         }
@@ -343,6 +352,7 @@ public sealed partial class HostAgentStub : IDisposable
                 previous.Closeables().ForEach(c => c.Close());
             }
             connection.Session = session;
+            Store?.TakeUpSession(pcSessionId);
             connection.Send(PacketType.StandardCursor, BitConverter.GetBytes((ushort)Enum.Parse<StandardCursor>(_config.Cursor)));
             SendStatus(session);
             _ = Task.Run(() => StreamAsync(session));
@@ -388,7 +398,7 @@ public sealed partial class HostAgentStub : IDisposable
             Bitrate = _config.Bitrate,
             ActualScreenWidth = _config.ScreenWidth,
             ActualScreenHeight = _config.ScreenHeight,
-            MaxFrameSize = VideoFrameEnvelope.HeaderSize + KeyframeSize,
+            MaxFrameSize = VideoFrameEnvelope.HeaderSize + MaxFrameSize(session.Width, session.Height),
             GenerationId = session.GenerationId,
             ProfileVersion = 1,
             VideoColorRange = ServerInfo.ColorRangeLimited,
@@ -410,6 +420,7 @@ public sealed partial class HostAgentStub : IDisposable
             _input.Add(input);
             File.AppendAllText(Path.Combine(_storeDirectory, "input.jsonl"), line.ToJsonString() + "\n");
         }
+        session.LastInput = input.Mouse is { } last ? $"MOUSE {last.Flags} {last.X},{last.Y}" : $"KEY {input.Keyboard!.Value.VirtualKey} {input.Keyboard.Value.Flags}";
 
         // The host's cursor follows the guest's mouse: report where it is now, in screen pixels.
         if (input.Mouse is { } mouse && (mouse.Flags & MouseEventFlags.Move) != 0 && (mouse.Flags & MouseEventFlags.PreserveCoordinates) == 0)
@@ -593,44 +604,6 @@ public sealed partial class HostAgentStub : IDisposable
         return true;
     }
 
-    private const int KeyframeSize = 40_000;
-    private const int FrameSize = 4_000;
-
-    private void SendFrame(Session session)
-    {
-        var video = session.Video;
-        if (video == null) return;
-
-        var frameNumber = ++session.FrameNumber;
-        var keyframe = session.ForceKeyframe || (frameNumber - 1) % (uint)Math.Max(1, _config.KeyframeInterval) == 0;
-        session.ForceKeyframe = false;
-        var captureUs = HostNowUs();
-        var payload = BuildFrame(frameNumber, keyframe);
-        var envelope = new byte[VideoFrameEnvelope.HeaderSize + payload.Length];
-        VideoFrameEnvelope.TryWrite(envelope, frameNumber, frameNumber, frameNumber, keyframe ? VideoFrameKind.Idr : VideoFrameKind.Reference,
-            isReference: true, isDisposable: false, temporalLayer: 0, isKeyframe: keyframe, isBootstrap: false,
-            captureUs, HostNowUs(), payload, out _);
-        video.Send(PacketType.Screen, envelope);
-    }
-
-    /// <summary>Annex-B H.264 access unit (not decodable): SPS+PPS+IDR slice for a keyframe, one P slice otherwise;
-    /// the slice data starts with "frame=N;" and is filled with bytes that form no start code.</summary>
-    private static byte[] BuildFrame(uint frameNumber, bool keyframe)
-    {
-        var frame = new byte[keyframe ? KeyframeSize : FrameSize];
-        byte[] head = keyframe
-            ? [0, 0, 0, 1, 0x67, 0x42, 0xC0, 0x1F, 0xDA, 0x01, 0x40, 0x16, 0xEC, 0x04, 0x40, 0, 0, 0, 1, 0x68, 0xCE, 0x3C, 0x80, 0, 0, 0, 1, 0x65, 0x88, 0x84]
-            : [0, 0, 0, 1, 0x41, 0x9A, 0x02];
-        head.CopyTo(frame, 0);
-        var tag = Encoding.ASCII.GetBytes($"frame={frameNumber};");
-        tag.CopyTo(frame, head.Length);
-        for (var i = head.Length + tag.Length; i < frame.Length; i++)
-        {
-            frame[i] = (byte)(0x80 | ((frameNumber + i) & 0x7F));
-        }
-        return frame;
-    }
-
     /// <summary>The host's clock (Unix microseconds): this machine's clock moved by clockOffsetMs.</summary>
     private long HostNowUs() => (DateTime.UtcNow.Ticks - DateTime.UnixEpoch.Ticks) / 10 + _config.ClockOffsetMs * 1000;
 
@@ -654,27 +627,11 @@ public sealed partial class HostAgentStub : IDisposable
 
             if (datagram.Buffer.Length == 0) continue;
             var type = (PacketType)datagram.Buffer[0];
-            var payload = datagram.Buffer.AsSpan(1);
-            Record($"udp {type} {payload.Length}");
+            Record($"udp {type} {datagram.Buffer.Length - 1}");
             var session = _session;
-            try
+            if (type == PacketType.Ping && session != null)
             {
-                switch (type)
-                {
-                    case PacketType.Ping when session != null:
-                        session.UdpAudio = datagram.RemoteEndPoint;
-                        break;
-                    case PacketType.MouseEvent or PacketType.KeyboardEvent when session != null:
-                        ReceiveInput(session, "udp", type, payload);
-                        break;
-                    case PacketType.Clipboard:
-                        ReceiveClipboard(payload);
-                        break;
-                }
-            }
-            catch (ArgumentException ex)
-            {
-                Log($"bad UDP {type}: {ex.Message}");
+                session.UdpAudio = datagram.RemoteEndPoint;
             }
             PacketReceived?.Invoke("udp", type);
         }
@@ -764,6 +721,11 @@ public sealed partial class HostAgentStub : IDisposable
         public int Height;
         public int GenerationId;
         public uint FrameNumber;
+        public int FrameNum;
+        public int IdrCount;
+        public Picture? Reference;
+        public Picture? Spare;
+        public string? LastInput;
         public int CursorX;
         public int CursorY;
         public DateTime? ScheduledAtUtc;

@@ -1,10 +1,12 @@
 // Stand-in for the product web site the client reaches over HTTP (AppConstants.WebsiteUrl / Guest3.ini [Server] WebsiteUrl,
 // [Api] DisconnectUrl/OpsWriteUrl, [Update] VersionUrl), on http://127.0.0.1:<port>/:
-//   POST /api/user/login.php                   web API sign-in for WebApiClient.LoginAsync (accounts from <data>/accounts.json)
+//   POST /api/user/login.php                   web API sign-in for WebApiClient.LoginAsync (accounts from <data>/accounts.json);
+//                                              the token it issues is kept in the store the gateway stand-in reads (StubStore)
 //   GET  /api/runtime-config/{audience}        RuntimeConfigBootstrap's envelope (<data>/runtime-config.json)
 //   GET  /<path>                               update files from <data>/update/ (ver.txt computed, a folder served as <folder>.zip)
 //   POST /ops-write-api/v1/session-log-bundles SessionLogUploader's multipart upload, stored in <store>/session-logs/<bundle_id>/
-//   POST /api/user/<name>.php                  callbacks HttpApiHandler posts (disconnect_tcp), recorded in <store>/callbacks/<name>.jsonl
+//   POST /api/user/<name>.php                  callbacks HttpApiHandler posts (disconnect_tcp), recorded in <store>/callbacks/<name>.jsonl;
+//                                              disconnect_tcp ends the PC session its meta.session_id names (the PC is free again)
 // "{origin}" in data files becomes http://127.0.0.1:<port> of the request.
 using System.IO.Compression;
 using System.Net;
@@ -23,6 +25,7 @@ public sealed class HttpStub : IDisposable
     private static readonly DateTimeOffset PackageEntryTime = new(2024, 1, 1, 0, 0, 0, TimeSpan.Zero);
     private readonly string _dataDirectory;
     private readonly string _storeDirectory;
+    private readonly StubStore _store;
     private readonly int _requestedPort;
     private readonly object _recordLock = new();
     private HttpListener? _listener;
@@ -31,6 +34,7 @@ public sealed class HttpStub : IDisposable
     {
         _dataDirectory = dataDirectory;
         _storeDirectory = storeDirectory;
+        _store = new StubStore(storeDirectory);
         _requestedPort = port;
     }
 
@@ -166,7 +170,7 @@ public sealed class HttpStub : IDisposable
         {
             ["success"] = true,
             ["message"] = "ok",
-            ["token"] = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant(),
+            ["token"] = _store.IssueToken(loginId),
             ["user"] = user,
         });
     }
@@ -266,6 +270,10 @@ public sealed class HttpStub : IDisposable
         {
             Reply(context, 400, new JsonObject { ["success"] = false, ["message"] = "sessionToken required" });
             return;
+        }
+        if (name == "disconnect_tcp" && int.TryParse(body?["meta"]?["session_id"]?.GetValue<string>(), out var pcSessionId) && _store.EndSession(pcSessionId))
+        {
+            Log($"pcSessionId={pcSessionId} ended ({body?["disconnect_reason"]})");
         }
         Reply(context, 200, new JsonObject { ["success"] = true });
     }

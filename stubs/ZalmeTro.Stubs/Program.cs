@@ -1,12 +1,15 @@
 // Command line for the server stand-ins (stands in for the gateway, the web site and a PC's host agent while the client runs on this machine):
-//   dotnet run --project stubs/ZalmeTro.Stubs -- gateway [--port N] [--data DIR] [--host-ip IP] [--host-port N]
+//   dotnet run --project stubs/ZalmeTro.Stubs -- gateway [--port N] [--data DIR] [--store DIR] [--host-ip IP] [--host-port N]
 //   dotnet run --project stubs/ZalmeTro.Stubs -- http    [--port N] [--data DIR] [--store DIR] [--gateway-host H] [--gateway-port N]
 //   dotnet run --project stubs/ZalmeTro.Stubs -- host    [--port N] [--video-port N] [--audio-port N] [--input-port N] [--data DIR] [--store DIR]
 //   dotnet run --project stubs/ZalmeTro.Stubs -- all     [--port N] [--gateway-port N] [--host-port N] [--video-port N] [--audio-port N] [--input-port N] [--data DIR] [--store DIR]
 // Port 0 (the default) lets the OS choose; the bound ports are printed. In "all" the gateway's connectInfo points at the
-// host stand-in (127.0.0.1:<host port>). The host keeps its records and disk in <store>/host. The guest finds the video,
-// audio and input channels through Guest3.ini [Streaming] Direct*ConnectionPort (printed). Lines on standard input:
-//   disconnect [uniqueId|all] [reason] [message...]   ping   (gateway)      clipboard <text>   drop   (host)      quit
+// host stand-in (127.0.0.1:<host port>). The host keeps its records and disk in <store>/host. The site's tokens, the paid
+// minutes and the PC sessions are StubStore's files in <store>, shared by the stand-ins given the same --store. The guest
+// finds the video, audio and input channels through Guest3.ini [Streaming] Direct*ConnectionPort (printed). Lines on
+// standard input:
+//   disconnect [uniqueId|all] [reason] [message...]   ping   (gateway)      clipboard <text>   drop   (host)
+//   minutes <loginId> <n>   (the account's paid minutes, in the store)      quit
 using System.Runtime.InteropServices;
 
 namespace ZalmeTro.Stubs;
@@ -44,6 +47,7 @@ internal static class Program
                 VideoPort = IntOption("--video-port"),
                 AudioPort = IntOption("--audio-port"),
                 InputPort = IntOption("--input-port"),
+                Store = new StubStore(store),
             };
             host.Start();
             Console.WriteLine($"host: Guest3.ini [Streaming] DirectControlConnectionPort={host.Port} DirectVideoConnectionPort={host.VideoPort} " +
@@ -51,7 +55,7 @@ internal static class Program
         }
         if (mode is "gateway" or "all")
         {
-            gateway = new GatewayStub(data, IntOption(mode == "all" ? "--gateway-port" : "--port") ?? 0)
+            gateway = new GatewayStub(data, store, IntOption(mode == "all" ? "--gateway-port" : "--port") ?? 0)
             {
                 HostIp = options.GetValueOrDefault("--host-ip") ?? (host != null ? "127.0.0.1" : null),
                 HostPort = host?.Port ?? IntOption("--host-port"),
@@ -94,6 +98,10 @@ internal static class Program
                     case "drop" when host != null:
                         Console.WriteLine($"closed {host.DropGuests()} guest connection(s)");
                         break;
+                    case "minutes" when words.Length == 3 && int.TryParse(words[2], out var minutes):
+                        new StubStore(store).SetMinutes(words[1], minutes);
+                        Console.WriteLine($"{words[1]} has {minutes} paid minute(s)");
+                        break;
                     case "disconnect" when gateway != null:
                         long? target = words.Length > 1 && long.TryParse(words[1], out var id) ? id : null;
                         var reason = words.Length > 2 ? words[2] : "admin";
@@ -101,7 +109,7 @@ internal static class Program
                         Console.WriteLine($"forceDisconnect sent to {gateway.ForceDisconnect(target, reason, message)} guest(s)");
                         break;
                     default:
-                        Console.WriteLine("commands: disconnect [uniqueId|all] [reason] [message...], ping, clipboard <text>, drop, quit");
+                        Console.WriteLine("commands: disconnect [uniqueId|all] [reason] [message...], ping, clipboard <text>, drop, minutes <loginId> <n>, quit");
                         break;
                 }
             }

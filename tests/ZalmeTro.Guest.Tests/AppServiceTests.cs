@@ -93,7 +93,7 @@ public class ProductConfigurationTests
     public async Task DriftedEndpointsKeepProgramOffAReachableGateway()
     {
         var programGateway = typeof(Program).GetField("_gatewayManager", BindingFlags.NonPublic | BindingFlags.Static)!;
-        using var gateway = new GatewayStub(Path.Combine(AppContext.BaseDirectory, "data"));
+        using var gateway = new GatewayStub(Path.Combine(AppContext.BaseDirectory, "data"), _site.StoreDirectory);
         gateway.Start();
         using var manager = new GatewayManager();
         _site.Stub.GatewayPort = gateway.Port;

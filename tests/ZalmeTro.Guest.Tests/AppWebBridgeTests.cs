@@ -22,11 +22,13 @@ public class AppWebBridgeTests : IDisposable
 {
     private static readonly FieldInfo ProgramGateway = typeof(Program).GetField("_gatewayManager", BindingFlags.NonPublic | BindingFlags.Static)!;
     private readonly LocalWebSocketServer _server;
+    private readonly GuestSite _site;
     private GatewayStub? _gatewayStub;
     private GatewayManager? _gateway;
 
-    public AppWebBridgeTests()
+    public AppWebBridgeTests(GuestSite site)
     {
+        _site = site;
         var app = new ImGuiApp();
         var handler = new HttpApiHandler(
             new GuestWebBridgeProductRuntime(app),
@@ -52,7 +54,7 @@ public class AppWebBridgeTests : IDisposable
     /// </summary>
     private async Task<GatewayManager> ProgramGatewayAsync()
     {
-        _gatewayStub = new GatewayStub(Path.Combine(AppContext.BaseDirectory, "data"));
+        _gatewayStub = new GatewayStub(Path.Combine(AppContext.BaseDirectory, "data"), _site.StoreDirectory);
         _gatewayStub.Start();
         await RuntimeConfigBootstrap.PrimeAsync("guest", GuestIni.SiteOrigin);
         Assert.Equal("127.0.0.1", AppConstants.GatewayHost);
@@ -125,14 +127,17 @@ public class AppWebBridgeTests : IDisposable
     public async Task ConnectThroughProgramsGatewayStartsTheSessionOrComesBackWithTheRefusal()
     {
         await ProgramGatewayAsync();
+        using var api = new WebApiClient(AppConstants.WebApiBaseUrl);
+        var token = (await api.LoginAsync("guest1", "guest1-pass"))!.Token;
+        new StubStore(_site.StoreDirectory).SetMinutes("guest1", 60);
         using var ws = await OpenAsync();
 
-        var started = await AskAsync(ws, """{"event":"connectWithAuth","data":{"uniqueId":"7001","token":"web-token","loginId":"guest1"}}""");
+        var started = await AskAsync(ws, $$$"""{"event":"connectWithAuth","data":{"uniqueId":"7001","token":"{{{token}}}","loginId":"guest1"}}""");
         Assert.Equal((true, "7001", "PC-01", "127.0.0.1", 8555), (started["success"]?.GetValue<bool>(), started["uniqueId"]?.GetValue<string>(),
             started["serverName"]?.GetValue<string>(), started["ip"]?.GetValue<string>(), started["port"]?.GetValue<int>()));
         Assert.Equal((true, "PC-01", 1), (Program.IsRemoteConnecting, Program.CurrentServerName, Program.CurrentPcNumber));
 
-        var busy = await AskAsync(ws, """{"event":"connect","data":{"uniqueId":"7002","token":"web-token"}}""");
+        var busy = await AskAsync(ws, $$$"""{"event":"connect","data":{"uniqueId":"7002","token":"{{{token}}}"}}""");
         Assert.Equal((false, "in-use", "PC PC-02 is in-use."), (busy["success"]?.GetValue<bool>(), busy["error"]?.GetValue<string>(), busy["message"]?.GetValue<string>()));
         Assert.False(Program.IsRemoteConnecting);
     }

@@ -1,3 +1,4 @@
+using ZalmeTro.Guest.Network;
 using ZalmeTro.Shared.Gateway;
 using ZalmeTro.Stubs;
 
@@ -7,15 +8,32 @@ namespace ZalmeTro.Guest.Tests;
 public class GatewayClientTests : IDisposable
 {
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
-    private readonly GatewayStub _gateway = new(Path.Combine(AppContext.BaseDirectory, "data"));
+    private readonly string _store = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zt-gateway-" + Guid.NewGuid().ToString("N"))).FullName;
+    private readonly HttpStub _site;
+    private readonly GatewayStub _gateway;
     private readonly GatewayClient _client = new();
 
-    public GatewayClientTests() => _gateway.Start();
+    public GatewayClientTests()
+    {
+        // The gateway takes the tokens the web site stand-in issued: both keep them in the same store.
+        _site = new HttpStub(Path.Combine(AppContext.BaseDirectory, "data"), _store);
+        _site.Start();
+        _gateway = new GatewayStub(Path.Combine(AppContext.BaseDirectory, "data"), _store);
+        _gateway.Start();
+    }
 
     public void Dispose()
     {
         _client.Dispose();
         _gateway.Dispose();
+        _site.Dispose();
+        Directory.Delete(_store, recursive: true);
+    }
+
+    private async Task<string> SignInAsync()
+    {
+        using var api = new WebApiClient(_site.BaseUrl);
+        return (await api.LoginAsync("guest1", "guest1-pass"))!.Token!;
     }
 
     private static TaskCompletionSource<T> Expect<T>() => new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -38,12 +56,10 @@ public class GatewayClientTests : IDisposable
         var publicIp = Expect<string>();
         var servers = Expect<List<ServerInfo>>();
         var franchise = Expect<(string Id, List<PcInfo> Pcs)>();
-        var gateTicks = Expect<long>();
         var pinged = Expect<bool>();
         _client.OnPublicIpReceived += ip => publicIp.TrySetResult(ip);
         _client.OnServerListReceived += list => servers.TrySetResult(list);
         _client.OnPcsByFranchiseReceived += (id, pcs) => franchise.TrySetResult((id, pcs));
-        _client.OnTimeResponse += ticks => gateTicks.TrySetResult(ticks);
         _client.OnPingReceived += () => pinged.TrySetResult(true);
 
         var uniqueId = await ConnectAndRegisterAsync();
@@ -51,7 +67,7 @@ public class GatewayClientTests : IDisposable
         Assert.Equal(uniqueId, _client.UniqueId);
         Assert.Equal("127.0.0.1", await publicIp.Task.WaitAsync(Timeout));
 
-        _client.RequestServerList("guest1", "web-token");
+        _client.RequestServerList("guest1", await SignInAsync());
         var list = await servers.Task.WaitAsync(Timeout);
         Assert.Equal(new long[] { 7001, 7002, 7003 }, list.Select(s => s.UniqueId));
         var pc = list[0];
@@ -62,9 +78,6 @@ public class GatewayClientTests : IDisposable
         var (franchiseId, pcs) = await franchise.Task.WaitAsync(Timeout);
         Assert.Equal("101", franchiseId);
         Assert.Equal(new[] { (7001L, false), (7002L, true) }, pcs.Select(p => (p.UniqueId, p.IsInUse)));
-
-        _client.RequestTime();
-        Assert.InRange(new DateTime(await gateTicks.Task.WaitAsync(Timeout), DateTimeKind.Utc), DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1));
 
         _gateway.Ping();
         Assert.True(await pinged.Task.WaitAsync(Timeout));
@@ -78,8 +91,9 @@ public class GatewayClientTests : IDisposable
         var connectInfo = Expect<ConnectInfo>();
         _client.OnConnectInfo += info => connectInfo.TrySetResult(info);
         await ConnectAndRegisterAsync();
+        new StubStore(_store).SetMinutes("guest1", 120);
 
-        _client.RequestConnectWithAuth(7001, "web-session-token", "guest-1.0.0.5", 3,
+        _client.RequestConnectWithAuth(7001, await SignInAsync(), "guest-1.0.0.5", 3,
             new Dictionary<string, object?> { ["deviceEpoch"] = true, ["structuredDecision"] = true });
 
         var info = await connectInfo.Task.WaitAsync(Timeout);
@@ -99,15 +113,16 @@ public class GatewayClientTests : IDisposable
         _client.OnError += m => message.TrySetResult(m);
         _client.OnErrorDetailed += d => detail.TrySetResult(d);
         await ConnectAndRegisterAsync();
+        var token = await SignInAsync();
 
-        _client.RequestConnectWithAuth(9999, "web-session-token");
+        _client.RequestConnectWithAuth(9999, token);
         Assert.Equal("PC 9999 does not exist.", await message.Task.WaitAsync(Timeout));
         var missing = await detail.Task.WaitAsync(Timeout);
         Assert.Equal(("pc_not_found", false), (missing.Error, missing.Retriable));
 
         message = Expect<string>();
         detail = Expect<GatewayDecisionError>();
-        _client.RequestConnectWithAuth(7002, "web-session-token");
+        _client.RequestConnectWithAuth(7002, token);
         Assert.Equal("PC PC-02 is in-use.", await message.Task.WaitAsync(Timeout));
         var busy = await detail.Task.WaitAsync(Timeout);
         Assert.Equal(("pc_unavailable", "in-use", "gateway", true), (busy.Error, busy.CanonicalBlockReason, busy.FinalDecisionSource, busy.Retriable));

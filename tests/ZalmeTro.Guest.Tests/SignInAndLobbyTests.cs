@@ -35,11 +35,17 @@ public class SignInTests
 [Collection(ProcessWideCollection.Name)]
 public class LobbyTests : IDisposable
 {
-    private readonly GatewayStub _gatewayStub = new(Path.Combine(AppContext.BaseDirectory, "data"));
+    private readonly GuestSite _site;
+    private readonly GatewayStub _gatewayStub;
     private readonly GatewayManager _gateway = new();
     private readonly ImGuiApp _app = new();
 
-    public LobbyTests() => _gatewayStub.Start();
+    public LobbyTests(GuestSite site)
+    {
+        _site = site;
+        _gatewayStub = new GatewayStub(Path.Combine(AppContext.BaseDirectory, "data"), site.StoreDirectory);
+        _gatewayStub.Start();
+    }
 
     public void Dispose()
     {
@@ -56,7 +62,9 @@ public class LobbyTests : IDisposable
         // GatewayClient raises its list event through GatewayManager (subscribed first) before this one.
         var listed = HostFixture.Expect<bool>();
         _gateway.Gateway.OnServerListReceived += _ => listed.TrySetResult(true);
-        var lobby = new LobbyScene(_app.SceneManager, _app, new WebApiUser { LoginId = "guest1" }, "web-token", _gateway);
+        using var api = new WebApiClient(AppConstants.WebApiBaseUrl);
+        var token = (await api.LoginAsync("guest1", "guest1-pass"))!.Token;
+        var lobby = new LobbyScene(_app.SceneManager, _app, new WebApiUser { LoginId = "guest1" }, token, _gateway);
         _app.SceneManager.SwitchTo(lobby);
         _app.SceneManager.ProcessPendingTransition();
         await listed.Task.WaitAsync(HostFixture.Timeout);
@@ -81,6 +89,7 @@ public class LobbyTests : IDisposable
     [Fact]
     public async Task ConnectingFromTheLobbySucceedsOnConnectInfoAndFailsOnARefusalOrAnUnlistedPc()
     {
+        new StubStore(_site.StoreDirectory).SetMinutes("guest1", 60);
         var lobby = await EnterLobbyAsync();
 
         Assert.True(await lobby.ConnectToServerByUniqueIdAsync(7001).WaitAsync(HostFixture.Timeout));

@@ -1,6 +1,4 @@
 using System.Reflection;
-using System.Text;
-using System.Text.RegularExpressions;
 using ZalmeTro.Guest.Rendering;
 using ZalmeTro.Network.Protocol;
 
@@ -45,8 +43,6 @@ public class StreamingPipelineTests
         Assert.Equal((1280, 720, 1920, 1080, "H264"), (info.Width, info.Height, info.ActualScreenWidth, info.ActualScreenHeight, info.Codec));
 
         var frames = await decoder.TakeAsync(4);
-        var numbers = frames.Select(f => int.Parse(Regex.Match(Encoding.Latin1.GetString(f.Data), "frame=(\\d+);").Groups[1].Value)).ToArray();
-        Assert.Equal(new[] { 1, 2, 3, 4 }, numbers);
         // The envelope is gone: the decoder gets Annex-B, the first access unit an IDR with SPS/PPS, then P slices.
         Assert.Equal(new byte[] { 0, 0, 0, 1, 0x67 }, frames[0].Data[..5]);
         Assert.All(frames.Skip(1), f => Assert.Equal(new byte[] { 0, 0, 0, 1, 0x41 }, f.Data[..5]));
