@@ -130,7 +130,7 @@ public class LoginSceneTests
     [Fact]
     public async Task AForcedDisconnectOnTheSignInGatewayReachesProgramsHandler()
     {
-        using var gatewayStub = new GatewayStub(Path.Combine(AppContext.BaseDirectory, "data"));
+        using var gatewayStub = new GatewayStub(Path.Combine(AppContext.BaseDirectory, "data"), _site.StoreDirectory);
         gatewayStub.Start();
         _site.Stub.GatewayPort = gatewayStub.Port;
         var programApp = typeof(Program).GetField("_app", BindingFlags.NonPublic | BindingFlags.Static)!;
