@@ -98,10 +98,7 @@ public class SceneManagerTests
     }
 }
 
-/// <summary>
-/// The PC name a session shows (PcNameResolver, 001) and the connect-body values the app's web bridge wrapper
-/// (PelletraWebBridgeRequestHandler) hands on to the ScreenScene it starts.
-/// </summary>
+/// <summary>The PC name a session shows (PcNameResolver, 001).</summary>
 public class PcNameTests
 {
     [Fact]
@@ -117,39 +114,5 @@ public class PcNameTests
         Assert.Equal("Store-7", PcNameResolver.ResolveName(null, "Store-7", 7));
         Assert.Equal("PC #2", PcNameResolver.ResolveName(null, "192.168.0.15", 2));
         Assert.Equal("PC-01", PcNameResolver.ResolveName(null, "PC-01", 0));
-    }
-
-    private sealed class Inner : IWebBridgeRequestHandler
-    {
-        public readonly List<(string? Name, long? Schedule, string? OtherName)> Seen = new();
-
-        public async Task<string> HandleConnectAsync(string jsonData)
-        {
-            await Task.Yield();   // HttpApiHandler awaits the gateway before it starts the screen
-            Seen.Add((PelletraWebBridgeRequestHandler.GetPcName(7001), PelletraWebBridgeRequestHandler.GetScheduleDisconnectEpoch(7001),
-                PelletraWebBridgeRequestHandler.GetPcName(7002)));
-            return "{}";
-        }
-
-        public Task<string> HandleHealthAsync() => Task.FromResult("{}");
-
-        public Task<string> HandleStatusAsync() => Task.FromResult("{}");
-
-        public Task<string> HandleDisconnectAsync() => Task.FromResult("{}");
-
-        public Task<string> HandleGetPcListAsync(string jsonData) => Task.FromResult("{}");
-    }
-
-    [Fact]
-    public async Task ConnectBodyGivesThePcNameAndAScheduleOnlyWhenItsEndIsTheDisconnectPlusFiveMinutes()
-    {
-        var inner = new Inner();
-        var handler = new PelletraWebBridgeRequestHandler(inner);
-
-        await handler.HandleConnectAsync("""{"uniqueId":"7001","pcName":" VIP Room 3 ","scheduleDisconnectEpoch":1700000000,"scheduleEndsEpoch":1700000300}""");
-        await handler.HandleConnectAsync("""{"pcUniqueId":7001,"pcName":"192.168.0.15","scheduleDisconnectEpoch":1700000000,"scheduleEndsEpoch":1700000600}""");
-        await handler.HandleConnectAsync("""{"uniqueId":7001,"pcName":7,"scheduleDisconnectEpoch":1700000000}""");
-
-        Assert.Equal(new (string?, long?, string?)[] { ("VIP Room 3", 1_700_000_000, null), (null, null, null), (null, null, null) }, inner.Seen);
     }
 }

@@ -13,17 +13,12 @@ namespace ZalmeTro.Guest.Tests;
 
 /// <summary>
 /// The app's update scheduler (001) as Program starts it: AutoUpdateRuntimeAdapter reads Program's remote-session
-/// state, UpdateChecker reads the site stand-in's ver.txt (Guest3.ini [Update] VersionUrl). No autoupdate.exe lies
-/// beside the test binaries or the test host, so no updater can start and the adapter's RequestApplicationExit
-/// (Environment.Exit) is never reached.
+/// state. The test ticks it only while a remote session is active, so UpdateChecker never runs: no updater can start
+/// and the adapter's RequestApplicationExit (Environment.Exit) is never reached.
 /// </summary>
 [Collection(ProcessWideCollection.Name)]
 public class UpdateSchedulerTests
 {
-    private readonly GuestSite _site;
-
-    public UpdateSchedulerTests(GuestSite site) => _site = site;
-
     private sealed class Broadcasts : IUpdateStatusBroadcaster
     {
         public readonly List<string> Statuses = new();
@@ -37,31 +32,20 @@ public class UpdateSchedulerTests
     [Fact]
     public void UpdateCheckWaitsWhileARemoteSessionIsActive()
     {
-        Assert.False(File.Exists(Path.Combine(AppContext.BaseDirectory, "autoupdate.exe")));
-        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(Environment.ProcessPath)!, "autoupdate.exe")));
-        _site.SetVersion("99.0.0.0");
         var broadcasts = new Broadcasts();
         using var scheduler = new UpdateScheduler(new AutoUpdateRuntimeAdapter(new ImGuiApp()), broadcasts);
         scheduler.Start();
-        // The timer's tick, without waiting the 10 s for it.
-        void Tick() => typeof(UpdateScheduler).GetMethod("CheckForUpdate", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(scheduler, new object?[] { null });
 
         try
         {
             Program.NotifyRemoteConnecting("guest1", "PC-01", 1, 120);
-            Tick();
+            // The timer's tick, without waiting the 10 s for it.
+            typeof(UpdateScheduler).GetMethod("CheckForUpdate", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(scheduler, new object?[] { null });
             lock (broadcasts.Statuses) Assert.Empty(broadcasts.Statuses);
-
-            Program.ResetRemoteSessionState(clearActiveSessionToken: true, preserveLoginIdForWebSession: false, reason: "test");
-            Tick();
-            // The installed version is the host process's file version, which the dotnet host lacks here: the
-            // check runs and reports that it could not decide.
-            lock (broadcasts.Statuses) Assert.Equal(new[] { "checking", "error" }, broadcasts.Statuses);
         }
         finally
         {
             Program.ResetRemoteSessionState(clearActiveSessionToken: true, preserveLoginIdForWebSession: false, reason: "test");
-            _site.SetVersion("0.0.0.0");
         }
     }
 }

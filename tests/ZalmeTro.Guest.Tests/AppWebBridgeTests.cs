@@ -1,51 +1,75 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Reflection;
 using CalleNo;
 using ZalmeTro.Guest.App;
 using ZalmeTro.Guest.Config;
 using ZalmeTro.Guest.Network;
-using ZalmeTro.Shared.RuntimeConfig;
+using ZalmeTro.Guest.Scenes;
 using ZalmeTro.Stubs;
 using static ZalmeTro.Guest.Tests.WebBridgeTests;
 
 namespace ZalmeTro.Guest.Tests;
 
 /// <summary>
-/// The local web bridge as Program.StartServices joins it: LocalWebSocketServer over PelletraWebBridgeRequestHandler
-/// over HttpApiHandler, with the app's own adapters (GuestWebBridgeProductRuntime, GuestWebBridgeGatewayFacade,
-/// GuestWebBridgeSceneFacade, GuestWebBridgeHost) on a window host that never runs (its main-thread queue is never
-/// drained). The adapters read Program's state; where a test needs Program's gateway, a GatewayManager registered
-/// with the gateway stand-in is put where Program.StartServices keeps it.
+/// Program.StartServices as Main runs it, on a window host that never runs (its main-thread queue is never drained):
+/// the local web bridge (LocalWebSocketServer over PelletraWebBridgeRequestHandler over HttpApiHandler, with the app's
+/// adapters), the update scheduler, and in the background the runtime config from the site stand-in, the session-log
+/// uploader and the gateway attempt (which the drifted endpoints refuse). Dispose runs StopServices and clears what
+/// StartServices left in Program's fields.
+/// </summary>
+internal sealed class ProgramServices : IDisposable
+{
+    private const BindingFlags Static = BindingFlags.NonPublic | BindingFlags.Static;
+
+    public ProgramServices()
+    {
+        typeof(Program).GetMethod("StartServices", Static)!.Invoke(null, new object[] { App });
+        // The background start is done once it has made the session-log uploader (the gateway attempt follows at once).
+        Assert.True(SpinWait.SpinUntil(() => Program.SessionLogUploader != null, HostFixture.Timeout));
+    }
+
+    public ImGuiApp App { get; } = new();
+
+    /// <summary>The actions queued for the window's main thread.</summary>
+    public ConcurrentQueue<Action> MainThreadActions =>
+        (ConcurrentQueue<Action>)typeof(ImGuiApp).GetField("mainThreadActions", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(App)!;
+
+    public void Dispose()
+    {
+        typeof(Program).GetMethod("StopServices", Static)!.Invoke(null, null);
+        foreach (var field in new[] { "_runtimeSession", "_gatewayManager", "_httpApiHandler", "_updateMonitor", "_updateScheduler", "_updateRuntime", "_app" })
+        {
+            typeof(Program).GetField(field, Static)!.SetValue(null, null);
+        }
+        typeof(Program).GetProperty(nameof(Program.WebSocketServer))!.SetValue(null, null);
+        typeof(Program).GetProperty(nameof(Program.SessionLogUploader))!.SetValue(null, null);
+        Program.ResetRemoteSessionState(clearActiveSessionToken: true, preserveLoginIdForWebSession: false, reason: "test end");
+        Program.NotifyWebSessionEnded();
+    }
+}
+
+/// <summary>
+/// The local web bridge as Program.StartServices builds it (ProgramServices). Where a test needs Program's gateway,
+/// Program's own GatewayManager is connected to the gateway stand-in (on the site's store, so it takes the tokens the
+/// site issued).
 /// </summary>
 [Collection(ProcessWideCollection.Name)]
 public class AppWebBridgeTests : IDisposable
 {
-    private static readonly FieldInfo ProgramGateway = typeof(Program).GetField("_gatewayManager", BindingFlags.NonPublic | BindingFlags.Static)!;
-    private readonly LocalWebSocketServer _server;
+    /// <summary>The host's session token in the stand-in's pcs.json, which the gateway hands out with a connect.</summary>
+    private const string HostSessionToken = "stub-host-session-token";
+    private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+    private readonly ProgramServices _services = new();
     private readonly GuestSite _site;
     private GatewayStub? _gatewayStub;
-    private GatewayManager? _gateway;
 
-    public AppWebBridgeTests(GuestSite site)
-    {
-        _site = site;
-        var app = new ImGuiApp();
-        var handler = new HttpApiHandler(
-            new GuestWebBridgeProductRuntime(app),
-            new GuestWebBridgeGatewayFacade(),
-            new GuestWebBridgeSceneFacade(app));
-        _server = new LocalWebSocketServer(new PelletraWebBridgeRequestHandler(handler), new GuestWebBridgeHost(app));
-        Assert.True(_server.Start());
-    }
+    public AppWebBridgeTests(GuestSite site) => _site = site;
 
     public void Dispose()
     {
-        _server.Dispose();
-        ProgramGateway.SetValue(null, null);
-        _gateway?.Dispose();
+        _services.Dispose();
         _gatewayStub?.Dispose();
-        Program.ResetRemoteSessionState(clearActiveSessionToken: true, preserveLoginIdForWebSession: false, reason: "test end");
-        Program.NotifyWebSessionEnded();
     }
 
     /// <summary>
@@ -56,12 +80,16 @@ public class AppWebBridgeTests : IDisposable
     {
         _gatewayStub = new GatewayStub(Path.Combine(AppContext.BaseDirectory, "data"), _site.StoreDirectory);
         _gatewayStub.Start();
-        await RuntimeConfigBootstrap.PrimeAsync("guest", GuestIni.SiteOrigin);
         Assert.Equal("127.0.0.1", AppConstants.GatewayHost);
-        _gateway = new GatewayManager();
-        Assert.True(await _gateway.ConnectAnonymousAsync(AppConstants.GatewayHost, _gatewayStub.Port));
-        ProgramGateway.SetValue(null, _gateway);
-        return _gateway;
+        var gateway = Program.GetGatewayManager()!;
+        Assert.True(await gateway.ConnectAnonymousAsync(AppConstants.GatewayHost, _gatewayStub.Port));
+        return gateway;
+    }
+
+    private static async Task<string> SignInAsync()
+    {
+        using var api = new WebApiClient(AppConstants.WebApiBaseUrl);
+        return (await api.LoginAsync("guest1", "guest1-pass"))!.Token!;
     }
 
     [Fact]
@@ -88,6 +116,10 @@ public class AppWebBridgeTests : IDisposable
             (info["version"]?.GetValue<string>(), info["uniqueId"]?.GetValue<string>(), info["gatewayConnected"]?.GetValue<bool>(), info["publicIp"]?.GetValue<string>()));
         Assert.True(gateway.UniqueId > 0);
 
+        // A franchise's PCs, from the gateway through Program's gateway.
+        var pcs = (await AskAsync(ws, """{"event":"getPcList","data":{"franchiseId":"101"}}"""))["pcs"]!.AsArray();
+        Assert.Equal(new[] { ("7001", false), ("7002", true) }, pcs.Select(pc => (pc!["uniqueId"]?.GetValue<string>(), pc["isInUse"]!.GetValue<bool>())));
+
         Assert.Equal((false, "UNKNOWN_EVENT"), Error(await AskAsync(ws, """{"event":"reboot"}""")));
         Assert.Equal((false, "PROCESSING_ERROR"), Error(await AskAsync(ws, "not json")));
     }
@@ -112,7 +144,8 @@ public class AppWebBridgeTests : IDisposable
     [Fact]
     public async Task ConnectWithoutAGatewayFailsWithTheGatewayErrorAfterClearingTheLastSession()
     {
-        Assert.Null(Program.GetGatewayManager());
+        // Program's gateway is not connected: the endpoints drifted, so the bridge's reconnect attempt is refused too.
+        Assert.False(Program.GetGatewayManager()!.IsConnected);
         Program.SetLastActiveSessionToken("previous-session-token");
         Program.NotifyRemoteConnecting("guest1", "PC-01", 1, 30);
         using var ws = await OpenAsync();
@@ -124,21 +157,51 @@ public class AppWebBridgeTests : IDisposable
     }
 
     [Fact]
-    public async Task ConnectThroughProgramsGatewayStartsTheSessionOrComesBackWithTheRefusal()
+    public async Task ConnectThroughProgramsGatewayStartsTheScreenWhoseEndFreesThePcOrComesBackWithTheRefusal()
     {
         await ProgramGatewayAsync();
-        using var api = new WebApiClient(AppConstants.WebApiBaseUrl);
-        var token = (await api.LoginAsync("guest1", "guest1-pass"))!.Token;
-        new StubStore(_site.StoreDirectory).SetMinutes("guest1", 60);
+        var token = await SignInAsync();
+        var store = new StubStore(_site.StoreDirectory);
+        store.SetMinutes("guest1", 60);
         using var ws = await OpenAsync();
 
-        var started = await AskAsync(ws, $$$"""{"event":"connectWithAuth","data":{"uniqueId":"7001","token":"{{{token}}}","loginId":"guest1"}}""");
+        // The page names the PC and its schedule (which ends the disconnect's 5 minutes later).
+        var started = await AskAsync(ws, $$$"""{"event":"connectWithAuth","data":{"uniqueId":"7001","token":"{{{token}}}","loginId":"guest1","pcName":" VIP Room 3 ","scheduleDisconnectEpoch":1700000000,"scheduleEndsEpoch":1700000300}}""");
         Assert.Equal((true, "7001", "PC-01", "127.0.0.1", 8555), (started["success"]?.GetValue<bool>(), started["uniqueId"]?.GetValue<string>(),
             started["serverName"]?.GetValue<string>(), started["ip"]?.GetValue<string>(), started["port"]?.GetValue<int>()));
         Assert.Equal((true, "PC-01", 1), (Program.IsRemoteConnecting, Program.CurrentServerName, Program.CurrentPcNumber));
+        Assert.True(store.InUse(7001));
+
+        // What the window's main thread would run: the remote screen for that PC, with the page's name and schedule.
+        Assert.True(_services.MainThreadActions.TryDequeue(out var startScreen));
+        startScreen();
+        var screen = Assert.IsType<ScreenScene>(typeof(SceneManager).GetField("pendingScene", Private)!.GetValue(_services.App.SceneManager));
+        Assert.Equal(("VIP Room 3", 1_700_000_000L, HostSessionToken), (typeof(ScreenScene).GetField("clientLabel", Private)!.GetValue(screen),
+            typeof(ScreenScene).GetField("scheduledDeadline", Private)!.GetValue(screen), screen.SessionToken));
 
         var busy = await AskAsync(ws, $$$"""{"event":"connect","data":{"uniqueId":"7002","token":"{{{token}}}"}}""");
         Assert.Equal((false, "in-use", "PC PC-02 is in-use."), (busy["success"]?.GetValue<bool>(), busy["error"]?.GetValue<string>(), busy["message"]?.GetValue<string>()));
+        Assert.False(Program.IsRemoteConnecting);
+
+        // The session's end as the screen reports it (Program's HttpApiHandler, the screen's token): the disconnect_tcp
+        // callback carries the gateway's session, and the site frees that PC while Program's gateway stays connected.
+        Assert.True(await Program.GetHttpApiHandler().DisconnectAsync(screen.SessionToken!, "user").WaitAsync(HostFixture.Timeout));
+        Assert.False(store.InUse(7001));
+    }
+
+    [Fact]
+    public async Task ConnectForAnAccountWithoutPaidMinutesIsRefusedAndTheChargePageIsOpened()
+    {
+        await ProgramGatewayAsync();
+        var token = await SignInAsync();
+        new StubStore(_site.StoreDirectory).SetMinutes("guest1", 0);
+        using var ws = await OpenAsync();
+
+        var reply = await AskAsync(ws, $$$"""{"event":"connectWithAuth","data":{"uniqueId":"7001","token":"{{{token}}}","loginId":"guest1"}}""");
+
+        Assert.Equal((false, "NO_TIME_BALANCE"), Error(reply));
+        // The app's runtime adapter queues the warning and the charge page for the window's main thread: nothing else is.
+        Assert.Single(_services.MainThreadActions);
         Assert.False(Program.IsRemoteConnecting);
     }
 }

@@ -1,7 +1,6 @@
 using System.Reflection;
 using CalleNo;
 using ZalmeTro.Guest.App;
-using ZalmeTro.Guest.Config;
 using ZalmeTro.Guest.Network;
 using ZalmeTro.Guest.Scenes;
 using ZalmeTro.Shared.RuntimeConfig;
@@ -9,72 +8,85 @@ using ZalmeTro.Stubs;
 
 namespace ZalmeTro.Guest.Tests;
 
-/// <summary>Sign-in as LoginScene does it: WebApiClient at AppConstants.WebApiBaseUrl, the site stand-in of Guest3.ini.</summary>
-[Collection(ProcessWideCollection.Name)]
-public class SignInTests
-{
-    [Fact]
-    public async Task TheRightPasswordGivesATokenAndTheUserAndAWrongOneTheSitesMessage()
-    {
-        using var api = new WebApiClient(AppConstants.WebApiBaseUrl);
-
-        var signedIn = await api.LoginAsync("guest1", "guest1-pass");
-        Assert.True(signedIn!.Success);
-        Assert.Matches("^[0-9a-f]{32}$", signedIn.Token);
-        Assert.Equal("guest1", signedIn.User?.LoginId);
-
-        var refused = await api.LoginAsync("guest1", "guest2-pass");
-        Assert.Equal((false, "Invalid ID or password.", null), (refused!.Success, refused.Message, refused.Token));
-    }
-}
-
 /// <summary>
-/// The gateway session after sign-in and the PC list (LobbyScene over GatewayManager, as LoginScene hands them on)
-/// against the gateway stand-in and its pcs.json. The gateway host is the runtime config's (127.0.0.1, primed from
-/// the site stand-in), the port the stand-in's. The lobby's switch to the remote screen is queued for the window's
-/// main thread, which never runs here.
+/// Sign-in and the lobby as the app runs them: LoginScene's own sign-in (what its Login button starts) against the site
+/// stand-in at AppConstants.WebApiBaseUrl, then its gateway session with the gateway stand-in (the runtime config's
+/// 127.0.0.1 and the port the site hands out; the gateway shares the site's store, so it takes only tokens the site
+/// issued), handed on to LobbyScene, which fills itself with the gateway's PCs. The window's main thread never runs
+/// here: the test applies the scene switch, and what the scenes queue for that thread (the remote screen, Program's
+/// forced-disconnect handling) never runs.
 /// </summary>
 [Collection(ProcessWideCollection.Name)]
-public class LobbyTests : IDisposable
+public class SignInAndLobbyTests : IAsyncLifetime
 {
+    private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
     private readonly GuestSite _site;
     private readonly GatewayStub _gatewayStub;
-    private readonly GatewayManager _gateway = new();
     private readonly ImGuiApp _app = new();
 
-    public LobbyTests(GuestSite site)
+    public SignInAndLobbyTests(GuestSite site)
     {
         _site = site;
         _gatewayStub = new GatewayStub(Path.Combine(AppContext.BaseDirectory, "data"), site.StoreDirectory);
         _gatewayStub.Start();
+        _site.Stub.GatewayPort = _gatewayStub.Port;
     }
 
-    public void Dispose()
+    public Task InitializeAsync() => RuntimeConfigBootstrap.PrimeAsync("guest", GuestIni.SiteOrigin);
+
+    public async Task DisposeAsync()
     {
-        _gateway.Dispose();
+        if (_app.SceneManager.CurrentScene is LobbyScene lobby)
+        {
+            GatewayOf(lobby).Dispose();
+        }
         _gatewayStub.Dispose();
+        _site.Stub.GatewayPort = null;
+        await RuntimeConfigBootstrap.TryRefreshAsync();
+    }
+
+    private static GatewayManager GatewayOf(LobbyScene lobby) => (GatewayManager)typeof(LobbyScene).GetField("_gatewayManager", Private)!.GetValue(lobby)!;
+
+    /// <summary>LoginScene with the ID and password typed in, its Login button pressed, and the scene switch it asked for applied.</summary>
+    private async Task<LoginScene> SignInAsync(string loginId, string password)
+    {
+        var login = new LoginScene(_app.SceneManager, _app);
+        typeof(LoginScene).GetField("_loginId", Private)!.SetValue(login, loginId);
+        typeof(LoginScene).GetField("_loginPwd", Private)!.SetValue(login, password);
+        await (Task)typeof(LoginScene).GetMethod("LoginAsync", Private)!.Invoke(login, null)!;
+        _app.SceneManager.ProcessPendingTransition();
+        return login;
     }
 
     private async Task<LobbyScene> EnterLobbyAsync()
     {
-        await RuntimeConfigBootstrap.PrimeAsync("guest", GuestIni.SiteOrigin);
-        Assert.True(await _gateway.ConnectAndRegisterAsync(AppConstants.GatewayHost, _gatewayStub.Port, "guest1"));
-        Assert.True(_gateway.UniqueId > 0);
-
-        // GatewayClient raises its list event through GatewayManager (subscribed first) before this one.
-        var listed = HostFixture.Expect<bool>();
-        _gateway.Gateway.OnServerListReceived += _ => listed.TrySetResult(true);
-        using var api = new WebApiClient(AppConstants.WebApiBaseUrl);
-        var token = (await api.LoginAsync("guest1", "guest1-pass"))!.Token;
-        var lobby = new LobbyScene(_app.SceneManager, _app, new WebApiUser { LoginId = "guest1" }, token, _gateway);
-        _app.SceneManager.SwitchTo(lobby);
-        _app.SceneManager.ProcessPendingTransition();
-        await listed.Task.WaitAsync(HostFixture.Timeout);
+        await SignInAsync("guest1", "guest1-pass");
+        var lobby = Assert.IsType<LobbyScene>(_app.SceneManager.CurrentScene);
+        // Awaited, not blocked on: this may run on the gateway's receive loop, which has the list still to read.
+        for (var waited = TimeSpan.Zero; lobby.GetServers().Count == 0; waited += TimeSpan.FromMilliseconds(20))
+        {
+            Assert.True(waited < HostFixture.Timeout);
+            await Task.Delay(20);
+        }
         return lobby;
     }
 
     [Fact]
-    public async Task EnteringTheLobbyFillsItWithTheGatewaysPcs()
+    public async Task AWrongPasswordShowsTheSitesMessageAndTheRightOneOpensTheLobbyOnARegisteredGatewaySession()
+    {
+        var refused = await SignInAsync("guest1", "guest2-pass");
+        Assert.Equal("Invalid ID or password.", typeof(LoginScene).GetField("_errorMessage", Private)!.GetValue(refused));
+        Assert.Null(_app.SceneManager.CurrentScene);
+
+        var lobby = await EnterLobbyAsync();
+
+        var gateway = GatewayOf(lobby);
+        Assert.True(gateway.IsConnected && gateway.UniqueId > 0);
+        Assert.Equal("guest1", new StubStore(_site.StoreDirectory).LoginOf((string)typeof(LobbyScene).GetField("_token", Private)!.GetValue(lobby)!));
+    }
+
+    [Fact]
+    public async Task TheLobbyIsFilledWithTheGatewaysPcs()
     {
         var lobby = await EnterLobbyAsync();
 
@@ -101,21 +113,6 @@ public class LobbyTests : IDisposable
         Assert.False(await lobby.ConnectToServerByUniqueIdAsync(7002).WaitAsync(TimeSpan.FromSeconds(5)));
         Assert.False(await lobby.ConnectToServerByUniqueIdAsync(9999).WaitAsync(HostFixture.Timeout));   // not in the list
     }
-}
-
-/// <summary>
-/// LoginScene's sign-in as its Login button runs it: the site stand-in's account, then its own gateway session with
-/// the gateway stand-in (the runtime config's 127.0.0.1 and the port the site hands out), handed on to the lobby.
-/// A forced disconnect the gateway sends that session reaches Program's handler, which logs it and queues the end of
-/// the remote screen for the window's main thread (never run here).
-/// </summary>
-[Collection(ProcessWideCollection.Name)]
-public class LoginSceneTests
-{
-    private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
-    private readonly GuestSite _site;
-
-    public LoginSceneTests(GuestSite site) => _site = site;
 
     private sealed class ConsoleWatch(string expected) : StringWriter
     {
@@ -127,30 +124,20 @@ public class LoginSceneTests
         }
     }
 
+    /// <summary>Program's handler logs it and queues the end of the remote screen for the window's main thread.</summary>
     [Fact]
     public async Task AForcedDisconnectOnTheSignInGatewayReachesProgramsHandler()
     {
-        using var gatewayStub = new GatewayStub(Path.Combine(AppContext.BaseDirectory, "data"), _site.StoreDirectory);
-        gatewayStub.Start();
-        _site.Stub.GatewayPort = gatewayStub.Port;
         var programApp = typeof(Program).GetField("_app", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var app = new ImGuiApp();
         var console = Console.Out;
         var watch = new ConsoleWatch("[Program] Forced disconnect from gateway: admin (PC maintenance), grace 0s");
-        GatewayManager? gateway = null;
         try
         {
-            await RuntimeConfigBootstrap.PrimeAsync("guest", GuestIni.SiteOrigin);
-            programApp.SetValue(null, app);
-            var login = new LoginScene(app.SceneManager, app);
-            typeof(LoginScene).GetField("_loginId", Private)!.SetValue(login, "guest1");
-            typeof(LoginScene).GetField("_loginPwd", Private)!.SetValue(login, "guest1-pass");
-            await (Task)typeof(LoginScene).GetMethod("LoginAsync", Private)!.Invoke(login, null)!;
-            app.SceneManager.ProcessPendingTransition();
-            gateway = (GatewayManager)typeof(LobbyScene).GetField("_gatewayManager", Private)!.GetValue(Assert.IsType<LobbyScene>(app.SceneManager.CurrentScene))!;
+            programApp.SetValue(null, _app);
+            var gateway = GatewayOf(await EnterLobbyAsync());
             Console.SetOut(watch);
 
-            Assert.Equal(1, gatewayStub.ForceDisconnect(gateway.UniqueId, "admin", "PC maintenance", gracePeriodSeconds: 0));
+            Assert.Equal(1, _gatewayStub.ForceDisconnect(gateway.UniqueId, "admin", "PC maintenance", gracePeriodSeconds: 0));
 
             Assert.True(await watch.Seen.Task.WaitAsync(HostFixture.Timeout));
         }
@@ -158,9 +145,6 @@ public class LoginSceneTests
         {
             Console.SetOut(console);
             programApp.SetValue(null, null);
-            gateway?.Dispose();
-            _site.Stub.GatewayPort = null;
-            await RuntimeConfigBootstrap.TryRefreshAsync();
         }
     }
 }

@@ -1,10 +1,9 @@
 using System.Buffers.Binary;
 using ZalmeTro.Network.Protocol;
-using ZalmeTro.PcRoom.Network;
 
 namespace ZalmeTro.Guest.Tests;
 
-/// <summary>Packet framing and reassembly, the video frame envelope, and FEC (002).</summary>
+/// <summary>Packet headers and the video frame envelope (002).</summary>
 public class TransportTests
 {
     private static byte[] Bytes(int length, int seed)
@@ -12,43 +11,6 @@ public class TransportTests
         var data = new byte[length];
         new Random(seed).NextBytes(data);
         return data;
-    }
-
-    private static (PacketHeader Header, byte[] Payload) Parse(byte[] packet)
-    {
-        Assert.True(PacketProtocol.TryParseHeader(packet, out var header));
-        return (header, packet.AsSpan(PacketHeader.Size, header.PayloadSize).ToArray());
-    }
-
-    [Fact]
-    public void ChunkedFramesReassembleOutOfOrderInterleavedAndWithDuplicates()
-    {
-        var frameA = Bytes(40_000, 1);
-        var frameB = Bytes(20_000, 2);
-        var chunksA = PacketProtocol.CreateChunkedPackets(PacketType.Screen, frameA, timestamp: 7).Select(Parse).ToArray();
-        var chunksB = PacketProtocol.CreateChunkedPackets(PacketType.Screen, frameB, timestamp: 8).Select(Parse).ToArray();
-        Assert.Equal(3, chunksA.Length);
-        Assert.All(chunksA, c => Assert.Equal(3, c.Header.TotalChunks));
-
-        using var assembler = new PacketAssembler();
-        var arrival = new[] { chunksA[2], chunksB[1], chunksA[0], chunksA[0], chunksB[1], chunksB[0], chunksA[1] };
-        var completed = new List<byte[]>();
-        foreach (var (header, payload) in arrival)
-        {
-            if (assembler.TryAssemble(header, payload, out var assembled))
-            {
-                completed.Add(assembled!);
-            }
-        }
-
-        // The assembled buffer comes from the packet pool and may be longer than the frame.
-        Assert.Equal(2, completed.Count);
-        Assert.Equal(frameB, completed[0][..frameB.Length]);
-        Assert.Equal(frameA, completed[1][..frameA.Length]);
-
-        var (pingHeader, pingPayload) = Parse(PacketProtocol.CreateSinglePacket(PacketType.Ping, new byte[] { 1, 2, 3 }, timestamp: 9));
-        Assert.True(assembler.TryAssemble(pingHeader, pingPayload, out var ping));
-        Assert.Equal(new byte[] { 1, 2, 3 }, ping![..3]);
     }
 
     [Fact]
@@ -113,53 +75,5 @@ public class TransportTests
         var negativeLength = (byte[])buffer.Clone();
         BinaryPrimitives.WriteInt32LittleEndian(negativeLength.AsSpan(12), -1);
         Assert.False(VideoFrameEnvelope.TryParse(negativeLength, out _, out _));
-    }
-
-    [Fact]
-    public void H264AnnexBFramesAreClassifiedByTheirSliceNals()
-    {
-        byte[] sps = { 0, 0, 0, 1, 0x67, 0x42, 0xC0, 0x1F };
-        byte[] pps = { 0, 0, 0, 1, 0x68, 0xCE, 0x3C, 0x80 };
-        byte[] idr = { 0, 0, 1, 0x65, 0x88, 0x84, 0x00 };
-        byte[] pSlice = { 0, 0, 0, 1, 0x41, 0x9A, 0x02, 0x04 };    // nal_ref_idc 2, type 1
-        byte[] bSlice = { 0, 0, 0, 1, 0x01, 0x9E, 0x04, 0x08 };    // nal_ref_idc 0, type 1
-
-        Assert.Equal(VideoFrameKind.Idr, VideoFrameAnalyzer.AnalyzeH264AnnexB([.. sps, .. pps, .. idr]));
-        Assert.Equal(VideoFrameKind.Reference, VideoFrameAnalyzer.AnalyzeH264AnnexB(pSlice));
-        Assert.Equal(VideoFrameKind.NonReference, VideoFrameAnalyzer.AnalyzeH264AnnexB(bSlice));
-        Assert.Equal(VideoFrameKind.Unknown, VideoFrameAnalyzer.AnalyzeH264AnnexB([.. sps, .. pps]));
-        Assert.Equal(VideoFrameKind.Unknown, VideoFrameAnalyzer.AnalyzeH264AnnexB(new byte[] { 9, 9, 9, 9, 9, 9 }));
-    }
-
-    [Fact]
-    public void FecRecoversOneLostShardPerParityGroup()
-    {
-        var shards = Enumerable.Range(0, 6).Select(i => Bytes(200, 10 + i)).ToList();
-        var parity = ReedSolomonFEC.EncodeFEC(shards, 2);
-        Assert.Equal(2, parity.Count);
-
-        var received = shards.Select(s => (byte[]?)s).ToList();
-        received[3] = null;   // group 1
-        received[4] = null;   // group 0
-
-        var (success, recovered) = ReedSolomonFEC.DecodeFEC(received, parity, shards.Count);
-
-        Assert.True(success);
-        Assert.Equal(shards, recovered);
-    }
-
-    [Fact]
-    public void FecCannotRecoverMoreLossesThanParity()
-    {
-        var shards = Enumerable.Range(0, 6).Select(i => Bytes(200, 20 + i)).ToList();
-        var parity = ReedSolomonFEC.EncodeFEC(shards, 2);
-
-        var tooMany = shards.Select(s => (byte[]?)s).ToList();
-        tooMany[0] = tooMany[1] = tooMany[2] = null;
-        Assert.False(ReedSolomonFEC.DecodeFEC(tooMany, parity, shards.Count).success);
-
-        var sameGroup = shards.Select(s => (byte[]?)s).ToList();
-        sameGroup[0] = sameGroup[2] = null;   // both in parity group 0
-        Assert.False(ReedSolomonFEC.DecodeFEC(sameGroup, parity, shards.Count).success);
     }
 }

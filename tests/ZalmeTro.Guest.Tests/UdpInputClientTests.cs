@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Channels;
@@ -7,7 +6,7 @@ using ZalmeTro.Network.Protocol;
 
 namespace ZalmeTro.Guest.Tests;
 
-/// <summary>UdpInputClient (003) against a UDP socket standing for the host's input/audio port on 127.0.0.1.</summary>
+/// <summary>UdpInputClient (003) against a UDP socket standing for the host's audio/cursor port on 127.0.0.1.</summary>
 public class UdpInputClientTests : IDisposable
 {
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
@@ -29,29 +28,6 @@ public class UdpInputClientTests : IDisposable
     {
         using var cts = new CancellationTokenSource(Timeout);
         return await _host.ReceiveAsync(cts.Token);
-    }
-
-    [Fact]
-    public async Task MouseAndKeyboardInputArriveAsTypeBytePlusTheWireStruct()
-    {
-        _client.SendMouseInput(new MouseInputPacket { Flags = MouseEventFlags.LeftDown | MouseEventFlags.Absolute, X = 32768, Y = 65535, Data = -120 });
-        var mouse = (await ReceiveAsync()).Buffer;
-        Assert.Equal(1 + MouseInputPacket.Size, mouse.Length);
-        Assert.Equal((byte)PacketType.MouseEvent, mouse[0]);
-        Assert.Equal((0x8002u, 32768, 65535, -120), (
-            BinaryPrimitives.ReadUInt32LittleEndian(mouse.AsSpan(1)),
-            BinaryPrimitives.ReadInt32LittleEndian(mouse.AsSpan(5)),
-            BinaryPrimitives.ReadInt32LittleEndian(mouse.AsSpan(9)),
-            BinaryPrimitives.ReadInt32LittleEndian(mouse.AsSpan(13))));
-
-        _client.SendKeyboardInput(new KeyboardInputPacket { VirtualKey = 0x41, ScanCode = 0x1E, Flags = KeyEventFlags.KeyUp | KeyEventFlags.ExtendedKey });
-        var key = (await ReceiveAsync()).Buffer;
-        Assert.Equal(1 + KeyboardInputPacket.Size, key.Length);
-        Assert.Equal((byte)PacketType.KeyboardEvent, key[0]);
-        Assert.Equal(((ushort)0x41, (ushort)0x1E, 3u), (
-            BinaryPrimitives.ReadUInt16LittleEndian(key.AsSpan(1)),
-            BinaryPrimitives.ReadUInt16LittleEndian(key.AsSpan(3)),
-            BinaryPrimitives.ReadUInt32LittleEndian(key.AsSpan(5))));
     }
 
     [Fact]

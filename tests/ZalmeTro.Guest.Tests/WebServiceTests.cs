@@ -1,11 +1,14 @@
 using System.IO.Compression;
+using System.Reflection;
+using CalleNo;
+using ZalmeTro.Guest.Scenes;
 using ZalmeTro.Shared.RuntimeConfig;
 using ZalmeTro.Shared.SessionLogs;
 using ZalmeTro.Stubs;
 
 namespace ZalmeTro.Guest.Tests;
 
-/// <summary>Runtime config and session-log upload against the web site stand-in on 127.0.0.1 (002).</summary>
+/// <summary>Runtime config and a refused session-log upload against the web site stand-in on 127.0.0.1 (002).</summary>
 public class WebServiceTests : IDisposable
 {
     private readonly string _temp = Path.Combine(Path.GetTempPath(), "zt-tests-" + Guid.NewGuid().ToString("N"));
@@ -76,35 +79,6 @@ public class WebServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task SessionLogBundleFromALogFolderIsUploaded()
-    {
-        var spool = Path.Combine(_temp, "spool");
-        var manifest = Manifest(Path.Combine(_temp, "logs"), out var logFiles);
-
-        using (var uploader = new SessionLogUploader(OpsWriteUrl, "stub-ops-token", spool))
-        {
-            Assert.True(await uploader.QueueAndUploadWithStatusAsync(manifest, logFiles));
-        }
-
-        // Dumps stay out of the bundle; the site got the zip and a manifest that matches it.
-        var stored = Path.Combine(_temp, "site", "session-logs", manifest.BundleId);
-        using (var zip = ZipFile.OpenRead(Path.Combine(stored, "bundle.zip")))
-        {
-            Assert.Equal(new[] { $"{manifest.BundleId}/guest.log", $"{manifest.BundleId}/pipeline.log" },
-                zip.Entries.Select(e => e.FullName).OrderBy(n => n, StringComparer.Ordinal));
-        }
-        var sent = SessionLogBundleBuilder.ReadUtf8Json<SessionLogBundleManifest>(Path.Combine(stored, "manifest.json"))!;
-        Assert.Equal(SessionLogBundleBuilder.ComputeSha256(Path.Combine(stored, "bundle.zip")), sent.Sha256);
-        Assert.Equal(new[] { "guest.log", "pipeline.log" }, sent.LogFiles.OrderBy(n => n, StringComparer.Ordinal));
-
-        Assert.True(Directory.Exists(Path.Combine(spool, "uploaded", manifest.BundleId)));
-        Assert.False(Directory.Exists(Path.Combine(spool, "pending", manifest.BundleId)));
-
-        var onlyDump = new SessionLogBundleManifest { BundleId = "dump-only" };
-        Assert.Throws<InvalidOperationException>(() => SessionLogBundleBuilder.QueueBundle(spool, onlyDump, logFiles.Where(f => f.EndsWith(".dmp")).ToList()));
-    }
-
-    [Fact]
     public async Task RefusedSessionLogBundleStaysInTheSpoolAndIsSentLater()
     {
         var spool = Path.Combine(_temp, "spool");
@@ -125,5 +99,54 @@ public class WebServiceTests : IDisposable
         var uploaded = SessionLogBundleBuilder.ReadUtf8Json<SessionLogSpoolState>(Path.Combine(spool, "uploaded", manifest.BundleId, "state.json"))!;
         Assert.Equal(("uploaded", 2), (uploaded.Status, uploaded.AttemptCount));
         Assert.True(File.Exists(Path.Combine(_temp, "site", "session-logs", manifest.BundleId, "bundle.zip")));
+    }
+}
+
+/// <summary>
+/// The session-log upload as the end of a remote screen starts it: ScreenScene.QueueSessionLogUpload (run by its OnExit)
+/// hands Program's log file and the session to the uploader Program.StartServices made (ProgramServices), which sends
+/// it to the site stand-in. The scene comes from its own constructor, as the lobby and the web bridge make it; it is
+/// never entered, so it never connects.
+/// </summary>
+[Collection(ProcessWideCollection.Name)]
+public class SessionLogUploadTests : IDisposable
+{
+    private static readonly PropertyInfo ProgramLogFile = typeof(Program).GetProperty(nameof(Program.CurrentLogFilePath))!;
+    private readonly GuestSite _site;
+    private readonly ProgramServices _services = new();
+    private readonly string _log = Path.Combine(Path.GetTempPath(), "zt-guest-" + Guid.NewGuid().ToString("N") + ".log");
+
+    public SessionLogUploadTests(GuestSite site) => _site = site;
+
+    public void Dispose()
+    {
+        ProgramLogFile.SetValue(null, null);
+        _services.Dispose();
+        File.Delete(_log);
+    }
+
+    [Fact]
+    public void TheEndOfAScreenSessionUploadsProgramsLogFileWithTheSession()
+    {
+        File.WriteAllText(_log, "[INFO] connected\n[INFO] disconnected\n");
+        ProgramLogFile.SetValue(null, _log);   // the log file Main opens
+        var token = Guid.NewGuid().ToString("N");
+        var scene = new ScreenScene(_services.App.SceneManager, "127.0.0.1", 8555, _services.App, null, 7001, "PC-01", 1, token, 60, "guest1", pcSessionId: 501);
+
+        typeof(ScreenScene).GetMethod("QueueSessionLogUpload", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(scene, new object[] { "user" });
+
+        // Uploaded: the uploader has moved the bundle to its spool's "uploaded" folder.
+        var uploaded = Path.Combine(AppContext.BaseDirectory, "log", "spool", "uploaded");
+        SessionLogBundleManifest? Sent() => Directory.Exists(uploaded)
+            ? Directory.GetDirectories(uploaded).Select(d => SessionLogBundleBuilder.ReadUtf8Json<SessionLogBundleManifest>(Path.Combine(d, "manifest.json")))
+                .FirstOrDefault(m => m?.SessionToken == token)
+            : null;
+        Assert.True(SpinWait.SpinUntil(() => Sent() != null, HostFixture.Timeout));
+        var stored = Path.Combine(_site.StoreDirectory, "session-logs", Sent()!.BundleId);
+        var manifest = SessionLogBundleBuilder.ReadUtf8Json<SessionLogBundleManifest>(Path.Combine(stored, "manifest.json"))!;
+        Assert.Equal((token, 501, "user"), (manifest.SessionToken, manifest.PcSessionId, manifest.DisconnectReason));
+        using var zip = ZipFile.OpenRead(Path.Combine(stored, "bundle.zip"));
+        using var sentLog = new StreamReader(Assert.Single(zip.Entries).Open());
+        Assert.Equal(File.ReadAllText(_log), sentLog.ReadToEnd());
     }
 }
