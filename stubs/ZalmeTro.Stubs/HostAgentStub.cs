@@ -4,14 +4,16 @@
 // which one (control / video / audio / input). UDP on the audio port: guest pings, Opus audio.
 //   StartAuth {authToken, sessionToken, channelType, pcSessionId, ...}
 //       -> StartAuth "1"/"0" (authToken), then AuthResponse Accept (+ protocol version) or Reject + ConnectionRejected;
-//          the session token accepted is the one the gateway stand-in hands out (<data>/pcs.json host.token), or none
-//          (the client's legacy direct connection); with a store (Store) the host takes the gateway's session
-//          pcSessionId up, and ends it (the PC is free again) when the control channel closes after the guest said it
-//          leaves (PlannedDisconnectIntent "disconnect", ScreenEnd) or the host ended the session (time up, scheduled)
-//   control: StandardCursor and SessionRuntimeStatus after auth (status again every statusIntervalSeconds),
-//            ScreenInfoRequest -> ServerInfo, TimeSync -> TimeSync (host clock), MouseEvent -> CursorPosition,
-//            PlannedDisconnectIntent -> PlannedDisconnectAck, Clipboard text both ways, RequestIDR -> next frame IDR,
-//            FileTransfer* and the file-manager requests (HostAgentStub.Files.cs)
+//          the session token accepted is the one the gateway stand-in hands out (<data>/pcs.json host.token); the
+//          token-less legacy StartAuth (the client's direct connection) names no channel and is refused; with a store
+//          (Store) the host takes the gateway's session pcSessionId up, and ends it (the PC is free again) when the
+//          control channel closes after the guest said it leaves (PlannedDisconnectIntent "disconnect", ScreenEnd) or
+//          the host ended the session (time up, scheduled)
+//   control: StandardCursor and SessionRuntimeStatus after auth (status again every statusIntervalSeconds; the session's
+//            time is the paid minutes of the login the session was opened for, read from the store at auth; none
+//            without it), ScreenInfoRequest -> ServerInfo, TimeSync -> TimeSync (host clock), MouseEvent ->
+//            CursorPosition, PlannedDisconnectIntent -> PlannedDisconnectAck, Clipboard text both ways, RequestIDR ->
+//            next frame IDR, FileTransfer* and RequestClipboard (HostAgentStub.Files.cs)
 //   video:   VideoFrameEnvelope-wrapped H.264 of a picture drawn from the session (HostAgentStub.Video.cs) at the configured fps
 //   audio:   a sine tone, Opus-encoded (Concentus), 20 ms packets over UDP to the pinging endpoint and/or the TCP audio channel
 //   input:   MouseEvent / KeyboardEvent
@@ -147,6 +149,14 @@ public sealed partial class HostAgentStub : IDisposable
         connections.ForEach(c => c.Close());
         _session?.Cts.Cancel();
         return connections.Count;
+    }
+
+    /// <summary>Time passes on the host: the running session's clock moves on by <paramref name="time"/> (its paid time runs
+    /// down, a scheduled disconnect comes due).</summary>
+    public void PassTime(TimeSpan time)
+    {
+        var session = _session;
+        if (session != null) lock (session) session.Passed += time;
     }
 
     /// <summary>The host's clipboard now holds <paramref name="text"/>: sends it to the connected guest. False if none.</summary>
@@ -348,6 +358,7 @@ public sealed partial class HostAgentStub : IDisposable
             }
             connection.Session = session;
             Store?.TakeUpSession(pcSessionId);
+            session.Minutes = Store?.SessionMinutes(pcSessionId) ?? 0;
             connection.Send(PacketType.StandardCursor, BitConverter.GetBytes((ushort)Enum.Parse<StandardCursor>(_config.Cursor)));
             SendStatus(session);
             _ = Task.Run(() => StreamAsync(session));
@@ -456,7 +467,7 @@ public sealed partial class HostAgentStub : IDisposable
                     message = success ? $"disconnect scheduled in {minutes} min" : "minutes must be positive";
                     if (success)
                     {
-                        var at = DateTime.UtcNow.AddMinutes(minutes);
+                        var at = session.Now.AddMinutes(minutes);
                         session.ScheduledAtUtc = at.AddTicks(-(at.Ticks % TimeSpan.TicksPerSecond));
                         session.ScheduledState = 1;
                     }
@@ -504,7 +515,7 @@ public sealed partial class HostAgentStub : IDisposable
         var payload = new byte[17];
         lock (session)
         {
-            var remaining = _config.RemainingMinutes - (int)(DateTime.UtcNow - session.StartedUtc).TotalMinutes;
+            var remaining = session.Minutes - (int)(session.Now - session.StartedUtc).TotalMinutes;
             BitConverter.GetBytes(remaining).CopyTo(payload, 0);
             payload[4] = (byte)((remaining <= 0 ? 1 : 0) | (_config.NonBillable ? 2 : 0));
             payload[5] = 1;
@@ -583,8 +594,8 @@ public sealed partial class HostAgentStub : IDisposable
         bool timeUp, scheduledFired;
         lock (session)
         {
-            timeUp = _config.RemainingMinutes - (DateTime.UtcNow - session.StartedUtc).TotalMinutes <= 0;
-            scheduledFired = session.ScheduledState == 1 && DateTime.UtcNow >= session.ScheduledAtUtc;
+            timeUp = session.Minutes - (session.Now - session.StartedUtc).TotalMinutes <= 0;
+            scheduledFired = session.ScheduledState == 1 && session.Now >= session.ScheduledAtUtc;
             if (!timeUp && !scheduledFired) return false;
             session.Terminating = true;
             if (scheduledFired)
@@ -682,7 +693,6 @@ public sealed partial class HostAgentStub : IDisposable
         public long ClockOffsetMs { get; set; }
         public double ToneHz { get; set; } = 440;
         public string Cursor { get; set; } = "Arrow";
-        public int RemainingMinutes { get; set; } = 120;
         public bool NonBillable { get; set; }
         public int StatusIntervalSeconds { get; set; } = 30;
         public string UploadFolder { get; set; } = @"C:\Users\guest\Desktop";
@@ -704,6 +714,7 @@ public sealed partial class HostAgentStub : IDisposable
         public string Token { get; }
         public int PcSessionId { get; }
         public DateTime StartedUtc { get; } = DateTime.UtcNow;
+        public DateTime Now => DateTime.UtcNow + Passed;
         public CancellationTokenSource Cts { get; } = new();
         public volatile Connection? Video;
         public volatile Connection? AudioTcp;
@@ -727,6 +738,8 @@ public sealed partial class HostAgentStub : IDisposable
         public byte ScheduledState;
         public bool Terminating;
         public byte TerminalReason;
+        public int Minutes;
+        public TimeSpan Passed;
 
         public List<Connection> Closeables() => new[] { Control, Video, AudioTcp, Input }.OfType<Connection>().ToList();
     }

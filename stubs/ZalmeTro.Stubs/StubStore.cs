@@ -35,6 +35,9 @@ public sealed class StubStore
 
     public void SetMinutes(string loginId, int minutes) => Write("minutes", loginId, minutes.ToString());
 
+    /// <summary>The paid minutes of the login session <paramref name="pcSessionId"/> was opened for; 0 if it is not open.</summary>
+    public int SessionMinutes(int pcSessionId) => Read("sessions", pcSessionId.ToString()) is { } record ? Minutes(record.Split(' ')[1]) : 0;
+
     /// <summary>Puts PC <paramref name="pcUniqueId"/> in use for <paramref name="loginId"/>; returns the new pcSessionId.</summary>
     public int OpenSession(long pcUniqueId, string loginId)
     {

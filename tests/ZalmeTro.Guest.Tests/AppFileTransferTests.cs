@@ -39,9 +39,9 @@ public class AppFileTransferTests : IDisposable
     {
         using var scene = new ScreenSceneRuntime();
         Assert.True(await scene.ConnectAsync(_host, _host.SessionToken));
-        var dropped = NewFile("드롭 ", 300_000);
+        var dropped = NewFile("드롭 ", 5 * 1024 * 1024 + 123);   // three 2 MB chunks, the last one short
 
-        Assert.True(await scene.FileTransfer.UploadFileAsync(dropped));
+        Assert.True(await scene.FileTransfer.UploadFileAsync(dropped).WaitAsync(Timeout));
 
         Assert.Equal(File.ReadAllBytes(dropped), File.ReadAllBytes(Path.Combine(HostDesktop, Path.GetFileName(dropped))));
     }

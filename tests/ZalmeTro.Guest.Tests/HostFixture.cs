@@ -4,7 +4,6 @@ using System.Text.Json.Nodes;
 using System.Threading.Channels;
 using ZalmeTro.Guest.Config;
 using ZalmeTro.Guest.Decoding;
-using ZalmeTro.Guest.Network;
 using ZalmeTro.Network.Protocol;
 using ZalmeTro.Stubs;
 using Vortice.Direct3D11;
@@ -12,8 +11,9 @@ using Vortice.Direct3D11;
 namespace ZalmeTro.Guest.Tests;
 
 /// <summary>
-/// One host-agent stand-in on 127.0.0.1 for the streaming tests. A host serves one guest session at a time, so the
-/// tests that use it are one collection and run one after another.
+/// One host-agent stand-in on 127.0.0.1 for the streaming tests, with the store it shares with the gateway (the sessions
+/// the tests open and the paid minutes they give). A host serves one guest session at a time, so the tests that use it
+/// are one collection and run one after another.
 /// </summary>
 public sealed class HostFixture : IDisposable
 {
@@ -25,17 +25,21 @@ public sealed class HostFixture : IDisposable
         // RenderingPipeline attaches video/audio/input at AppConstants.Direct*ConnectionPort (Guest3.ini [Streaming],
         // free ports written by GuestIni): the host listens where they point.
         var data = Path.Combine(AppContext.BaseDirectory, "data");
+        Store = new StubStore(_store);
         Host = new HostAgentStub(data, _store)
         {
             VideoPort = AppConstants.DirectVideoConnectionPort,
             AudioPort = AppConstants.DirectAudioConnectionPort,
             InputPort = AppConstants.DirectInputConnectionPort,
+            Store = Store,
         };
         Host.Start();
         SessionToken = JsonNode.Parse(File.ReadAllText(Path.Combine(data, "pcs.json")))!["host"]!["token"]!.GetValue<string>();
     }
 
     public HostAgentStub Host { get; }
+
+    public StubStore Store { get; }
 
     /// <summary>The token the gateway stand-in hands out in connectInfo for this host.</summary>
     public string SessionToken { get; }
@@ -68,16 +72,6 @@ public sealed class HostFixture : IDisposable
             Host.PacketReceived -= Check;
         }
     }
-
-    /// <summary>A control channel authenticated with the session token, as the pipeline opens it.</summary>
-    public async Task<TcpConnection> ConnectControlAsync()
-    {
-        var connection = new TcpConnection("control");
-        Assert.True(await connection.ConnectAsync("127.0.0.1", Host.Port));
-        Assert.True(await connection.AuthenticateAsync(sessionToken: SessionToken, pcSessionId: 501, startAuthTimeout: Timeout));
-        return connection;
-    }
-
 }
 
 [CollectionDefinition("host")]

@@ -1,5 +1,6 @@
 using System.Reflection;
 using Vortice.Direct3D11;
+using ZalmeTro.Guest.Audio;
 using ZalmeTro.Guest.FileTransfer;
 using ZalmeTro.Guest.Rendering;
 using ZalmeTro.Guest.Runtime;
@@ -12,7 +13,8 @@ namespace ZalmeTro.Guest.Tests;
 /// "h264", graphics acceleration on, cursor streaming on, video protocol 0), then AfterInitializeStuff
 /// (Scenes/ScreenScene.cs: the file-transfer session that follows the control connection, Initialize, ConnectAsync with
 /// the scene's arguments). Replaced, because they need Windows: the window host (no window, no Direct3D device), the
-/// decoder Initialize builds (Direct3D/NVDEC/FFmpeg: a RecordingDecoder; no AudioPlayer, its output is WinMM), and
+/// decoder Initialize builds (Direct3D/NVDEC/FFmpeg: a RecordingDecoder), the AudioPlayer's WinMM output (its
+/// Initialize fails at opening it, after making the Opus decoder and the buffer: the player is kept, as on Windows), and
 /// SetupInputCapture / the system keyboard interceptor (WinForms clipboard polling, a Win32 keyboard hook).
 /// </summary>
 internal sealed class ScreenSceneRuntime : IDisposable
@@ -26,9 +28,11 @@ internal sealed class ScreenSceneRuntime : IDisposable
         FileTransfer = Runtime.CreateFileTransferSession();
         Runtime.OnControlConnectionChanged += FileTransfer.SetControlConnection;
 
-        // What Initialize() does, minus building the GPU/FFmpeg decoder: set the decoder and start the decoder thread.
+        // What Initialize() does, minus building the GPU/FFmpeg decoder: set the decoder and the audio player, start the decoder thread.
         var pipeline = typeof(ClientRemoteRuntime).GetField("_pipeline", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Runtime);
         typeof(RenderingPipeline).GetField("_decoder", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(pipeline, Decoder);
+        Audio.Initialize();
+        typeof(RenderingPipeline).GetField("_audioPlayer", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(pipeline, Audio);
         typeof(RenderingPipeline).GetMethod("RefreshDecoderExecutionMode", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(pipeline, null);
     }
 
@@ -39,9 +43,16 @@ internal sealed class ScreenSceneRuntime : IDisposable
 
     public RecordingDecoder Decoder { get; } = new();
 
-    /// <summary>ConnectAsync as ScreenScene calls it for a direct connection (no lease, device epoch or producer version).</summary>
-    public Task<bool> ConnectAsync(HostFixture host, string? sessionToken, ScreenInfo? screen = null) =>
-        Runtime.ConnectAsync("127.0.0.1", host.Host.Port, sessionToken, 501, null, null, null, null, false, false, true, 1_000_001, 0, "connect", screen);
+    public AudioPlayer Audio { get; } = new();
+
+    /// <summary>ConnectAsync as ScreenScene calls it (no lease, device epoch or producer version) for the session the
+    /// gateway's connect opens on PC-01 for guest1, who has <paramref name="minutes"/> paid minutes.</summary>
+    public Task<bool> ConnectAsync(HostFixture host, string? sessionToken, ScreenInfo? screen = null, int minutes = 60)
+    {
+        host.Store.SetMinutes("guest1", minutes);
+        var pcSessionId = host.Store.OpenSession(7001, "guest1");
+        return Runtime.ConnectAsync("127.0.0.1", host.Host.Port, sessionToken, pcSessionId, null, null, null, null, false, false, true, 1_000_001, 0, "connect", screen);
+    }
 
     public void Dispose()
     {
