@@ -1,4 +1,4 @@
-// HostAgentStub, part two: file transfer with FileTransferClient (003; protocol in its header comment) and the files
+// HostAgentStub, part two: uploads from FileTransferClient (003; protocol in its header comment) and the files
 // copied on the host (RequestClipboard -> ClipboardFileNotification / ClipboardPasteFiles), both on the host's disk
 // <store>/disk, where the Windows path "C:\Users\x" is <disk>/C/Users/x.
 using System.Collections.Concurrent;
@@ -18,15 +18,7 @@ public sealed partial class HostAgentStub
         switch (type)
         {
             case PacketType.FileTransferStart:
-                var start = FileTransferStartPacket.Deserialize(payload);
-                if (start.Direction == FileTransferDirection.Upload)
-                {
-                    BeginUpload(connection, start);
-                }
-                else
-                {
-                    _ = Task.Run(() => SendDownload(connection, start));
-                }
+                BeginUpload(connection, FileTransferStartPacket.Deserialize(payload));
                 break;
 
             case PacketType.FileTransferChunk:
@@ -61,10 +53,6 @@ public sealed partial class HostAgentStub
                     Log($"upload {upload.TargetPath}: {(verified ? "stored" : "hash mismatch, dropped")}");
                     connection.Send(PacketType.FileTransferComplete, new FileTransferCompletePacket { SessionId = complete.SessionId, FileHash = hash, Success = verified }.Serialize());
                 }
-                else
-                {
-                    Log($"download {complete.SessionId}: guest {(complete.Success ? "verified" : "could not verify")} the file");
-                }
                 break;
         }
     }
@@ -85,41 +73,6 @@ public sealed partial class HostAgentStub
         File.Create(upload.TempPath).Dispose();
         _uploads[start.SessionId] = upload;
         Log($"upload of {start.FileName} ({start.FileSize} bytes) into {folderPath}");
-    }
-
-    private void SendDownload(Connection connection, FileTransferStartPacket request)
-    {
-        var path = MapPath(request.FileName);
-        if (path == null || !File.Exists(path))
-        {
-            SendTransferError(connection, request.SessionId, $"File not found: {request.FileName}");
-            return;
-        }
-
-        var chunkSize = request.ChunkSize > 0 ? request.ChunkSize : 2 * 1024 * 1024;
-        var size = new FileInfo(path).Length;
-        connection.Send(PacketType.FileTransferStart, new FileTransferStartPacket
-        {
-            SessionId = request.SessionId,
-            FileName = Path.GetFileName(path),
-            FileSize = size,
-            Direction = FileTransferDirection.Download,
-            ChunkSize = chunkSize,
-        }.Serialize());
-
-        using (var stream = File.OpenRead(path))
-        {
-            var buffer = new byte[chunkSize];
-            for (var index = 0; ; index++)
-            {
-                var read = stream.ReadAtLeast(buffer, buffer.Length, throwOnEndOfStream: false);
-                if (read == 0) break;
-                connection.Send(PacketType.FileTransferChunk, new FileTransferChunkPacket { SessionId = request.SessionId, ChunkIndex = index, Data = buffer[..read] }.Serialize());
-            }
-        }
-
-        connection.Send(PacketType.FileTransferComplete, new FileTransferCompletePacket { SessionId = request.SessionId, FileHash = FileHashUtil.ComputeSHA256(path), Success = true }.Serialize());
-        Log($"download of {request.FileName} ({size} bytes) sent");
     }
 
     private static void SendTransferError(Connection connection, string sessionId, string message)

@@ -331,7 +331,8 @@ public sealed partial class HostAgentStub : IDisposable
         connection.Send(PacketType.StartAuth, "1"u8.ToArray());
 
         var session = connection.Channel == "control" ? null : _session;
-        // No session token is the client's legacy direct connection (--direct/--debug); a token must be this PC's.
+        // A token must be this PC's; the legacy StartAuth of the client's direct connection (--direct/--debug) names no
+        // channel, so it finds no control session to attach to.
         var refusal = sessionToken.Length > 0 && sessionToken != LoadSessionToken() ? "The session token is not valid for this PC."
             : connection.Channel != "control" && (session == null || session.Token != sessionToken) ? "No control session to attach to."
             : null;
