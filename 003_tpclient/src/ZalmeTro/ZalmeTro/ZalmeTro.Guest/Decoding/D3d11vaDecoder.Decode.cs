@@ -1,4 +1,3 @@
-using System.Buffers;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using FFmpeg.AutoGen;
@@ -80,10 +79,7 @@ public sealed partial class D3d11vaDecoder
 
                             if (consumed < 0)
                             {
-                                _decodeErrors++;
-                                string message = $"av_parser_parse2 failed: {GetErrorString(consumed)} ({consumed})";
-                                TraceDecoderState("parser_failed", length, message, force: true);
-                                OnError?.Invoke(message);
+                                ReportDecodeError("parser_failed", length, $"av_parser_parse2 failed: {GetErrorString(consumed)} ({consumed})");
                                 break;
                             }
 
@@ -162,10 +158,7 @@ public sealed partial class D3d11vaDecoder
 
             if (ret < 0 && ret != ffmpeg.AVERROR_EOF)
             {
-                _decodeErrors++;
-                string message = $"avcodec_send_packet failed: {GetErrorString(ret)} ({ret})";
-                TraceDecoderState("send_packet_failed", payloadLength, message, force: true);
-                OnError?.Invoke(message);
+                ReportDecodeError("send_packet_failed", payloadLength, $"avcodec_send_packet failed: {GetErrorString(ret)} ({ret})");
             }
         }
         finally
@@ -197,10 +190,7 @@ public sealed partial class D3d11vaDecoder
 
             if (ret < 0)
             {
-                _decodeErrors++;
-                string message = $"avcodec_receive_frame failed: {GetErrorString(ret)} ({ret})";
-                TraceDecoderState("receive_frame_failed", payloadLength, message, force: true);
-                OnError?.Invoke(message);
+                ReportDecodeError("receive_frame_failed", payloadLength, $"avcodec_receive_frame failed: {GetErrorString(ret)} ({ret})");
                 break;
             }
 
@@ -219,15 +209,7 @@ public sealed partial class D3d11vaDecoder
                 TraceDecoderState("frame_decoded", payloadLength, decoded.FrameFormat.ToString(), force: _decodeSuccess == 1);
 
                 long dispatchStart = Stopwatch.GetTimestamp();
-                var handler = OnFrameDecoded;
-                if (handler != null)
-                {
-                    handler(decoded);
-                }
-                else
-                {
-                    decoded.Dispose();
-                }
+                FfmpegDecodeHelper.Dispatch(OnFrameDecoded, decoded);
                 timings.FrameDispatchMs += StopwatchElapsedMs(dispatchStart);
                 framesDelivered++;
             }
@@ -271,10 +253,7 @@ public sealed partial class D3d11vaDecoder
             int transferRet = ffmpeg.av_hwframe_transfer_data(_transferFrame, _frame, 0);
             if (transferRet < 0)
             {
-                _decodeErrors++;
-                string message = $"av_hwframe_transfer_data failed: {GetErrorString(transferRet)} ({transferRet})";
-                TraceDecoderState("hwframe_transfer_failed", payloadLength, message, force: true);
-                OnError?.Invoke(message);
+                ReportDecodeError("hwframe_transfer_failed", payloadLength, $"av_hwframe_transfer_data failed: {GetErrorString(transferRet)} ({transferRet})");
                 ffmpeg.av_frame_unref(_transferFrame);
                 return null;
             }
@@ -391,6 +370,16 @@ public sealed partial class D3d11vaDecoder
         }
     }
 
+    /// <summary>
+    /// Counts a decode error, traces it and reports it through OnError.
+    /// </summary>
+    private void ReportDecodeError(string stage, int payloadLength, string message)
+    {
+        _decodeErrors++;
+        TraceDecoderState(stage, payloadLength, message, force: true);
+        OnError?.Invoke(message);
+    }
+
     private static unsafe void ReleaseHeldFrame(IntPtr heldFramePtr)
     {
         var heldFrame = (AVFrame*)heldFramePtr;
@@ -413,142 +402,22 @@ public sealed partial class D3d11vaDecoder
             }
         }
 
-        int frameWidth = nv12Frame->width;
-        int frameHeight = nv12Frame->height;
-        int ySize = frameWidth * frameHeight;
-        int uvRows = frameHeight / 2;
-        int dataLength = ySize + frameWidth * uvRows;
-        byte[] buffer = ArrayPool<byte>.Shared.Rent(dataLength);
-
-        fixed (byte* dst = buffer)
-        {
-            byte* srcY = nv12Frame->data[0];
-            int strideY = nv12Frame->linesize[0];
-            for (int row = 0; row < frameHeight; row++)
-            {
-                Buffer.MemoryCopy(srcY + (long)row * strideY, dst + (long)row * frameWidth, frameWidth, frameWidth);
-            }
-
-            byte* srcUv = nv12Frame->data[1];
-            int strideUv = nv12Frame->linesize[1];
-            byte* dstUv = dst + ySize;
-            for (int row = 0; row < uvRows; row++)
-            {
-                Buffer.MemoryCopy(srcUv + (long)row * strideUv, dstUv + (long)row * frameWidth, frameWidth, frameWidth);
-            }
-        }
-
-        return new DecodedVideoFrame
-        {
-            Width = frameWidth,
-            Height = frameHeight,
-            CodedWidth = frameWidth,
-            CodedHeight = frameHeight,
-            VisibleLeft = 0,
-            VisibleTop = 0,
-            VisibleWidth = frameWidth,
-            VisibleHeight = frameHeight,
-            Data = buffer,
-            DataLength = dataLength,
-            Timestamp = nv12Frame->pts,
-            CaptureUtcTicks = captureUtcTicks,
-            Texture = null,
-            ArrayIndex = 0,
-            IsGpuFrame = false,
-            FrameFormat = DecodedVideoFrameFormat.Nv12Cpu
-        };
+        return FfmpegDecodeHelper.CopyNv12(nv12Frame, nv12Frame->width, nv12Frame->height, nv12Frame->pts, captureUtcTicks);
     }
 
     private unsafe DecodedVideoFrame? BuildBgraFrame(AVFrame* sourceFrame, long captureUtcTicks, int payloadLength)
     {
-        int frameWidth = sourceFrame->width;
-        int frameHeight = sourceFrame->height;
-
-        _swsContext = ffmpeg.sws_getCachedContext(
-            _swsContext,
-            frameWidth,
-            frameHeight,
-            (AVPixelFormat)sourceFrame->format,
-            frameWidth,
-            frameHeight,
-            AVPixelFormat.AV_PIX_FMT_BGRA,
-            ffmpeg.SWS_BILINEAR,
-            null,
-            null,
-            null);
-        if (_swsContext == null)
+        var decoded = FfmpegDecodeHelper.ConvertToBgra(sourceFrame, captureUtcTicks, ref _swsContext, ref _bgraFrame, ref _lastSwsWidth, ref _lastSwsHeight, out string? error);
+        if (decoded == null)
         {
             _decodeErrors++;
-            TraceDecoderState("sws_context_failed", payloadLength, $"{(AVPixelFormat)sourceFrame->format} {frameWidth}x{frameHeight}", force: true);
-            OnError?.Invoke($"Failed to create BGRA converter for {(AVPixelFormat)sourceFrame->format} {frameWidth}x{frameHeight}");
-            return null;
-        }
-
-        if (_bgraFrame == null)
-        {
-            _bgraFrame = ffmpeg.av_frame_alloc();
-        }
-
-        if (_lastSwsWidth != frameWidth || _lastSwsHeight != frameHeight)
-        {
-            ffmpeg.av_frame_unref(_bgraFrame);
-            _bgraFrame->format = (int)AVPixelFormat.AV_PIX_FMT_BGRA;
-            _bgraFrame->width = frameWidth;
-            _bgraFrame->height = frameHeight;
-            int allocRet = ffmpeg.av_frame_get_buffer(_bgraFrame, 32);
-            if (allocRet < 0)
+            if (_swsContext == null)
             {
-                _decodeErrors++;
-                _lastSwsWidth = 0;
-                _lastSwsHeight = 0;
-                OnError?.Invoke($"Failed to allocate BGRA frame: {GetErrorString(allocRet)}");
-                return null;
+                TraceDecoderState("sws_context_failed", payloadLength, $"{(AVPixelFormat)sourceFrame->format} {sourceFrame->width}x{sourceFrame->height}", force: true);
             }
-
-            _lastSwsWidth = frameWidth;
-            _lastSwsHeight = frameHeight;
+            OnError?.Invoke(error);
         }
 
-        ffmpeg.sws_scale(
-            _swsContext,
-            sourceFrame->data,
-            sourceFrame->linesize,
-            0,
-            frameHeight,
-            _bgraFrame->data,
-            _bgraFrame->linesize);
-
-        int rowBytes = frameWidth * 4;
-        int dataLength = rowBytes * frameHeight;
-        byte[] buffer = ArrayPool<byte>.Shared.Rent(dataLength);
-        fixed (byte* dst = buffer)
-        {
-            byte* src = _bgraFrame->data[0];
-            int stride = _bgraFrame->linesize[0];
-            for (int row = 0; row < frameHeight; row++)
-            {
-                Buffer.MemoryCopy(src + (long)row * stride, dst + (long)row * rowBytes, rowBytes, rowBytes);
-            }
-        }
-
-        return new DecodedVideoFrame
-        {
-            Width = frameWidth,
-            Height = frameHeight,
-            CodedWidth = frameWidth,
-            CodedHeight = frameHeight,
-            VisibleLeft = 0,
-            VisibleTop = 0,
-            VisibleWidth = frameWidth,
-            VisibleHeight = frameHeight,
-            Data = buffer,
-            DataLength = dataLength,
-            Timestamp = sourceFrame->pts,
-            CaptureUtcTicks = captureUtcTicks,
-            Texture = null,
-            ArrayIndex = 0,
-            IsGpuFrame = false,
-            FrameFormat = DecodedVideoFrameFormat.Bgra32
-        };
+        return decoded;
     }
 }
