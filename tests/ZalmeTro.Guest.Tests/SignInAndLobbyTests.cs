@@ -98,6 +98,15 @@ public class SignInAndLobbyTests : IAsyncLifetime
         Assert.Equal(new[] { "127.0.0.1" }, pc.PrivateIps);
         Assert.Equal("Second Store", lobby.GetServerByUniqueId(7003)?.StoreName);
         Assert.Null(lobby.GetServerByUniqueId(9999));
+
+        // A list the gateway refuses (a token it did not issue for the login) shows the refusal instead of "loading".
+        GatewayOf(lobby).RequestServerList("guest1", "not-issued");
+        var status = typeof(LobbyScene).GetField("_statusMessage", Private)!;
+        for (var waited = TimeSpan.Zero; !$"{status.GetValue(lobby)}".Contains("The token was not issued for 'guest1'."); waited += TimeSpan.FromMilliseconds(20))
+        {
+            Assert.True(waited < HostFixture.Timeout, $"lobby status: {status.GetValue(lobby)}");
+            await Task.Delay(20);
+        }
     }
 
     [Fact]

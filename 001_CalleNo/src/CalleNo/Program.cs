@@ -36,6 +36,7 @@ public static class Program
     public static bool IsRemoteConnected { get; private set; }
     public static string CurrentServerName { get; private set; } = string.Empty;
     public static int CurrentPcNumber { get; private set; }
+    public static int CurrentRemainingMinutes { get; private set; }
     public static string? CurrentLogFilePath { get; private set; }
     public static SessionLogUploader? SessionLogUploader { get; private set; }
     public static LocalWebSocketServer? WebSocketServer { get; private set; }
@@ -260,6 +261,12 @@ public static class Program
 
     public static void UpdateRemoteRemainingMinutes(int remainingMinutes)
     {
+        lock (StateLock)
+        {
+            CurrentRemainingMinutes = remainingMinutes;
+        }
+
+        Log.Info($"[Program] Remote remaining time: {remainingMinutes} min");
     }
 
     /// <summary>

@@ -143,14 +143,14 @@ public sealed partial class ImGuiApp
     /// <summary>
     /// A device loss found at Present or ResizeBuffers. With a remote session shown, the scene recovers it
     /// (its decoder, render surface and cursor texture follow the new device), as the pipeline's own request
-    /// does; the remote resolution follows the client size.
+    /// does, at the size of the video the scene shows.
     /// </summary>
     private void HandleGraphicsDeviceLoss(string reason)
     {
         Log.Warning($"[ImGuiApp] Graphics device lost ({reason})");
         if (SceneManager.CurrentScene is ScreenScene screenScene)
         {
-            screenScene.RequestGraphicsRecovery(reason, clientWidth, clientHeight);
+            screenScene.RequestGraphicsRecovery(reason, screenScene.RemoteVideoWidth, screenScene.RemoteVideoHeight);
         }
         else
         {

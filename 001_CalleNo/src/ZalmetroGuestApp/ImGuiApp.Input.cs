@@ -147,11 +147,11 @@ public sealed partial class ImGuiApp
     }
 
     /// <summary>
-    /// The remote session's scene when the point (client coordinates) is not over its own UI.
+    /// The remote session's scene when the point (client coordinates) is not over its own UI and its input is not locked.
     /// </summary>
     private ScreenScene? RemoteMouseTarget(int x, int y)
     {
-        return SceneManager.CurrentScene is ScreenScene screenScene && !screenScene.IsMouseOverAnyUI(x, y) ? screenScene : null;
+        return SceneManager.CurrentScene is ScreenScene screenScene && !screenScene.IsInputLocked && !screenScene.IsMouseOverAnyUI(x, y) ? screenScene : null;
     }
 
     private void HandleMouseButton(ImGuiIOPtr io, uint msg, IntPtr wParam, IntPtr lParam, bool down)

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace ZalmeTro.Guest.App;
 
@@ -369,7 +370,7 @@ public sealed partial class ImGuiApp
     private static extern void DragAcceptFiles(IntPtr hWnd, bool fAccept);
 
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
-    private static extern uint DragQueryFile(IntPtr hDrop, uint iFile, System.Text.StringBuilder? lpszFile, uint cch);
+    private static extern uint DragQueryFile(IntPtr hDrop, uint iFile, StringBuilder? lpszFile, uint cch);
 
     [DllImport("shell32.dll")]
     private static extern void DragFinish(IntPtr hDrop);

@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.InteropServices;
+using System.Text;
 using ZalmeTro.Guest.Logging;
 using ZalmeTro.Guest.Scenes;
 
@@ -452,7 +453,7 @@ public sealed partial class ImGuiApp
         var paths = new string[DragQueryFile(hDrop, 0xFFFFFFFF, null, 0)];
         for (uint i = 0; i < paths.Length; i++)
         {
-            var path = new System.Text.StringBuilder((int)DragQueryFile(hDrop, i, null, 0) + 1);
+            var path = new StringBuilder((int)DragQueryFile(hDrop, i, null, 0) + 1);
             DragQueryFile(hDrop, i, path, (uint)path.Capacity);
             paths[i] = path.ToString();
         }

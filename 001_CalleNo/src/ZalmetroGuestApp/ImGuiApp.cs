@@ -86,7 +86,6 @@ public sealed partial class ImGuiApp : IClientImGuiD3DHost, IDisposable
         ConfigureImGuiBackend();
         CreateTrayIcon();
 
-        SceneManager.SwitchRequested += RequestRender;
         SceneManager.SwitchTo(createFirstScene(this));
 
         if (isHiddenToTray)

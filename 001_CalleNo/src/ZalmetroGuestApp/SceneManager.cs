@@ -46,11 +46,6 @@ public class SceneManager
     public IScene? CurrentScene => currentScene;
 
     /// <summary>
-    /// Raised by SwitchTo (from any thread), so the host can process the transition.
-    /// </summary>
-    public event Action? SwitchRequested;
-
-    /// <summary>
     /// Returns whether the current scene needs continuous rendering.
     /// </summary>
     public bool RequiresContinuousRendering()
@@ -64,7 +59,6 @@ public class SceneManager
     public void SwitchTo(IScene newScene)
     {
         pendingScene = newScene;
-        SwitchRequested?.Invoke();
     }
 
     /// <summary>

@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using ImGuiNET;
 using ZalmeTro.FileTransfer;
 using ZalmeTro.Guest.App;
+using ZalmeTro.Guest.Audio;
 using ZalmeTro.Guest.Logging;
 using ZalmeTro.Guest.Network;
 using ZalmeTro.Guest.UI;
@@ -66,7 +67,7 @@ public partial class ScreenScene
         InvalidateAutoReconnect("disconnect:" + reason);
         CalleNo.Program.NotifyRemoteDisconnected(reason, remainingMinutes);
         BroadcastDisconnectedEvent();
-        ZalmeTro.Guest.Audio.SoundManager.PlayDisconnected();
+        SoundManager.PlayDisconnected();
 
         imGuiApp?.ExecuteOnMainThread(() =>
         {

@@ -60,6 +60,11 @@ public partial class ScreenScene
     public string ServerIp => hostAddress;
     public int ServerPort => hostPort;
 
+    // Read by the window host (ImGuiApp): no pointer to the host while input is locked; device loss recovers at the video's size.
+    public bool IsInputLocked => inputLocked;
+    public int RemoteVideoWidth => remoteWidth;
+    public int RemoteVideoHeight => remoteHeight;
+
     // Settings (Guest3.ini [Settings]/[UI]).
     private ConfigManager? _config;
     private int protocol;

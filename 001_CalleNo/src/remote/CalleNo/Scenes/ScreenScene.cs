@@ -780,8 +780,11 @@ namespace ZalmeTro.Guest.Scenes
                 if (ImGui.Button($"원격 파일 붙여넣기 ({clipboardFileNames.Count}개)##PasteFiles", new System.Numerics.Vector2(itemWidth, buttonHeight)))
                 {
                     PlayClickSound();
-                    fpsMouseStartFailed = false;
                     RequestPaste();
+                    fpsMouseStartFailed = false;
+                    isClipboardSyncing = false;
+                    fpsPopupOpen = false;
+                    isMessageShown = false;
                 }
                 if (ImGui.IsItemHovered())
                 {

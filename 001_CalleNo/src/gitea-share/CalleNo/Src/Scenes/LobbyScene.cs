@@ -41,6 +41,7 @@ namespace ZalmeTro.Guest.Scenes
             Console.WriteLine("[LobbyScene] Entered");
             _app.SetWindowTitle("ObneFen");
             _gatewayManager.OnServerListReceived += HandleServerListReceived;
+            _gatewayManager.OnError += HandleGatewayError;
             _statusMessage = "PC 목록을 불러오는 중...";
             _gatewayManager.RequestServerList(_loginId, _token);
         }
@@ -48,6 +49,7 @@ namespace ZalmeTro.Guest.Scenes
         public void OnExit()
         {
             _gatewayManager.OnServerListReceived -= HandleServerListReceived;
+            _gatewayManager.OnError -= HandleGatewayError;
             Console.WriteLine("[LobbyScene] Exited");
         }
 
@@ -122,7 +124,10 @@ namespace ZalmeTro.Guest.Scenes
                     info.SessionId,
                     info.LeaseId,
                     info.LeaseExpiresAt,
-                    info.DeviceEpoch)));
+                    info.DeviceEpoch,
+                    typeof(CalleNo.Program).Assembly.GetName().Version?.ToString() ?? "unknown",
+                    guestCapabilityDeviceEpoch: true,
+                    guestCapabilityStructuredDecision: true)));
                 return true;
             }
             finally
@@ -155,6 +160,15 @@ namespace ZalmeTro.Guest.Scenes
                 _servers = list;
             }
             _statusMessage = list.Count == 0 ? "사용 가능한 PC가 없습니다." : "";
+            _app.RequestRender();
+        }
+
+        /// <summary>
+        /// Gateway가 PC 목록 요청을 거부하면 그 사유를 보여준다 (연결 거부는 연결 요청의 콜백이 뒤이어 덮어쓴다).
+        /// </summary>
+        private void HandleGatewayError(string error)
+        {
+            _statusMessage = $"PC 목록을 불러오지 못했습니다: {error}";
             _app.RequestRender();
         }
 
