@@ -1,10 +1,13 @@
 // Stand-in for the product web site the client reaches over HTTP (AppConstants.WebsiteUrl / Guest3.ini [Server] WebsiteUrl,
-// [Api] DisconnectUrl/OpsWriteUrl, [Update] VersionUrl), on http://127.0.0.1:<port>/:
+// [Api] DisconnectUrl/OpsWriteUrl/SessionAdminActionsUrl/GuestConnectionWelcomeUrl, [Update] VersionUrl), on http://127.0.0.1:<port>/:
 //   POST /api/user/login.php                   web API sign-in for WebApiClient.LoginAsync (accounts from <data>/accounts.json);
 //                                              the token it issues is kept in the store the gateway stand-in reads (StubStore)
 //   GET  /api/runtime-config/{audience}        RuntimeConfigBootstrap's envelope (<data>/runtime-config.json)
 //   GET  /<path>                               update files from <data>/update/ (ver.txt computed, a folder served as <folder>.zip)
 //   POST /ops-write-api/v1/session-log-bundles SessionLogUploader's multipart upload, stored in <store>/session-logs/<bundle_id>/
+//   POST /api/user/session_admin_actions.php  ScreenScene's admin session actions poll: the entry of <data>/admin-actions.json for
+//                                              the sessionToken it posts (none: no actions), with serverEpoch the moment it answers
+//   GET  /api/guest_connection_welcome.php     the connection welcome popup's title and message (<data>/welcome.json)
 //   POST /api/user/<name>.php                  callbacks HttpApiHandler posts (disconnect_tcp), recorded in <store>/callbacks/<name>.jsonl;
 //                                              disconnect_tcp ends the PC session its meta.session_id names (the PC is free again)
 // "{origin}" in data files becomes http://127.0.0.1:<port> of the request.
@@ -129,6 +132,14 @@ public sealed class HttpStub : IDisposable
             {
                 SessionLogBundle(context);
             }
+            else if (request.HttpMethod == "POST" && path == "/api/user/session_admin_actions.php")
+            {
+                SessionAdminActions(context);
+            }
+            else if (request.HttpMethod == "GET" && path == "/api/guest_connection_welcome.php")
+            {
+                Reply(context, 200, JsonNode.Parse(File.ReadAllText(Path.Combine(_dataDirectory, "welcome.json")))!);
+            }
             else if (request.HttpMethod == "POST" && path.StartsWith("/api/user/", StringComparison.Ordinal) && path.EndsWith(".php", StringComparison.Ordinal))
             {
                 Callback(context, Path.GetFileNameWithoutExtension(path));
@@ -245,6 +256,15 @@ public sealed class HttpStub : IDisposable
         File.WriteAllBytes(Path.Combine(target, "bundle.zip"), bundle);
         Log($"session-log bundle {manifest.BundleId} stored ({bundle.Length} bytes)");
         Reply(context, 200, new JsonObject { ["success"] = true, ["bundle_id"] = manifest.BundleId });
+    }
+
+    private void SessionAdminActions(HttpListenerContext context)
+    {
+        var sessionToken = ReadJson(context.Request)?["sessionToken"]?.GetValue<string>() ?? string.Empty;
+        var all = JsonNode.Parse(File.ReadAllText(Path.Combine(_dataDirectory, "admin-actions.json")))!.AsObject();
+        var actions = all[sessionToken]?.DeepClone().AsObject() ?? new JsonObject();
+        actions["serverEpoch"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        Reply(context, 200, actions);
     }
 
     private void Callback(HttpListenerContext context, string name)

@@ -51,6 +51,8 @@ public static class GuestIni
 
             [Api]
             DisconnectUrl={SiteOrigin}/api/user/disconnect_tcp.php
+            SessionAdminActionsUrl={SiteOrigin}/api/user/session_admin_actions.php
+            GuestConnectionWelcomeUrl={SiteOrigin}/api/guest_connection_welcome.php
             OpsWriteUrl=http://ops.ini.example
 
             [Update]

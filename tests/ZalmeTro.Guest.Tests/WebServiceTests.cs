@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Reflection;
 using CalleNo;
+using ZalmeTro.Guest.App;
 using ZalmeTro.Guest.Scenes;
 using ZalmeTro.Shared.RuntimeConfig;
 using ZalmeTro.Shared.SessionLogs;
@@ -148,5 +149,54 @@ public class SessionLogUploadTests : IDisposable
         using var zip = ZipFile.OpenRead(Path.Combine(stored, "bundle.zip"));
         using var sentLog = new StreamReader(Assert.Single(zip.Entries).Open());
         Assert.Equal(File.ReadAllText(_log), sentLog.ReadToEnd());
+    }
+}
+
+/// <summary>
+/// What a remote screen takes from the web site, through the scene's own code against the site stand-in that Guest3.ini
+/// [Api] points it at: the admin session actions EvaluateSessionPolicy polls and feeds to ShutdownNoticeTracker, and the
+/// connection welcome popup's message. The scene comes from its own constructor and is marked connected; it never connects.
+/// </summary>
+[Collection(ProcessWideCollection.Name)]
+public class SessionSiteTests(GuestSite site)
+{
+    private const BindingFlags Instance = BindingFlags.NonPublic | BindingFlags.Instance;
+
+    [Fact]
+    public async Task AdminNoticeThenDisconnectAndTheWelcomeMessageComeFromTheSite()
+    {
+        var token = Guid.NewGuid().ToString("N");
+        var app = new ImGuiApp();
+        var scene = new ScreenScene(app.SceneManager, "127.0.0.1", 8555, app, null, 7001, "PC-01", 1, token, 60, "guest1", pcSessionId: 501);
+        typeof(ScreenScene).GetField("isConnected", Instance)!.SetValue(scene, true);
+        var tracker = (ShutdownNoticeTracker)typeof(ScreenScene).GetField("sessionPolicy", Instance)!.GetValue(scene)!;
+        var evaluate = typeof(ScreenScene).GetMethod("EvaluateSessionPolicy", Instance)!;
+        bool Poll()
+        {
+            typeof(ScreenScene).GetField("sessionPolicyPolledUtc", Instance)!.SetValue(scene, DateTime.MinValue);   // the poll interval has passed
+            Assert.False((bool)evaluate.Invoke(scene, null)!);   // sends the request
+            Assert.True(((Task)typeof(ScreenScene).GetField("sessionPolicyTask", Instance)!.GetValue(scene)!).Wait(HostFixture.Timeout));
+            return (bool)evaluate.Invoke(scene, null)!;          // applies the answer
+        }
+
+        var actions = Path.Combine(site.DataDirectory, "admin-actions.json");
+        File.WriteAllText(actions, $$"""{ "{{token}}": { "noticeId": "n1", "noticeMessage": "서버 점검 안내" } }""");
+        Assert.False(Poll());
+        Assert.Equal("긴급 공지\n서버 점검 안내", typeof(ScreenScene).GetField("progressText", Instance)!.GetValue(scene));
+        Assert.False(tracker.ShouldDisconnect);
+
+        File.WriteAllText(actions, $$"""{ "{{token}}": { "noticeId": "n1", "noticeMessage": "서버 점검 안내", "shouldDisconnect": true } }""");
+        Assert.True(Poll());
+        Assert.True(tracker.ShouldDisconnect);
+
+        var welcomeFile = Path.Combine(site.DataDirectory, "welcome.json");
+        var loadWelcome = typeof(ScreenScene).GetMethod("LoadGuestConnectionMessageOverrideAsync", BindingFlags.NonPublic | BindingFlags.Static)!;
+        File.WriteAllText(welcomeFile, """{ "title": "점검 안내", "message": "오늘 밤 11시에 점검이 있습니다." }""");
+        var welcome = await (Task<FrameBuffer>)loadWelcome.Invoke(null, null)!;
+        Assert.Equal(("점검 안내", "오늘 밤 11시에 점검이 있습니다."), (welcome.Title, welcome.Message));
+
+        File.Delete(welcomeFile);   // the site answers an error
+        welcome = await (Task<FrameBuffer>)loadWelcome.Invoke(null, null)!;
+        Assert.Equal(typeof(ScreenScene).GetField("WelcomeMessage", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null), welcome.Message);
     }
 }

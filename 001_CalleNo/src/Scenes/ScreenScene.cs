@@ -37,7 +37,7 @@ public partial class ScreenScene : IScene
             );
 
             using var response = await statusHttpClient.PostAsync(
-                "https://portal.example/api/user/session_admin_actions.php",
+                ZalmeTro.Guest.Config.AppConstants.SessionAdminActionsUrl,
                 content
             ).ConfigureAwait(false);
 

@@ -273,7 +273,7 @@ public partial class ScreenScene : IScene
     {
         try
         {
-            using var response = await probeHttpClient.GetAsync("https://welcome-service.example/api/guest_connection_welcome.php").ConfigureAwait(false);
+            using var response = await probeHttpClient.GetAsync(ZalmeTro.Guest.Config.AppConstants.GuestConnectionWelcomeUrl).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
                 return new FrameBuffer(WelcomeTitle, WelcomeMessage);

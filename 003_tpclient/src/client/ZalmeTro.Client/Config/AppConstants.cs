@@ -74,6 +74,10 @@ namespace ZalmeTro.Guest.Config
 
         public static string DisconnectUrl => ResolveString("Api", "DisconnectUrl", RuntimeConfigBootstrap.GetDisconnectUrl() ?? WebsiteUrl + "api/user/disconnect_tcp.php");
 
+        public static string SessionAdminActionsUrl => ResolveString("Api", "SessionAdminActionsUrl", "https://portal.example/api/user/session_admin_actions.php");
+
+        public static string GuestConnectionWelcomeUrl => ResolveString("Api", "GuestConnectionWelcomeUrl", "https://welcome-service.example/api/guest_connection_welcome.php");
+
         public const string UPDATE_BASE_URL = "https://update.contoso.example/viewer/client";
 
         public static string UpdateVersionUrl =>
