@@ -5,7 +5,8 @@
 // broadcastUpdate; sends ping and forceDisconnect on command.
 // PCs and the host they point at come from <data>/pcs.json, read on every request. Tokens, paid minutes and PCs in use
 // are the store's it shares with the web site and host stand-ins (StubStore): a list or connect needs a token the site
-// issued (for that login), a connect needs paid minutes (else NO_TIME_BALANCE) and puts the PC in use until its session
+// issued (for that login), a connect needs paid minutes (else NO_TIME_BALANCE) and opens a session with a fresh session
+// token (recorded with it; the host agent takes only that token for it) that puts the PC in use until the session
 // ends: the host agent ends it when its guest leaves, the site on HttpApiHandler's disconnect_tcp callback, and the
 // gateway itself when the guest's gateway connection ends before a host took the session up.
 using System.Collections.Concurrent;
@@ -207,10 +208,9 @@ public sealed class GatewayStub : IDisposable
 
         // The same device keeps its uniqueId across reconnects.
         session.UniqueId = _uniqueIdByDevice.GetOrAdd(deviceId, _ => Interlocked.Increment(ref _nextUniqueId) - 1);
-        session.LoginId = Text(data, "loginId");
         session.Send("uniqueId", session.UniqueId);
         session.Send("publicip", session.RemoteAddress);
-        Log($"registered device {deviceId} (login '{session.LoginId}') as {session.UniqueId}");
+        Log($"registered device {deviceId} (login '{Text(data, "loginId")}') as {session.UniqueId}");
     }
 
     private void SendServerList(Session session, string userId, string token)
@@ -301,9 +301,9 @@ public sealed class GatewayStub : IDisposable
             return;
         }
 
-        var pcSessionId = _store.OpenSession(pc.UniqueId, loginId);
+        var (pcSessionId, token) = _store.OpenSession(pc.UniqueId, loginId);
         session.PcSessionIds.Add(pcSessionId);
-        var lease = new Lease($"lease-{pc.UniqueId}-{pcSessionId}", DateTimeOffset.UtcNow.AddSeconds(host.LeaseSeconds), host.LeaseSeconds);
+        var lease = new Lease($"lease-{pc.UniqueId}-{pcSessionId}", DateTimeOffset.UtcNow.AddSeconds(host.LeaseSeconds));
         _leases[pcSessionId] = lease;
         var info = new JsonObject
         {
@@ -313,7 +313,7 @@ public sealed class GatewayStub : IDisposable
             ["port"] = HostPort ?? pc.Port ?? host.Port,
             ["loginNum"] = pc.LoginNum,
             ["name"] = pc.Name,
-            ["token"] = host.Token,
+            ["token"] = token,
             ["allowedMinutes"] = minutes,
             ["sessionId"] = pcSessionId,
             ["leaseId"] = lease.Id,
@@ -342,9 +342,8 @@ public sealed class GatewayStub : IDisposable
     private void Rebind(Session session, JsonObject? data)
     {
         var pcSessionId = data?["pcSessionId"]?.GetValue<int>() ?? 0;
-        if (_leases.TryGetValue(pcSessionId, out var lease))
+        if (_leases.ContainsKey(pcSessionId))
         {
-            _leases[pcSessionId] = lease with { ExpiresAt = DateTimeOffset.UtcNow.AddSeconds(lease.Seconds) };
             Log($"guest {session.UniqueId} rebound pcSessionId={pcSessionId}");
         }
         else
@@ -380,7 +379,7 @@ public sealed class GatewayStub : IDisposable
 
     private static void Log(string message) => Console.WriteLine("[gateway-stub] " + message);
 
-    private sealed record Lease(string Id, DateTimeOffset ExpiresAt, int Seconds);
+    private sealed record Lease(string Id, DateTimeOffset ExpiresAt);
 
     private sealed class PcsFile
     {
@@ -393,7 +392,6 @@ public sealed class GatewayStub : IDisposable
         public string Ip { get; set; } = "127.0.0.1";
         public string InsideIp { get; set; } = "127.0.0.1";
         public int Port { get; set; }
-        public string Token { get; set; } = string.Empty;
         public int LeaseSeconds { get; set; } = 90;
     }
 
@@ -432,7 +430,6 @@ public sealed class GatewayStub : IDisposable
         public NetworkStream Stream { get; }
         public string RemoteAddress { get; }
         public long UniqueId { get; set; }
-        public string LoginId { get; set; } = string.Empty;
         public ConcurrentBag<int> PcSessionIds { get; } = new();
 
         public void Send(string eventName, JsonNode? data)

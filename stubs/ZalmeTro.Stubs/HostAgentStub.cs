@@ -4,11 +4,11 @@
 // which one (control / video / audio / input). UDP on the audio port: guest pings, Opus audio.
 //   StartAuth {authToken, sessionToken, channelType, pcSessionId, ...}
 //       -> StartAuth "1"/"0" (authToken), then AuthResponse Accept (+ protocol version) or Reject + ConnectionRejected;
-//          the session token accepted is the one the gateway stand-in hands out (<data>/pcs.json host.token); the
-//          token-less legacy StartAuth (the client's direct connection) names no channel and is refused; with a store
-//          (Store) the host takes the gateway's session pcSessionId up, and ends it (the PC is free again) when the
-//          control channel closes after the guest said it leaves (PlannedDisconnectIntent "disconnect", ScreenEnd) or
-//          the host ended the session (time up, scheduled)
+//          the session token accepted is the one the gateway stand-in issued with the session pcSessionId names (its
+//          record in the store, Store), any other is refused; the token-less legacy StartAuth (the client's direct
+//          connection) names no channel and is refused; the host takes the gateway's session pcSessionId up, and ends
+//          it (the PC is free again) when the control channel closes after the guest said it leaves
+//          (PlannedDisconnectIntent "disconnect", ScreenEnd) or the host ended the session (time up, scheduled)
 //   control: StandardCursor and SessionRuntimeStatus after auth (status again every statusIntervalSeconds; the session's
 //            time is the paid minutes of the login the session was opened for, read from the store at auth; none
 //            without it), ScreenInfoRequest -> ServerInfo, TimeSync -> TimeSync (host clock), MouseEvent ->
@@ -78,9 +78,6 @@ public sealed partial class HostAgentStub : IDisposable
 
     /// <summary>The host PC's disk: the file manager and file transfers work here ("C:\x" is &lt;disk&gt;/C/x).</summary>
     public string DiskDirectory => Path.Combine(_storeDirectory, "disk");
-
-    /// <summary>Text the guest last put on the host's clipboard.</summary>
-    public string? ClipboardText { get; private set; }
 
     /// <summary>Input events received so far.</summary>
     public IReadOnlyList<HostInputEvent> Input
@@ -294,7 +291,6 @@ public sealed partial class HostAgentStub : IDisposable
                 break;
             case PacketType.FileTransferStart:
             case PacketType.FileTransferChunk:
-            case PacketType.FileTransferAck:
             case PacketType.FileTransferComplete:
                 HandleFileTransfer(connection, type, payload);
                 break;
@@ -331,9 +327,9 @@ public sealed partial class HostAgentStub : IDisposable
         connection.Send(PacketType.StartAuth, "1"u8.ToArray());
 
         var session = connection.Channel == "control" ? null : _session;
-        // A token must be this PC's; the legacy StartAuth of the client's direct connection (--direct/--debug) names no
+        // A token must be the one issued with its session; the legacy StartAuth of the client's direct connection (--direct/--debug) names no
         // channel, so it finds no control session to attach to.
-        var refusal = sessionToken.Length > 0 && sessionToken != LoadSessionToken() ? "The session token is not valid for this PC."
+        var refusal = sessionToken.Length > 0 && sessionToken != Store?.SessionToken(pcSessionId) ? "The session token is not valid for this PC."
             : connection.Channel != "control" && (session == null || session.Token != sessionToken) ? "No control session to attach to."
             : null;
         if (refusal != null)
@@ -447,7 +443,6 @@ public sealed partial class HostAgentStub : IDisposable
         var text = ClipboardPacketFactory.DecodeText(ClipboardPacketSerializer.Deserialize(payload));
         lock (_recordLock)
         {
-            ClipboardText = text;
             File.WriteAllText(Path.Combine(_storeDirectory, "clipboard.txt"), text);
         }
     }
@@ -656,13 +651,6 @@ public sealed partial class HostAgentStub : IDisposable
     {
         var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
         return JsonSerializer.Deserialize<HostConfig>(File.ReadAllText(Path.Combine(_dataDirectory, "host.json")), options) ?? new HostConfig();
-    }
-
-    /// <summary>The session token the gateway stand-in hands out in connectInfo (read on every auth).</summary>
-    private string LoadSessionToken()
-    {
-        var pcs = JsonNode.Parse(File.ReadAllText(Path.Combine(_dataDirectory, "pcs.json")));
-        return (string?)pcs?["host"]?["token"] ?? string.Empty;
     }
 
     private static void CopyDirectory(string source, string target)

@@ -5,8 +5,9 @@
 //   GET  /api/runtime-config/{audience}        RuntimeConfigBootstrap's envelope (<data>/runtime-config.json)
 //   GET  /<path>                               update files from <data>/update/ (ver.txt computed, a folder served as <folder>.zip)
 //   POST /ops-write-api/v1/session-log-bundles SessionLogUploader's multipart upload, stored in <store>/session-logs/<bundle_id>/
-//   POST /api/user/<name>.php                  callbacks HttpApiHandler posts (disconnect_tcp), recorded in <store>/callbacks/<name>.jsonl;
-//                                              disconnect_tcp ends the PC session its meta.session_id names (the PC is free again)
+//   POST /api/user/disconnect_tcp.php          the callback HttpApiHandler posts, recorded in <store>/callbacks/disconnect_tcp.jsonl;
+//                                              it ends the PC session its meta.session_id names (the PC is free again)
+// Anything else is answered 404 not found.
 // "{origin}" in data files becomes http://127.0.0.1:<port> of the request.
 using System.IO.Compression;
 using System.Net;
@@ -129,9 +130,9 @@ public sealed class HttpStub : IDisposable
             {
                 SessionLogBundle(context);
             }
-            else if (request.HttpMethod == "POST" && path.StartsWith("/api/user/", StringComparison.Ordinal) && path.EndsWith(".php", StringComparison.Ordinal))
+            else if (request.HttpMethod == "POST" && path == "/api/user/disconnect_tcp.php")
             {
-                Callback(context, Path.GetFileNameWithoutExtension(path));
+                Callback(context, "disconnect_tcp");
             }
             else if (request.HttpMethod == "GET")
             {

@@ -3,8 +3,9 @@
 //   tokens/<token>          the loginId the web site signed in with that token (HttpStub, /api/user/login.php)
 //   minutes/<loginId>       the account's paid minutes; no file = none. Time is paid for: only SetMinutes writes it, i.e. a
 //                           test's own call or the stdin line "minutes <loginId> <n>" of the stand-ins
-//   sessions/<pcSessionId>  "<PC uniqueId> <loginId>" while the gateway's connect keeps that PC in use, " host" added once
-//                           the PC's host agent took the session up; the file goes when the session ends
+//   sessions/<pcSessionId>  "<PC uniqueId> <loginId> <session token>" while the gateway's connect keeps that PC in use (the
+//                           token is the one the gateway issued with it), " host" added once the PC's host agent took the
+//                           session up; the file goes when the session ends
 using System.Security.Cryptography;
 
 namespace ZalmeTro.Stubs;
@@ -23,7 +24,7 @@ public sealed class StubStore
     /// <summary>A new sign-in token for <paramref name="loginId"/>.</summary>
     public string IssueToken(string loginId)
     {
-        var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+        var token = NewToken();
         Write("tokens", token, loginId);
         return token;
     }
@@ -38,17 +39,22 @@ public sealed class StubStore
     /// <summary>The paid minutes of the login session <paramref name="pcSessionId"/> was opened for; 0 if it is not open.</summary>
     public int SessionMinutes(int pcSessionId) => Read("sessions", pcSessionId.ToString()) is { } record ? Minutes(record.Split(' ')[1]) : 0;
 
-    /// <summary>Puts PC <paramref name="pcUniqueId"/> in use for <paramref name="loginId"/>; returns the new pcSessionId.</summary>
-    public int OpenSession(long pcUniqueId, string loginId)
+    /// <summary>Puts PC <paramref name="pcUniqueId"/> in use for <paramref name="loginId"/>; returns the new pcSessionId and
+    /// the new session token recorded with it.</summary>
+    public (int PcSessionId, string Token) OpenSession(long pcUniqueId, string loginId)
     {
         lock (SessionLock)
         {
             var id = Math.Max(_lastSessionId, Sessions().Select(s => s.Id).DefaultIfEmpty(0).Max()) + 1;
             _lastSessionId = id;
-            Write("sessions", id.ToString(), $"{pcUniqueId} {loginId}");
-            return id;
+            var token = NewToken();
+            Write("sessions", id.ToString(), $"{pcUniqueId} {loginId} {token}");
+            return (id, token);
         }
     }
+
+    /// <summary>The session token recorded with session <paramref name="pcSessionId"/>; null if it is not open.</summary>
+    public string? SessionToken(int pcSessionId) => Read("sessions", pcSessionId.ToString())?.Split(' ')[2];
 
     public bool InUse(long pcUniqueId)
     {
@@ -99,6 +105,8 @@ public sealed class StubStore
             .Select(s => new SessionRecord(s.Id, long.Parse(s.Words[0]), s.Words[^1] == "host"))
             .ToList();
     }
+
+    private static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
 
     private string? Read(string kind, string name)
     {

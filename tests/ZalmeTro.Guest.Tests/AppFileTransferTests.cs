@@ -38,7 +38,7 @@ public class AppFileTransferTests : IDisposable
     public async Task AFileDroppedOnTheRemoteWindowLandsInTheHostsUploadFolder()
     {
         using var scene = new ScreenSceneRuntime();
-        Assert.True(await scene.ConnectAsync(_host, _host.SessionToken));
+        Assert.True(await scene.ConnectAsync(_host));
         var dropped = NewFile("드롭 ", 5 * 1024 * 1024 + 123);   // three 2 MB chunks, the last one short
 
         Assert.True(await scene.FileTransfer.UploadFileAsync(dropped).WaitAsync(Timeout));
@@ -50,7 +50,7 @@ public class AppFileTransferTests : IDisposable
     public async Task CancellingInTheProgressFormStopsTheUploadBeforeTheHostHasTheFile()
     {
         using var scene = new ScreenSceneRuntime();
-        Assert.True(await scene.ConnectAsync(_host, _host.SessionToken));
+        Assert.True(await scene.ConnectAsync(_host));
         var dropped = NewFile("cancel ", 5 * 1024 * 1024);   // three chunks
         // ScreenScene.OnFileTransferProgress once TransferProgressForm.IsCancelled: the session is marked Cancelled.
         scene.FileTransfer.OnProgressUpdate += session => session.State = FileTransferState.Cancelled;
@@ -66,7 +66,7 @@ public class AppFileTransferTests : IDisposable
         using var scene = new ScreenSceneRuntime();
         var error = HostFixture.Expect<(FileTransferSession Session, string Message)>();
         scene.FileTransfer.OnTransferError += (session, message) => error.TrySetResult((session, message));
-        Assert.True(await scene.ConnectAsync(_host, _host.SessionToken));
+        Assert.True(await scene.ConnectAsync(_host));
         var gone = NewFile("gone ", 1000);
         File.Delete(gone);
 
@@ -86,7 +86,7 @@ public class AppFileTransferTests : IDisposable
         var pasted = HostFixture.Expect<(int Count, long Bytes)>();
         scene.Runtime.OnClipboardFileNotification += fileNames => names.TrySetResult(fileNames);
         scene.Runtime.OnClipboardPasteComplete += (count, bytes) => pasted.TrySetResult((count, bytes));
-        Assert.True(await scene.ConnectAsync(_host, _host.SessionToken));
+        Assert.True(await scene.ConnectAsync(_host));
 
         // At ServerInfo (SendRequestClipboard, no folder): the names of the files copied on the host (host.json clipboardFiles).
         await scene.Runtime.RequestClipboardAsync(string.Empty);

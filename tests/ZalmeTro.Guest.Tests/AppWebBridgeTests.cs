@@ -57,8 +57,6 @@ internal sealed class ProgramServices : IDisposable
 [Collection(ProcessWideCollection.Name)]
 public class AppWebBridgeTests : IDisposable
 {
-    /// <summary>The host's session token in the stand-in's pcs.json, which the gateway hands out with a connect.</summary>
-    private const string HostSessionToken = "stub-host-session-token";
     private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
     private readonly ProgramServices _services = new();
     private readonly GuestSite _site;
@@ -172,11 +170,13 @@ public class AppWebBridgeTests : IDisposable
         Assert.Equal((true, "PC-01", 1), (Program.IsRemoteConnecting, Program.CurrentServerName, Program.CurrentPcNumber));
         Assert.True(store.InUse(7001));
 
-        // What the window's main thread would run: the remote screen for that PC, with the page's name and schedule.
+        // What the window's main thread would run: the remote screen for that PC, with the page's name and schedule and the
+        // session token the gateway issued with the session.
         Assert.True(_services.MainThreadActions.TryDequeue(out var startScreen));
         startScreen();
         var screen = Assert.IsType<ScreenScene>(typeof(SceneManager).GetField("pendingScene", Private)!.GetValue(_services.App.SceneManager));
-        Assert.Equal(("VIP Room 3", 1_700_000_000L, HostSessionToken), (typeof(ScreenScene).GetField("clientLabel", Private)!.GetValue(screen),
+        var pcSessionId = (int)typeof(ScreenScene).GetField("pcSessionId", Private)!.GetValue(screen)!;
+        Assert.Equal(("VIP Room 3", 1_700_000_000L, store.SessionToken(pcSessionId)), (typeof(ScreenScene).GetField("clientLabel", Private)!.GetValue(screen),
             typeof(ScreenScene).GetField("scheduledDeadline", Private)!.GetValue(screen), screen.SessionToken));
 
         var busy = await AskAsync(ws, $$$"""{"event":"connect","data":{"uniqueId":"7002","token":"{{{token}}}"}}""");

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Text.Json.Nodes;
 using System.Threading.Channels;
 using ZalmeTro.Guest.Config;
 using ZalmeTro.Guest.Decoding;
@@ -11,9 +10,9 @@ using Vortice.Direct3D11;
 namespace ZalmeTro.Guest.Tests;
 
 /// <summary>
-/// One host-agent stand-in on 127.0.0.1 for the streaming tests, with the store it shares with the gateway (the sessions
-/// the tests open and the paid minutes they give). A host serves one guest session at a time, so the tests that use it
-/// are one collection and run one after another.
+/// One host-agent stand-in on 127.0.0.1 for the streaming tests, with the gateway stand-in that points at it and the store
+/// both share (the sessions the gateway opens, the paid minutes the tests give). A host serves one guest session at a
+/// time, so the tests that use it are one collection and run one after another.
 /// </summary>
 public sealed class HostFixture : IDisposable
 {
@@ -34,18 +33,23 @@ public sealed class HostFixture : IDisposable
             Store = Store,
         };
         Host.Start();
-        SessionToken = JsonNode.Parse(File.ReadAllText(Path.Combine(data, "pcs.json")))!["host"]!["token"]!.GetValue<string>();
+        Gateway = new GatewayStub(data, _store) { HostPort = Host.Port };
+        Gateway.Start();
+        SignInToken = Store.IssueToken("guest1");
     }
 
     public HostAgentStub Host { get; }
 
     public StubStore Store { get; }
 
-    /// <summary>The token the gateway stand-in hands out in connectInfo for this host.</summary>
-    public string SessionToken { get; }
+    public GatewayStub Gateway { get; }
+
+    /// <summary>The token the web site's sign-in issued guest1 (the gateway takes only such a token).</summary>
+    public string SignInToken { get; }
 
     public void Dispose()
     {
+        Gateway.Dispose();
         Host.Dispose();
         try { Directory.Delete(_store, recursive: true); } catch (IOException) { }
     }

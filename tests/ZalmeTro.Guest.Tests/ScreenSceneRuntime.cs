@@ -5,6 +5,7 @@ using ZalmeTro.Guest.FileTransfer;
 using ZalmeTro.Guest.Rendering;
 using ZalmeTro.Guest.Runtime;
 using ZalmeTro.Network.Protocol;
+using ZalmeTro.Shared.Gateway;
 
 namespace ZalmeTro.Guest.Tests;
 
@@ -12,13 +13,16 @@ namespace ZalmeTro.Guest.Tests;
 /// ClientRemoteRuntime built and wired as ScreenScene does it: its constructor (remote/CalleNo/Scenes/ScreenScene.cs:
 /// "h264", graphics acceleration on, cursor streaming on, video protocol 0), then AfterInitializeStuff
 /// (Scenes/ScreenScene.cs: the file-transfer session that follows the control connection, Initialize, ConnectAsync with
-/// the scene's arguments). Replaced, because they need Windows: the window host (no window, no Direct3D device), the
-/// decoder Initialize builds (Direct3D/NVDEC/FFmpeg: a RecordingDecoder), the AudioPlayer's WinMM output (its
-/// Initialize fails at opening it, after making the Opus decoder and the buffer: the player is kept, as on Windows), and
-/// SetupInputCapture / the system keyboard interceptor (WinForms clipboard polling, a Win32 keyboard hook).
+/// the scene's arguments: the gateway's connect info, as the lobby hands it on). Replaced, because they need Windows: the
+/// window host (no window, no Direct3D device), the decoder Initialize builds (Direct3D/NVDEC/FFmpeg: a RecordingDecoder),
+/// the AudioPlayer's WinMM output (its Initialize fails at opening it, after making the Opus decoder and the buffer: the
+/// player is kept, as on Windows), and SetupInputCapture / the system keyboard interceptor (WinForms clipboard polling, a
+/// Win32 keyboard hook).
 /// </summary>
 internal sealed class ScreenSceneRuntime : IDisposable
 {
+    private readonly GatewayClient _gateway = new();
+
     public ScreenSceneRuntime()
     {
         Runtime = new ClientRemoteRuntime(new WindowlessHost(), "h264", useGpuPipe: true);
@@ -45,19 +49,33 @@ internal sealed class ScreenSceneRuntime : IDisposable
 
     public AudioPlayer Audio { get; } = new();
 
-    /// <summary>ConnectAsync as ScreenScene calls it (no lease, device epoch or producer version) for the session the
-    /// gateway's connect opens on PC-01 for guest1, who has <paramref name="minutes"/> paid minutes.</summary>
-    public Task<bool> ConnectAsync(HostFixture host, string? sessionToken, ScreenInfo? screen = null, int minutes = 60)
+    /// <summary>ConnectAsync as ScreenScene calls it with the connect info of the gateway's connect to PC-01 for guest1, who
+    /// has <paramref name="minutes"/> paid minutes (LobbyScene's tryConnectLogin; no producer version); a given
+    /// <paramref name="sessionToken"/> in place of the one the gateway issued.</summary>
+    public async Task<bool> ConnectAsync(HostFixture host, ScreenInfo? screen = null, int minutes = 60, string? sessionToken = null)
     {
         host.Store.SetMinutes("guest1", minutes);
-        var pcSessionId = host.Store.OpenSession(7001, "guest1");
-        return Runtime.ConnectAsync("127.0.0.1", host.Host.Port, sessionToken, pcSessionId, null, null, null, null, false, false, true, 1_000_001, 0, "connect", screen);
+        // PC-01 is free once the previous test's guest has left it (the host or the gateway ended its session).
+        SpinWait.SpinUntil(() => !host.Store.InUse(7001), HostFixture.Timeout);
+        var registered = HostFixture.Expect<long>();
+        var connectInfo = HostFixture.Expect<ConnectInfo>();
+        _gateway.OnUniqueIdReceived += id => registered.TrySetResult(id);
+        _gateway.OnConnectInfo += info => connectInfo.TrySetResult(info);
+        _gateway.OnError += error => connectInfo.TrySetException(new InvalidOperationException(error));
+        Assert.True(await _gateway.ConnectAsync("127.0.0.1", host.Gateway.Port));
+        _gateway.RegisterDevice(new DeviceInfo { DeviceId = "screen-scene", LoginId = "guest1", InsideIp = "127.0.0.1", Mac = string.Empty, Version = string.Empty });
+        var guestUniqueId = await registered.Task.WaitAsync(HostFixture.Timeout);
+        _gateway.RequestConnectWithAuth(7001, host.SignInToken);
+        var info = await connectInfo.Task.WaitAsync(HostFixture.Timeout);
+        return await Runtime.ConnectAsync(info.Ip, info.Port, sessionToken ?? info.Token, info.SessionId, info.LeaseId, info.LeaseExpiresAt, info.DeviceEpoch,
+            null, false, false, true, guestUniqueId, 0, "connect", screen);
     }
 
     public void Dispose()
     {
         ((IDisposable)FileTransfer).Dispose();
         Runtime.Dispose();
+        _gateway.Dispose();
     }
 
     /// <summary>ImGuiApp without its Win32 window and Direct3D device.</summary>

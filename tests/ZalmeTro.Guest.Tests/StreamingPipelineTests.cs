@@ -26,7 +26,7 @@ public class StreamingPipelineTests
         var serverInfo = HostFixture.Expect<ServerInfo>();
         scene.Runtime.OnServerInfoReceived += info => serverInfo.TrySetResult(info);
 
-        Assert.True(await scene.ConnectAsync(_host, _host.SessionToken, new ScreenInfo { _pic_width = 1280, _pic_height = 720, _cursor = 1, _sound = 1 }));
+        Assert.True(await scene.ConnectAsync(_host, new ScreenInfo { _pic_width = 1280, _pic_height = 720, _cursor = 1, _sound = 1 }));
 
         var info = await serverInfo.Task.WaitAsync(Timeout);
         Assert.Equal((1280, 720, 1920, 1080, "H264"), (info.Width, info.Height, info.ActualScreenWidth, info.ActualScreenHeight, info.Codec));
@@ -50,7 +50,7 @@ public class StreamingPipelineTests
         using var scene = new ScreenSceneRuntime();
         var cursor = HostFixture.Expect<CursorPositionPacket>();
         scene.Runtime.OnCursorPositionReceived += position => cursor.TrySetResult(position);
-        Assert.True(await scene.ConnectAsync(_host, _host.SessionToken));
+        Assert.True(await scene.ConnectAsync(_host));
         var before = _host.Host.Input.Count;
 
         // As ScreenScene's SendMouseMove and SendKey send them: an absolute move, then the Left arrow down and up.
@@ -75,7 +75,7 @@ public class StreamingPipelineTests
     public async Task OpusAudioFromTheHostIsDecodedByTheAudioPlayer()
     {
         using var scene = new ScreenSceneRuntime();
-        Assert.True(await scene.ConnectAsync(_host, _host.SessionToken));
+        Assert.True(await scene.ConnectAsync(_host));
 
         // 20 ms packets decoded into PCM (the buffer holds at most 200 ms).
         Assert.True(SpinWait.SpinUntil(() => scene.Audio.GetBufferedDuration() >= TimeSpan.FromMilliseconds(100), Timeout));
@@ -89,7 +89,7 @@ public class StreamingPipelineTests
         scene.Runtime.OnSessionRuntimeStatusReceived += (minutes, expired, nonBillable) => status.TrySetResult((minutes, expired, nonBillable));
         (bool Supported, DateTime? At, string State, bool Terminating) state = default;
         scene.Runtime.OnPlannedDisconnectStateChanged += (supported, at, name, terminating) => state = (supported, at, name, terminating);
-        Assert.True(await scene.ConnectAsync(_host, _host.SessionToken, minutes: 90));
+        Assert.True(await scene.ConnectAsync(_host, minutes: 90));
 
         Assert.Equal((90, false, false), await status.Task.WaitAsync(Timeout));
         Assert.True(scene.Runtime.HostSupportsPlannedDisconnect);
@@ -113,7 +113,7 @@ public class StreamingPipelineTests
         // ScreenScene.UpdateSessionStatus: shouldDisconnect (or no minutes left) shows the time-up notice, and waits for the host.
         scene.Runtime.OnSessionRuntimeStatusReceived += (minutes, shouldDisconnect, _) => { if (shouldDisconnect) expired.TrySetResult(minutes); };
         scene.Runtime.OnDisconnected += () => disconnected.TrySetResult(expired.Task.IsCompleted);
-        Assert.True(await scene.ConnectAsync(_host, _host.SessionToken, minutes: 1));
+        Assert.True(await scene.ConnectAsync(_host, minutes: 1));
 
         _host.Host.PassTime(TimeSpan.FromMinutes(1));
 
@@ -131,7 +131,7 @@ public class StreamingPipelineTests
         // ScreenScene.ApplyPlannedDisconnectState: "fired" and terminating -> DisconnectAndHide("scheduled").
         scene.Runtime.OnPlannedDisconnectStateChanged += (supported, at, name, terminating) => { if (name == "fired") fired.TrySetResult(supported && terminating); };
         scene.Runtime.OnDisconnected += () => disconnected.TrySetResult(true);
-        Assert.True(await scene.ConnectAsync(_host, _host.SessionToken));
+        Assert.True(await scene.ConnectAsync(_host));
         Assert.True(await scene.Runtime.RequestScheduledDisconnectAsync(1));
 
         _host.Host.PassTime(TimeSpan.FromMinutes(1));
@@ -156,7 +156,7 @@ public class StreamingPipelineTests
         };
         scene.Runtime.OnDisconnected += () => disconnected.TrySetResult(true);
 
-        Assert.False(await scene.ConnectAsync(_host, "not-the-session-token"));
+        Assert.False(await scene.ConnectAsync(_host, sessionToken: "not-the-session-token"));
 
         lock (errors) Assert.Contains("Connection rejected: Reject", errors);
         Assert.Equal("연결 거부: The session token is not valid for this PC.", await rejectionShown.Task.WaitAsync(Timeout));
