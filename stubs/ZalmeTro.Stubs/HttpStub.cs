@@ -8,8 +8,9 @@
 //   POST /api/user/session_admin_actions.php  ScreenScene's admin session actions poll: the entry of <data>/admin-actions.json for
 //                                              the sessionToken it posts (none: no actions), with serverEpoch the moment it answers
 //   GET  /api/guest_connection_welcome.php     the connection welcome popup's title and message (<data>/welcome.json)
-//   POST /api/user/<name>.php                  callbacks HttpApiHandler posts (disconnect_tcp), recorded in <store>/callbacks/<name>.jsonl;
-//                                              disconnect_tcp ends the PC session its meta.session_id names (the PC is free again)
+//   POST /api/user/disconnect_tcp.php          the callback HttpApiHandler posts, recorded in <store>/callbacks/disconnect_tcp.jsonl;
+//                                              it ends the PC session its meta.session_id names (the PC is free again)
+// Anything else is answered 404 not found.
 // "{origin}" in data files becomes http://127.0.0.1:<port> of the request.
 using System.IO.Compression;
 using System.Net;
@@ -140,9 +141,9 @@ public sealed class HttpStub : IDisposable
             {
                 Reply(context, 200, JsonNode.Parse(File.ReadAllText(Path.Combine(_dataDirectory, "welcome.json")))!);
             }
-            else if (request.HttpMethod == "POST" && path.StartsWith("/api/user/", StringComparison.Ordinal) && path.EndsWith(".php", StringComparison.Ordinal))
+            else if (request.HttpMethod == "POST" && path == "/api/user/disconnect_tcp.php")
             {
-                Callback(context, Path.GetFileNameWithoutExtension(path));
+                Callback(context, "disconnect_tcp");
             }
             else if (request.HttpMethod == "GET")
             {
@@ -291,7 +292,7 @@ public sealed class HttpStub : IDisposable
             Reply(context, 400, new JsonObject { ["success"] = false, ["message"] = "sessionToken required" });
             return;
         }
-        if (name == "disconnect_tcp" && int.TryParse(body?["meta"]?["session_id"]?.GetValue<string>(), out var pcSessionId) && _store.EndSession(pcSessionId))
+        if (int.TryParse(body?["meta"]?["session_id"]?.GetValue<string>(), out var pcSessionId) && _store.EndSession(pcSessionId))
         {
             Log($"pcSessionId={pcSessionId} ended ({body?["disconnect_reason"]})");
         }
