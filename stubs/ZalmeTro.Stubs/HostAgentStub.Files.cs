@@ -1,6 +1,6 @@
-// HostAgentStub, part two: uploads from FileTransferClient (003; protocol in its header comment) and the files
-// copied on the host (RequestClipboard -> ClipboardFileNotification / ClipboardPasteFiles), both on the host's disk
-// <store>/disk, where the Windows path "C:\Users\x" is <disk>/C/Users/x.
+// HostAgentStub, part two: uploads from FileTransferClient (003; protocol in its header comment; the guest's cancel
+// drops the partial file) and the files copied on the host (RequestClipboard -> ClipboardFileNotification /
+// ClipboardPasteFiles), both on the host's disk <store>/disk, where the Windows path "C:\Users\x" is <disk>/C/Users/x.
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -52,6 +52,15 @@ public sealed partial class HostAgentStub
                     }
                     Log($"upload {upload.TargetPath}: {(verified ? "stored" : "hash mismatch, dropped")}");
                     connection.Send(PacketType.FileTransferComplete, new FileTransferCompletePacket { SessionId = complete.SessionId, FileHash = hash, Success = verified }.Serialize());
+                }
+                break;
+
+            case PacketType.FileTransferCancel:
+                var cancel = FileTransferChunkPacket.Deserialize(payload);
+                if (_uploads.TryRemove(cancel.SessionId, out upload))
+                {
+                    File.Delete(upload.TempPath);
+                    Log($"upload {upload.TargetPath}: cancelled by the guest, partial file dropped");
                 }
                 break;
         }

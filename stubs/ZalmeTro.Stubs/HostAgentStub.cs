@@ -296,6 +296,7 @@ public sealed partial class HostAgentStub : IDisposable
             case PacketType.FileTransferChunk:
             case PacketType.FileTransferAck:
             case PacketType.FileTransferComplete:
+            case PacketType.FileTransferCancel:
                 HandleFileTransfer(connection, type, payload);
                 break;
             case PacketType.RequestClipboard:

@@ -1,12 +1,14 @@
 using ZalmeTro.FileTransfer;
+using ZalmeTro.Network.Protocol;
 
 namespace ZalmeTro.Guest.Tests;
 
 /// <summary>
 /// Files between guest and host as the app starts them, through ClientRemoteRuntime as ScreenScene builds it
 /// (ScreenSceneRuntime) against the host-agent stand-in: files dropped on the remote window (ScreenScene.UploadDroppedFiles:
-/// uploads without a destination, into the host's upload folder; the progress form's cancel) and the files copied on
-/// the host (SendRequestClipboard without a folder at ServerInfo, then RequestPaste into the Explorer folder).
+/// uploads without a destination, into the host's upload folder; the progress form's cancel; a connection that closes)
+/// and the files copied on the host (SendRequestClipboard without a folder at ServerInfo, then RequestPaste into the
+/// Explorer folder).
 /// </summary>
 [Collection("host")]
 public class AppFileTransferTests : IDisposable
@@ -47,17 +49,46 @@ public class AppFileTransferTests : IDisposable
     }
 
     [Fact]
-    public async Task CancellingInTheProgressFormStopsTheUploadBeforeTheHostHasTheFile()
+    public async Task CancellingInTheProgressFormStopsTheUploadAndTheHostKeepsNoPartialFile()
     {
         using var scene = new ScreenSceneRuntime();
         Assert.True(await scene.ConnectAsync(_host, _host.SessionToken));
         var dropped = NewFile("cancel ", 5 * 1024 * 1024);   // three chunks
-        // ScreenScene.OnFileTransferProgress once TransferProgressForm.IsCancelled: the session is marked Cancelled.
-        scene.FileTransfer.OnProgressUpdate += session => session.State = FileTransferState.Cancelled;
+        FileTransferState? ended = null;
+        scene.FileTransfer.OnTransferError += (session, _) => ended = session.State;
+        // TransferProgressForm's cancel once the first chunk is up (UploadDroppedFiles: CancelRequested -> CancelTransfers).
+        scene.FileTransfer.OnProgressUpdate += _ => scene.FileTransfer.CancelTransfers();
 
         Assert.False(await scene.FileTransfer.UploadFileAsync(dropped));
 
-        Assert.False(File.Exists(Path.Combine(HostDesktop, Path.GetFileName(dropped))));
+        Assert.Equal(FileTransferState.Cancelled, ended);
+        // The host had the first chunk in its partial file: the guest's FileTransferCancel drops it.
+        await _host.WaitForHostAsync(() => !Directory.EnumerateFiles(HostDesktop, Path.GetFileName(dropped) + "*").Any());
+    }
+
+    [Fact]
+    public async Task AnUploadWhoseConnectionClosesEndsWithAnErrorInsteadOfWaiting()
+    {
+        using var scene = new ScreenSceneRuntime();
+        Assert.True(await scene.ConnectAsync(_host, _host.SessionToken));
+        FileTransferState? ended = null;
+        scene.FileTransfer.OnTransferError += (session, _) => ended = session.State;
+        // The host goes away once it has the upload's start: no answer to the first chunk comes.
+        void Drop(string channel, PacketType type)
+        {
+            if (type == PacketType.FileTransferStart) _host.Host.DropGuests();
+        }
+        _host.Host.PacketReceived += Drop;
+        try
+        {
+            Assert.False(await scene.FileTransfer.UploadFileAsync(NewFile("lost ", 5 * 1024 * 1024)).WaitAsync(Timeout));
+        }
+        finally
+        {
+            _host.Host.PacketReceived -= Drop;
+        }
+
+        Assert.Equal(FileTransferState.Error, ended);
     }
 
     [Fact]

@@ -33,9 +33,10 @@ public class FrameAssemblyTests
         Assert.Equal(3, screenChunks.Length);
         Assert.Equal(2, fileChunks.Length);
         var stray = (Header: screenChunks[0].Header with { Sequence = 3 }, screenChunks[0].Payload);
+        var stale = Chunks(PacketType.Screen, Bytes(20_000, 4), 7)[0];   // a partial 2-chunk frame left before the timestamp wrapped
 
         var assembler = new ZalmeTroFrameAssembler();
-        var arrival = new[] { screenChunks[2], fileChunks[1], screenChunks[0], screenChunks[0], stray, pingChunk, fileChunks[0], screenChunks[1] };
+        var arrival = new[] { stale, screenChunks[2], fileChunks[1], screenChunks[0], screenChunks[0], stray, pingChunk, fileChunks[0], screenChunks[1] };
         var completed = arrival.Select(c => assembler.ProcessChunk(c.Header, c.Payload)).Where(f => f != null).ToList();
 
         Assert.Equal(new[] { ping, file, screen }, completed);

@@ -752,17 +752,20 @@ public partial class ScreenScene
 
     /// <summary>
     /// Files dropped on the remote window (ImGuiApp, WM_DROPFILES) go up one after another into the host's upload
-    /// folder, shown in TransferProgressForm; its cancel button stops them.
+    /// folder, shown in TransferProgressForm; its cancel button stops them at once.
     /// </summary>
     public async void UploadDroppedFiles(string[] paths)
     {
-        if (fileTransferSession == null)
+        if (fileTransferSession == null || !isConnected)
         {
             return;
         }
 
-        var form = transferProgressForm = new TransferProgressForm();
+        Log.Info($"[ScreenScene] Uploading {paths.Length} dropped file(s)");
+        var form = new TransferProgressForm();
+        transferProgressForm = form;
         transferSessionId = null;
+        form.CancelRequested += fileTransferSession.CancelTransfers;
         form.Show();
         bool uploaded = true;
         foreach (var path in paths)
@@ -792,11 +795,6 @@ public partial class ScreenScene
             return;
         }
 
-        if (form.IsCancelled)
-        {
-            session.State = FileTransferState.Cancelled;
-        }
-
         if (!string.Equals(transferSessionId, session.SessionId, StringComparison.Ordinal))
         {
             transferSessionId = session.SessionId;
@@ -819,6 +817,13 @@ public partial class ScreenScene
 
     private void OnFileTransferError(FileTransferSession session, string error)
     {
+        if (session.State == FileTransferState.Cancelled)
+        {
+            Log.Info($"[ScreenScene] File transfer cancelled: {session.FileName}");
+            imGuiApp?.ExecuteOnMainThread(() => QueueToast("파일 전송이 취소되었습니다.", 3f));
+            return;
+        }
+
         Log.Warning($"[ScreenScene] File transfer failed: {session.FileName}: {error}");
         var form = transferProgressForm;
         if (form != null && !form.IsDisposed)

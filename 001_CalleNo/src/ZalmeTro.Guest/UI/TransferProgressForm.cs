@@ -22,6 +22,9 @@ namespace ZalmeTro.Guest.UI
         private const int PROGRESS_UPDATE_INTERVAL_MS = 100; // 진행률 업데이트 최소 간격 (milliseconds)
         
         public bool IsCancelled => isCancelled;
+
+        // 취소 버튼 클릭 시 발생 (진행 중인 전송을 즉시 중단)
+        public event Action CancelRequested;
         
         public TransferProgressForm()
         {
@@ -267,6 +270,7 @@ namespace ZalmeTro.Guest.UI
             isCancelled = true;
             btnCancel.Enabled = false;
             btnCancel.Text = "취소 중...";
+            CancelRequested?.Invoke();
         }
     }
 }

@@ -62,7 +62,8 @@ namespace ZalmeTro.Network.Protocol
                 else
                 {
                     var key = (header.Timestamp, header.Type);
-                    if (!_pending.TryGetValue(key, out var frame))
+                    // A pending frame with another chunk count is a stale partial one (the 16-bit timestamp wrapped): replaced.
+                    if (!_pending.TryGetValue(key, out var frame) || frame.Chunks.Length != header.TotalChunks)
                     {
                         frame = new PendingFrame(header.TotalChunks);
                         _pending[key] = frame;

@@ -22,7 +22,8 @@ namespace ZalmeTro.Guest.FileTransfer
     ///           host → FileTransferChunk(i), guest → FileTransferAck(i)
     ///           host → FileTransferComplete(SHA-256), guest → FileTransferComplete(Success = hash verified)
     /// Ack, Cancel and Error use the FileTransferChunkPacket layout (SessionId, ChunkIndex, Data = UTF-8 error message).
-    /// The host may send FileTransferError / FileTransferCancel to abort a session.
+    /// The host may send FileTransferError / FileTransferCancel to abort a session; the guest sends FileTransferCancel
+    /// when its user cancels (CancelTransfers). A transfer whose control connection is gone ends with an error.
     /// </summary>
     public sealed class FileTransferClient
     {
@@ -38,6 +39,7 @@ namespace ZalmeTro.Guest.FileTransfer
         {
             _connection = connection ?? throw new ArgumentNullException(nameof(connection));
             _connection.OnPacketReceived += HandlePacketReceived;
+            _connection.OnDisconnected += HandleDisconnected;
         }
 
         public void SetTcpConnection(TcpConnection connection)
@@ -51,12 +53,14 @@ namespace ZalmeTro.Guest.FileTransfer
                 oldConn = _connection;
                 _connection = connection;
                 _connection.OnPacketReceived += HandlePacketReceived;
+                _connection.OnDisconnected += HandleDisconnected;
             }
 
+            // The old connection's OnDisconnected stays subscribed: transfers still waiting on it end when it closes.
             oldConn.OnPacketReceived -= HandlePacketReceived;
         }
 
-        public async Task<bool> UploadFileAsync(string filePath, string? destinationPath)
+        public async Task<bool> UploadFileAsync(string filePath, string? destinationPath, Action<FileTransferSession>? onProgress)
         {
             var session = new FileTransferSession
             {
@@ -89,10 +93,6 @@ namespace ZalmeTro.Guest.FileTransfer
                 {
                     for (int chunkIndex = 0; chunkIndex < session.TotalChunks; chunkIndex++)
                     {
-                        // The progress handler marks the session Cancelled (TransferProgressForm's cancel button).
-                        if (session.State == FileTransferState.Cancelled)
-                            throw new OperationCanceledException("Cancelled by the user");
-
                         int read = await stream.ReadAtLeastAsync(buffer, buffer.Length, throwOnEndOfStream: false).ConfigureAwait(false);
                         if (read == 0)
                             throw new IOException("File ended before its announced size");
@@ -109,6 +109,7 @@ namespace ZalmeTro.Guest.FileTransfer
                         session.CurrentChunk = chunkIndex + 1;
                         session.TransferredBytes += read;
                         OnProgressUpdate?.Invoke(session);
+                        onProgress?.Invoke(session);
                     }
                 }
 
@@ -131,7 +132,7 @@ namespace ZalmeTro.Guest.FileTransfer
             }
             catch (Exception ex)
             {
-                FailSession(session, ex.Message);
+                await FailSessionAsync(session, ex).ConfigureAwait(false);
                 return false;
             }
             finally
@@ -140,7 +141,7 @@ namespace ZalmeTro.Guest.FileTransfer
             }
         }
 
-        public async Task<bool> DownloadFileAsync(string remoteFilePath, string localSavePath)
+        public async Task<bool> DownloadFileAsync(string remoteFilePath, string localSavePath, Action<FileTransferSession>? onProgress)
         {
             var session = new FileTransferSession
             {
@@ -199,6 +200,7 @@ namespace ZalmeTro.Guest.FileTransfer
                         session.CurrentChunk = chunk.ChunkIndex + 1;
                         session.TransferredBytes += chunk.Data.Length;
                         OnProgressUpdate?.Invoke(session);
+                        onProgress?.Invoke(session);
                     }
                 }
 
@@ -223,7 +225,7 @@ namespace ZalmeTro.Guest.FileTransfer
             }
             catch (Exception ex)
             {
-                FailSession(session, ex.Message);
+                await FailSessionAsync(session, ex).ConfigureAwait(false);
                 return false;
             }
             finally
@@ -236,7 +238,33 @@ namespace ZalmeTro.Guest.FileTransfer
         {
             var inbox = Channel.CreateUnbounded<(PacketType Type, byte[] Payload)>();
             _inboxes[session.SessionId] = inbox;
+            if (!_connection.IsConnected)
+            {
+                HandleDisconnected();
+            }
             return inbox;
+        }
+
+        /// <summary>
+        /// TransferProgressForm's cancel: every transfer in flight ends at once, also while it waits for the host's answer,
+        /// as Cancelled, and tells the host with FileTransferCancel.
+        /// </summary>
+        public void CancelTransfers()
+        {
+            foreach (var inbox in _inboxes.Values)
+            {
+                inbox.Writer.TryComplete(new OperationCanceledException("Cancelled by the user"));
+            }
+        }
+
+        /// <summary>No answer comes on a closed connection: the transfers waiting on it end with an error.</summary>
+        private void HandleDisconnected()
+        {
+            foreach (var (sessionId, inbox) in _inboxes)
+            {
+                var error = new FileTransferChunkPacket { SessionId = sessionId, Data = Encoding.UTF8.GetBytes("Control connection closed") };
+                inbox.Writer.TryWrite((PacketType.FileTransferError, error.Serialize()));
+            }
         }
 
         private void HandlePacketReceived(PacketType type, ReadOnlyMemory<byte> payload)
@@ -318,13 +346,18 @@ namespace ZalmeTro.Guest.FileTransfer
             OnTransferComplete?.Invoke(session);
         }
 
-        private void FailSession(FileTransferSession session, string message)
+        private async Task FailSessionAsync(FileTransferSession session, Exception ex)
         {
-            session.State = FileTransferState.Error;
-            session.ErrorMessage = message;
+            session.State = ex is OperationCanceledException ? FileTransferState.Cancelled : FileTransferState.Error;
+            session.ErrorMessage = ex.Message;
             session.EndTime = DateTime.UtcNow;
-            Log.Warning($"[FileTransfer] {session.Direction} failed: {session.FileName}: {message}");
-            OnTransferError?.Invoke(session, message);
+            Log.Warning($"[FileTransfer] {session.Direction} {session.State}: {session.FileName}: {ex.Message}");
+            if (session.State == FileTransferState.Cancelled)
+            {
+                // Let the host drop its partial file.
+                await SendAsync(PacketType.FileTransferCancel, new FileTransferChunkPacket { SessionId = session.SessionId }.Serialize()).ConfigureAwait(false);
+            }
+            OnTransferError?.Invoke(session, ex.Message);
         }
     }
 }

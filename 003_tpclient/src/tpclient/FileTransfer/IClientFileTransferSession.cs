@@ -18,5 +18,6 @@ namespace ZalmeTro.Guest.FileTransfer
         Task RequestClipboardAsync(string destinationPath);
         Task<bool> UploadFileAsync(string filePath, string destinationPath = null);
         Task<bool> DownloadFileAsync(string remoteFilePath, string localSavePath);
+        void CancelTransfers();
     }
 }

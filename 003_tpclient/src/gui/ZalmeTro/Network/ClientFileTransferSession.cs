@@ -48,12 +48,17 @@ public sealed class ClientFileTransferSession : IClientFileTransferSession, IDis
 
     public Task<bool> UploadFileAsync(string filePath, string? destinationPath = null)
     {
-        return _client.UploadFileAsync(filePath, destinationPath);
+        return _client.UploadFileAsync(filePath, destinationPath, null);
     }
 
     public Task<bool> DownloadFileAsync(string remoteFilePath, string localSavePath)
     {
-        return _client.DownloadFileAsync(remoteFilePath, localSavePath);
+        return _client.DownloadFileAsync(remoteFilePath, localSavePath, null);
+    }
+
+    public void CancelTransfers()
+    {
+        _client.CancelTransfers();
     }
 
     public ValueTask SendPacketAsync(PacketType type, ReadOnlyMemory<byte> payload)
