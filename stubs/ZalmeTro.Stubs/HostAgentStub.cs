@@ -292,6 +292,7 @@ public sealed partial class HostAgentStub : IDisposable
             case PacketType.FileTransferStart:
             case PacketType.FileTransferChunk:
             case PacketType.FileTransferComplete:
+            case PacketType.FileTransferCancel:
                 HandleFileTransfer(connection, type, payload);
                 break;
             case PacketType.RequestClipboard:
