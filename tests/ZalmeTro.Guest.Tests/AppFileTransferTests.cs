@@ -70,7 +70,7 @@ public class AppFileTransferTests : IDisposable
     public async Task AnUploadWhoseConnectionClosesEndsWithAnErrorInsteadOfWaiting()
     {
         using var scene = new ScreenSceneRuntime();
-        Assert.True(await scene.ConnectAsync(_host, _host.SessionToken));
+        Assert.True(await scene.ConnectAsync(_host));
         FileTransferState? ended = null;
         scene.FileTransfer.OnTransferError += (session, _) => ended = session.State;
         // The host goes away once it has the upload's start: no answer to the first chunk comes.
@@ -86,6 +86,8 @@ public class AppFileTransferTests : IDisposable
         finally
         {
             _host.Host.PacketReceived -= Drop;
+            // A dropped guest never says it leaves: the PC is freed as the app's disconnect_tcp callback frees it.
+            _host.Store.EndSession(scene.PcSessionId);
         }
 
         Assert.Equal(FileTransferState.Error, ended);

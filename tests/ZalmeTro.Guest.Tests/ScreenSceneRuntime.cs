@@ -49,6 +49,9 @@ internal sealed class ScreenSceneRuntime : IDisposable
 
     public AudioPlayer Audio { get; } = new();
 
+    /// <summary>The pcSessionId of the gateway's connect.</summary>
+    public int PcSessionId { get; private set; }
+
     /// <summary>ConnectAsync as ScreenScene calls it with the connect info of the gateway's connect to PC-01 for guest1, who
     /// has <paramref name="minutes"/> paid minutes (LobbyScene's tryConnectLogin; no producer version); a given
     /// <paramref name="sessionToken"/> in place of the one the gateway issued.</summary>
@@ -67,6 +70,7 @@ internal sealed class ScreenSceneRuntime : IDisposable
         var guestUniqueId = await registered.Task.WaitAsync(HostFixture.Timeout);
         _gateway.RequestConnectWithAuth(7001, host.SignInToken);
         var info = await connectInfo.Task.WaitAsync(HostFixture.Timeout);
+        PcSessionId = info.SessionId;
         return await Runtime.ConnectAsync(info.Ip, info.Port, sessionToken ?? info.Token, info.SessionId, info.LeaseId, info.LeaseExpiresAt, info.DeviceEpoch,
             null, false, false, true, guestUniqueId, 0, "connect", screen);
     }
