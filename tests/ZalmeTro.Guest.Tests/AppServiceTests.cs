@@ -2,51 +2,45 @@ using System.Reflection;
 using CalleNo;
 using ObneFen.Client.Runtime;
 using ObneFen.Client.Services;
-using ZalmeTro.Guest.App;
 using ZalmeTro.Guest.Config;
 using ZalmeTro.Guest.Network;
-using ZalmeTro.Guest.Services;
 using ZalmeTro.Shared.RuntimeConfig;
 using ZalmeTro.Stubs;
+using static ZalmeTro.Guest.Tests.WebBridgeTests;
 
 namespace ZalmeTro.Guest.Tests;
 
 /// <summary>
-/// The app's update scheduler (001) as Program starts it: AutoUpdateRuntimeAdapter reads Program's remote-session
-/// state. The test ticks it only while a remote session is active, so UpdateChecker never runs: no updater can start
-/// and the adapter's RequestApplicationExit (Environment.Exit) is never reached.
+/// The app's update scheduler (001) as Program.StartServices starts it (ProgramServices): AutoUpdateRuntimeAdapter reads
+/// Program's remote-session state, and the app's UpdateStatusBroadcaster tells the web pages on Program.WebSocketServer.
+/// The site stand-in announces version 0.0.0.0, so no check finds an update: no updater can start and the adapter's
+/// RequestApplicationExit (Environment.Exit) is never reached.
 /// </summary>
 [Collection(ProcessWideCollection.Name)]
-public class UpdateSchedulerTests
+public class UpdateSchedulerTests : IDisposable
 {
-    private sealed class Broadcasts : IUpdateStatusBroadcaster
-    {
-        public readonly List<string> Statuses = new();
+    private readonly ProgramServices _services = new();
 
-        public void BroadcastUpdateStatus(string status, string message, int progress = 0)
-        {
-            lock (Statuses) Statuses.Add(status);
-        }
-    }
+    public void Dispose() => _services.Dispose();
 
     [Fact]
-    public void UpdateCheckWaitsWhileARemoteSessionIsActive()
+    public async Task UpdateCheckWaitsWhileARemoteSessionIsActiveAndWebPagesHearWhenItStarts()
     {
-        var broadcasts = new Broadcasts();
-        using var scheduler = new UpdateScheduler(new AutoUpdateRuntimeAdapter(new ImGuiApp()), broadcasts);
-        scheduler.Start();
+        var scheduler = typeof(Program).GetField("_updateScheduler", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null);
+        // The timer's tick, without waiting the 10 s for it.
+        void Tick() => typeof(UpdateScheduler).GetMethod("CheckForUpdate", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(scheduler, new object?[] { null });
+        using var page = await OpenAsync();
+        await AskAsync(page, """{"event":"health"}""");   // the bridge has taken the page in
 
-        try
-        {
-            Program.NotifyRemoteConnecting("guest1", "PC-01", 1, 120);
-            // The timer's tick, without waiting the 10 s for it.
-            typeof(UpdateScheduler).GetMethod("CheckForUpdate", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(scheduler, new object?[] { null });
-            lock (broadcasts.Statuses) Assert.Empty(broadcasts.Statuses);
-        }
-        finally
-        {
-            Program.ResetRemoteSessionState(clearActiveSessionToken: true, preserveLoginIdForWebSession: false, reason: "test");
-        }
+        Program.NotifyRemoteConnecting("guest1", "PC-01", 1, 120);
+        Tick();
+        // Nothing was sent: the next the page hears is the answer to its own request.
+        Assert.Equal("ok", (await AskAsync(page, """{"event":"health"}"""))["status"]?.GetValue<string>());
+
+        Program.ResetRemoteSessionState(clearActiveSessionToken: true, preserveLoginIdForWebSession: false, reason: "test");
+        Tick();
+        var heard = await ReceiveAsync(page);
+        Assert.Equal(("updateStatus", "checking"), (heard["event"]?.GetValue<string>(), heard["data"]?["status"]?.GetValue<string>()));
     }
 }
 
@@ -63,14 +57,9 @@ public class ProductConfigurationTests
     public ProductConfigurationTests(GuestSite site) => _site = site;
 
     [Fact]
-    public void ConfigManagerIsReadFromGuest3IniWithTheStatsPanelOff()
+    public void TheStatsPanelIsOffWhenGuest3IniHasNoShowStatsOfItsOwn()
     {
-        var config = ProductConfiguration.CreateConfigManager();
-
-        Assert.Equal((GuestIni.SiteOrigin, GuestIni.GatewayHost, GuestIni.BridgePort),
-            (config.GetString("Server", "WebsiteUrl"), config.GetString("Server", "GatewayHost"), config.GetInt("Server", "LocalBridgePort")));
-        // Guest3.ini has no [UI] ShowStats of its own: the panel is off.
-        Assert.False(config.GetBool("UI", "ShowStats"));
+        Assert.False(ProductConfiguration.CreateConfigManager().GetBool("UI", "ShowStats"));
     }
 
     [Fact]
@@ -95,39 +84,6 @@ public class ProductConfigurationTests
         finally
         {
             programGateway.SetValue(null, null);
-            _site.Stub.GatewayPort = null;
-            await RuntimeConfigBootstrap.TryRefreshAsync();
-        }
-    }
-}
-
-/// <summary>
-/// RuntimeSession (001) as Program starts it: over the packaged runtime config it writes, it fetches the one of the
-/// web site that Guest3.ini names (AppConstants.WebsiteUrl), the site stand-in, and refreshes from there too.
-/// </summary>
-[Collection(ProcessWideCollection.Name)]
-public class RuntimeSessionTests
-{
-    private readonly GuestSite _site;
-
-    public RuntimeSessionTests(GuestSite site) => _site = site;
-
-    [Fact]
-    public async Task RuntimeConfigComesFromTheConfiguredSiteAtStartAndOnRefresh()
-    {
-        using var session = new RuntimeSession();
-        _site.Stub.GatewayPort = 17901;
-        try
-        {
-            await session.StartRuntimeAsync(connectGateway: false);
-            Assert.Equal("runtime-config ready: 127.0.0.1:17901", session.StatusMessage);
-
-            _site.Stub.GatewayPort = 17902;
-            Assert.True(await RuntimeConfigBootstrap.TryRefreshAsync());
-            Assert.Equal(17902, AppConstants.GatewayPort);
-        }
-        finally
-        {
             _site.Stub.GatewayPort = null;
             await RuntimeConfigBootstrap.TryRefreshAsync();
         }

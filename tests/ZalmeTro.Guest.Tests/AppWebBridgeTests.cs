@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net;
+using System.Text.Json.Nodes;
 using System.Reflection;
 using CalleNo;
 using ZalmeTro.Guest.App;
@@ -142,13 +143,21 @@ public class AppWebBridgeTests : IDisposable
     }
 
     [Fact]
-    public async Task ConnectWithoutAGatewayFailsWithTheGatewayErrorAfterClearingTheLastSession()
+    public async Task ConnectRequestsAreCheckedFirstAndWithoutAGatewayFailWithTheGatewayErrorAfterClearingTheLastSession()
     {
         // Program's gateway is not connected: the endpoints drifted, so the bridge's reconnect attempt is refused too.
         Assert.False(Program.GetGatewayManager()!.IsConnected);
         Program.SetLastActiveSessionToken("previous-session-token");
         Program.NotifyRemoteConnecting("guest1", "PC-01", 1, 30);
         using var ws = await OpenAsync();
+
+        // Requests without a usable PC are refused before any session state is touched or the window is shown.
+        Assert.Equal((false, "INVALID_REQUEST"), Error(await AskAsync(ws, """{"event":"connect"}""")));
+        var noId = await AskAsync(ws, """{"event":"connectWithAuth","data":{"token":"t"}}""");
+        Assert.Equal((false, "INVALID_REQUEST", "uniqueId is required"), (noId["success"]?.GetValue<bool>(), noId["error"]?.GetValue<string>(), noId["message"]?.GetValue<string>()));
+        Assert.Equal((false, "INVALID_UNIQUE_ID"), Error(await AskAsync(ws, """{"event":"connect","data":{"uniqueId":"PC-01"}}""")));
+        Assert.Equal(("previous-session-token", true, "PC-01"), (Program.LastActiveSessionToken, Program.IsRemoteConnecting, Program.CurrentServerName));
+        Assert.Empty(_services.MainThreadActions);
 
         var reply = await AskAsync(ws, """{"event":"connect","data":{"uniqueId":"7001","token":"web-token"}}""");
 
@@ -189,15 +198,34 @@ public class AppWebBridgeTests : IDisposable
         Assert.False(store.InUse(7001));
     }
 
-    [Fact]
-    public async Task ConnectForAnAccountWithoutPaidMinutesIsRefusedAndTheChargePageIsOpened()
+    /// <summary>A page's connectWithAuth for PC-01 (7001) through Program's gateway, with the token the site gave guest1, who
+    /// has <paramref name="minutes"/> paid minutes, and the page's other <paramref name="fields"/>.</summary>
+    private async Task<JsonObject> ConnectWithAuthAsync(int minutes, string fields)
     {
         await ProgramGatewayAsync();
         var token = await SignInAsync();
-        new StubStore(_site.StoreDirectory).SetMinutes("guest1", 0);
+        new StubStore(_site.StoreDirectory).SetMinutes("guest1", minutes);
         using var ws = await OpenAsync();
+        return await AskAsync(ws, $$$"""{"event":"connectWithAuth","data":{"uniqueId":"7001","token":"{{{token}}}",{{{fields}}}}}""");
+    }
 
-        var reply = await AskAsync(ws, $$$"""{"event":"connectWithAuth","data":{"uniqueId":"7001","token":"{{{token}}}","loginId":"guest1"}}""");
+    [Fact]
+    public async Task AScheduleThatDoesNotEndFiveMinutesAfterItsDisconnectIsNotGivenToTheScreen()
+    {
+        // The schedule ends 299 s after the disconnect, not the 300 the rule asks for.
+        var started = await ConnectWithAuthAsync(60, "\"scheduleDisconnectEpoch\":1700000000,\"scheduleEndsEpoch\":1700000299");
+
+        Assert.True(started["success"]?.GetValue<bool>());
+        Assert.True(_services.MainThreadActions.TryDequeue(out var startScreen));
+        startScreen();
+        var screen = Assert.IsType<ScreenScene>(typeof(SceneManager).GetField("pendingScene", Private)!.GetValue(_services.App.SceneManager));
+        Assert.Null(typeof(ScreenScene).GetField("scheduledDeadline", Private)!.GetValue(screen));
+    }
+
+    [Fact]
+    public async Task ConnectForAnAccountWithoutPaidMinutesIsRefusedAndTheChargePageIsOpened()
+    {
+        var reply = await ConnectWithAuthAsync(0, "\"loginId\":\"guest1\"");
 
         Assert.Equal((false, "NO_TIME_BALANCE"), Error(reply));
         // The app's runtime adapter queues the warning and the charge page for the window's main thread: nothing else is.

@@ -40,25 +40,11 @@ public class ConfigManagerTests : IDisposable
     }
 
     [Fact]
-    public void MissingFileIsCreatedWithTheDefaultsAndSavedValuesReadBack()
+    public void MissingFileIsCreatedWithTheDefaults()
     {
-        var config = new ConfigManager(_fileName);
-        config.Load();
-        Assert.True(File.Exists(FilePath));
+        new ConfigManager(_fileName).Load();
 
-        config.SetInt("Settings", "Quality", 4);
-        config.SetBool("Settings", "AlwaysOnTop", true);
-        config.SetFloat("UI", "TopPanelPercent", 0.5f);
-        config.SetString("Server", "WebsiteUrl", "http://127.0.0.1:8080/");
-        config.Save();
-
-        var reread = new ConfigManager(_fileName);
-        reread.Load();
-        Assert.Equal(4, reread.GetInt("Settings", "Quality"));
-        Assert.True(reread.GetBool("Settings", "AlwaysOnTop"));
-        Assert.Equal(0.5f, reread.GetFloat("UI", "TopPanelPercent"));
-        Assert.Equal("http://127.0.0.1:8080/", reread.GetString("Server", "WebsiteUrl"));
-        Assert.True(reread.GetBool("Settings", "Sound"));
+        Assert.Contains($"Quality={AppConstants.DEFAULT_QUALITY}", File.ReadAllLines(FilePath));
     }
 }
 

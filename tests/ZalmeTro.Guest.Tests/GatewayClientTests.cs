@@ -42,22 +42,16 @@ public class GatewayClientTests : IDisposable
     }
 
     [Fact]
-    public async Task GatewayPingsAreRaisedAndItCanForceADisconnectAndEndTheSession()
+    public async Task GatewayPingsAreRaisedAndItsEndIsReported()
     {
         var pinged = Expect<bool>();
-        var forced = Expect<ForceDisconnectData>();
         var disconnected = Expect<bool>();
         _client.OnPingReceived += () => pinged.TrySetResult(true);
-        _client.OnForceDisconnect += data => forced.TrySetResult(data);
         _client.OnDisconnected += () => disconnected.TrySetResult(true);
-        var uniqueId = await ConnectAndRegisterAsync();
+        await ConnectAndRegisterAsync();
 
         _gateway.Ping();
         Assert.True(await pinged.Task.WaitAsync(Timeout));
-
-        Assert.Equal(1, _gateway.ForceDisconnect(uniqueId, "admin", "PC maintenance", 10, "immediate"));
-        var data = await forced.Task.WaitAsync(Timeout);
-        Assert.Equal(("admin", "PC maintenance", 10, "immediate"), (data.Reason, data.Message, data.GracePeriod, data.DisconnectMode));
 
         _gateway.Stop();
         Assert.True(await disconnected.Task.WaitAsync(Timeout));

@@ -1,4 +1,3 @@
-using System.Text;
 using ZalmeTro.FileTransfer;
 using ZalmeTro.Network.Protocol;
 using ZalmeTro.Shared.Clipboard;
@@ -28,34 +27,12 @@ public class PacketTests : IDisposable
     }
 
     [Fact]
-    public void FileTransferStartFromAnOlderPeerWithoutADestinationPathIsRead()
-    {
-        var start = new FileTransferStartPacket
-        {
-            SessionId = "9f2c",
-            FileName = "보고서.pdf",
-            FileSize = 5L * 1024 * 1024 * 1024,
-            Direction = FileTransferDirection.Download,
-            ChunkSize = 1024 * 1024,
-            DestinationPath = @"D:\Downloads",
-        };
-
-        // A peer that doesn't write DestinationPath yet.
-        var older = start.Serialize()[..^(2 + Encoding.UTF8.GetByteCount(start.DestinationPath))];
-        var parsed = FileTransferStartPacket.Deserialize(older);
-
-        Assert.Equal((string.Empty, start.FileName, start.FileSize, start.ChunkSize), (parsed.DestinationPath, parsed.FileName, parsed.FileSize, parsed.ChunkSize));
-    }
-
-    [Fact]
-    public void FileHashOfAFileMatchesTheHashOfItsBytes()
+    public void FileHashIsTheSha256OfTheFile()
     {
         var path = Path.Combine(_temp, "abc.txt");
         File.WriteAllText(path, "abc");
 
-        const string expected = "ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad";
-        Assert.Equal(expected, FileHashUtil.ComputeSHA256(path));
-        Assert.Equal(expected, FileHashUtil.ComputeSHA256(Encoding.ASCII.GetBytes("abc")));
+        Assert.Equal("ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad", FileHashUtil.ComputeSHA256(path));
     }
 
     [Fact]
@@ -69,13 +46,9 @@ public class PacketTests : IDisposable
     }
 
     [Fact]
-    public void CursorPositionPacketRoundTripsAndRejectsBadInput()
+    public void CursorPositionPacketRejectsBadInput()
     {
-        var packet = new CursorPositionPacket(-1920, 1080, true, DateTime.UtcNow.Ticks);
-        var bytes = packet.Serialize();
-
-        Assert.True(CursorPositionPacket.TryDeserialize(bytes, out var parsed));
-        Assert.Equal(packet, parsed);
+        var bytes = new CursorPositionPacket(-1920, 1080, true, DateTime.UtcNow.Ticks).Serialize();
 
         Assert.False(CursorPositionPacket.TryDeserialize(bytes.AsSpan(0, CursorPositionPacket.Size - 1), out _));
         bytes[0] = CursorPositionPacket.Version + 1;

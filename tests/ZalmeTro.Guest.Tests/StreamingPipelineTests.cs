@@ -25,6 +25,10 @@ public class StreamingPipelineTests
         using var scene = new ScreenSceneRuntime();
         var serverInfo = HostFixture.Expect<ServerInfo>();
         scene.Runtime.OnServerInfoReceived += info => serverInfo.TrySetResult(info);
+        var perSecond = HostFixture.Expect<RenderingStats>();
+        var totals = HostFixture.Expect<DetailedStats>();
+        scene.Runtime.OnStatsUpdated += stats => { if (stats.TotalPackets > 0) perSecond.TrySetResult(stats); };
+        scene.Runtime.OnDetailedStats += stats => { if (stats.PacketsReceived >= 4) totals.TrySetResult(stats); };
 
         Assert.True(await scene.ConnectAsync(_host, _host.SessionToken, new ScreenInfo { _pic_width = 1280, _pic_height = 720, _cursor = 1, _sound = 1 }));
 
@@ -42,6 +46,14 @@ public class StreamingPipelineTests
         var hostNowUs = TimeSync.ClientToServerTime(TimeSync.GetCurrentUnixMs()) * 1000;
         Assert.All(frames, f => Assert.InRange(f.CaptureUnixUs, hostNowUs - 5_000_000, hostNowUs + 100_000));
         Assert.Equal(frames.Select(f => f.CaptureUnixUs).Order(), frames.Select(f => f.CaptureUnixUs));
+
+        // The stats count the bytes of the frames the host sent, envelopes included: in all, those of every frame the
+        // decoder got up to then; per second, as bits.
+        var total = await totals.Task.WaitAsync(Timeout);
+        var counted = frames.Concat(await scene.Decoder.TakeAsync(total.PacketsReceived - frames.Count)).Take(total.PacketsReceived);
+        Assert.Equal(counted.Sum(f => (long)VideoFrameEnvelope.HeaderSize + f.Data.Length), total.TotalBytesReceived);
+        var second = await perSecond.Task.WaitAsync(Timeout);
+        Assert.Equal(8 * second.TotalBytes * second.ReceiveFps / second.TotalPackets, second.Bitrate, 1.0);
     }
 
     [Fact]

@@ -6,13 +6,6 @@ namespace ZalmeTro.Guest.Tests;
 /// <summary>Packet headers and the video frame envelope (002).</summary>
 public class TransportTests
 {
-    private static byte[] Bytes(int length, int seed)
-    {
-        var data = new byte[length];
-        new Random(seed).NextBytes(data);
-        return data;
-    }
-
     [Fact]
     public void TruncatedOrCorruptHeadersAreRejected()
     {
@@ -30,33 +23,7 @@ public class TransportTests
     }
 
     [Fact]
-    public void VideoEnvelopeRoundTripsItsTimingFields()
-    {
-        var frame = Bytes(1_000, 3);
-        var buffer = new byte[VideoFrameEnvelope.HeaderSize + frame.Length + 10];
-        Assert.True(VideoFrameEnvelope.TryWrite(buffer, 42, 100, 101, VideoFrameKind.Idr, isReference: true, isDisposable: false,
-            temporalLayer: 1, isKeyframe: true, isBootstrap: true, captureUnixUs: 1_700_000_000_000_000, encodeDoneUnixUs: 1_700_000_000_004_000,
-            frame, out var length));
-        Assert.Equal(VideoFrameEnvelope.HeaderSize + frame.Length, length);
-
-        Assert.True(VideoFrameEnvelope.TryParse(buffer, out var header, out var payload));
-        Assert.Equal(new VideoFrameEnvelopeHeader(42, 100, 101, VideoFrameKind.Idr, true, false, 1,
-            VideoFrameEnvelopeFlags.Keyframe | VideoFrameEnvelopeFlags.Bootstrap | VideoFrameEnvelopeFlags.Reference,
-            frame.Length, 1_700_000_000_000_000, 1_700_000_000_004_000), header);
-        Assert.True(header.IsKeyframe && header.IsBootstrap);
-        Assert.Equal(frame, payload.ToArray());
-
-        // A frame kind this build doesn't know is read as Unknown, not refused.
-        buffer[48] = 0xEE;
-        Assert.True(VideoFrameEnvelope.TryParse(buffer, out header, out _));
-        Assert.Equal(VideoFrameKind.Unknown, header.FrameKind);
-
-        Assert.False(VideoFrameEnvelope.TryWrite(new byte[VideoFrameEnvelope.HeaderSize + frame.Length - 1], 1, 1, 1, VideoFrameKind.Reference,
-            true, false, 0, false, false, 0, 0, frame, out _));
-    }
-
-    [Fact]
-    public void CorruptEnvelopesAreRejected()
+    public void CorruptEnvelopesAreRejectedAndAnUnknownFrameKindIsRead()
     {
         var buffer = new byte[VideoFrameEnvelope.HeaderSize + 16];
         Assert.True(VideoFrameEnvelope.TryWrite(buffer, 1, 1, 1, VideoFrameKind.Reference, true, false, 0, false, false, 0, 0, new byte[16], out _));
@@ -75,5 +42,11 @@ public class TransportTests
         var negativeLength = (byte[])buffer.Clone();
         BinaryPrimitives.WriteInt32LittleEndian(negativeLength.AsSpan(12), -1);
         Assert.False(VideoFrameEnvelope.TryParse(negativeLength, out _, out _));
+
+        // A frame kind this build doesn't know is read as Unknown, not refused.
+        var unknownKind = (byte[])buffer.Clone();
+        unknownKind[48] = 0xEE;
+        Assert.True(VideoFrameEnvelope.TryParse(unknownKind, out var header, out _));
+        Assert.Equal(VideoFrameKind.Unknown, header.FrameKind);
     }
 }

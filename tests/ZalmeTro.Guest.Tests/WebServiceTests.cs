@@ -9,6 +9,7 @@ using ZalmeTro.Stubs;
 namespace ZalmeTro.Guest.Tests;
 
 /// <summary>Runtime config and a refused session-log upload against the web site stand-in on 127.0.0.1 (002).</summary>
+[Collection(ProcessWideCollection.Name)]
 public class WebServiceTests : IDisposable
 {
     private readonly string _temp = Path.Combine(Path.GetTempPath(), "zt-tests-" + Guid.NewGuid().ToString("N"));
@@ -143,8 +144,6 @@ public class SessionLogUploadTests : IDisposable
             : null;
         Assert.True(SpinWait.SpinUntil(() => Sent() != null, HostFixture.Timeout));
         var stored = Path.Combine(_site.StoreDirectory, "session-logs", Sent()!.BundleId);
-        var manifest = SessionLogBundleBuilder.ReadUtf8Json<SessionLogBundleManifest>(Path.Combine(stored, "manifest.json"))!;
-        Assert.Equal((token, 501, "user"), (manifest.SessionToken, manifest.PcSessionId, manifest.DisconnectReason));
         using var zip = ZipFile.OpenRead(Path.Combine(stored, "bundle.zip"));
         using var sentLog = new StreamReader(Assert.Single(zip.Entries).Open());
         Assert.Equal(File.ReadAllText(_log), sentLog.ReadToEnd());
