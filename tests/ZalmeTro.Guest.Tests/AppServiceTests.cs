@@ -89,3 +89,40 @@ public class ProductConfigurationTests
         }
     }
 }
+
+/// <summary>
+/// RuntimeSession (001) as Program starts it: over the packaged runtime config it writes, it fetches the one of the
+/// web site that Guest3.ini names (AppConstants.WebsiteUrl), the site stand-in, caches it, and keeps it when a later
+/// refresh finds the site failing.
+/// </summary>
+[Collection(ProcessWideCollection.Name)]
+public class RuntimeSessionTests(GuestSite site)
+{
+    [Fact]
+    public async Task RuntimeConfigComesFromTheConfiguredSiteAndIsKeptWhenTheSiteFails()
+    {
+        var cache = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime", "runtime-config.guest.json");
+        File.Delete(cache);
+        var served = Path.Combine(site.DataDirectory, "runtime-config.json");
+        var config = File.ReadAllText(served);
+        using var session = new RuntimeSession();
+        site.Stub.GatewayPort = 17901;
+        try
+        {
+            await session.StartRuntimeAsync(connectGateway: false);
+            Assert.Equal("runtime-config ready: 127.0.0.1:17901", session.StatusMessage);
+            Assert.Equal("stub-ops-token", RuntimeConfigBootstrap.GetOpsWriteToken());
+            Assert.True(File.Exists(cache));
+
+            File.Delete(served);   // the site answers an error
+            Assert.False(await RuntimeConfigBootstrap.TryRefreshAsync());
+            Assert.Equal(17901, AppConstants.GatewayPort);
+        }
+        finally
+        {
+            File.WriteAllText(served, config);
+            site.Stub.GatewayPort = null;
+            await RuntimeConfigBootstrap.TryRefreshAsync();
+        }
+    }
+}

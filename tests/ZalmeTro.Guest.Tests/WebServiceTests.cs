@@ -3,13 +3,12 @@ using System.Reflection;
 using CalleNo;
 using ZalmeTro.Guest.App;
 using ZalmeTro.Guest.Scenes;
-using ZalmeTro.Shared.RuntimeConfig;
 using ZalmeTro.Shared.SessionLogs;
 using ZalmeTro.Stubs;
 
 namespace ZalmeTro.Guest.Tests;
 
-/// <summary>Runtime config and a refused session-log upload against the web site stand-in on 127.0.0.1 (002).</summary>
+/// <summary>A refused session-log upload against a web site stand-in of its own on 127.0.0.1 (002).</summary>
 [Collection(ProcessWideCollection.Name)]
 public class WebServiceTests : IDisposable
 {
@@ -51,33 +50,6 @@ public class WebServiceTests : IDisposable
             EndedAt = DateTimeOffset.Now.ToString("O"),
             DisconnectReason = "user",
         };
-    }
-
-    [Fact]
-    public async Task RuntimeConfigIsFetchedFromTheWebsiteUrlAndKeptWhenTheSiteIsDown()
-    {
-        var cache = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime", "runtime-config.guest.json");
-        if (File.Exists(cache))
-        {
-            File.Delete(cache);
-        }
-        _site.GatewayPort = 17999;
-
-        await RuntimeConfigBootstrap.PrimeAsync("guest", _site.BaseUrl);
-
-        var origin = _site.BaseUrl.TrimEnd('/');
-        Assert.Equal("127.0.0.1", RuntimeConfigBootstrap.GetGatewayHost());
-        Assert.Equal(17999, RuntimeConfigBootstrap.GetGatewayPort());
-        Assert.Equal(origin + "/api/user/disconnect_tcp.php", RuntimeConfigBootstrap.GetDisconnectUrl());
-        Assert.Equal(origin + "/ops-write-api/v1/session-log-bundles", RuntimeConfigBootstrap.GetOpsWriteUrl());
-        Assert.Equal("stub-ops-token", RuntimeConfigBootstrap.GetOpsWriteToken());
-        Assert.Equal(origin + "/new/client/ver.txt", RuntimeConfigBootstrap.GetClientUpdateUrl());
-        Assert.Equal(new[] { origin }, RuntimeConfigBootstrap.GetBrowserAutoLaunchOrigins());
-        Assert.True(File.Exists(cache));
-
-        _site.Stop();
-        Assert.False(await RuntimeConfigBootstrap.TryRefreshAsync());
-        Assert.Equal(17999, RuntimeConfigBootstrap.GetGatewayPort());
     }
 
     [Fact]
