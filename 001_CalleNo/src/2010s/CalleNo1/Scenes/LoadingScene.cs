@@ -87,12 +87,11 @@ namespace ZalmeTro.Guest.Scenes
             {
                 if (_privateIps != null && _privateIps.Count > 0)
                 {
-                    // Try first available private IP
-                    foreach (var ip in _privateIps)
+                    // Try the first available private IP, 192.168.0.x first
+                    foreach (var ip in _privateIps.OrderByDescending(candidate => candidate.Contains("192.168.0.")))
                     {
                         if (ip != "192.168.0.1" && ip != "192.168.1.1" &&
-                            ip != "10.0.0.1" && ip != "172.16.0.1" &&
-                            ip.Contains("192.168.0."))
+                            ip != "10.0.0.1" && ip != "172.16.0.1")
                         {
                             Console.WriteLine($"[LoadingScene] Selected Private IP: {ip}:{_serverPort}");
                             return ip;
