@@ -233,6 +233,9 @@ public partial class ScreenScene : IScene
             isReconnectAllowed = false;
         }
 
+        if (generation != hostCloseCode)
+            return;
+
         hotkeyArmed = false;
         isStatusTransient = false;
         DisconnectAndHide(remoteRuntime?.TerminalDisconnectReason ?? "remote_closed");
@@ -310,7 +313,7 @@ public partial class ScreenScene : IScene
                     throw new Exception("Pipeline initialization failed");
             }
 
-            remoteRuntime.SetupInputCapture(imGuiApp.WindowHandle);
+            remoteRuntime.SetupInputCapture(imGuiApp?.WindowHandle ?? IntPtr.Zero);
             
             // 初期プロトコル設定
             // Set initial video protocol
