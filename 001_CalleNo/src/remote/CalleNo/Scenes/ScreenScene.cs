@@ -522,7 +522,7 @@ namespace ZalmeTro.Guest.Scenes
                     lastMousePosition = io.MousePos - _contentScreenOrigin2;
                 }
                 float _newContentX = io.MousePos.X - lastMousePosition.X - ImGui.GetWindowPos().X;
-                _newContentX = Math.Clamp(_newContentX, 0f, viewportSize.X - _panelTotalW);
+                _newContentX = Math.Clamp(_newContentX, 0f, Math.Max(0f, viewportSize.X - _panelTotalW));
                 float _maxPanelX = viewportSize.X - _panelTotalW;
                 cursorScale = _maxPanelX > 0 ? (_newContentX / _maxPanelX) * 100f : 50f;
             }
