@@ -49,7 +49,17 @@ public static class ClipboardFilePayload
         {
             var relativePath = reader.ReadString();
             var fileSize = reader.ReadInt32();
-            var fullPath = Path.Combine(tempDir, relativePath);
+            var fullPath = Path.GetFullPath(Path.Combine(tempDir, relativePath));
+            if (!IsUnderDirectory(tempDir, fullPath))
+            {
+                if (fileSize > 0)
+                {
+                    reader.ReadBytes(fileSize);
+                }
+
+                log?.Invoke("Skipped entry outside target directory: " + relativePath);
+                continue;
+            }
 
             if (fileSize == -1)
             {
@@ -139,7 +149,12 @@ public static class ClipboardFilePayload
 
         foreach (var file in packet.Files)
         {
-            var fullPath = Path.Combine(basePath, file.RelativePath);
+            var fullPath = Path.GetFullPath(Path.Combine(basePath, file.RelativePath));
+            if (!IsUnderDirectory(basePath, fullPath))
+            {
+                log?.Invoke("Skipped entry outside target directory: " + file.RelativePath);
+                continue;
+            }
 
             if (file.IsDirectory)
             {
@@ -163,6 +178,13 @@ public static class ClipboardFilePayload
         return new ClipboardPasteSaveResult(
             savedCount,
             totalBytes);
+    }
+
+    private static bool IsUnderDirectory(string baseDir, string fullPath)
+    {
+        var root = Path.GetFullPath(baseDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        return string.Equals(fullPath, root, StringComparison.Ordinal)
+            || fullPath.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal);
     }
 
     private static void TrackRootItem(string relativePath, string fullPath, HashSet<string> rootItems)
