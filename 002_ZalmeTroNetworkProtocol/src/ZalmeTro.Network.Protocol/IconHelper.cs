@@ -30,7 +30,7 @@ public static class IconHelper
 
         try
         {
-            using var memoryStream = new MemoryStream(data);
+            var memoryStream = new MemoryStream(data);
             return new Bitmap(memoryStream);
         }
         catch
