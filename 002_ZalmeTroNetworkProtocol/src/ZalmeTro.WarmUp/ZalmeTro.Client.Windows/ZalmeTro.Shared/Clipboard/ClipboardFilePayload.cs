@@ -49,7 +49,7 @@ public static class ClipboardFilePayload
         {
             var relativePath = reader.ReadString();
             var fileSize = reader.ReadInt32();
-            var fullPath = Path.Combine(tempDir, relativePath);
+            var fullPath = ResolveInside(tempDir, relativePath);
 
             if (fileSize == -1)
             {
@@ -139,7 +139,7 @@ public static class ClipboardFilePayload
 
         foreach (var file in packet.Files)
         {
-            var fullPath = Path.Combine(basePath, file.RelativePath);
+            var fullPath = ResolveInside(basePath, file.RelativePath);
 
             if (file.IsDirectory)
             {
@@ -172,5 +172,18 @@ public static class ClipboardFilePayload
         {
             rootItems.Add(fullPath);
         }
+    }
+
+    private static string ResolveInside(string baseDir, string relativePath)
+    {
+        var root = Path.GetFullPath(baseDir);
+        var rootWithSep = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
+        var fullPath = Path.GetFullPath(Path.Combine(root, relativePath));
+        if (!(fullPath + Path.DirectorySeparatorChar).StartsWith(rootWithSep, StringComparison.Ordinal))
+        {
+            throw new InvalidDataException("Clipboard entry path is outside the target directory.");
+        }
+
+        return fullPath;
     }
 }
