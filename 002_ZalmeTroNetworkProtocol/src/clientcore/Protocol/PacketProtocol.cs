@@ -271,7 +271,7 @@ namespace ZalmeTro.Network.Protocol
 
                 // Assemble chunks into single buffer
                 var totalSize = _chunks.Values.Sum(chunk => chunk.Length);
-                var assembledBuffer = PacketPool.Rent(totalSize);
+                var assembledBuffer = new byte[totalSize];
                 
                 var offset = 0;
                 for (ushort i = 0; i < _totalChunks; i++)
