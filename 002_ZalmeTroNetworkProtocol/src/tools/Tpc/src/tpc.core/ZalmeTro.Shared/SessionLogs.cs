@@ -422,12 +422,20 @@ public sealed class SessionLogUploader : IDisposable
             return false;
         }
 
-        SessionLogSpoolState? state = SessionLogBundleBuilder.ReadUtf8Json<SessionLogSpoolState>(statePath)
-                                      ?? new SessionLogSpoolState
-                                      {
-                                          BundleId = Path.GetFileName(bundleDir),
-                                          Status = "pending",
-                                      };
+        SessionLogSpoolState? state = null;
+        try
+        {
+            state = SessionLogBundleBuilder.ReadUtf8Json<SessionLogSpoolState>(statePath);
+        }
+        catch (JsonException)
+        {
+        }
+
+        state ??= new SessionLogSpoolState
+                  {
+                      BundleId = Path.GetFileName(bundleDir),
+                      Status = "pending",
+                  };
 
         string uploadingDir = MoveBundleDirectory(bundleDir, "uploading");
         string uploadingStatePath = Path.Combine(uploadingDir, "state.json");
