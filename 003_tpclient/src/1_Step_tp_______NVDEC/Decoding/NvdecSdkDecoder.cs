@@ -888,12 +888,22 @@ namespace ZalmeTro.Guest.Decoding
             GpuOutputMode priorMode = _gpuOutputMode;
             int width = _gpuTexWidth;
             int height = _gpuTexHeight;
+            int visibleLeft = _gpuVisibleLeft;
+            int visibleTop = _gpuVisibleTop;
+            int visibleWidth = _gpuVisibleWidth;
+            int visibleHeight = _gpuVisibleHeight;
 
             EmitDiagnosticSnapshot("recovery_begin", $"from={GetGpuOutputModeLabel(priorMode)} lastError={lastError}");
             ReleaseGpuOutputResources();
 
             if (AttemptPlaneGpuOutput(width, height))
             {
+                _gpuTexWidth = width;
+                _gpuTexHeight = height;
+                _gpuVisibleLeft = visibleLeft;
+                _gpuVisibleTop = visibleTop;
+                _gpuVisibleWidth = visibleWidth;
+                _gpuVisibleHeight = visibleHeight;
                 recoverySummary = $"retry_plane_mode {GetGpuOutputModeLabel(priorMode)} -> {GetGpuOutputModeLabel(_gpuOutputMode)}";
                 OnLog?.Invoke($"[NVDEC-SDK][RECOVERY] {recoverySummary} reason={lastError}");
                 return true;
