@@ -646,6 +646,7 @@ public sealed partial class D3d11vaDecoder : IVideoDecoder, IDisposable
         }
 
         int slotIndex = AcquireGpuSnapshotSlot();
+        var slotStates = _gpuSnapshotSlotStates!;
         if (slotIndex < 0)
         {
             IncrementGpuSnapshotPoolBusyCount();
@@ -694,7 +695,7 @@ public sealed partial class D3d11vaDecoder : IVideoDecoder, IDisposable
                 OwnsTexture = false,
                 GpuSlotIndex = slotIndex,
                 GpuSlotOwner = "d3d11va_snapshot_nv12",
-                OnDisposed = () => ReleaseGpuSnapshotSlot(slotIndex),
+                OnDisposed = () => ReleaseGpuSnapshotSlot(slotStates, snapshotTexture!, slotIndex),
             };
             double allocMs = StopwatchElapsedMs(allocStart);
             gpuSnapshotFrameAllocMs += allocMs;
@@ -900,6 +901,7 @@ public sealed partial class D3d11vaDecoder : IVideoDecoder, IDisposable
                         if (sharedHandle == IntPtr.Zero)
                             throw new InvalidOperationException($"Failed to obtain shared handle for GPU final output texture #{i}.");
 
+                        using var sharedHandleOwner = new Microsoft.Win32.SafeHandles.SafeFileHandle(sharedHandle, ownsHandle: true);
                         using var renderDevice1 = renderDevice.QueryInterface<ID3D11Device1>();
                         newRenderTargetBackings[i] = renderDevice1.OpenSharedResource1<ID3D11Texture2D>(sharedHandle);
                         newSrvs[i] = renderDevice.CreateShaderResourceView(newRenderTargetBackings[i]);
@@ -1010,7 +1012,11 @@ public sealed partial class D3d11vaDecoder : IVideoDecoder, IDisposable
 
         try
         {
-            decodeMutex.AcquireSync(GpuFinalOutputDecoderKey, 0);
+            if (!decodeMutex.TryAcquireSync(GpuFinalOutputDecoderKey, 0))
+            {
+                TraceDecoderState("gpu_final_slot_decoder_acquire_failed", extra: $"slot={slotIndex} gen={generation} err=timeout", force: true);
+                return false;
+            }
             return true;
         }
         catch (Exception ex)
@@ -1125,6 +1131,11 @@ public sealed partial class D3d11vaDecoder : IVideoDecoder, IDisposable
             {
                 renderMutex?.ReleaseSync(GpuFinalOutputDecoderKey);
             }
+            else if (previousState == GpuFinalOutputSlotState.Ready && decodeMutex != null &&
+                     decodeMutex.TryAcquireSync(GpuFinalOutputRendererKey, 0))
+            {
+                decodeMutex.ReleaseSync(GpuFinalOutputDecoderKey);
+            }
         }
         catch (Exception ex)
         {
@@ -1233,6 +1244,18 @@ public sealed partial class D3d11vaDecoder : IVideoDecoder, IDisposable
         Interlocked.Exchange(ref states[slotIndex], 0);
     }
 
+    private void ReleaseGpuSnapshotSlot(int[] states, ID3D11Texture2D texture, int slotIndex)
+    {
+        lock (_gpuSnapshotPoolLock)
+        {
+            Interlocked.Exchange(ref states[slotIndex], 0);
+            if (!ReferenceEquals(states, _gpuSnapshotSlotStates))
+            {
+                try { texture.Dispose(); } catch { }
+            }
+        }
+    }
+
     private void DisposeGpuSnapshotPoolLocked()
     {
         if (_gpuSnapshotYSrvs != null)
@@ -1253,9 +1276,12 @@ public sealed partial class D3d11vaDecoder : IVideoDecoder, IDisposable
 
         if (_gpuSnapshotTextures != null)
         {
-            foreach (var tex in _gpuSnapshotTextures)
+            for (int i = 0; i < _gpuSnapshotTextures.Length; i++)
             {
-                try { tex?.Dispose(); } catch { }
+                // Slots still held by the renderer are disposed when their frame is released.
+                if (_gpuSnapshotSlotStates != null && Volatile.Read(ref _gpuSnapshotSlotStates[i]) != 0)
+                    continue;
+                try { _gpuSnapshotTextures[i]?.Dispose(); } catch { }
             }
         }
 
