@@ -37,13 +37,14 @@ namespace ZalmeTro.Guest.Rendering
             // Host keyframe은 SPS+PPS+IDR로 구성됨 (keyframe_has_sps_pps=1)
             // UDP 패킷 순서가 바뀔 수 있으니 패킷 자체의 NAL 정보로 2중 확인
             bool hasSPS = false, hasPPS = false;
-            if (frameData.Length > 5 && frameData[0] == 0 && frameData[1] == 0 && frameData[2] == 0 && frameData[3] == 1) {
-                int nalType = frameData[4] & 0x1F;
+            int nalOffset = TryParseVideoTimestampHeader(frameData, out _, out _) ? 16 : 0;
+            if (frameData.Length - nalOffset > 5 && frameData[nalOffset] == 0 && frameData[nalOffset + 1] == 0 && frameData[nalOffset + 2] == 0 && frameData[nalOffset + 3] == 1) {
+                int nalType = frameData[nalOffset + 4] & 0x1F;
                 if (nalType == 7) hasSPS = true;
                 if (nalType == 8) hasPPS = true;
             }
-            else if (frameData.Length > 4 && frameData[0] == 0 && frameData[1] == 0 && frameData[2] == 1) {
-                int nalType = frameData[3] & 0x1F;
+            else if (frameData.Length - nalOffset > 4 && frameData[nalOffset] == 0 && frameData[nalOffset + 1] == 0 && frameData[nalOffset + 2] == 1) {
+                int nalType = frameData[nalOffset + 3] & 0x1F;
                 if (nalType == 7) hasSPS = true;
                 if (nalType == 8) hasPPS = true;
             }
