@@ -54,10 +54,16 @@ public sealed class ClientGpuFrameReleaseQueue : IDisposable
         {
             // Acquire both plane keyed mutexes all-or-nothing: if the second fails,
             // hand the first back to its producer.
-            frame.PlaneYKeyedMutex.AcquireSync(PlaneD3dOwnerKey, 0);
+            if (!frame.PlaneYKeyedMutex.TryAcquireSync(PlaneD3dOwnerKey, 0))
+            {
+                throw new TimeoutException("Plane Y keyed mutex not acquired.");
+            }
             try
             {
-                frame.PlaneUVKeyedMutex.AcquireSync(PlaneD3dOwnerKey, 0);
+                if (!frame.PlaneUVKeyedMutex.TryAcquireSync(PlaneD3dOwnerKey, 0))
+                {
+                    throw new TimeoutException("Plane UV keyed mutex not acquired.");
+                }
             }
             catch
             {
@@ -100,7 +106,10 @@ public sealed class ClientGpuFrameReleaseQueue : IDisposable
         long keyedAcquireStart = Stopwatch.GetTimestamp();
         try
         {
-            frame.TextureKeyedMutex.AcquireSync(PlaneD3dOwnerKey, 0);
+            if (!frame.TextureKeyedMutex.TryAcquireSync(PlaneD3dOwnerKey, 0))
+            {
+                throw new TimeoutException("Texture keyed mutex not acquired.");
+            }
         }
         catch (Exception ex)
         {
