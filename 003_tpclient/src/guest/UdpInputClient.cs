@@ -41,6 +41,7 @@ namespace ZalmeTro.Guest.Network
                 _serverEndpoint = new IPEndPoint(ResolveHostAddress(host), port);
                 _isConnected = true;
                 _cts = new CancellationTokenSource();
+                _hasAudioSequence = false;
                 _receiveTask = Task.Run(() => ReceiveLoop(_cts.Token));
 
                 ZalmeTro.Guest.Logging.Log.Info($"[UDP Input] UDP Input+Audio+Cursor Client connected to {host}:{port}");
