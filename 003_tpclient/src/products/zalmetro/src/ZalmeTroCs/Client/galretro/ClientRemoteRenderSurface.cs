@@ -1299,6 +1299,7 @@ public sealed class ClientRemoteRenderSurface : IDisposable
 
         _videoSRV?.Dispose();
         _videoRTV?.Dispose();
+        _videoRTV = null;
         _videoTexture?.Dispose();
 
         var desc2 = new Texture2DDescription
