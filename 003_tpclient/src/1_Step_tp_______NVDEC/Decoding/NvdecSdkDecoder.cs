@@ -255,10 +255,12 @@ namespace ZalmeTro.Guest.Decoding
             {
                 if (!frame.PlaneKeyedMutexOwnedByRenderer)
                 {
-                    frame.PlaneYKeyedMutex.AcquireSync(PlaneD3dOwnerKey, 0);
+                    if (!frame.PlaneYKeyedMutex.TryAcquireSync(PlaneD3dOwnerKey, 0))
+                        throw new TimeoutException("Plane Y keyed mutex not acquired.");
                     try
                     {
-                        frame.PlaneUVKeyedMutex.AcquireSync(PlaneD3dOwnerKey, 0);
+                        if (!frame.PlaneUVKeyedMutex.TryAcquireSync(PlaneD3dOwnerKey, 0))
+                            throw new TimeoutException("Plane UV keyed mutex not acquired.");
                     }
                     catch
                     {
