@@ -586,7 +586,12 @@ namespace ZalmeTro.Guest.Rendering
                 {
                     try
                     {
-                        var fullPath = Path.Combine(packet.DestinationPath, file.RelativePath);
+                        var fullPath = Path.GetFullPath(Path.Combine(packet.DestinationPath, file.RelativePath));
+                        if (!ClipboardFilePayload.IsUnderDirectory(packet.DestinationPath, fullPath))
+                        {
+                            Console.WriteLine($"[CLIPBOARD] Skipped {file.RelativePath}: outside {packet.DestinationPath}");
+                            continue;
+                        }
 
                         if (file.IsDirectory)
                         {

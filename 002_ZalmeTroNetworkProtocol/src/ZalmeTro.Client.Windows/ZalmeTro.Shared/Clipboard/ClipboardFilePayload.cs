@@ -180,7 +180,7 @@ public static class ClipboardFilePayload
             totalBytes);
     }
 
-    private static bool IsUnderDirectory(string baseDir, string fullPath)
+    public static bool IsUnderDirectory(string baseDir, string fullPath)
     {
         var root = Path.GetFullPath(baseDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         return string.Equals(fullPath, root, StringComparison.Ordinal)
