@@ -319,8 +319,7 @@ namespace ZalmeTro.Network.Protocol
                 // Handle single-chunk packets (no need for assembly)
                 if (header.TotalChunks == 1)
                 {
-                    assembledData = PacketPool.Rent(header.PayloadSize);
-                    payload.CopyTo(assembledData);
+                    assembledData = payload.ToArray();
                     return true;
                 }
 
