@@ -124,6 +124,30 @@ public class SessionLogUploadTests : IDisposable
 }
 
 /// <summary>
+/// A bundle left in the spool with its state file cut short, as a crash while writing it leaves it, is sent when
+/// Program starts its services again (ProgramServices), and the start goes on past it.
+/// </summary>
+[Collection(ProcessWideCollection.Name)]
+public class PendingSessionLogTests(GuestSite site)
+{
+    [Fact]
+    public void ABundleWhoseStateFileWasCutShortIsSentAtTheNextStart()
+    {
+        var log = Path.Combine(Path.GetTempPath(), "zt-guest-" + Guid.NewGuid().ToString("N") + ".log");
+        File.WriteAllText(log, "[INFO] connected\n");
+        var manifest = new SessionLogBundleManifest { BundleId = Guid.NewGuid().ToString("N"), AppName = "CalleNo" };
+        var bundle = SessionLogBundleBuilder.QueueBundle(Path.Combine(AppContext.BaseDirectory, "log", "spool"), manifest, new[] { log });
+        var state = Path.Combine(bundle, "state.json");
+        File.WriteAllText(state, File.ReadAllText(state)[..10]);
+
+        using var services = new ProgramServices();
+
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(site.StoreDirectory, "session-logs", manifest.BundleId, "bundle.zip")), HostFixture.Timeout));
+        File.Delete(log);
+    }
+}
+
+/// <summary>
 /// What a remote screen takes from the web site, through the scene's own code against the site stand-in that Guest3.ini
 /// [Api] points it at: the admin session actions EvaluateSessionPolicy polls and feeds to ShutdownNoticeTracker, and the
 /// connection welcome popup's message. The scene comes from its own constructor and is marked connected; it never connects.
