@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Reflection;
 using CalleNo;
@@ -193,5 +194,30 @@ public class SessionSiteTests(GuestSite site)
         File.Delete(welcomeFile);   // the site answers an error
         welcome = await (Task<FrameBuffer>)loadWelcome.Invoke(null, null)!;
         Assert.Equal(typeof(ScreenScene).GetField("WelcomeMessage", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null), welcome.Message);
+    }
+}
+
+/// <summary>
+/// The host closes the connection and the scene is left (its OnExit ends the auto-reconnect generation) before the
+/// main thread runs the reconnect the close queued: that stale reconnect leaves the scene and Program alone.
+/// </summary>
+[Collection(ProcessWideCollection.Name)]
+public class ScreenSceneReconnectTests
+{
+    private const BindingFlags Instance = BindingFlags.NonPublic | BindingFlags.Instance;
+
+    [Fact]
+    public void AReconnectQueuedBeforeTheSceneWasLeftDoesNotEndTheSession()
+    {
+        var app = new ImGuiApp();
+        var scene = new ScreenScene(app.SceneManager, "127.0.0.1", 8555, app, null, 7001, "PC-01", 1, Guid.NewGuid().ToString("N"), 60, "guest1", pcSessionId: 501);
+        typeof(ScreenScene).GetField("isConnected", Instance)!.SetValue(scene, true);
+
+        typeof(ScreenScene).GetMethod("OnRemoteConnectionClosed", Instance)!.Invoke(scene, null);
+        typeof(ScreenScene).GetMethod("InvalidateAutoReconnect", Instance)!.Invoke(scene, new object[] { "screen_exit:user" });
+        var mainThread = (ConcurrentQueue<Action>)typeof(ImGuiApp).GetField("mainThreadActions", Instance)!.GetValue(app)!;
+        mainThread.Last()();   // the reconnect the close queued
+
+        Assert.False((bool)typeof(ScreenScene).GetField("disconnecting", Instance)!.GetValue(scene)!);
     }
 }
