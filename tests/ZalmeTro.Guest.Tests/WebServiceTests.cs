@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Reflection;
 using CalleNo;
@@ -124,6 +125,30 @@ public class SessionLogUploadTests : IDisposable
 }
 
 /// <summary>
+/// A bundle left in the spool with its state file cut short, as a crash while writing it leaves it, is sent when
+/// Program starts its services again (ProgramServices), and the start goes on past it.
+/// </summary>
+[Collection(ProcessWideCollection.Name)]
+public class PendingSessionLogTests(GuestSite site)
+{
+    [Fact]
+    public void ABundleWhoseStateFileWasCutShortIsSentAtTheNextStart()
+    {
+        var log = Path.Combine(Path.GetTempPath(), "zt-guest-" + Guid.NewGuid().ToString("N") + ".log");
+        File.WriteAllText(log, "[INFO] connected\n");
+        var manifest = new SessionLogBundleManifest { BundleId = Guid.NewGuid().ToString("N"), AppName = "CalleNo" };
+        var bundle = SessionLogBundleBuilder.QueueBundle(Path.Combine(AppContext.BaseDirectory, "log", "spool"), manifest, new[] { log });
+        var state = Path.Combine(bundle, "state.json");
+        File.WriteAllText(state, File.ReadAllText(state)[..10]);
+
+        using var services = new ProgramServices();
+
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(site.StoreDirectory, "session-logs", manifest.BundleId, "bundle.zip")), HostFixture.Timeout));
+        File.Delete(log);
+    }
+}
+
+/// <summary>
 /// What a remote screen takes from the web site, through the scene's own code against the site stand-in that Guest3.ini
 /// [Api] points it at: the admin session actions EvaluateSessionPolicy polls and feeds to ShutdownNoticeTracker, and the
 /// connection welcome popup's message. The scene comes from its own constructor and is marked connected; it never connects.
@@ -169,5 +194,30 @@ public class SessionSiteTests(GuestSite site)
         File.Delete(welcomeFile);   // the site answers an error
         welcome = await (Task<FrameBuffer>)loadWelcome.Invoke(null, null)!;
         Assert.Equal(typeof(ScreenScene).GetField("WelcomeMessage", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null), welcome.Message);
+    }
+}
+
+/// <summary>
+/// The host closes the connection and the scene is left (its OnExit ends the auto-reconnect generation) before the
+/// main thread runs the reconnect the close queued: that stale reconnect leaves the scene and Program alone.
+/// </summary>
+[Collection(ProcessWideCollection.Name)]
+public class ScreenSceneReconnectTests
+{
+    private const BindingFlags Instance = BindingFlags.NonPublic | BindingFlags.Instance;
+
+    [Fact]
+    public void AReconnectQueuedBeforeTheSceneWasLeftDoesNotEndTheSession()
+    {
+        var app = new ImGuiApp();
+        var scene = new ScreenScene(app.SceneManager, "127.0.0.1", 8555, app, null, 7001, "PC-01", 1, Guid.NewGuid().ToString("N"), 60, "guest1", pcSessionId: 501);
+        typeof(ScreenScene).GetField("isConnected", Instance)!.SetValue(scene, true);
+
+        typeof(ScreenScene).GetMethod("OnRemoteConnectionClosed", Instance)!.Invoke(scene, null);
+        typeof(ScreenScene).GetMethod("InvalidateAutoReconnect", Instance)!.Invoke(scene, new object[] { "screen_exit:user" });
+        var mainThread = (ConcurrentQueue<Action>)typeof(ImGuiApp).GetField("mainThreadActions", Instance)!.GetValue(app)!;
+        mainThread.Last()();   // the reconnect the close queued
+
+        Assert.False((bool)typeof(ScreenScene).GetField("disconnecting", Instance)!.GetValue(scene)!);
     }
 }

@@ -255,10 +255,12 @@ namespace ZalmeTro.Guest.Decoding
             {
                 if (!frame.PlaneKeyedMutexOwnedByRenderer)
                 {
-                    frame.PlaneYKeyedMutex.AcquireSync(PlaneD3dOwnerKey, 0);
+                    if (!frame.PlaneYKeyedMutex.TryAcquireSync(PlaneD3dOwnerKey, 0))
+                        throw new TimeoutException("Plane Y keyed mutex not acquired.");
                     try
                     {
-                        frame.PlaneUVKeyedMutex.AcquireSync(PlaneD3dOwnerKey, 0);
+                        if (!frame.PlaneUVKeyedMutex.TryAcquireSync(PlaneD3dOwnerKey, 0))
+                            throw new TimeoutException("Plane UV keyed mutex not acquired.");
                     }
                     catch
                     {
@@ -888,12 +890,22 @@ namespace ZalmeTro.Guest.Decoding
             GpuOutputMode priorMode = _gpuOutputMode;
             int width = _gpuTexWidth;
             int height = _gpuTexHeight;
+            int visibleLeft = _gpuVisibleLeft;
+            int visibleTop = _gpuVisibleTop;
+            int visibleWidth = _gpuVisibleWidth;
+            int visibleHeight = _gpuVisibleHeight;
 
             EmitDiagnosticSnapshot("recovery_begin", $"from={GetGpuOutputModeLabel(priorMode)} lastError={lastError}");
             ReleaseGpuOutputResources();
 
             if (AttemptPlaneGpuOutput(width, height))
             {
+                _gpuTexWidth = width;
+                _gpuTexHeight = height;
+                _gpuVisibleLeft = visibleLeft;
+                _gpuVisibleTop = visibleTop;
+                _gpuVisibleWidth = visibleWidth;
+                _gpuVisibleHeight = visibleHeight;
                 recoverySummary = $"retry_plane_mode {GetGpuOutputModeLabel(priorMode)} -> {GetGpuOutputModeLabel(_gpuOutputMode)}";
                 OnLog?.Invoke($"[NVDEC-SDK][RECOVERY] {recoverySummary} reason={lastError}");
                 return true;
