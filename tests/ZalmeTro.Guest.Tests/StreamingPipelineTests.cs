@@ -8,7 +8,7 @@ namespace ZalmeTro.Guest.Tests;
 /// recorder, the audio player has no WinMM output) against the host-agent stand-in: connect, auth, channels, frames,
 /// input, cursor, audio, session time and planned disconnect. What ScreenScene does with the runtime's events (its
 /// UpdateSessionStatus, ApplyPlannedDisconnectState, OnRemoteConnectionClosed) can't run here: the scene's connect
-/// (AfterInitializeStuff) installs a Win32 keyboard hook and builds the Direct3D/FFmpeg decoder, and its handlers act on
+/// (InitializeAndConnectAsync) installs a Win32 keyboard hook and builds the Direct3D/FFmpeg decoder, and its handlers act on
 /// its private state and the ImGuiApp main-thread queue; the tests stop at the events and state they read.
 /// </summary>
 [Collection("host")]

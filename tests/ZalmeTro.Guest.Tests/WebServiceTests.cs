@@ -178,7 +178,7 @@ public class SessionSiteTests(GuestSite site)
         var actions = Path.Combine(site.DataDirectory, "admin-actions.json");
         File.WriteAllText(actions, $$"""{ "{{token}}": { "noticeId": "n1", "noticeMessage": "서버 점검 안내" } }""");
         Assert.False(Poll());
-        Assert.Equal("긴급 공지\n서버 점검 안내", typeof(ScreenScene).GetField("progressText", Instance)!.GetValue(scene));
+        Assert.Equal("긴급 공지\n서버 점검 안내", typeof(ScreenScene).GetField("toastText", Instance)!.GetValue(scene));
         Assert.False(tracker.ShouldDisconnect);
 
         File.WriteAllText(actions, $$"""{ "{{token}}": { "noticeId": "n1", "noticeMessage": "서버 점검 안내", "shouldDisconnect": true } }""");
@@ -188,11 +188,11 @@ public class SessionSiteTests(GuestSite site)
         var welcomeFile = Path.Combine(site.DataDirectory, "welcome.json");
         var loadWelcome = typeof(ScreenScene).GetMethod("LoadGuestConnectionMessageOverrideAsync", BindingFlags.NonPublic | BindingFlags.Static)!;
         File.WriteAllText(welcomeFile, """{ "title": "점검 안내", "message": "오늘 밤 11시에 점검이 있습니다." }""");
-        var welcome = await (Task<FrameBuffer>)loadWelcome.Invoke(null, null)!;
+        var welcome = await (Task<WelcomePopupText>)loadWelcome.Invoke(null, null)!;
         Assert.Equal(("점검 안내", "오늘 밤 11시에 점검이 있습니다."), (welcome.Title, welcome.Message));
 
         File.Delete(welcomeFile);   // the site answers an error
-        welcome = await (Task<FrameBuffer>)loadWelcome.Invoke(null, null)!;
+        welcome = await (Task<WelcomePopupText>)loadWelcome.Invoke(null, null)!;
         Assert.Equal(typeof(ScreenScene).GetField("WelcomeMessage", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null), welcome.Message);
     }
 }

@@ -19,7 +19,7 @@ namespace ZalmeTro.Guest.Scenes;
 
 public partial class ScreenScene : IScene
 {
-    private static async Task<AdminSessionActionSnapshot?> RequestSessionAsync(string sessionToken)
+    private static async Task<AdminSessionActionSnapshot?> RequestAdminSessionActionsAsync(string sessionToken)
     {
         try
         {
@@ -82,14 +82,14 @@ public partial class ScreenScene : IScene
     // Trigger auto reconnect
     private async Task TryAutoReconnectLoopAsync(int generation)
     {
-        if (!isConnected || disconnecting || isReconnectAllowed)
+        if (!isConnected || disconnecting || isAutoReconnecting)
             return;
 
         string? terminalDisconnectReason = remoteRuntime?.TerminalDisconnectReason;
         if (!string.IsNullOrWhiteSpace(terminalDisconnectReason))
         {
             Log.Info($"[ScreenScene] Auto-reconnect suppressed because terminal disconnect was signaled ({terminalDisconnectReason})");
-            hotkeyArmed = false;
+            isWaitingForVideo = false;
             isStatusTransient = false;
             DisconnectAndHide(terminalDisconnectReason);
             return;
@@ -105,7 +105,7 @@ public partial class ScreenScene : IScene
         if (IsScheduledShutdownImminent())
         {
             Log.Info("[ScreenScene] Auto-reconnect suppressed because scheduled shutdown is imminent");
-            hotkeyArmed = false;
+            isWaitingForVideo = false;
             isStatusTransient = false;
 
             while (!disconnecting &&
@@ -120,26 +120,26 @@ public partial class ScreenScene : IScene
             return;
         }
 
-        isReconnectAllowed = true;
-        hotkeyArmed = true;
+        isAutoReconnecting = true;
+        isWaitingForVideo = true;
         recoveryStatusText = "Reconnecting";
         isStatusTransient = false;
 
         var startedAt = DateTime.UtcNow;
-        var deadline = startedAt.Add(ControlTimeout);
+        var deadline = startedAt.Add(AutoReconnectWindow);
         int attempts = 0;
 
-        Log.Info($"[ScreenScene] Attempting TCP auto-reconnect ({ControlTimeout.TotalSeconds:0}s window)...");
+        Log.Info($"[ScreenScene] Attempting TCP auto-reconnect ({AutoReconnectWindow.TotalSeconds:0}s window)...");
 
         try
         {
-            while (!disconnecting && isConnected && generation == hostCloseCode)
+            while (!disconnecting && isConnected && generation == autoReconnectGeneration)
             {
                 terminalDisconnectReason = remoteRuntime?.TerminalDisconnectReason;
                 if (!string.IsNullOrWhiteSpace(terminalDisconnectReason))
                 {
                     Log.Info($"[ScreenScene] Auto-reconnect suppressed during retry loop because terminal disconnect was signaled ({terminalDisconnectReason})");
-                    hotkeyArmed = false;
+                    isWaitingForVideo = false;
                     isStatusTransient = false;
                     DisconnectAndHide(terminalDisconnectReason);
                     return;
@@ -155,7 +155,7 @@ public partial class ScreenScene : IScene
                 if (IsScheduledShutdownImminent())
                 {
                     Log.Info("[ScreenScene] Auto-reconnect suppressed because scheduled shutdown is imminent");
-                    hotkeyArmed = false;
+                    isWaitingForVideo = false;
                     isStatusTransient = false;
 
                     while (!disconnecting &&
@@ -185,7 +185,7 @@ public partial class ScreenScene : IScene
                     await Task.Delay(waitMs);
                 }
 
-                if (disconnecting || !isConnected || generation != hostCloseCode)
+                if (disconnecting || !isConnected || generation != autoReconnectGeneration)
                 {
                     Log.Info("[ScreenScene] Auto-reconnect skipped because disconnect already started");
                     return;
@@ -230,18 +230,18 @@ public partial class ScreenScene : IScene
         }
         finally
         {
-            isReconnectAllowed = false;
+            isAutoReconnecting = false;
         }
 
-        if (generation != hostCloseCode)
+        if (generation != autoReconnectGeneration)
             return;
 
-        hotkeyArmed = false;
+        isWaitingForVideo = false;
         isStatusTransient = false;
         DisconnectAndHide(remoteRuntime?.TerminalDisconnectReason ?? "remote_closed");
     }
     
-    private async Task AfterInitializeStuff() {
+    private async Task InitializeAndConnectAsync() {
         StartFrameWorker();
         SignalFrameWorker();
         remoteRuntime?.StartSystemKeyboardInterceptor(IsInterceptingKeyboard);
@@ -294,7 +294,7 @@ public partial class ScreenScene : IScene
                     imGuiApp.WindowHandle,
                     ImGuiApp.SetCurrentCursor,
                     ImGuiApp.ClearCurrentCursorOverride);
-                remoteRuntime.SetCursorStreamingEnabled(isFrameWorkerRunning);
+                remoteRuntime.SetCursorStreamingEnabled(showCursor);
                 remoteRuntime.GraphicsSynchronizationRoot = imGuiApp.RenderDeviceLock;
 
                 if (!remoteRuntime.Initialize(imGuiApp.Device))
@@ -308,7 +308,7 @@ public partial class ScreenScene : IScene
                     imGuiApp?.WindowHandle ?? IntPtr.Zero,
                     ImGuiApp.SetCurrentCursor,
                     ImGuiApp.ClearCurrentCursorOverride);
-                remoteRuntime.SetCursorStreamingEnabled(isFrameWorkerRunning);
+                remoteRuntime.SetCursorStreamingEnabled(showCursor);
                 if (!remoteRuntime.Initialize((ID3D11Device)null))
                     throw new Exception("Pipeline initialization failed");
             }
@@ -342,12 +342,12 @@ public partial class ScreenScene : IScene
                                 hostPort,
                                 activeSessionToken,
                                 pcSessionId,
-                                hostName,
-                                hostAddress2,
+                                leaseId,
+                                leaseExpiresAt,
                                 deviceEpoch,
-                                displayName,
-                                isHostReady,
-                                isHostLocked,
+                                guestProducerVersion,
+                                guestCapabilityDeviceEpoch,
+                                guestCapabilityStructuredDecision,
                                 true,
                                 gatewayManager?.UniqueId ?? 0,
                                 0,
@@ -376,26 +376,26 @@ public partial class ScreenScene : IScene
                     remoteRuntime?.SetSystemKeyboardInterceptorEnabled(true);
                     imGuiApp?.SetRemoteTopmost(true);
 
-                    isHostSecure = false;
+                    isTimeExpiryHandled = false;
                     isScheduledShutdownPending = false;
                     Program.SetLastActiveSessionToken(activeSessionToken);
                     gatewayManager?.SetActiveRemoteSession(connectedUniqueId,
                                                            activeSessionToken,
                                                            pcSessionId,
-                                                           hostName,
-                                                           hostAddress2);
+                                                           leaseId,
+                                                           leaseExpiresAt);
                     MarkSessionLogReady();
 
                     Program.NotifyRemoteConnected(
-                        lastErrorText,
+                        loginId,
                         serverName,
-                        loginCount,
+                        pcNumber,
                         remainingMinutes);
                     
                     connectedTime = DateTime.UtcNow;
                     remainingTimeUpdatedUtc = connectedTime;
                     lastTitleUpdate = DateTime.MinValue;
-                    imGuiApp?.ExecuteOnMainThread(ShowOverlay);
+                    imGuiApp?.ExecuteOnMainThread(ShowSessionWindow);
 
                     SoundManager.PlayConnected();
 
@@ -416,7 +416,7 @@ public partial class ScreenScene : IScene
                     Log.Warning("연결 실패");
 
                     isConnected = false;
-                    hotkeyArmed = false;
+                    isWaitingForVideo = false;
                     Program.NotifyRemoteDisconnected("connect_failed", remainingMinutes);
                     Program.ResetRemoteSessionState(
                         clearActiveSessionToken: true,
@@ -444,7 +444,7 @@ public partial class ScreenScene : IScene
             Log.Error($"Initialization error: {ex.Message}");
 
             isConnected = false;
-            hotkeyArmed = false;
+            isWaitingForVideo = false;
             Program.NotifyRemoteDisconnected("init_failed", remainingMinutes);
             Program.ResetRemoteSessionState(
                 clearActiveSessionToken: true,
@@ -457,7 +457,7 @@ public partial class ScreenScene : IScene
             ShowNotification(
                 "초기화 실패",
                 ex.Message,
-                ReturnToHomeFromTimeout,
+                ReturnToHomeFromInitFailureNotice,
                 false);
         }
     }

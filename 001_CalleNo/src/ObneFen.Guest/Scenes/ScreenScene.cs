@@ -56,19 +56,19 @@ internal static class PcNameResolver
 /// </summary>
 public partial class ScreenScene : IScene
 {
-    private enum ConnectStage
+    private enum ScheduledShutdownStage
     {
         Idle = 0,
         Connecting = 1,
         Connected = 2
     }
 
-    private struct DisplayInfo
+    private struct ICONINFO
     {
-        public bool IsPrimary;
-        public int Width;
-        public int Height;
-        public nint Handle;
-        public nint ParentHandle;
+        public bool fIcon;
+        public int xHotspot;
+        public int yHotspot;
+        public nint hbmMask;
+        public nint hbmColor;
     }
 }

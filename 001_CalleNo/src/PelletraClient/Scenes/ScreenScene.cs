@@ -22,14 +22,14 @@ namespace ZalmeTro.Guest.Scenes
     {
         private void ShowNotification(string title, string message, Action? callback = null, bool clearVideoTextures = true)
         {
-            if (fpsMouseSuppressed)
+            if (isNotificationVisible)
             {
                 Console.WriteLine($"[ScreenScene] Notification already showing, ignoring: {title}");
                 return;
             }
 
             notificationTitle = title;
-            lastStatusMessage = message;
+            notificationMessage = message;
             notificationAction = callback;
 
             // Clear scene before starting notification display to prevent ghosting
@@ -58,12 +58,12 @@ namespace ZalmeTro.Guest.Scenes
                 }
             }
 
-            fpsMouseSuppressed = true;
+            isNotificationVisible = true;
         }
 
         private void DrawNotification()
         {
-            if (!fpsMouseSuppressed) return;
+            if (!isNotificationVisible) return;
 
             // Draw black background
             var drawList = ImGui.GetWindowDrawList();
@@ -78,7 +78,7 @@ namespace ZalmeTro.Guest.Scenes
             var boxMax = boxPos + new Vector2(boxWidth, boxHeight);
 
             drawList.AddRectFilled(boxMin, boxMax, ImGui.ColorConvertFloat4ToU32(new Vector4(0.15f, 0.15f, 0.15f, 1.0f)), 8f);
-            drawList.AddRect(boxMin, boxMax, ImGui.ColorConvertFloat4ToU32(new Vector4(0.965f, 0.718f, 0.235f, 0.9f)), 8f, 0, 3.0f);
+            drawList.AddRect(boxMin, boxMax, ImGui.ColorConvertFloat4ToU32(new Vector4(0.965f, 0.718f, 0.235f, 0.9f)), 8f, ImDrawFlags.None, 3.0f);
             
             // Header sub-area to make text clear
             var headerMin = boxMin;
@@ -94,7 +94,7 @@ namespace ZalmeTro.Guest.Scenes
             drawList.AddText(font, titleFontSize, titlePos, ImGui.ColorConvertFloat4ToU32(new Vector4(1, 1, 1, 1)), notificationTitle);
 
             // Draw message lines
-            var msgLines = lastStatusMessage.Split('\n');
+            var msgLines = notificationMessage.Split('\n');
             float msgY = boxMin.Y + 100;
             var msgColor = ImGui.ColorConvertFloat4ToU32(new Vector4(0.9f, 0.9f, 0.9f, 1));
             foreach (var line in msgLines)
@@ -125,7 +125,7 @@ namespace ZalmeTro.Guest.Scenes
             
             if (isHovered)
             {
-                drawList.AddRect(btnMin, btnMax, ImGui.ColorConvertFloat4ToU32(new Vector4(1.0f, 0.847f, 0.42f, 1f)), 6f, 0, 2f);
+                drawList.AddRect(btnMin, btnMax, ImGui.ColorConvertFloat4ToU32(new Vector4(1.0f, 0.847f, 0.42f, 1f)), 6f, ImDrawFlags.None, 2f);
             }
             
             var blTextSize = ImGui.CalcTextSize(btnLabel);
@@ -141,13 +141,13 @@ namespace ZalmeTro.Guest.Scenes
             {
                 PlayClickSound();
                 notificationAction?.Invoke();
-                fpsMouseSuppressed = false;
+                isNotificationVisible = false;
             }
         }
 
         private void QueueToast(string message, float duration = 3.0f)
         {
-            if (isProgressVisible)
+            if (isToastVisible)
             {
                 pendingToasts.Enqueue((message, duration));
             }
@@ -159,25 +159,25 @@ namespace ZalmeTro.Guest.Scenes
 
         private void ShowToastNow(string message, float duration)
         {
-            progressText = message;
-            progressValue = duration;
-            progressStartTime = DateTime.UtcNow;
-            isProgressVisible = true;
+            toastText = message;
+            toastDuration = duration;
+            toastStartTime = DateTime.UtcNow;
+            isToastVisible = true;
             Console.WriteLine($"[Toast] {message} (duration: {duration}s)");
         }
 
         private void DrawToast()
         {
-            if (!isProgressVisible) return;
+            if (!isToastVisible) return;
 
             var drawList = ImGui.GetWindowDrawList();
             var displaySize = ImGui.GetMainViewport().Size;
 
             float alpha = 1.0f;
-            if (progressStartTime != DateTime.MinValue)
+            if (toastStartTime != DateTime.MinValue)
             {
-                double elapsed = (DateTime.UtcNow - progressStartTime).TotalSeconds;
-                double remaining = progressValue - elapsed;
+                double elapsed = (DateTime.UtcNow - toastStartTime).TotalSeconds;
+                double remaining = toastDuration - elapsed;
                 if (remaining < 0.5)
                 {
                     alpha = (float)(remaining / 0.5);
@@ -185,7 +185,7 @@ namespace ZalmeTro.Guest.Scenes
                 }
             }
 
-            var lines = progressText.Split('\n');
+            var lines = toastText.Split('\n');
             float boxPadding = 20.0f;
             float lineSpacing = 5.0f;
             float maxTextWidth = Math.Max(40f, Math.Min(620f, displaySize.X - 80f));
@@ -214,7 +214,7 @@ namespace ZalmeTro.Guest.Scenes
             drawList.AddRectFilled(boxMin, boxMax, ImGui.ColorConvertFloat4ToU32(bgColor), 8.0f);
 
             var borderColor = new Vector4(0.965f, 0.718f, 0.235f, 1.0f * alpha);
-            drawList.AddRect(boxMin, boxMax, ImGui.ColorConvertFloat4ToU32(borderColor), 8.0f, 0, 2.0f);
+            drawList.AddRect(boxMin, boxMax, ImGui.ColorConvertFloat4ToU32(borderColor), 8.0f, ImDrawFlags.None, 2.0f);
 
             var textColor = new Vector4(1.0f, 1.0f, 1.0f, 1.0f * alpha);
             float currentY = boxMin.Y + boxPadding;
@@ -237,7 +237,7 @@ namespace ZalmeTro.Guest.Scenes
 
         private void DrawWaitingScreen()
         {
-            if (!hotkeyArmed) return;
+            if (!isWaitingForVideo) return;
 
             var drawList = ImGui.GetWindowDrawList();
             var displaySize = ImGui.GetMainViewport().Size;
@@ -259,9 +259,9 @@ namespace ZalmeTro.Guest.Scenes
 
         private void HandleTimeExpired()
         {
-            if (isHostSecure) return;
+            if (isTimeExpiryHandled) return;
 
-            isHostSecure = true;
+            isTimeExpiryHandled = true;
             remainingMinutes = Math.Max(0, remainingMinutes);
             remainingTimeUpdatedUtc = DateTime.UtcNow;
             CalleNo.Program.UpdateRemoteRemainingMinutes(remainingMinutes);
@@ -275,8 +275,8 @@ namespace ZalmeTro.Guest.Scenes
             if (!isConnected || disconnecting) return;
 
             ZalmeTro.Guest.Logging.Log.Warning("[ScreenScene] Remote TCP connection closed by Host");
-            handler.minutes = hostCloseCode;
-            imGuiApp?.ExecuteOnMainThread(handler.ApplyTimeExtension);
+            handler.generation = autoReconnectGeneration;
+            imGuiApp?.ExecuteOnMainThread(handler.StartAutoReconnect);
         }
 
         private static int RetryDelayFor(int attempt)
@@ -297,7 +297,7 @@ namespace ZalmeTro.Guest.Scenes
                 return TimeSpan.Zero;
             }
 
-            int timeoutMs = Math.Min((int)MaxRetryDelay.TotalMilliseconds, Math.Max(2000, (int)remainingWindow.TotalMilliseconds - 500));
+            int timeoutMs = Math.Min((int)MaxAttemptTimeout.TotalMilliseconds, Math.Max(2000, (int)remainingWindow.TotalMilliseconds - 500));
             return TimeSpan.FromMilliseconds(timeoutMs);
         }
 
@@ -335,23 +335,23 @@ namespace ZalmeTro.Guest.Scenes
                 {
                     isScheduledShutdown = true;
                     this.scheduledDisconnectAtUtc = DateTime.SpecifyKind(scheduledDisconnectAtUtc.Value, DateTimeKind.Utc);
-                    this.scheduledDisconnectState = ConnectStage.Connected;
+                    this.scheduledDisconnectState = ScheduledShutdownStage.Connected;
                 }
                 else if (normalizedState == "cancelled" || normalizedState == "completed")
                 {
                     isScheduledShutdown = false;
                     this.scheduledDisconnectAtUtc = DateTime.MinValue;
-                    this.scheduledDisconnectState = ConnectStage.Idle;
+                    this.scheduledDisconnectState = ScheduledShutdownStage.Idle;
                     isScheduledShutdownPending = false;
                 }
-                else if (this.scheduledDisconnectState == ConnectStage.Connected)
+                else if (this.scheduledDisconnectState == ScheduledShutdownStage.Connected)
                 {
                     isScheduledShutdown = false;
                     this.scheduledDisconnectAtUtc = DateTime.MinValue;
-                    this.scheduledDisconnectState = ConnectStage.Idle;
+                    this.scheduledDisconnectState = ScheduledShutdownStage.Idle;
                     isScheduledShutdownPending = false;
                 }
-                else if (this.scheduledDisconnectState == ConnectStage.Connecting &&
+                else if (this.scheduledDisconnectState == ScheduledShutdownStage.Connecting &&
                          isScheduledShutdown &&
                          this.scheduledDisconnectAtUtc != DateTime.MinValue)
                 {
@@ -360,7 +360,7 @@ namespace ZalmeTro.Guest.Scenes
 
                 if (terminating && normalizedState == "fired")
                 {
-                    fpsMouseHoldOff = false;
+                    isShutdownMenuOpen = false;
                     if (isConnected && !disconnecting && !isScheduledShutdownPending)
                     {
                         Log.Info("[ScreenScene] Planned disconnect fired by Host, applying immediate scheduled shutdown UX");
@@ -392,45 +392,45 @@ namespace ZalmeTro.Guest.Scenes
 
         private void DrawStatsPanel(Vector2 viewportSize)
         {
-            DrawCommand command = default;
-            float panelWidth = MathF.Min(730f, MathF.Max(360f, viewportSize.Y - 48f));
+            StatusPanelCursor panel = default;
+            float panelHeight = MathF.Min(730f, MathF.Max(360f, viewportSize.Y - 48f));
             var panelPos = new Vector2(MathF.Max(16f, viewportSize.X - 388f - 24f), 24f);
-            var panelSize = new Vector2(388f, panelWidth);
+            var panelSize = new Vector2(388f, panelHeight);
             infoPanelRect = new Vector4(panelPos.X, panelPos.Y, panelSize.X, panelSize.Y);
 
-            command.DrawList = ImGui.GetWindowDrawList();
+            panel.DrawList = ImGui.GetWindowDrawList();
             uint bg = ImGui.ColorConvertFloat4ToU32(new Vector4(0.025f, 0.03f, 0.045f, 0.96f));
             uint border = ImGui.ColorConvertFloat4ToU32(new Vector4(0.45f, 0.25f, 0.95f, 0.9f));
-            command.Flags = ImGui.ColorConvertFloat4ToU32(new Vector4(0.9f, 0.93f, 0.98f, 1f));
+            panel.TextColor = ImGui.ColorConvertFloat4ToU32(new Vector4(0.9f, 0.93f, 0.98f, 1f));
             uint muted = ImGui.ColorConvertFloat4ToU32(new Vector4(0.62f, 0.67f, 0.76f, 1f));
-            uint hotkey = ImGui.ColorConvertFloat4ToU32(new Vector4(0.6f, 0.4f, 1f, 1f));
-            command.Color = ImGui.ColorConvertFloat4ToU32(new Vector4(0.96f, 0.72f, 0.24f, 1f));
+            uint titleColor = ImGui.ColorConvertFloat4ToU32(new Vector4(0.6f, 0.4f, 1f, 1f));
+            panel.AccentColor = ImGui.ColorConvertFloat4ToU32(new Vector4(0.96f, 0.72f, 0.24f, 1f));
             uint green = ImGui.ColorConvertFloat4ToU32(new Vector4(0.28f, 0.92f, 0.62f, 1f));
             uint orange = ImGui.ColorConvertFloat4ToU32(new Vector4(1.0f, 0.58f, 0.25f, 1f));
             var min = panelPos;
             var max = panelPos + panelSize;
-            command.DrawList.AddRectFilled(min, max, bg, 12f);
-            command.DrawList.AddRect(min, max, border, 12f);
-            command.DrawList.PushClipRect(min + new Vector2(8f, 8f), max - new Vector2(8f, 8f), true);
+            panel.DrawList.AddRectFilled(min, max, bg, 12f);
+            panel.DrawList.AddRect(min, max, border, 12f);
+            panel.DrawList.PushClipRect(min + new Vector2(8f, 8f), max - new Vector2(8f, 8f), true);
 
-            command.Y = panelPos.X + 16f;
-            command.Thickness = panelPos.X + 226f;
-            command.X = panelPos.Y + 14f;
+            panel.LabelX = panelPos.X + 16f;
+            panel.ValueX = panelPos.X + 226f;
+            panel.LineY = panelPos.Y + 14f;
 
-            DrawText("REMOTE STATUS", new Vector2(command.Y, command.X), hotkey, 15f, ref command);
-            DrawText("Ctrl+F10", new Vector2(command.Y + 120f, command.X + 1f), muted, 12f, ref command);
-            command.X += 24f;
-            DrawText(isConnected ? "● DIRECT LINK ACTIVE" : "● CONNECTING", new Vector2(command.Y, command.X), isConnected ? green : orange, 12f, ref command);
-            command.X += 21f;
-            DrawText($"{hostAddress}:{hostPort}  |  TCP", new Vector2(command.Y, command.X), muted, 12f, ref command);
-            command.X += 23f;
-            command.DrawList.AddLine(new Vector2(command.Y, command.X), new Vector2(max.X - 16f, command.X), muted, 1f);
-            command.X += 5f;
+            DrawText("REMOTE STATUS", new Vector2(panel.LabelX, panel.LineY), titleColor, 15f, ref panel);
+            DrawText("Ctrl+F10", new Vector2(panel.LabelX + 120f, panel.LineY + 1f), muted, 12f, ref panel);
+            panel.LineY += 24f;
+            DrawText(isConnected ? "● DIRECT LINK ACTIVE" : "● CONNECTING", new Vector2(panel.LabelX, panel.LineY), isConnected ? green : orange, 12f, ref panel);
+            panel.LineY += 21f;
+            DrawText($"{hostAddress}:{hostPort}  |  TCP", new Vector2(panel.LabelX, panel.LineY), muted, 12f, ref panel);
+            panel.LineY += 23f;
+            panel.DrawList.AddLine(new Vector2(panel.LabelX, panel.LineY), new Vector2(max.X - 16f, panel.LineY), muted, 1f);
+            panel.LineY += 5f;
 
             var stats = detailedStats;
             if (stats == null)
             {
-                DrawText("첫 영상 프레임과 계측 샘플을 기다리는 중입니다.", new Vector2(command.Y, command.X + 8f), muted, 12f, ref command);
+                DrawText("첫 영상 프레임과 계측 샘플을 기다리는 중입니다.", new Vector2(panel.LabelX, panel.LineY + 8f), muted, 12f, ref panel);
             }
             else
             {
@@ -438,41 +438,41 @@ namespace ZalmeTro.Guest.Scenes
                 double sourceFramePeriodMs = stats.CurrentFps > 0.1 ? 1000.0 / stats.CurrentFps : 0;
                 bool sourceFrameRateLow = stats.CurrentFps > 0.1 && stats.CurrentFps < 50.0;
 
-                DrawTextRow("E2E LATENCY", ref command);
-                uint latencyColor = stats.E2ELatencyMs <= 35 ? green : (stats.E2ELatencyMs <= 60 ? command.Color : ImGui.ColorConvertFloat4ToU32(new Vector4(1f, 0.36f, 0.35f, 1f)));
-                DrawLabelValueRow("Capture → Present", $"{stats.E2ELatencyMs:F1} ms", latencyColor, ref command);
-                DrawNumericRow("Host pipeline", hostPipelineMs, "ms", 1, ref command);
-                DrawNumericRow("Transport", stats.TransportLatencyMs, "ms", 1, ref command);
-                DrawNumericRow("Client queue", stats.ClientQueueLatencyMs, "ms", 1, ref command);
-                DrawNumericRow("Decode", stats.DecodeLatencyMs, "ms", 1, ref command);
-                DrawNumericRow("Render + compose", stats.RenderLatencyMs, "ms", 1, ref command);
-                DrawNumericRow("Present CPU", stats.PresentLatencyMs, "ms", 1, ref command);
-                DrawNumericRow("Source frame age", stats.FreshnessLagMs, "ms", 1, ref command);
-                DrawLabelValueRow("Source cadence", sourceFramePeriodMs > 0 ? $"{sourceFramePeriodMs:F1} ms / frame" : "waiting", sourceFrameRateLow ? command.Color : green, ref command);
-                DrawLabelValueRow("Latency state", sourceFrameRateLow ? "SOURCE-LIMITED" : "PIPELINE OK", sourceFrameRateLow ? command.Color : green, ref command);
+                DrawSectionTitle("E2E LATENCY", ref panel);
+                uint latencyColor = stats.E2ELatencyMs <= 35 ? green : (stats.E2ELatencyMs <= 60 ? panel.AccentColor : ImGui.ColorConvertFloat4ToU32(new Vector4(1f, 0.36f, 0.35f, 1f)));
+                DrawLabelValueRow("Capture → Present", $"{stats.E2ELatencyMs:F1} ms", latencyColor, ref panel);
+                DrawNumericRow("Host pipeline", hostPipelineMs, "ms", 1, ref panel);
+                DrawNumericRow("Transport", stats.TransportLatencyMs, "ms", 1, ref panel);
+                DrawNumericRow("Client queue", stats.ClientQueueLatencyMs, "ms", 1, ref panel);
+                DrawNumericRow("Decode", stats.DecodeLatencyMs, "ms", 1, ref panel);
+                DrawNumericRow("Render + compose", stats.RenderLatencyMs, "ms", 1, ref panel);
+                DrawNumericRow("Present CPU", stats.PresentLatencyMs, "ms", 1, ref panel);
+                DrawNumericRow("Source frame age", stats.FreshnessLagMs, "ms", 1, ref panel);
+                DrawLabelValueRow("Source cadence", sourceFramePeriodMs > 0 ? $"{sourceFramePeriodMs:F1} ms / frame" : "waiting", sourceFrameRateLow ? panel.AccentColor : green, ref panel);
+                DrawLabelValueRow("Latency state", sourceFrameRateLow ? "SOURCE-LIMITED" : "PIPELINE OK", sourceFrameRateLow ? panel.AccentColor : green, ref panel);
 
-                DrawTextRow("VIDEO PIPELINE", ref command);
-                DrawLabelValueRow("Resolution", stats.Resolution, null, ref command);
-                DrawLabelValueRow("Codec / decoder", stats.Codec + " / " + stats.HardwareAccel, null, ref command);
-                DrawLabelValueRow("Decode path", stats.DecodePath, null, ref command);
-                DrawNumericRow("Current FPS", stats.CurrentFps, "fps", 1, ref command);
-                DrawNumericRow("Average FPS", stats.AverageFps, "fps", 1, ref command);
-                DrawNumericRow("Bitrate", stats.AverageBitrate / 1_000_000.0, "Mbps", 2, ref command);
-                DrawNumericRow("Decode queue", stats.DecodeQueueLatencyMs, "ms", 1, ref command);
-                DrawNumericRow("Render queue", stats.RenderQueueLatencyMs, "ms", 1, ref command);
-                DrawNumericRow("Video compose", stats.VideoComposeLatencyMs, "ms", 1, ref command);
-                DrawNumericRow("ImGui draw", stats.ImGuiDrawLatencyMs, "ms", 1, ref command);
+                DrawSectionTitle("VIDEO PIPELINE", ref panel);
+                DrawLabelValueRow("Resolution", stats.Resolution, null, ref panel);
+                DrawLabelValueRow("Codec / decoder", stats.Codec + " / " + stats.HardwareAccel, null, ref panel);
+                DrawLabelValueRow("Decode path", stats.DecodePath, null, ref panel);
+                DrawNumericRow("Current FPS", stats.CurrentFps, "fps", 1, ref panel);
+                DrawNumericRow("Average FPS", stats.AverageFps, "fps", 1, ref panel);
+                DrawNumericRow("Bitrate", stats.AverageBitrate / 1_000_000.0, "Mbps", 2, ref panel);
+                DrawNumericRow("Decode queue", stats.DecodeQueueLatencyMs, "ms", 1, ref panel);
+                DrawNumericRow("Render queue", stats.RenderQueueLatencyMs, "ms", 1, ref panel);
+                DrawNumericRow("Video compose", stats.VideoComposeLatencyMs, "ms", 1, ref panel);
+                DrawNumericRow("ImGui draw", stats.ImGuiDrawLatencyMs, "ms", 1, ref panel);
 
-                DrawTextRow("RELIABILITY", ref command);
-                DrawLabelValueRow("Frames", $"{stats.DecodedFrames:N0} decoded / {stats.DroppedFrames:N0} dropped", null, ref command);
-                DrawLabelValueRow("Packets", $"{stats.PacketsReceived:N0} received", null, ref command);
-                DrawNumericRow("Packet loss", stats.FecPacketLossRate, "%", 2, ref command);
-                DrawLabelValueRow("FEC recovery", $"{stats.FecRecoveredFrames:N0} frames", null, ref command);
-                DrawNumericRow("Decode success", stats.DecodeSuccessRate, "%", 2, ref command);
-                DrawNumericRow("Connected", stats.ConnectionDuration, "s", 1, ref command);
+                DrawSectionTitle("RELIABILITY", ref panel);
+                DrawLabelValueRow("Frames", $"{stats.DecodedFrames:N0} decoded / {stats.DroppedFrames:N0} dropped", null, ref panel);
+                DrawLabelValueRow("Packets", $"{stats.PacketsReceived:N0} received", null, ref panel);
+                DrawNumericRow("Packet loss", stats.FecPacketLossRate, "%", 2, ref panel);
+                DrawLabelValueRow("FEC recovery", $"{stats.FecRecoveredFrames:N0} frames", null, ref panel);
+                DrawNumericRow("Decode success", stats.DecodeSuccessRate, "%", 2, ref panel);
+                DrawNumericRow("Connected", stats.ConnectionDuration, "s", 1, ref panel);
             }
 
-            command.DrawList.PopClipRect();
+            panel.DrawList.PopClipRect();
         }
 
         private void MarkSessionLogReady()
@@ -567,33 +567,33 @@ namespace ZalmeTro.Guest.Scenes
 
         private void TryShowConnectionWelcome()
         {
-            if (hostInfoChecked || !isConnected || disconnecting)
+            if (welcomeTextChecked || !isConnected || disconnecting)
             {
                 return;
             }
 
             if (_config?.GetBool("UI", "HideConnectionWelcome", false) == true)
             {
-                hostInfoChecked = true;
+                welcomeTextChecked = true;
                 return;
             }
 
-            if (hostInfoTask == null)
+            if (welcomeTextTask == null)
             {
-                hostInfoTask = LoadGuestConnectionMessageOverrideAsync();
+                welcomeTextTask = LoadGuestConnectionMessageOverrideAsync();
             }
 
-            if (!HasDisplayedFrame() || !hostInfoTask.IsCompleted)
+            if (!HasDisplayedFrame() || !welcomeTextTask.IsCompleted)
             {
                 return;
             }
 
-            hostInfoChecked = true;
-            if (hostInfoTask.IsCompletedSuccessfully)
+            welcomeTextChecked = true;
+            if (welcomeTextTask.IsCompletedSuccessfully)
             {
-                hostInfo = hostInfoTask.Result;
+                welcomeText = welcomeTextTask.Result;
             }
-            DisableKeyboardInterceptor();
+            OpenWelcomePopup();
         }
 
         private static string ReadJsonString(JsonElement body, string key, int maxLength, string fallback)
@@ -613,7 +613,7 @@ namespace ZalmeTro.Guest.Scenes
             return text;
         }
 
-        private void DisableKeyboardInterceptor()
+        private void OpenWelcomePopup()
         {
             if (inputLocked)
             {
@@ -621,7 +621,7 @@ namespace ZalmeTro.Guest.Scenes
             }
 
             inputLocked = true;
-            isPaused2 = true;
+            isWelcomePopupOpen = true;
             remoteRuntime?.SetSystemKeyboardInterceptorEnabled(false);
         }
     }

@@ -19,7 +19,7 @@ namespace ZalmeTro.Guest.Scenes;
 
 public partial class ScreenScene : IScene
 {
-    private async Task RefreshScreenAsync(bool forceSendPreference = false)
+    private async Task RefreshScreenAsync(bool forceSend = false)
     {
         if (imGuiApp == null || remoteRuntime is null)
         {
@@ -28,8 +28,8 @@ public partial class ScreenScene : IScene
 
         try
         {
-            var screenInfo = BuildScreenInfo(commitSentResolution: true, notifyPipelineOnResolutionChange: true, logDetails: true, out bool hasPreference);
-            if (!forceSendPreference && !hasPreference)
+            var screenInfo = BuildScreenInfo(commitSentResolution: true, notifyPipelineOnResolutionChange: true, logDetails: true, out bool resolutionChanged);
+            if (!forceSend && !resolutionChanged)
             {
                 return;
             }
@@ -64,7 +64,7 @@ public partial class ScreenScene : IScene
     /// <summary>
     /// Requests the clipboard contents from the host.
     /// </summary>
-    private async void SendRequestClipboard(string mode)
+    private async void SendRequestClipboard(string destinationPath)
     {
         try
         {
@@ -73,8 +73,8 @@ public partial class ScreenScene : IScene
                 Console.WriteLine("[ScreenScene] Pipeline is null, cannot send RequestClipboard");
                 return;
             }
-            await remoteRuntime.RequestClipboardAsync(mode);
-            Console.WriteLine($"[ScreenScene] RequestClipboard sent: {mode}");
+            await remoteRuntime.RequestClipboardAsync(destinationPath);
+            Console.WriteLine($"[ScreenScene] RequestClipboard sent: {destinationPath}");
         }
         catch (Exception ex)
         {
@@ -89,7 +89,7 @@ public partial class ScreenScene : IScene
             bool hostConfirmed = minutes <= 0
                 ? await remoteRuntime.CancelScheduledDisconnectAsync()
                 : await remoteRuntime.RequestScheduledDisconnectAsync(minutes);
-            fpsMouseHoldOff = false;
+            isShutdownMenuOpen = false;
             if (!hostConfirmed)
             {
                 imGuiApp?.ExecuteOnMainThread(() => ShowHostCannotBeChanged());
@@ -100,7 +100,7 @@ public partial class ScreenScene : IScene
             {
                 isScheduledShutdown = false;
                 scheduledDisconnectAtUtc = DateTime.MinValue;
-                scheduledDisconnectState = ConnectStage.Idle;
+                scheduledDisconnectState = ScheduledShutdownStage.Idle;
                 isScheduledShutdownPending = false;
                 imGuiApp?.ExecuteOnMainThread(() => QueueToast("Disconnect schedule canceled.", 3f));
             }
@@ -108,7 +108,7 @@ public partial class ScreenScene : IScene
             {
                 isScheduledShutdown = true;
                 scheduledDisconnectAtUtc = DateTime.UtcNow.AddMinutes(minutes);
-                scheduledDisconnectState = ConnectStage.Connected;
+                scheduledDisconnectState = ScheduledShutdownStage.Connected;
                 isScheduledShutdownPending = false;
                 imGuiApp?.ExecuteOnMainThread(() => QueueToast($"Disconnect is scheduled in {minutes} minutes.", 3f));
             }
@@ -119,7 +119,7 @@ public partial class ScreenScene : IScene
         {
             isScheduledShutdown = false;
             scheduledDisconnectAtUtc = DateTime.MinValue;
-            scheduledDisconnectState = ConnectStage.Idle;
+            scheduledDisconnectState = ScheduledShutdownStage.Idle;
             isScheduledShutdownPending = false;
             Console.WriteLine("[ScheduledShutdown] Cancelled");
             QueueToast("예약 종료가 취소되었습니다.", 3f);
@@ -128,17 +128,17 @@ public partial class ScreenScene : IScene
         {
             isScheduledShutdown = true;
             scheduledDisconnectAtUtc = DateTime.UtcNow.AddMinutes(minutes);
-            scheduledDisconnectState = ConnectStage.Connecting;
+            scheduledDisconnectState = ScheduledShutdownStage.Connecting;
             isScheduledShutdownPending = false;
             Console.WriteLine($"[ScheduledShutdown] Set to {minutes} minutes from now");
             QueueToast($"{minutes}분 후 예약 종료를 설정했습니다.", 3f);
         }
-        fpsMouseHoldOff = false;
+        isShutdownMenuOpen = false;
     }
 
     private async Task CleanupStartupFailureAsync()
     {
-        SetDisconnectReason2("connect_failed");
+        SetDisconnectReason("connect_failed");
         string connectionId = activeSessionToken;
         HttpApiHandler apiHandler = CalleNo.Program.GetHttpApiHandler();
         if (string.IsNullOrWhiteSpace(connectionId) || apiHandler is null)
@@ -168,12 +168,12 @@ public partial class ScreenScene : IScene
     /// </summary>
     private async void SendRequestIdrFrame()
     {
-        if (isPaused)
+        if (isFrameStallRecoveryActive)
         {
             return;
         }
 
-        isPaused = true;
+        isFrameStallRecoveryActive = true;
         bool escalated = false;
         try
         {
@@ -203,12 +203,12 @@ public partial class ScreenScene : IScene
             {
                 lastFrameReceivedUtc = DateTime.UtcNow;
             }
-            isPaused = false;
+            isFrameStallRecoveryActive = false;
             isReconnectOverlayVisible = false;
         }
     }
 
-    private async Task RefreshWelcomeMessageAsync(ZalmeTro.Network.Protocol.ServerInfo info)
+    private async Task UpdateServerInfoAsync(ZalmeTro.Network.Protocol.ServerInfo info)
     {
         try
         {
@@ -269,29 +269,29 @@ public partial class ScreenScene : IScene
         }
     }
 
-    private static async Task<FrameBuffer> LoadGuestConnectionMessageOverrideAsync()
+    private static async Task<WelcomePopupText> LoadGuestConnectionMessageOverrideAsync()
     {
         try
         {
             using var response = await probeHttpClient.GetAsync(ZalmeTro.Guest.Config.AppConstants.GuestConnectionWelcomeUrl).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
-                return new FrameBuffer(WelcomeTitle, WelcomeMessage);
+                return new WelcomePopupText(WelcomeTitle, WelcomeMessage);
             }
             using var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
             using var doc = await JsonDocument.ParseAsync(stream).ConfigureAwait(false);
             string title   = ReadJsonString(doc.RootElement, "title",   120,  WelcomeTitle);
             string message = ReadJsonString(doc.RootElement, "message", 720,  WelcomeMessage);
-            return new FrameBuffer(title, message);
+            return new WelcomePopupText(title, message);
         }
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or JsonException)
         {
             // Offline or unreachable service: fall back to the default message.
         }
-        return new FrameBuffer(WelcomeTitle, WelcomeMessage);
+        return new WelcomePopupText(WelcomeTitle, WelcomeMessage);
     }
 
-    private async Task FrameTimeoutMonitorAsync(CancellationToken cancellationToken)
+    private async Task RunOverlayStatsWorkerAsync(CancellationToken cancellationToken)
     {
         while (!cancellationToken.IsCancellationRequested)
         {

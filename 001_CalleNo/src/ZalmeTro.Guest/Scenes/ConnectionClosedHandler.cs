@@ -9,11 +9,11 @@ public partial class ScreenScene
     private sealed class ConnectionClosedHandler
     {
         public ScreenScene owner;
-        public int minutes;
+        public int generation;
 
-        public void ApplyTimeExtension()
+        public void StartAutoReconnect()
         {
-            _ = owner.TryAutoReconnectLoopAsync(minutes);
+            _ = owner.TryAutoReconnectLoopAsync(generation);
         }
     }
 }

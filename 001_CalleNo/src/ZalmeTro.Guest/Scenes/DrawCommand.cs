@@ -3,15 +3,15 @@ using ImGuiNET;
 namespace ZalmeTro.Guest.Scenes;
 
 /// <summary>
-/// Drawing state of the remote status panel, passed by ref through its row helpers.
-/// X is the current line (screen y), Y the label column (screen x), Thickness the value column (screen x).
+/// Drawing state of the remote status panel, passed by ref through its row helpers: the draw list, the text and
+/// accent colours, the current line (LineY) and the label and value columns (LabelX, ValueX).
 /// </summary>
-internal struct DrawCommand
+internal struct StatusPanelCursor
 {
     public ImDrawListPtr DrawList;
-    public uint Flags;
-    public uint Color;
-    public float X;
-    public float Y;
-    public float Thickness;
+    public uint TextColor;
+    public uint AccentColor;
+    public float LineY;
+    public float LabelX;
+    public float ValueX;
 }

@@ -3,9 +3,9 @@ namespace ZalmeTro.Guest.Scenes;
 /// <summary>
 /// Title and message of the connection welcome popup (default text or the welcome service's override).
 /// </summary>
-internal sealed class FrameBuffer
+internal sealed class WelcomePopupText
 {
-    public FrameBuffer(string title, string message)
+    public WelcomePopupText(string title, string message)
     {
         Title = title;
         Message = message;

@@ -18,44 +18,44 @@ public partial class ScreenScene : IScene
             return true;
         }
 
-        if (hasFirstFrame && mouseWheelDelta > 0.01f && IsPointInRect(mouseX, mouseY, clipRect))
+        if (hasFirstFrame && topPanelReveal > 0.01f && IsPointInRect(mouseX, mouseY, topPanelRect))
         {
             return true;
         }
 
-        if (fpsMouseStartFailed && IsPointInRect(mouseX, mouseY, leftPanelRect)) return true;
-        if (isClipboardSyncing && IsPointInRect(mouseX, mouseY, paddingRect)) return true;
-        if (fpsPopupOpen && IsPointInRect(mouseX, mouseY, bottomPanelRect)) return true;
-        if (isMessageShown && IsPointInRect(mouseX, mouseY, overlayPanelRect)) return true;
-        if (fpsMouseHoldOff && IsPointInRect(mouseX, mouseY, backgroundColor)) return true;
+        if (isSettingsMenuOpen && IsPointInRect(mouseX, mouseY, settingsMenuRect)) return true;
+        if (isQualityMenuOpen && IsPointInRect(mouseX, mouseY, qualityMenuRect)) return true;
+        if (fpsPopupOpen && IsPointInRect(mouseX, mouseY, frameRateMenuRect)) return true;
+        if (isTransportMenuOpen && IsPointInRect(mouseX, mouseY, transportMenuRect)) return true;
+        if (isShutdownMenuOpen && IsPointInRect(mouseX, mouseY, shutdownMenuRect)) return true;
 
-        if (isWaitingForSession && IsPointInRect(mouseX, mouseY, borderRect)) return true;
+        if (showStats && IsPointInRect(mouseX, mouseY, statusPanelRect)) return true;
         if (isInfoPanelVisible && IsPointInRect(mouseX, mouseY, infoPanelRect)) return true;
 
-        if (fpsMouseSuppressed) return true;
+        if (isNotificationVisible) return true;
 
         return false;
     }
 
     private bool UpdateViewportLayout()
     {
-        if (fallbackWidth <= 0 || fallbackHeight <= 0) return false;
+        if (videoWidth <= 0 || videoHeight <= 0) return false;
 
         var availableSize = GetClientSize();
         int containerW = Math.Max(1, (int)availableSize.X);
         int containerH = Math.Max(1, (int)availableSize.Y);
 
         (int dw, int dh) = ComputeFittedSize(
-            fallbackWidth,
-            fallbackHeight,
+            videoWidth,
+            videoHeight,
             containerW,
             containerH,
             true);
 
-        cursorDeadzone = dw;
-        cursorSensitivity = dh;
-        cursorSpeed = (availableSize.X - cursorDeadzone) / 2f;
-        cursorAccel = (availableSize.Y - cursorSensitivity) / 2f;
+        videoRenderWidth = dw;
+        videoRenderHeight = dh;
+        videoOffsetX = (availableSize.X - videoRenderWidth) / 2f;
+        videoOffsetY = (availableSize.Y - videoRenderHeight) / 2f;
 
         return true;
     }
@@ -74,7 +74,7 @@ public partial class ScreenScene : IScene
 
         double widthRatio = (double)currentWidth / targetWidth;
         double heightRatio = (double)currentHeight / targetHeight;
-        return widthRatio >= HighWaterRatio && heightRatio >= LowWaterRatio;
+        return widthRatio >= MinWidthRatio && heightRatio >= MinHeightRatio;
     }
 
     private (int width, int height) ComputeTargetResolution(int clientWidth, int clientHeight)
@@ -216,8 +216,8 @@ public partial class ScreenScene : IScene
             _pic_height = height,
             _videoProtocol = protocol,
             _accel = graphicsAccel ? 1 : 0,
-            _cursor = isFrameWorkerRunning ? 1 : 0,
-            _sound = isStreamReady ? 1 : 0,
+            _cursor = showCursor ? 1 : 0,
+            _sound = soundEnabled ? 1 : 0,
             _index = 0,
             encoderInfo = ObneFen.Client.Runtime.CodecNegotiator.GetEncoderOptions(),
             guestUniqueId = gid
@@ -270,7 +270,7 @@ public partial class ScreenScene : IScene
         _ => "unknown"
     };
 
-    private async Task RunSessionAsync()
+    private async Task CommitClientResolutionAsync()
         {
             try
             {
@@ -293,7 +293,7 @@ public partial class ScreenScene : IScene
             }
         }
 
-    private async Task SetSessionEnabledAsync(bool enabled)
+    private async Task SetConfineMouseAsync(bool enabled)
     {
         if (!enabled)
         {
@@ -326,19 +326,19 @@ public partial class ScreenScene : IScene
         if (protocol != 0)
             protocol = 0;  // Always use H264
         graphicsAccel = _config.GetBool("Settings", "GraphicsAccel", true);
-        isStreamReady = _config.GetBool("Settings", "Sound", true);
-        isFrameWorkerRunning = _config.GetBool("Settings", "ShowCursor", true);
+        soundEnabled = _config.GetBool("Settings", "Sound", true);
+        showCursor = _config.GetBool("Settings", "ShowCursor", true);
         confineMouse = _config.GetBool("Settings", "ConfineMouse", false);
         fpsMouseMode = _config.GetBool("Settings", "FpsMouseMode", false);
         alwaysOnTop = _config.GetBool("Settings", "AlwaysOnTop", false);
         imGuiApp?.SetAlwaysOnTopSetting(alwaysOnTop);
-        isWaitingForSession = _config.GetBool("UI", "ShowStats", false);
+        showStats = _config.GetBool("UI", "ShowStats", false);
 
-        cursorScale = _config.GetFloat("UI", "TopPanelPercent", -1);
+        topPanelPercent = _config.GetFloat("UI", "TopPanelPercent", -1);
         Console.WriteLine($"[Config] Loaded: Quality={qualityIndex}, FPS={fpsIndex}, Protocol={protocol}, " +
-                         $"GraphicsAccel={graphicsAccel}, Sound={isStreamReady}, ShowCursor={isFrameWorkerRunning}, " +
+                         $"GraphicsAccel={graphicsAccel}, Sound={soundEnabled}, ShowCursor={showCursor}, " +
                          $"ConfineMouse={confineMouse}, FpsMouseMode={fpsMouseMode}, " +
-                         $"ShowStats={isWaitingForSession}, PanelPos={cursorScale}%");
+                         $"ShowStats={showStats}, PanelPos={topPanelPercent}%");
         }
 
         private void SaveSettings()
@@ -350,14 +350,14 @@ public partial class ScreenScene : IScene
             _config.SetInt("Settings", "FrameSpeed", fpsIndex);
         _config.SetInt("Settings", "Protocol", protocol);
         _config.SetBool("Settings", "GraphicsAccel", graphicsAccel);
-        _config.SetBool("Settings", "Sound", isStreamReady);
-        _config.SetBool("Settings", "ShowCursor", isFrameWorkerRunning);
+        _config.SetBool("Settings", "Sound", soundEnabled);
+        _config.SetBool("Settings", "ShowCursor", showCursor);
         _config.SetBool("Settings", "ConfineMouse", confineMouse);
         _config.SetBool("Settings", "FpsMouseMode", fpsMouseMode);
         _config.SetBool("Settings", "AlwaysOnTop", alwaysOnTop);
-        _config.SetBool("UI", "ShowStats", isWaitingForSession);
-        if (cursorScale >= 0)
-            _config.SetFloat("UI", "TopPanelPercent", cursorScale);
+        _config.SetBool("UI", "ShowStats", showStats);
+        if (topPanelPercent >= 0)
+            _config.SetFloat("UI", "TopPanelPercent", topPanelPercent);
         _config.Save();
     }
 
@@ -375,12 +375,12 @@ public partial class ScreenScene : IScene
             return false;
         }
 
-        viewport = new RemoteViewportState(cursorSpeed, cursorAccel, cursorDeadzone, cursorSensitivity, fallbackWidth, fallbackHeight);
+        viewport = new RemoteViewportState(videoOffsetX, videoOffsetY, videoRenderWidth, videoRenderHeight, videoWidth, videoHeight);
         return viewport.IsReady;
     }
     public void SendMouseMoveImmediate(int x, int y)
     {
-        if (remoteRuntime == null || !isConnected || fallbackWidth == 0 || fallbackHeight == 0)
+        if (remoteRuntime == null || !isConnected || videoWidth == 0 || videoHeight == 0)
         {
             return;
         }
@@ -397,8 +397,8 @@ public partial class ScreenScene : IScene
         }
 
         RemotePointerInput input = remoteRuntime.CreateAbsolutePointerInput(viewport, x, y, MouseEventFlags.Move);
-        authRetryCount = input.X;
-        authMaxRetries = input.Y;
+        lastPointerX = input.X;
+        lastPointerY = input.Y;
         remoteRuntime.HandleMouseInput(input);
     }
 
@@ -412,7 +412,7 @@ public partial class ScreenScene : IScene
             remoteRuntime.SetFpsCursorClientPosition((int)center.X, (int)center.Y);
         }
     }
-    private static int ConvertWheelDelta(int delta, ref float remainder)
+    private static int ScaleMouseDelta(int delta, ref float remainder)
     {
         if (delta == 0)
         {
@@ -427,7 +427,7 @@ public partial class ScreenScene : IScene
 
     public void SendMouseWheelImmediate(int x, int y, int delta)
     {
-        if (remoteRuntime == null || !isConnected || fallbackWidth == 0 || fallbackHeight == 0)
+        if (remoteRuntime == null || !isConnected || videoWidth == 0 || videoHeight == 0)
         {
             return;
         }
@@ -443,8 +443,8 @@ public partial class ScreenScene : IScene
 
         if (!fpsMouseMode)
         {
-            authRetryCount = input.X;
-            authMaxRetries = input.Y;
+            lastPointerX = input.X;
+            lastPointerY = input.Y;
         }
 
         remoteRuntime.HandleMouseInput(input);
@@ -460,7 +460,7 @@ public partial class ScreenScene : IScene
         bool middleDown = false,
         bool middleUp = false)
     {
-        if (remoteRuntime == null || !isConnected || fallbackWidth == 0 || fallbackHeight == 0)
+        if (remoteRuntime == null || !isConnected || videoWidth == 0 || videoHeight == 0)
         {
             return;
         }
@@ -472,8 +472,8 @@ public partial class ScreenScene : IScene
 
         if (leftDown) isLeftButtonDown = true;
         if (leftUp) isLeftButtonDown = false;
-        if (rightDown) isAuthenticated = true;
-        if (rightUp) isAuthenticated = false;
+        if (rightDown) isRightButtonDown = true;
+        if (rightUp) isRightButtonDown = false;
         if (middleDown) isMiddleButtonDown = true;
         if (middleUp) isMiddleButtonDown = false;
 
@@ -496,8 +496,8 @@ public partial class ScreenScene : IScene
 
         if (!fpsMouseMode)
         {
-            authRetryCount = input.X;
-            authMaxRetries = input.Y;
+            lastPointerX = input.X;
+            lastPointerY = input.Y;
         }
 
         remoteRuntime.HandleMouseInput(input);
@@ -520,10 +520,10 @@ public partial class ScreenScene : IScene
             Console.WriteLine("[AUTO-RELEASE] Left button released");
         }
 
-        if (isAuthenticated)
+        if (isRightButtonDown)
         {
             SendButtonUp(MouseEventFlags.RightUp);
-            isAuthenticated = false;
+            isRightButtonDown = false;
             Console.WriteLine("[AUTO-RELEASE] Right button released");
         }
 
@@ -553,8 +553,8 @@ public partial class ScreenScene : IScene
 
         // 마지막으로 실제 전송한 호스트 좌표를 그대로 사용합니다.
         remoteRuntime.HandleMouseInput(new RemotePointerInput(
-            authRetryCount,
-            authMaxRetries,
+            lastPointerX,
+            lastPointerY,
             buttonUpFlag | MouseEventFlags.PreserveCoordinates));
     }
 
@@ -607,7 +607,7 @@ public partial class ScreenScene : IScene
         Console.WriteLine($"[ScreenScene] Reset pending frame ordering reason={reason}");
     }
 
-    private async Task RetryConnectionAsync()
+    private async Task StopRemoteSessionAsync()
     {
         if (!isConnected) return;
 
@@ -672,7 +672,7 @@ public partial class ScreenScene : IScene
 
         private void CheckNetworkTimeout()
         {
-            if (isPaused || !isConnected) return;
+            if (isFrameStallRecoveryActive || !isConnected) return;
             double elapsedSeconds = (DateTime.UtcNow - lastFrameReceivedUtc).TotalSeconds;
             if (elapsedSeconds > 60)
             {
@@ -683,9 +683,9 @@ public partial class ScreenScene : IScene
 
         private async void OnNetworkTimeout()
         {
-            if (isPaused) return;
+            if (isFrameStallRecoveryActive) return;
 
-            isPaused = true;
+            isFrameStallRecoveryActive = true;
             reconnectAttempt = 0;
 
             while (reconnectAttempt < 5 && isConnected)
@@ -693,12 +693,12 @@ public partial class ScreenScene : IScene
                 reconnectAttempt++;
                 Console.WriteLine($"[SESSION] Reconnection attempt {reconnectAttempt}/5...");
 
-                bool success = await TryReconnectAsync(hostCloseCode, ClampAttemptTimeout(ControlTimeout));
+                bool success = await TryReconnectAsync(autoReconnectGeneration, ClampAttemptTimeout(AutoReconnectWindow));
                 
                 if (success)
                 {
                     Console.WriteLine("[SESSION] Reconnection successful!");
-                    isPaused = false;
+                    isFrameStallRecoveryActive = false;
                     isReconnectOverlayVisible = false;
                     return;
                 }
@@ -710,7 +710,7 @@ public partial class ScreenScene : IScene
 
             Console.WriteLine("[SESSION] Reconnection failed after 5 attempts");
             isConnected = false;
-            isPaused = false;
+            isFrameStallRecoveryActive = false;
             isReconnectOverlayVisible = false;
             SafeCall("return to main after reconnect failure", () => sceneManager.SwitchTo(SceneFactory.CreateHome(sceneManager, imGuiApp, null)));
         }
@@ -800,7 +800,7 @@ public partial class ScreenScene : IScene
             if (cancelHovered && ImGui.IsMouseClicked(ImGuiMouseButton.Left))
             {
                 PlayClickSound();
-                isPaused = false;
+                isFrameStallRecoveryActive = false;
                 isReconnectOverlayVisible = false;
                 sceneManager?.SwitchTo(SceneFactory.CreateHome(sceneManager, imGuiApp, null));
             }

@@ -28,7 +28,7 @@ public partial class ScreenScene
     private static extern int GetSystemMetrics(int nIndex);
 
     [DllImport("user32.dll", SetLastError = true)]
-    private static extern bool GetIconInfo(nint hIcon, out DisplayInfo piconinfo);
+    private static extern bool GetIconInfo(nint hIcon, out ICONINFO piconinfo);
 
     [DllImport("user32.dll", SetLastError = true)]
     private static extern bool DrawIconEx(nint hdc, int xLeft, int yTop, nint hIcon, int cxWidth, int cyWidth, int istepIfAniCur, nint hbrFlickerFreeDraw, int diFlags);
@@ -38,7 +38,7 @@ public partial class ScreenScene
 
     // ---- Session end ----
 
-    private void SetDisconnectReason2(string reason)
+    private void SetDisconnectReason(string reason)
     {
         disconnectReason = reason;
         remoteRuntime?.SetDisconnectReason(reason);
@@ -46,7 +46,7 @@ public partial class ScreenScene
 
     private void InvalidateAutoReconnect(string reason)
     {
-        int generation = Interlocked.Increment(ref hostCloseCode);
+        int generation = Interlocked.Increment(ref autoReconnectGeneration);
         Log.Info($"[ScreenScene] Auto-reconnect invalidated (reason={reason}, generation={generation})");
     }
 
@@ -63,7 +63,7 @@ public partial class ScreenScene
 
         disconnecting = true;
         Log.Info($"[ScreenScene] Ending remote session (reason={reason})");
-        SetDisconnectReason2(reason);
+        SetDisconnectReason(reason);
         InvalidateAutoReconnect("disconnect:" + reason);
         CalleNo.Program.NotifyRemoteDisconnected(reason, remainingMinutes);
         BroadcastDisconnectedEvent();
@@ -71,7 +71,7 @@ public partial class ScreenScene
 
         imGuiApp?.ExecuteOnMainThread(() =>
         {
-            hotkeyArmed = false;
+            isWaitingForVideo = false;
             act = false;
             UpdateFpsMouseState();
             ReleaseAllMouseButtons();
@@ -84,7 +84,7 @@ public partial class ScreenScene
 
             if (isConnected)
             {
-                _ = RetryConnectionAsync();
+                _ = StopRemoteSessionAsync();
             }
             else
             {
@@ -133,7 +133,7 @@ public partial class ScreenScene
         ReturnToHome();
     }
 
-    private void ReturnToHomeFromTimeout()
+    private void ReturnToHomeFromInitFailureNotice()
     {
         Console.WriteLine("[ScreenScene] Initialization failure notice confirmed");
         ReturnToHome();
@@ -161,7 +161,7 @@ public partial class ScreenScene
 
         _ = server.BroadcastAsync("connected", new WebBridgeConnectedEventData
         {
-            LoginNum = loginCount,
+            LoginNum = pcNumber,
             UniqueId = connectedUniqueId,
             ServerName = serverName,
             Timestamp = DateTime.Now
@@ -208,12 +208,12 @@ public partial class ScreenScene
             hostPort,
             activeSessionToken,
             pcSessionId,
-            hostName,
-            hostAddress2,
+            leaseId,
+            leaseExpiresAt,
             deviceEpoch,
-            displayName,
-            isHostReady,
-            isHostLocked,
+            guestProducerVersion,
+            guestCapabilityDeviceEpoch,
+            guestCapabilityStructuredDecision,
             true,
             gatewayManager?.UniqueId ?? 0,
             generation,
@@ -227,7 +227,7 @@ public partial class ScreenScene
             return false;
         }
 
-        if (!await connectTask || generation != hostCloseCode || disconnecting)
+        if (!await connectTask || generation != autoReconnectGeneration || disconnecting)
         {
             return false;
         }
@@ -256,12 +256,12 @@ public partial class ScreenScene
     private bool IsScheduledShutdownImminent()
     {
         DateTime now = DateTime.UtcNow;
-        if (isScheduledShutdown && scheduledDisconnectAtUtc != DateTime.MinValue && scheduledDisconnectAtUtc - now <= ControlTimeout)
+        if (isScheduledShutdown && scheduledDisconnectAtUtc != DateTime.MinValue && scheduledDisconnectAtUtc - now <= AutoReconnectWindow)
         {
             return true;
         }
 
-        return scheduledDeadline.HasValue && SecondsUntil(scheduledDeadline.Value, now) <= ControlTimeout.TotalSeconds;
+        return scheduledDeadline.HasValue && SecondsUntil(scheduledDeadline.Value, now) <= AutoReconnectWindow.TotalSeconds;
     }
 
     private int GetCurrentRemainingMinutes()
@@ -342,7 +342,7 @@ public partial class ScreenScene
         if (sessionPolicyTask == null && DateTime.UtcNow - sessionPolicyPolledUtc >= SessionPolicyPollInterval)
         {
             sessionPolicyPolledUtc = DateTime.UtcNow;
-            sessionPolicyTask = RequestSessionAsync(activeSessionToken);
+            sessionPolicyTask = RequestAdminSessionActionsAsync(activeSessionToken);
         }
 
         return false;
@@ -405,7 +405,7 @@ public partial class ScreenScene
     }
 
     /// <summary>Brings the session window up once the host accepted the connection.</summary>
-    private void ShowOverlay()
+    private void ShowSessionWindow()
     {
         imGuiApp?.ShowWindowFromTray();
         imGuiApp?.RequestRender();
@@ -418,7 +418,7 @@ public partial class ScreenScene
         ScreenInfo preview = options.InitialScreenInfoPreview;
         Log.Info($"[ScreenScene] {options.ConnectedLogPrefix} {info} (requested {preview._pic_width}x{preview._pic_height})");
 
-        await RefreshWelcomeMessageAsync(info);
+        await UpdateServerInfoAsync(info);
         var runtime = remoteRuntime;
         if (runtime is null || disconnecting)
         {
@@ -434,7 +434,7 @@ public partial class ScreenScene
 
             if (options.StartRemoteAudioAfterClientReady)
             {
-                runtime.SetAudioEnabled(isStreamReady);
+                runtime.SetAudioEnabled(soundEnabled);
             }
 
             if (options.StartClipboardInitialDownloadFromGuestThread)
@@ -476,7 +476,7 @@ public partial class ScreenScene
         {
             protocol = 0;
             SaveSettings();
-            hotkeyArmed = true;
+            isWaitingForVideo = true;
             recoveryStatusText = "TCP 방식으로 다시 연결 중";
             recoveryStartTime = DateTime.UtcNow;
             if (remoteRuntime != null)
@@ -503,7 +503,7 @@ public partial class ScreenScene
 
         frameWorkerCts = new CancellationTokenSource();
         CancellationToken token = frameWorkerCts.Token;
-        _ = Task.Run(() => FrameTimeoutMonitorAsync(token));
+        _ = Task.Run(() => RunOverlayStatsWorkerAsync(token));
     }
 
     private void StopFrameWorker()
@@ -533,14 +533,14 @@ public partial class ScreenScene
     {
         string quality = QualityLabels[Math.Clamp(qualityIndex, 0, QualityLabels.Length - 1)];
         string transport = protocol == 1 ? "UDP" : "TCP";
-        string link = !isConnected ? "WAIT" : isReconnectAllowed ? "RETRY" : "OK";
+        string link = !isConnected ? "WAIT" : isAutoReconnecting ? "RETRY" : "OK";
         DropdownLabels snapshot;
         lock (statsLock)
         {
             snapshot = new DropdownLabels
             {
                 QualityMenuLabel = $"화질: {quality}##QualityMenu",
-                FrameRateMenuLabel = $"프레임: {GetReportIntervalSeconds()} FPS##FrameRateMenu",
+                FrameRateMenuLabel = $"프레임: {GetTargetFps()} FPS##FrameRateMenu",
                 TransportMenuLabel = $"전송 방식: {transport}##TransportMenu",
                 FpsText = $"FPS      {displayFps:F1}",
                 LatencyText = $"Latency  {averageE2eLatencyMs} ms",
@@ -554,9 +554,9 @@ public partial class ScreenScene
         Volatile.Write(ref overlayStats, snapshot);
 
         // A freshly shown stats panel asks for a few repaints so it fills in without other activity.
-        if ((isInfoPanelVisible || isWaitingForSession) && Volatile.Read(ref mouseButtonState) > 0)
+        if ((isInfoPanelVisible || showStats) && Volatile.Read(ref statsRepaintsLeft) > 0)
         {
-            Interlocked.Decrement(ref mouseButtonState);
+            Interlocked.Decrement(ref statsRepaintsLeft);
             imGuiApp?.RequestRender();
         }
     }
@@ -568,7 +568,7 @@ public partial class ScreenScene
         return Stopwatch.GetElapsedTime(startTimestamp).TotalMilliseconds;
     }
 
-    private void CaptureFrameDecodeTiming()
+    private void MarkFrameReceived()
     {
         lastFrameReceivedUtc = DateTime.UtcNow;
     }
@@ -593,7 +593,7 @@ public partial class ScreenScene
         }
 
         // state, video poll, input (remote cursor) and UI stages of the last OnRender; no separate UI-prep stage.
-        runtime.ReportSceneStageMetrics(smoothedFps, layoutStageMs, renderStageMs, presentStageMs, 0);
+        runtime.ReportSceneStageMetrics(sceneStateMs, sceneVideoMs, sceneInputMs, sceneUiMs, 0);
     }
 
     private void RequestRenderIfPending()
@@ -663,7 +663,7 @@ public partial class ScreenScene
 
     private void ApplyClientSize(Vector2 size, string reason)
     {
-        textureSize = size;
+        clientSize = size;
         clientWidth = (int)size.X;
         clientHeight = (int)size.Y;
         resizeHazardStart = DateTime.UtcNow;
@@ -674,7 +674,7 @@ public partial class ScreenScene
     private void SetResizeLoopActive(bool active)
     {
         resizeHazardStart = DateTime.UtcNow;
-        resizeHazardDuration = active ? TimeSpan.MaxValue : UiRefreshInterval;
+        resizeHazardDuration = active ? TimeSpan.MaxValue : ResizeSettleTime;
         remoteRuntime?.NotifyWindowInteractionStateChanged(active ? "resize_loop_begin" : "resize_loop_end", null, active);
         if (active)
         {
@@ -716,7 +716,7 @@ public partial class ScreenScene
 
     private bool IsInterceptingKeyboard()
     {
-        return isConnected && isInterceptingKeyboard && !disconnecting && !inputLocked && !fpsMouseSuppressed;
+        return isConnected && isInterceptingKeyboard && !disconnecting && !inputLocked && !isNotificationVisible;
     }
 
     // ---- Clipboard file paste and transfer progress ----
@@ -845,7 +845,7 @@ public partial class ScreenScene
 
     private void DrawWelcomePopup(Vector2 viewportSize)
     {
-        if (!isPaused2)
+        if (!isWelcomePopupOpen)
         {
             return;
         }
@@ -857,19 +857,19 @@ public partial class ScreenScene
             ImGuiWindowFlags.NoCollapse | ImGuiWindowFlags.NoSavedSettings);
 
         ImGui.PushFont(FontRegistry.GetFont(FontRegistry.Role.BodyMedium, 18f));
-        ImGui.TextColored(new Vector4(0.965f, 0.718f, 0.235f, 1f), hostInfo.Title.Replace("%", "%%"));
+        ImGui.TextColored(new Vector4(0.965f, 0.718f, 0.235f, 1f), welcomeText.Title.Replace("%", "%%"));
         ImGui.PopFont();
         ImGui.Separator();
         ImGui.Spacing();
         ImGui.PushFont(FontRegistry.GetFont(FontRegistry.Role.Body, 14f));
-        ImGui.TextWrapped(hostInfo.Message.Replace("%", "%%"));
+        ImGui.TextWrapped(welcomeText.Message.Replace("%", "%%"));
         ImGui.PopFont();
         ImGui.Spacing();
 
         if (ImGui.Button("확인##WelcomeConfirm", new Vector2(ImGui.GetContentRegionAvail().X, 36f)))
         {
             PlayClickSound();
-            isPaused2 = false;
+            isWelcomePopupOpen = false;
             inputLocked = false;
             if (isConnected && isInterceptingKeyboard)
             {
@@ -889,28 +889,28 @@ public partial class ScreenScene
 
     // ---- Remote status panel rows ----
 
-    private static void DrawText(string text, Vector2 position, uint color, float fontSize, ref DrawCommand command)
+    private static void DrawText(string text, Vector2 position, uint color, float fontSize, ref StatusPanelCursor panel)
     {
-        command.DrawList.AddText(FontRegistry.GetFont(FontRegistry.Role.Body, fontSize), fontSize, position, color, text);
+        panel.DrawList.AddText(FontRegistry.GetFont(FontRegistry.Role.Body, fontSize), fontSize, position, color, text);
     }
 
-    private static void DrawTextRow(string title, ref DrawCommand command)
+    private static void DrawSectionTitle(string title, ref StatusPanelCursor panel)
     {
-        command.X += 10f;
-        DrawText(title, new Vector2(command.Y, command.X), command.Color, 12f, ref command);
-        command.X += 20f;
+        panel.LineY += 10f;
+        DrawText(title, new Vector2(panel.LabelX, panel.LineY), panel.AccentColor, 12f, ref panel);
+        panel.LineY += 20f;
     }
 
-    private static void DrawLabelValueRow(string label, string value, uint? valueColor, ref DrawCommand command)
+    private static void DrawLabelValueRow(string label, string value, uint? valueColor, ref StatusPanelCursor panel)
     {
-        DrawText(label, new Vector2(command.Y, command.X), command.Flags, 12f, ref command);
-        DrawText(value, new Vector2(command.Thickness, command.X), valueColor ?? command.Flags, 12f, ref command);
-        command.X += 19f;
+        DrawText(label, new Vector2(panel.LabelX, panel.LineY), panel.TextColor, 12f, ref panel);
+        DrawText(value, new Vector2(panel.ValueX, panel.LineY), valueColor ?? panel.TextColor, 12f, ref panel);
+        panel.LineY += 19f;
     }
 
-    private static void DrawNumericRow(string label, double value, string unit, int decimals, ref DrawCommand command)
+    private static void DrawNumericRow(string label, double value, string unit, int decimals, ref StatusPanelCursor panel)
     {
         string text = value.ToString("F" + decimals, CultureInfo.InvariantCulture) + " " + unit;
-        DrawLabelValueRow(label, text, null, ref command);
+        DrawLabelValueRow(label, text, null, ref panel);
     }
 }

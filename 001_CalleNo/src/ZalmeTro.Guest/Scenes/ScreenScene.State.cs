@@ -17,14 +17,13 @@ namespace ZalmeTro.Guest.Scenes;
 /// </summary>
 public partial class ScreenScene
 {
-    // Win32 GetSystemMetrics indices (SM_CXCURSOR / SM_CYCURSOR); the values double as VK_RETURN
-    // and ImGuiStyleVar.ItemSpacing where the parts use them.
+    // Win32 GetSystemMetrics indices (SM_CXCURSOR / SM_CYCURSOR).
     private const int CursorWidthMetric = 13;
     private const int CursorHeightMetric = 14;
 
     // Client/host size ratios above which the host's full screen resolution is requested.
-    private const double HighWaterRatio = 0.97;
-    private const double LowWaterRatio = 0.90;
+    private const double MinWidthRatio = 0.97;
+    private const double MinHeightRatio = 0.90;
 
     private const string WelcomeTitle = "원격 접속 안내";
     private const string WelcomeMessage =
@@ -33,12 +32,12 @@ public partial class ScreenScene
         "이용을 마치면 메뉴의 [종료] 버튼으로 접속을 끝내 주세요.";
 
     // Auto-reconnect window, the cap of one connect attempt and the pauses between attempts.
-    private static readonly TimeSpan ControlTimeout = TimeSpan.FromSeconds(30);
-    private static readonly TimeSpan MaxRetryDelay = TimeSpan.FromSeconds(10);
+    private static readonly TimeSpan AutoReconnectWindow = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan MaxAttemptTimeout = TimeSpan.FromSeconds(10);
     private static readonly int[] RetryDelaysMs = { 0, 1000, 2000, 3000, 5000 };
 
     // How long the video plane counts as resizing after the client area last changed.
-    private static readonly TimeSpan UiRefreshInterval = TimeSpan.FromMilliseconds(500);
+    private static readonly TimeSpan ResizeSettleTime = TimeSpan.FromMilliseconds(500);
 
     private static readonly TimeSpan SessionPolicyPollInterval = TimeSpan.FromSeconds(10);
     private static readonly string[] QualityLabels = { "낮음", "보통", "높음", "최고" };
@@ -71,7 +70,7 @@ public partial class ScreenScene
     private bool confineMouse;
     private bool alwaysOnTop;
     private bool fpsMouseMode;
-    private bool isWaitingForSession;
+    private bool showStats;
 
     // Host stream.
     private ZalmeTro.Network.Protocol.ServerInfo? serverInfo;
@@ -80,18 +79,18 @@ public partial class ScreenScene
 
     // Connection, reconnect and session-end state.
     private bool disconnecting;
-    private bool hotkeyArmed;
-    private bool isReconnecting;
-    private bool isReconnectAllowed;
+    private bool isWaitingForVideo;
+    private bool hasEntered;
+    private bool isAutoReconnecting;
     private bool isStatusTransient;
     private bool isInterceptingKeyboard;
-    private bool isHostSecure;
-    private bool isPaused;
+    private bool isTimeExpiryHandled;
+    private bool isFrameStallRecoveryActive;
     private int reconnectAttempt;
-    private int hostCloseCode;
+    private int autoReconnectGeneration;
     private bool isScheduledShutdown;
     private bool isScheduledShutdownPending;
-    private ConnectStage scheduledDisconnectState = ConnectStage.Idle;
+    private ScheduledShutdownStage scheduledDisconnectState = ScheduledShutdownStage.Idle;
     private IClientFileTransferSession? fileTransferSession;
     private bool hasClipboardFiles;
     private TransferProgressForm? transferProgressForm;
@@ -102,47 +101,47 @@ public partial class ScreenScene
     private DateTime sessionPolicyPolledUtc = DateTime.MinValue;
 
     // Overlays, popups and notifications.
-    private bool isProgressVisible;
+    private bool isToastVisible;
     private bool isReconnectOverlayVisible;
     private bool isConnectFailedVisible;
     private bool isErrorWindowOpen;
     private Action? notificationAction;
-    private bool hostInfoChecked;
-    private Task<FrameBuffer>? hostInfoTask;
+    private bool welcomeTextChecked;
+    private Task<WelcomePopupText>? welcomeTextTask;
     private bool inputLocked;
-    private bool isPaused2;
+    private bool isWelcomePopupOpen;
 
     // Top panel and settings dropdowns.
-    private bool fpsMouseStartFailed;
-    private bool fpsMouseHoldOff;
-    private bool isClipboardSyncing;
+    private bool isSettingsMenuOpen;
+    private bool isShutdownMenuOpen;
+    private bool isQualityMenuOpen;
     private bool fpsPopupOpen;
-    private bool isMessageShown;
-    private bool isCursorVisible;
-    private float mouseWheelDelta;
-    private Vector2 lastMousePosition;
-    private Vector2 windowPosition;
-    private Vector2 windowSize;
-    private Vector2 cursorPosition;
-    private Vector4 clipRect;
-    private Vector4 leftPanelRect;
-    private Vector4 paddingRect;
-    private Vector4 bottomPanelRect;
-    private Vector4 overlayPanelRect;
-    private Vector4 backgroundColor;
-    private Vector4 borderRect;
+    private bool isTransportMenuOpen;
+    private bool isDraggingTopPanel;
+    private float topPanelReveal;
+    private Vector2 topPanelDragOffset;
+    private Vector2 qualityButtonPos;
+    private Vector2 frameRateButtonPos;
+    private Vector2 transportButtonPos;
+    private Vector4 topPanelRect;
+    private Vector4 settingsMenuRect;
+    private Vector4 qualityMenuRect;
+    private Vector4 frameRateMenuRect;
+    private Vector4 transportMenuRect;
+    private Vector4 shutdownMenuRect;
+    private Vector4 statusPanelRect;
     private Vector4 infoPanelRect;
 
     // FPS mouse and pointer state.
     private bool fpsMouseActive;
-    private bool fpsMouseSuppressed;
+    private bool isNotificationVisible;
     private bool act;
-    private float authTimeoutSeconds;
-    private float authElapsedSeconds;
+    private float fpsMouseRemainderX;
+    private float fpsMouseRemainderY;
     private bool isLeftButtonDown;
-    private bool isAuthenticated;
+    private bool isRightButtonDown;
     private bool isMiddleButtonDown;
-    private int keyCount;
+    private int loggedMouseButtonCount;
 
     // Remote cursor overlay texture.
     private ID3D11Texture2D? cursorTexture;
@@ -155,63 +154,63 @@ public partial class ScreenScene
     // Layout of the video in the client area.
     private int clientWidth;
     private int clientHeight;
-    private Vector2 textureSize;
+    private Vector2 clientSize;
     private int remoteWidth;
     private int remoteHeight;
-    private int fallbackWidth;
-    private int fallbackHeight;
-    private float cursorSpeed;
-    private float cursorAccel;
-    private float cursorDeadzone;
-    private float cursorSensitivity;
+    private int videoWidth;
+    private int videoHeight;
+    private float videoOffsetX;
+    private float videoOffsetY;
+    private float videoRenderWidth;
+    private float videoRenderHeight;
     private volatile bool isGpuRecovering;
 
     // Presented frames and the scene's own stage timings.
-    private long lastDecodeUnixMs;
-    private long decodeTotalMs;
-    private int droppedFrameCount;
+    private long lastFrameCaptureTime;
+    private long lastFrameRenderCompleteTime;
+    private int frameCount;
     private bool hasPendingMetrics;
-    private int connectFailures;
-    private float inputOffsetX;
+    private int presentedFrameCount;
+    private float presentFpsAverage;
     private float displayFps;
-    private double smoothedFps;
-    private double layoutStageMs;
-    private double renderStageMs;
-    private double presentStageMs;
+    private double sceneStateMs;
+    private double sceneVideoMs;
+    private double sceneInputMs;
+    private double sceneUiMs;
 
     // Pipeline statistics, summed per stats window and averaged by RollStatsWindow.
     private DetailedStats? detailedStats;
     private string hardwareAccelMode = "Unknown";
     private long lastFrameTimestamp;
-    private double bitrateValue;
+    private double decodeFpsSum;
     private int decodeFpsSampleCount;
-    private float inputOffsetY;
-    private float fpsValue;
-    private int packetLossCount;
+    private float decodeFpsAverage;
+    private float smoothedDecodeFps;
+    private int detailedStatsCount;
     private double e2eLatencySum;
-    private double rttValue;
+    private double userVisibleLatencySum;
     private double freshnessLagSum;
-    private double maxRttValue;
-    private double avgRttValue;
+    private double serverLatencySum;
+    private double transportLatencySum;
     private double decodeQueueLatencySum;
-    private double peakThroughputValue;
-    private double averageFpsValue;
+    private double renderQueueLatencySum;
+    private double clientQueueLatencySum;
     private double decodeLatencySum;
-    private double lossHistory;
-    private double bandwidthHistory;
+    private double renderLatencySum;
+    private double presentLatencySum;
     private double bitrateSum;
     private long averageE2eLatencyMs;
     private double freshnessLagAvgMs;
-    private double pingSeconds;
-    private double pingMin;
+    private double serverLatencyAvgMs;
+    private double transportLatencyAvgMs;
     private double decodeQueueLatencyAvgMs;
-    private double pingJitter;
+    private double renderQueueLatencyAvgMs;
     private double clientQueueLatencyAvgMs;
     private double decodeLatencyAvgMs;
-    private double decodeRate;
+    private double renderLatencyAvgMs;
     private double presentLatencyAvgMs;
     private long averageBitrate;
-    private int inputSequence;
+    private int lastDroppedFrames;
     private double fecPacketLossRate;
     private long fecLostPackets;
     private long fecTotalPackets;

@@ -36,21 +36,21 @@ public partial class ScreenScene : IScene
             return;
         }
 
-        long num = SecondsUntil(scheduledDeadline.Value, DateTime.UtcNow);
-        if (num <= 0 || num > 1500)
+        long secondsLeft = SecondsUntil(scheduledDeadline.Value, DateTime.UtcNow);
+        if (secondsLeft <= 0 || secondsLeft > 1500)
         {
             return;
         }
 
-        int num2 = (int)((num + 59) / 60);
-        if (num2 >= loginNumber)
+        int minutesLeft = (int)((secondsLeft + 59) / 60);
+        if (minutesLeft >= lastShutdownNoticeMinutes)
         {
             return;
         }
 
-        loginNumber = num2;
-        DateTimeOffset dateTimeOffset = DateTimeOffset.FromUnixTimeSeconds(scheduledDeadline.Value).ToOffset(TimeSpan.FromHours(9.0));
-        QueueToast($"PC 이용 스케줄에 따라 {dateTimeOffset:HH:mm}에 접속이 종료됩니다. 약 {num2}분 남았습니다.", 5f);
+        lastShutdownNoticeMinutes = minutesLeft;
+        DateTimeOffset deadlineKst = DateTimeOffset.FromUnixTimeSeconds(scheduledDeadline.Value).ToOffset(TimeSpan.FromHours(9.0));
+        QueueToast($"PC 이용 스케줄에 따라 {deadlineKst:HH:mm}에 접속이 종료됩니다. 약 {minutesLeft}분 남았습니다.", 5f);
     }
 
     private void CheckScheduledShutdown()
@@ -70,7 +70,7 @@ public partial class ScreenScene : IScene
         float w = 278f, h = isScheduledShutdown ? 84 : 58;
         var drawList = ImGui.GetWindowDrawList();
         Vector2 end = start + new Vector2(w, h);
-        backgroundColor = new Vector4(start.X, start.Y, w, h);
+        shutdownMenuRect = new Vector4(start.X, start.Y, w, h);
         
         ImGui.InvisibleButton("##ShutdownDropdownBg", new Vector2(w, h));
         ImGui.SetItemAllowOverlap();
@@ -93,16 +93,16 @@ public partial class ScreenScene : IScene
         if (isScheduledShutdown)
         {
             TimeSpan timeRemaining = scheduledDisconnectAtUtc - DateTime.UtcNow;
-            string timeText2 = timeRemaining.TotalHours >= 1 ? $"{(int)timeRemaining.TotalHours}시간 {timeRemaining.Minutes}분 {timeRemaining.Seconds}초 후 종료" :
+            string timeText = timeRemaining.TotalHours >= 1 ? $"{(int)timeRemaining.TotalHours}시간 {timeRemaining.Minutes}분 {timeRemaining.Seconds}초 후 종료" :
                                timeRemaining.TotalMinutes >= 1 ? $"{(int)timeRemaining.TotalMinutes}분 {timeRemaining.Seconds}초 후 종료" :
                                $"{(int)Math.Max(0, timeRemaining.TotalSeconds)}초 후 종료";
             
-            ImGui.TextColored(new Vector4(1f, 0.58f, 0.32f, 1f), timeText2);
+            ImGui.TextColored(new Vector4(1f, 0.58f, 0.32f, 1f), timeText);
             ImGui.SameLine();
             if (ImGui.Button("취소##CancelShutdown", new Vector2(76f, 26f)))
             {
                 PlayClickSound();
-                UpdateRemainingMinutes(0);
+                ScheduleShutdown(0);
             }
         }
         else
@@ -118,7 +118,7 @@ public partial class ScreenScene : IScene
             if (ImGui.Button("설정##SetShutdown", new Vector2(62f, 26f)))
             {
                 PlayClickSound();
-                UpdateRemainingMinutes(scheduledShutdownMinutes);
+                ScheduleShutdown(scheduledShutdownMinutes);
             }
         }
         ImGui.EndGroup();
@@ -135,7 +135,7 @@ public partial class ScreenScene : IScene
 
         Vector2 p = position;
         Vector2 p2 = p + new Vector2(width, height);
-        paddingRect = new(p.X, p.Y, width, height);
+        qualityMenuRect = new(p.X, p.Y, width, height);
         drawList.AddRectFilled(p, p2, ImGui.ColorConvertFloat4ToU32(new Vector4(0.15f, 0.15f, 0.15f, 0.95f)), 3f);
         drawList.AddRect(p, p2, ImGui.ColorConvertFloat4ToU32(new Vector4(0.5f, 0.5f, 0.5f, 1.0f)), 3f, ImDrawFlags.None, 1f);
 
@@ -152,7 +152,7 @@ public partial class ScreenScene : IScene
                 Console.WriteLine("[Settings] Quality: " + options[i]);
                 RefreshScreenAsync(true);
                 SaveSettings();
-                isClipboardSyncing = false;
+                isQualityMenuOpen = false;
             }
         }
         ImGui.EndGroup();
@@ -165,7 +165,7 @@ public partial class ScreenScene : IScene
 
         Vector2 p = position;
         Vector2 p2 = p + new Vector2(width, height);
-        bottomPanelRect = new(p.X, p.Y, width, height);
+        frameRateMenuRect = new(p.X, p.Y, width, height);
         drawList.AddRectFilled(p, p2, ImGui.ColorConvertFloat4ToU32(new Vector4(0.15f, 0.15f, 0.15f, 0.95f)), 3f);
         drawList.AddRect(p, p2, ImGui.ColorConvertFloat4ToU32(new Vector4(0.5f, 0.5f, 0.5f, 1.0f)), 3f, ImDrawFlags.None, 1f);
 
@@ -195,7 +195,7 @@ public partial class ScreenScene : IScene
 
         Vector2 p = position;
         Vector2 p2 = p + new Vector2(width, height);
-        overlayPanelRect = new(p.X, p.Y, width, height);
+        transportMenuRect = new(p.X, p.Y, width, height);
         drawList.AddRectFilled(p, p2, ImGui.ColorConvertFloat4ToU32(new Vector4(0.15f, 0.15f, 0.15f, 0.95f)), 3f);
         drawList.AddRect(p, p2, ImGui.ColorConvertFloat4ToU32(new Vector4(0.5f, 0.5f, 0.5f, 1.0f)), 3f, ImDrawFlags.None, 1f);
 
@@ -212,7 +212,7 @@ public partial class ScreenScene : IScene
                 Console.WriteLine($"[Settings] Protocol: {protocols[i]} ({i})");
                 ChangeProtocolAsync(i);
                 SaveSettings();
-                isMessageShown = false;
+                isTransportMenuOpen = false;
             }
         }
         ImGui.EndGroup();
@@ -225,12 +225,12 @@ public partial class ScreenScene : IScene
             return;
         }
 
-        Vector2 vector = new(12f, 38f);
-        Vector2 vector2 = new(7f, 3f);
+        Vector2 hintMin = new(12f, 38f);
+        Vector2 hintPadding = new(7f, 3f);
         ImGui.PushFont(FontRegistry.GetFont(FontRegistry.Role.Body, 14f));
-        Vector2 vector3 = vector + ImGui.CalcTextSize("Ctrl+Shift+F10으로 커서 되돌리기") + vector2 * 2f;
-        drawList.AddRectFilled(vector, vector3, ImGui.GetColorU32(new Vector4(0.1f, 0.1f, 0.1f, 0.95f)), 5f);
-        drawList.AddText(vector + vector2, ImGui.GetColorU32(new Vector4(1f, 1f, 1f, 1f)), "Ctrl+Shift+F10으로 커서 되돌리기");
+        Vector2 hintMax = hintMin + ImGui.CalcTextSize("Ctrl+Shift+F10으로 커서 되돌리기") + hintPadding * 2f;
+        drawList.AddRectFilled(hintMin, hintMax, ImGui.GetColorU32(new Vector4(0.1f, 0.1f, 0.1f, 0.95f)), 5f);
+        drawList.AddText(hintMin + hintPadding, ImGui.GetColorU32(new Vector4(1f, 1f, 1f, 1f)), "Ctrl+Shift+F10으로 커서 되돌리기");
         ImGui.PopFont();
     }
 
@@ -244,7 +244,7 @@ public partial class ScreenScene : IScene
         ImDrawListPtr windowDrawList = ImGui.GetWindowDrawList();
         Vector2 cursorScreenPos = ImGui.GetCursorScreenPos();
         Vector2 end = cursorScreenPos + new Vector2(width, height);
-        borderRect = new(cursorScreenPos.X, cursorScreenPos.Y, width, height);
+        statusPanelRect = new(cursorScreenPos.X, cursorScreenPos.Y, width, height);
         windowDrawList.AddRectFilled(cursorScreenPos, end, ImGui.ColorConvertFloat4ToU32(new Vector4(0.03f, 0.035f, 0.045f, 0.86f)), 14f);
         windowDrawList.AddRect(cursorScreenPos, end, ImGui.ColorConvertFloat4ToU32(new Vector4(0.965f, 0.718f, 0.235f, 0.45f)), 14f, ImDrawFlags.None, 1f);
 
@@ -364,19 +364,19 @@ public partial class ScreenScene : IScene
 
     private void UpdateFrameRate()
     {
-        connectFailures++;
+        presentedFrameCount++;
         DateTime now = DateTime.UtcNow;
-        double elapsed = (now - connectStartTime).TotalSeconds;
+        double elapsed = (now - presentFpsWindowStart).TotalSeconds;
         if (elapsed < 2.0)
         {
             return;
         }
 
-        float rate = (float)(connectFailures / elapsed);
-        inputOffsetX = BlendMovingAverage(inputOffsetX, rate);
-        displayFps = SmoothFps(displayFps, inputOffsetX);
-        connectFailures = 0;
-        connectStartTime = now;
+        float rate = (float)(presentedFrameCount / elapsed);
+        presentFpsAverage = BlendMovingAverage(presentFpsAverage, rate);
+        displayFps = SmoothFps(displayFps, presentFpsAverage);
+        presentedFrameCount = 0;
+        presentFpsWindowStart = now;
     }
 
     private nint GetDisplayedFrameHandle()
@@ -424,8 +424,8 @@ public partial class ScreenScene : IScene
         }
 
         bool shouldBeActive = fpsMouseMode && imGuiApp.IsWindowFocused && isConnected && isInterceptingKeyboard
-            && !disconnecting && !fpsMouseStartFailed && !fpsMouseHoldOff && !inputLocked && !hotkeyArmed
-            && !act && !fpsMouseSuppressed && !isReconnectOverlayVisible && !isConnectFailedVisible;
+            && !disconnecting && !isSettingsMenuOpen && !isShutdownMenuOpen && !inputLocked && !isWaitingForVideo
+            && !act && !isNotificationVisible && !isReconnectOverlayVisible && !isConnectFailedVisible;
         if (fpsMouseActive == shouldBeActive)
         {
             return;
@@ -433,7 +433,7 @@ public partial class ScreenScene : IScene
 
         if (shouldBeActive && !imGuiApp.SetFpsMouseRawInputEnabled(true))
         {
-            fpsMouseStartFailed = true;
+            isSettingsMenuOpen = true;
             SetFpsMouseMode(false);
             SaveSettings();
             QueueToast("FPS 마우스를 시작하지 못했습니다. 일반 마우스를 사용합니다.", 4f);
@@ -480,8 +480,8 @@ public partial class ScreenScene : IScene
         bool enable = !fpsMouseMode;
         if (!enable && isConnected)
         {
-            fpsMouseStartFailed = true;
-            fpsMouseHoldOff = false;
+            isSettingsMenuOpen = true;
+            isShutdownMenuOpen = false;
         }
 
         SetFpsMouseMode(enable);
@@ -500,7 +500,7 @@ public partial class ScreenScene : IScene
         UpdateFpsMouseState();
         disconnectReason = "viewer_handoff";
         InvalidateAutoReconnect("viewer_handoff");
-        hotkeyArmed = false;
+        isWaitingForVideo = false;
         act = false;
         remoteRuntime?.SetSystemKeyboardInterceptorEnabled(false);
         imGuiApp?.SetMouseConfine(false);
@@ -517,7 +517,7 @@ public partial class ScreenScene : IScene
         isInfoPanelVisible = !isInfoPanelVisible;
         if (isInfoPanelVisible)
         {
-            mouseButtonState = 3;
+            statsRepaintsLeft = 3;
         }
 
         QueueToast(isInfoPanelVisible ? "Remote Status Panel ON" : "Remote Status Panel OFF", 1.5f);
@@ -537,8 +537,8 @@ public partial class ScreenScene : IScene
 
     private void ResetFpsCursorPosition()
     {
-        authTimeoutSeconds = 0f;
-        authElapsedSeconds = 0f;
+        fpsMouseRemainderX = 0f;
+        fpsMouseRemainderY = 0f;
         remoteRuntime?.ResetFpsCursorClientPosition();
     }
 
@@ -671,26 +671,26 @@ public partial class ScreenScene : IScene
     {
         hotspotX = 0;
         hotspotY = 0;
-        if (hCursor == IntPtr.Zero || !GetIconInfo(hCursor, out DisplayInfo iconInfo))
+        if (hCursor == IntPtr.Zero || !GetIconInfo(hCursor, out ICONINFO iconInfo))
         {
             return null;
         }
 
         try
         {
-            hotspotX = iconInfo.Width;
-            hotspotY = iconInfo.Height;
+            hotspotX = iconInfo.xHotspot;
+            hotspotY = iconInfo.yHotspot;
             int width = GetSystemMetrics(CursorWidthMetric);
             int height = GetSystemMetrics(CursorHeightMetric);
-            if (iconInfo.ParentHandle != IntPtr.Zero)
+            if (iconInfo.hbmColor != IntPtr.Zero)
             {
-                using Bitmap colorBitmap = Image.FromHbitmap(iconInfo.ParentHandle);
+                using Bitmap colorBitmap = Image.FromHbitmap(iconInfo.hbmColor);
                 width = colorBitmap.Width;
                 height = colorBitmap.Height;
             }
-            else if (iconInfo.Handle != IntPtr.Zero)
+            else if (iconInfo.hbmMask != IntPtr.Zero)
             {
-                using Bitmap maskBitmap = Image.FromHbitmap(iconInfo.Handle);
+                using Bitmap maskBitmap = Image.FromHbitmap(iconInfo.hbmMask);
                 width = maskBitmap.Width;
                 height = Math.Max(1, maskBitmap.Height / 2);
             }
@@ -711,20 +711,20 @@ public partial class ScreenScene : IScene
                     graphics.ReleaseHdc(hdc);
                 }
 
-                ApplyCursorMask(bitmap, iconInfo.Handle);
+                ApplyCursorMask(bitmap, iconInfo.hbmMask);
                 return bitmap;
             }
         }
         finally
         {
-            if (iconInfo.ParentHandle != IntPtr.Zero)
+            if (iconInfo.hbmColor != IntPtr.Zero)
             {
-                DeleteObject(iconInfo.ParentHandle);
+                DeleteObject(iconInfo.hbmColor);
             }
 
-            if (iconInfo.Handle != IntPtr.Zero)
+            if (iconInfo.hbmMask != IntPtr.Zero)
             {
-                DeleteObject(iconInfo.Handle);
+                DeleteObject(iconInfo.hbmMask);
             }
         }
     }

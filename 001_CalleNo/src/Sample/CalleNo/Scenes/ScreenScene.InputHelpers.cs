@@ -94,7 +94,7 @@ public partial class ScreenScene
         cursorHotspotY = 0;
     }
 
-    private int GetReportIntervalSeconds()
+    private int GetTargetFps()
     {
         return fpsIndex switch
         {
@@ -162,8 +162,8 @@ public partial class ScreenScene
             IsVideoInputLimitedRange = IsLimitedColorRange(),
             AllowBicubicScaling = imGuiApp?.IsFullscreen != true,
             PreferPointSamplingForCpuNv12 = true,
-            ServerLatencyMs = pingSeconds,
-            TransportLatencyMs = pingMin,
+            ServerLatencyMs = serverLatencyAvgMs,
+            TransportLatencyMs = transportLatencyAvgMs,
             DecodeLatencyMs = decodeLatencyAvgMs,
             BeginGraphicsDeviceRecovery = (reason, texWidth, texHeight) => RequestGraphicsRecovery(reason, texWidth, texHeight),
             RequestRenderIfVideoWorkRemains = () => RequestRenderIfPending(),
@@ -178,15 +178,15 @@ public partial class ScreenScene
     {
         remoteWidth = frame.ServerWidth;
         remoteHeight = frame.ServerHeight;
-        fallbackWidth = frame.VideoWidth;
-        fallbackHeight = frame.VideoHeight;
+        videoWidth = frame.VideoWidth;
+        videoHeight = frame.VideoHeight;
 
-        lastDecodeUnixMs = frame.LastFrameCaptureTime;
-        decodeTotalMs = frame.LastFrameRenderCompleteTime;
-        droppedFrameCount = frame.FrameCount;
+        lastFrameCaptureTime = frame.LastFrameCaptureTime;
+        lastFrameRenderCompleteTime = frame.LastFrameRenderCompleteTime;
+        frameCount = frame.FrameCount;
         hasPendingMetrics = true;
 
-        CaptureFrameDecodeTiming();
+        MarkFrameReceived();
         UpdateFrameRate();
     }
 
@@ -200,12 +200,12 @@ public partial class ScreenScene
 
         remoteWidth = surface.ServerWidth;
         remoteHeight = surface.ServerHeight;
-        fallbackWidth = surface.VideoWidth;
-        fallbackHeight = surface.VideoHeight;
+        videoWidth = surface.VideoWidth;
+        videoHeight = surface.VideoHeight;
 
-        lastDecodeUnixMs = surface.LastFrameCaptureTime;
-        decodeTotalMs = surface.LastFrameRenderCompleteTime;
-        droppedFrameCount = surface.FrameCount;
+        lastFrameCaptureTime = surface.LastFrameCaptureTime;
+        lastFrameRenderCompleteTime = surface.LastFrameRenderCompleteTime;
+        frameCount = surface.FrameCount;
     }
 
     private void RollStatsWindow(long nowUnixMs)
@@ -224,40 +224,40 @@ public partial class ScreenScene
 
         if (decodeFpsSampleCount > 0)
         {
-            float renderFps = (float)(bitrateValue / decodeFpsSampleCount);
-            inputOffsetY = BlendMovingAverage(inputOffsetY, renderFps);
-            fpsValue = SmoothFps(fpsValue, inputOffsetY);
+            float decodeFps = (float)(decodeFpsSum / decodeFpsSampleCount);
+            decodeFpsAverage = BlendMovingAverage(decodeFpsAverage, decodeFps);
+            smoothedDecodeFps = SmoothFps(smoothedDecodeFps, decodeFpsAverage);
         }
 
-        if (packetLossCount > 0)
+        if (detailedStatsCount > 0)
         {
-            averageE2eLatencyMs = (long)Math.Round(e2eLatencySum / packetLossCount);
-            freshnessLagAvgMs = freshnessLagSum / packetLossCount;
-            pingSeconds = maxRttValue / packetLossCount;
-            pingMin = avgRttValue / packetLossCount;
-            decodeQueueLatencyAvgMs = decodeQueueLatencySum / packetLossCount;
-            pingJitter = peakThroughputValue / packetLossCount;
-            clientQueueLatencyAvgMs = averageFpsValue / packetLossCount;
-            decodeLatencyAvgMs = decodeLatencySum / packetLossCount;
-            decodeRate = lossHistory / packetLossCount;
-            presentLatencyAvgMs = bandwidthHistory / packetLossCount;
-            averageBitrate = (long)Math.Round(bitrateSum / packetLossCount);
+            averageE2eLatencyMs = (long)Math.Round(e2eLatencySum / detailedStatsCount);
+            freshnessLagAvgMs = freshnessLagSum / detailedStatsCount;
+            serverLatencyAvgMs = serverLatencySum / detailedStatsCount;
+            transportLatencyAvgMs = transportLatencySum / detailedStatsCount;
+            decodeQueueLatencyAvgMs = decodeQueueLatencySum / detailedStatsCount;
+            renderQueueLatencyAvgMs = renderQueueLatencySum / detailedStatsCount;
+            clientQueueLatencyAvgMs = clientQueueLatencySum / detailedStatsCount;
+            decodeLatencyAvgMs = decodeLatencySum / detailedStatsCount;
+            renderLatencyAvgMs = renderLatencySum / detailedStatsCount;
+            presentLatencyAvgMs = presentLatencySum / detailedStatsCount;
+            averageBitrate = (long)Math.Round(bitrateSum / detailedStatsCount);
         }
 
         decodeFpsSampleCount = 0;
-        bitrateValue = 0;
-        packetLossCount = 0;
+        decodeFpsSum = 0;
+        detailedStatsCount = 0;
         e2eLatencySum = 0;
-        rttValue = 0;
+        userVisibleLatencySum = 0;
         freshnessLagSum = 0;
-        maxRttValue = 0;
-        avgRttValue = 0;
+        serverLatencySum = 0;
+        transportLatencySum = 0;
         decodeQueueLatencySum = 0;
-        peakThroughputValue = 0;
-        averageFpsValue = 0;
+        renderQueueLatencySum = 0;
+        clientQueueLatencySum = 0;
         decodeLatencySum = 0;
-        lossHistory = 0;
-        bandwidthHistory = 0;
+        renderLatencySum = 0;
+        presentLatencySum = 0;
         bitrateSum = 0;
         lastFrameTimestamp = nowUnixMs;
 
@@ -274,7 +274,7 @@ public partial class ScreenScene
                 lastFrameTimestamp = nowUnixMs;
             }
 
-            bitrateValue += stats.DecodeFps;
+            decodeFpsSum += stats.DecodeFps;
             decodeFpsSampleCount++;
 
             RollStatsWindow(nowUnixMs);
@@ -350,7 +350,7 @@ public partial class ScreenScene
     {
         if (detailedStats == null)
         {
-            Interlocked.Exchange(ref mouseButtonState, 3);
+            Interlocked.Exchange(ref statsRepaintsLeft, 3);
         }
 
         detailedStats = stats;
@@ -371,20 +371,20 @@ public partial class ScreenScene
             // 그대로 누적하면 평균이 음수가 되어 표시가 0으로 꺾이고 복구·품질 경보가 틀어진다.
             // 진단 계측이므로 표시·경보 평균 계산에 넣기 전에 음수를 0으로 정규화한다.
             e2eLatencySum += ClampNonNegative(stats.E2ELatencyMs);
-            rttValue += ClampNonNegative(stats.UserVisibleLatencyMs);
+            userVisibleLatencySum += ClampNonNegative(stats.UserVisibleLatencyMs);
             freshnessLagSum += ClampNonNegative(stats.FreshnessLagMs);
-            maxRttValue += ClampNonNegative(stats.ServerLatencyMs);
-            avgRttValue += ClampNonNegative(stats.TransportLatencyMs);
+            serverLatencySum += ClampNonNegative(stats.ServerLatencyMs);
+            transportLatencySum += ClampNonNegative(stats.TransportLatencyMs);
             decodeQueueLatencySum += ClampNonNegative(stats.DecodeQueueLatencyMs);
-            peakThroughputValue += ClampNonNegative(stats.RenderQueueLatencyMs);
-            averageFpsValue += ClampNonNegative(stats.ClientQueueLatencyMs);
+            renderQueueLatencySum += ClampNonNegative(stats.RenderQueueLatencyMs);
+            clientQueueLatencySum += ClampNonNegative(stats.ClientQueueLatencyMs);
             decodeLatencySum += ClampNonNegative(stats.DecodeLatencyMs);
-            lossHistory += ClampNonNegative(stats.RenderLatencyMs);
-            bandwidthHistory += ClampNonNegative(stats.PresentLatencyMs);
+            renderLatencySum += ClampNonNegative(stats.RenderLatencyMs);
+            presentLatencySum += ClampNonNegative(stats.PresentLatencyMs);
             bitrateSum += stats.AverageBitrate;
-            packetLossCount++;
+            detailedStatsCount++;
 
-            if (stats.DroppedFrames > inputSequence ||
+            if (stats.DroppedFrames > lastDroppedFrames ||
                 ClampNonNegative(stats.DecodeQueueLatencyMs) >= 80 ||
                 ClampNonNegative(stats.RenderQueueLatencyMs) >= 25 ||
                 ClampNonNegative(stats.PresentLatencyMs) >= 25)
@@ -392,11 +392,11 @@ public partial class ScreenScene
                 MarkHazard();
             }
 
-            inputSequence = stats.DroppedFrames;
+            lastDroppedFrames = stats.DroppedFrames;
             fecPacketLossRate = stats.FecPacketLossRate;
             fecLostPackets = stats.FecLostPackets;
             fecTotalPackets = stats.FecTotalPackets;
-            connectAttempts = stats.FecParityPackets;
+            fecParityPackets = stats.FecParityPackets;
 
             RollStatsWindow(nowUnixMs);
         }
@@ -404,22 +404,22 @@ public partial class ScreenScene
 
     private void UpdatePointerMapping()
     {
-        if (remoteRuntime == null || fallbackWidth == 0 || fallbackHeight == 0)
+        if (remoteRuntime == null || videoWidth == 0 || videoHeight == 0)
             return;
 
         var io = ImGui.GetIO();
         if (io.MouseClicked[0] && !io.WantCaptureMouse)
         {
-            if (fpsMouseStartFailed)
+            if (isSettingsMenuOpen)
             {
-                fpsMouseStartFailed = false;
-                isClipboardSyncing = false;
+                isSettingsMenuOpen = false;
+                isQualityMenuOpen = false;
                 fpsPopupOpen = false;
             }
 
-            if (fpsMouseHoldOff)
+            if (isShutdownMenuOpen)
             {
-                fpsMouseHoldOff = false;
+                isShutdownMenuOpen = false;
             }
         }
 
@@ -429,8 +429,8 @@ public partial class ScreenScene
                 return;
         }
 
-        if (cursorDeadzone <= 0) cursorDeadzone = 1.0f;
-        if (cursorSensitivity <= 0) cursorSensitivity = 1.0f;
+        if (videoRenderWidth <= 0) videoRenderWidth = 1.0f;
+        if (videoRenderHeight <= 0) videoRenderHeight = 1.0f;
     }
 
     private void SendMouseMove(int x, int y)
@@ -460,11 +460,11 @@ public partial class ScreenScene
         };
         remoteRuntime?.SendMouseInput(packet);
         
-        if (keyCount < 3)
+        if (loggedMouseButtonCount < 3)
         {
             Console.WriteLine($"[INPUT] Mouse button sent: {button} at ({x}, {y})");
         }
-        keyCount++;
+        loggedMouseButtonCount++;
     }
 
     private void SendMouseWheel(int x, int y, int delta)
@@ -536,7 +536,7 @@ public partial class ScreenScene
         
         remoteRuntime?.SendKeyboardInput(vk, isKeyUp);
         
-        if (vk == 27 || vk == CursorWidthMetric || vk == 9 || vk >= 112)
+        if (vk == 27 || vk == 13 || vk == 9 || vk >= 112)
         {
             Console.WriteLine($"[INPUT] Keyboard: {key} ({vk}) {(isKeyUp ? "UP" : "DOWN")}");
         }
@@ -559,7 +559,7 @@ public partial class ScreenScene
             ImGuiKey.Delete => 46,
             ImGuiKey.Backspace => 8,
             ImGuiKey.Space => 32,
-            ImGuiKey.Enter => CursorWidthMetric,
+            ImGuiKey.Enter => 13,
             ImGuiKey.Escape => 27,
             ImGuiKey.LeftCtrl => 162,
             ImGuiKey.LeftShift => 160,
@@ -649,7 +649,7 @@ public partial class ScreenScene
             ImGuiKey.KeypadMultiply => 106,
             ImGuiKey.KeypadSubtract => 109,
             ImGuiKey.KeypadAdd => 107,
-            ImGuiKey.KeypadEnter => CursorWidthMetric,
+            ImGuiKey.KeypadEnter => 13,
             ImGuiKey.KeypadEqual => 0xBB, 
             _ => 0
         };
@@ -691,8 +691,8 @@ public partial class ScreenScene
         if (!fpsMouseActive || remoteRuntime == null || !isConnected || imGuiApp?.IsWindowFocused != true)
             return;
 
-        int mappedDeltaX = ConvertWheelDelta(deltaX, ref authTimeoutSeconds);
-        int mappedDeltaY = ConvertWheelDelta(deltaY, ref authElapsedSeconds);
+        int mappedDeltaX = ScaleMouseDelta(deltaX, ref fpsMouseRemainderX);
+        int mappedDeltaY = ScaleMouseDelta(deltaY, ref fpsMouseRemainderY);
         if (mappedDeltaX == 0 && mappedDeltaY == 0)
         {
             return;
@@ -756,10 +756,10 @@ public partial class ScreenScene
             return new Vector2(clientWidth, clientHeight);
         }
 
-        Vector2 slot = ImGui.GetMainViewport().Size;
+        Vector2 viewportSize = ImGui.GetMainViewport().Size;
         return new Vector2(
-            MathF.Max(1f, slot.X),
-            MathF.Max(1f, slot.Y));
+            MathF.Max(1f, viewportSize.X),
+            MathF.Max(1f, viewportSize.Y));
     }
 
     private (int Width, int Height) NormalizeSourceSize(int sourceWidth, int sourceHeight)

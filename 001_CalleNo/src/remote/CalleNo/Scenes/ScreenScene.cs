@@ -16,18 +16,18 @@ namespace ZalmeTro.Guest.Scenes
         private int qualityIndex = 2;
         private int fpsIndex = 3;
         private bool graphicsAccel = true;
-        private bool isFrameWorkerRunning = true;
-        private bool isStreamReady = true;
+        private bool showCursor = true;
+        private bool soundEnabled = true;
         private string notificationTitle = "";
-        private string lastStatusMessage = "";
-        private string progressText = "";
-        private DateTime progressStartTime = DateTime.MinValue;
-        private float progressValue = 3f;
+        private string notificationMessage = "";
+        private string toastText = "";
+        private DateTime toastStartTime = DateTime.MinValue;
+        private float toastDuration = 3f;
         private Queue<(string, float)> pendingToasts = new Queue<(string, float)>();
         private List<string> clipboardFileNames = new List<string>();
         private string recoveryStatusText = "Connecting";
         private DateTime recoveryStartTime = DateTime.MinValue;
-        private float cursorScale = -1f;
+        private float topPanelPercent = -1f;
         private DateTime lastMouseTime = DateTime.MinValue;
         private object statsLock = new object();
         private int frameWorkerState = 1;
@@ -39,49 +39,49 @@ namespace ZalmeTro.Guest.Scenes
         private string decoderName = "Unknown";
         private string pixelFormatName = "";
         private string decodePathName = "unknown";
-        private int connectAttempts = 2;
-        private DateTime connectStartTime = DateTime.UtcNow;
+        private int fecParityPackets = 2;
+        private DateTime presentFpsWindowStart = DateTime.UtcNow;
         private DateTime lastHazardTimeUtc = DateTime.MinValue;
         private string hostAddress = "";
         private string errorMessage = "";
         private string domainName = "";
-        private List<string> loginHistory = new List<string>();
-        private int authRetryCount = 32767;
-        private int authMaxRetries = 32767;
+        private List<string> fallbackIps = new List<string>();
+        private int lastPointerX = 32767;
+        private int lastPointerY = 32767;
         private IntPtr cursorBitmapHandle = IntPtr.Zero;
         private DateTime resizeHazardStart = DateTime.MinValue;
-        private TimeSpan resizeHazardDuration = UiRefreshInterval;
+        private TimeSpan resizeHazardDuration = ResizeSettleTime;
         private DateTime lastResolutionSentUtc = DateTime.MinValue;
         private DateTime fullscreenTransitionUntilUtc = DateTime.MinValue;
         private string serverName = "";
-        private int loginNumber = int.MaxValue;
+        private int lastShutdownNoticeMinutes = int.MaxValue;
         private DateTime connectedTime = DateTime.MinValue;
         private DateTime lastTitleUpdate = DateTime.MinValue;
         private DateTime remainingTimeUpdatedUtc = DateTime.MinValue;
         private string disconnectReason = "user";
         private HashSet<ImGuiKey> pressedKeys = new HashSet<ImGuiKey>();
         private bool isInfoPanelVisible = CalleNo.Program.IsDirectTestMode;
-        private int mouseButtonState = 3;
-        private FrameBuffer hostInfo = new FrameBuffer(WelcomeTitle, WelcomeMessage);
+        private int statsRepaintsLeft = 3;
+        private WelcomePopupText welcomeText = new WelcomePopupText(WelcomeTitle, WelcomeMessage);
 
         private ZalmeTro.Guest.App.SceneManager sceneManager;
         private long connectedUniqueId;
         private string clientLabel;
         private long? scheduledDeadline;
-        private int loginCount;
-        private string? lastErrorText;
+        private int pcNumber;
+        private string? loginId;
         private int hostPort;
         private ZalmeTro.Guest.App.ImGuiApp imGuiApp;
         private ZalmeTro.Guest.Network.GatewayManager? gatewayManager;
         private bool isConnected;
         private string? activeSessionToken;
         private int pcSessionId;
-        private string? hostName;
-        private string? hostAddress2;
+        private string? leaseId;
+        private string? leaseExpiresAt;
         private int? deviceEpoch;
-        private string? displayName;
-        private bool isHostReady;
-        private bool isHostLocked;
+        private string? guestProducerVersion;
+        private bool guestCapabilityDeviceEpoch;
+        private bool guestCapabilityStructuredDecision;
         private int remainingMinutes;
         private ZalmeTro.Guest.Runtime.ClientRemoteRuntime? remoteRuntime;
 
@@ -93,8 +93,8 @@ namespace ZalmeTro.Guest.Scenes
             this.serverName = serverName;
             clientLabel = PcNameResolver.ResolveName(pcDisplayName, serverName, loginNum);
             scheduledDeadline = scheduleDisconnectEpoch;
-            loginCount = loginNum;
-            lastErrorText = loginId;
+            pcNumber = loginNum;
+            this.loginId = loginId;
             connectedTime = DateTime.UtcNow;
             hostPort = serverPort;
             imGuiApp = app;
@@ -103,15 +103,15 @@ namespace ZalmeTro.Guest.Scenes
 
             activeSessionToken = sessionToken;
             this.pcSessionId = pcSessionId;
-            hostName = leaseId;
-            hostAddress2 = leaseExpiresAt;
+            this.leaseId = leaseId;
+            this.leaseExpiresAt = leaseExpiresAt;
             this.deviceEpoch = deviceEpoch;
-            displayName = guestProducerVersion;
-            isHostReady = guestCapabilityDeviceEpoch;
-            isHostLocked = guestCapabilityStructuredDecision;
+            this.guestProducerVersion = guestProducerVersion;
+            this.guestCapabilityDeviceEpoch = guestCapabilityDeviceEpoch;
+            this.guestCapabilityStructuredDecision = guestCapabilityStructuredDecision;
             remainingMinutes = initialRemainingMinutes;
             remainingTimeUpdatedUtc = DateTime.UtcNow;
-            loginHistory = ParseFallbackIps(fallbackIpsCsv);
+            fallbackIps = ParseFallbackIps(fallbackIpsCsv);
             RefreshWindowTitle(true);
 
             if (!string.IsNullOrEmpty(activeSessionToken))
@@ -127,7 +127,7 @@ namespace ZalmeTro.Guest.Scenes
             remoteRuntime.InitializeCursorSync(imGuiApp?.WindowHandle ?? IntPtr.Zero,
                 ZalmeTro.Guest.App.ImGuiApp.SetCurrentCursor,
                 ZalmeTro.Guest.App.ImGuiApp.ClearCurrentCursorOverride);
-            remoteRuntime.SetCursorStreamingEnabled(isFrameWorkerRunning);
+            remoteRuntime.SetCursorStreamingEnabled(showCursor);
             remoteRuntime.SetVideoProtocol(protocol);
         }
 
@@ -139,7 +139,7 @@ namespace ZalmeTro.Guest.Scenes
 
         public int RemoteKeepAliveIntervalMs => 42;
 
-        public int RemoteVideoPresentIntervalMs => Math.Max(8, (int)Math.Round(1000d / Math.Max(1, GetReportIntervalSeconds())));
+        public int RemoteVideoPresentIntervalMs => Math.Max(8, (int)Math.Round(1000d / Math.Max(1, GetTargetFps())));
 
         public bool RequiresImmediatePresentOnFrameReady => remoteRuntime?.RequiresImmediatePresentOnFrameReady ?? false;
 
@@ -182,7 +182,7 @@ namespace ZalmeTro.Guest.Scenes
                 candidates.Add(hostAddress);
             }
 
-            foreach (var candidate in loginHistory)
+            foreach (var candidate in fallbackIps)
             {
                 if (!candidates.Contains(candidate, StringComparer.OrdinalIgnoreCase))
                 {
@@ -196,15 +196,15 @@ namespace ZalmeTro.Guest.Scenes
         // OnEnter - called when scene becomes active
         public void OnEnter()
         {
-            hotkeyArmed = true;
+            isWaitingForVideo = true;
 
-            if (isReconnecting)
+            if (hasEntered)
             {
                 return;
             }
 
-            isReconnecting = true;
-            imGuiApp?.ExecuteOnMainThread(() => _ = AfterInitializeStuff());
+            hasEntered = true;
+            imGuiApp?.ExecuteOnMainThread(() => _ = InitializeAndConnectAsync());
         }
 
         // OnRender - called every frame for rendering
@@ -219,13 +219,13 @@ namespace ZalmeTro.Guest.Scenes
             CheckNetworkTimeout();
 
             // Advance the toast queue once the current toast has expired
-            if (isProgressVisible && progressStartTime != DateTime.MinValue)
+            if (isToastVisible && toastStartTime != DateTime.MinValue)
             {
-                var elapsed = (DateTime.UtcNow - progressStartTime).TotalSeconds;
-                if (elapsed >= progressValue)
+                var elapsed = (DateTime.UtcNow - toastStartTime).TotalSeconds;
+                if (elapsed >= toastDuration)
                 {
-                    isProgressVisible = false;
-                    progressStartTime = DateTime.MinValue;
+                    isToastVisible = false;
+                    toastStartTime = DateTime.MinValue;
 
                     // Show queued message if any
                     if (pendingToasts.Count > 0)
@@ -237,7 +237,7 @@ namespace ZalmeTro.Guest.Scenes
             }
 
             var frameViewport = GetClientSize();
-            if (textureSize != frameViewport)
+            if (clientSize != frameViewport)
             {
                 ApplyClientSize(frameViewport, "render_viewport_change");
             }
@@ -256,28 +256,28 @@ namespace ZalmeTro.Guest.Scenes
             RenderRemoteFrame();
 
             // Hide overlay when first video frame arrived
-            if (hotkeyArmed && HasDisplayedFrame())
+            if (isWaitingForVideo && HasDisplayedFrame())
             {
-                hotkeyArmed = false;
+                isWaitingForVideo = false;
                 recoveryStartTime = DateTime.MinValue; // Reset timeout
                 Console.WriteLine("First video frame received - hiding connecting overlay");
             }
             TryShowConnectionWelcome();
 
             // Check connection timeout (only before first frame received)
-            if (hotkeyArmed && recoveryStartTime != DateTime.MinValue)
+            if (isWaitingForVideo && recoveryStartTime != DateTime.MinValue)
             {
                 var elapsed = (DateTime.UtcNow - recoveryStartTime).TotalSeconds;
                 if (elapsed > 8d)
                 {
                     Log.Warning($"Video timeout after {elapsed:F1} seconds");
 
-                    hotkeyArmed = false;
+                    isWaitingForVideo = false;
                     recoveryStartTime = DateTime.MinValue;
 
                     if (protocol != 1)
                     {
-                        SetDisconnectReason2("connect_failed");
+                        SetDisconnectReason("connect_failed");
                     }
 
                     if (protocol == 1)
@@ -300,7 +300,7 @@ namespace ZalmeTro.Guest.Scenes
             var viewport = GetClientSize();
             clientWidth = (int)viewport.X;
             clientHeight = (int)viewport.Y;
-            if (textureSize != viewport)
+            if (clientSize != viewport)
             {
                 ApplyClientSize(viewport, "render_viewport_post_video");
             }
@@ -333,26 +333,16 @@ namespace ZalmeTro.Guest.Scenes
                 ImGui.ColorConvertFloat4ToU32(new System.Numerics.Vector4(0, 0, 0, 1)));
 
             // Draw video frame if available
-            bool isConnecting = hotkeyArmed;
+            bool isConnecting = isWaitingForVideo;
             bool hasOpenModal = false;
 
             UpdateFpsMouseState();
 
-            var hasVideoTexture = GetDisplayedFrameHandle();
-            if (!isConnecting && hasVideoTexture != IntPtr.Zero && fallbackWidth > 0 && fallbackHeight > 0 && UpdateViewportLayout())
+            var videoTexture = GetDisplayedFrameHandle();
+            if (!isConnecting && videoTexture != IntPtr.Zero && videoWidth > 0 && videoHeight > 0 && UpdateViewportLayout())
             {
-                var tempWidth  = cursorDeadzone;
-                var tempHeight = cursorSensitivity;
-                var tempX      = cursorSpeed;
-                var tempY      = cursorAccel;
-
-                cursorSpeed = tempX;
-                cursorAccel = tempY;
-                cursorDeadzone = tempWidth;
-                cursorSensitivity = tempHeight;
-
-                ImGui.SetCursorPos(new System.Numerics.Vector2(tempX, tempY));
-                ImGui.Image(hasVideoTexture, new System.Numerics.Vector2(tempWidth, tempHeight));
+                ImGui.SetCursorPos(new System.Numerics.Vector2(videoOffsetX, videoOffsetY));
+                ImGui.Image(videoTexture, new System.Numerics.Vector2(videoRenderWidth, videoRenderHeight));
 
                 RefreshRemoteCursorOverlay();
                 DrawRemoteCursorOverlay(drawList);
@@ -381,7 +371,7 @@ namespace ZalmeTro.Guest.Scenes
                 DrawTopPanel(currentUI);
             }
 
-            if (!isConnecting && !hasOpenModal && isWaitingForSession)
+            if (!isConnecting && !hasOpenModal && showStats)
             {
                 DrawSessionStatusPanel(currentUI);
             }
@@ -404,7 +394,7 @@ namespace ZalmeTro.Guest.Scenes
             {
                 bool mouseOverImGui = ImGui.IsAnyItemHovered();
 
-                if (!mouseOverImGui && !fpsMouseStartFailed && !fpsMouseHoldOff && !inputLocked)
+                if (!mouseOverImGui && !isSettingsMenuOpen && !isShutdownMenuOpen && !inputLocked)
                 {
                     ImGui.SetMouseCursor(ImGuiMouseCursor.None);
                 }
@@ -424,10 +414,10 @@ namespace ZalmeTro.Guest.Scenes
 
             var uiRenderMs = Math.Max(0, ElapsedMilliseconds(uiStopwatch) - remoteCursorMs);
 
-            smoothedFps = renderSetupMs;
-            layoutStageMs = videoPollMs;
-            renderStageMs = remoteCursorMs;
-            presentStageMs = uiRenderMs;
+            sceneStateMs = renderSetupMs;
+            sceneVideoMs = videoPollMs;
+            sceneInputMs = remoteCursorMs;
+            sceneUiMs = uiRenderMs;
         }
 
         public void PumpRenderThreadDecodeOnly()
@@ -473,32 +463,32 @@ namespace ZalmeTro.Guest.Scenes
             float _panelTotalH = _panelButtonHeight + panelPadding * 2f;
             bool _mouseAtTop = io.MousePos.Y < 12f;
             float _panelX;
-            if (cursorScale >= 0f)
-                _panelX = (viewportSize.X - _panelTotalW) * (cursorScale / 100f);
+            if (topPanelPercent >= 0f)
+                _panelX = (viewportSize.X - _panelTotalW) * (topPanelPercent / 100f);
             else
                 _panelX = (viewportSize.X - _panelTotalW) / 2f;
-            float _panelY = -_panelTotalH + _panelTotalH * mouseWheelDelta;
+            float _panelY = -_panelTotalH + _panelTotalH * topPanelReveal;
             bool _mouseOverPanel = false;
-            if (mouseWheelDelta > 0.01f &&
+            if (topPanelReveal > 0.01f &&
                 io.MousePos.X >= _panelX && io.MousePos.X <= _panelX + _panelTotalW &&
                 io.MousePos.Y >= _panelY && io.MousePos.Y <= _panelY + _panelTotalH)
                 _mouseOverPanel = true;
 
-            if (_mouseOverPanel || fpsMouseStartFailed || fpsMouseHoldOff)
+            if (_mouseOverPanel || isSettingsMenuOpen || isShutdownMenuOpen)
             { ImGui.SetMouseCursor(ImGuiMouseCursor.Hand); }
 
-            bool _panelVisible = _mouseAtTop || _mouseOverPanel || fpsMouseStartFailed || fpsMouseHoldOff;
+            bool _panelVisible = _mouseAtTop || _mouseOverPanel || isSettingsMenuOpen || isShutdownMenuOpen;
             if (_panelVisible) lastMouseTime = DateTime.UtcNow;
             float _secSincePanel = (float)(DateTime.UtcNow - lastMouseTime).TotalSeconds;
             bool _wantVisible = _panelVisible || _secSincePanel < 1.0f;
             float _animTarget = _wantVisible ? 1f : 0f;
-            mouseWheelDelta += (_animTarget - mouseWheelDelta) * io.DeltaTime * 10f;
-            if (Math.Abs(_animTarget - mouseWheelDelta) >= 0.01f || _wantVisible || fpsMouseStartFailed || fpsMouseHoldOff || isCursorVisible)
+            topPanelReveal += (_animTarget - topPanelReveal) * io.DeltaTime * 10f;
+            if (Math.Abs(_animTarget - topPanelReveal) >= 0.01f || _wantVisible || isSettingsMenuOpen || isShutdownMenuOpen || isDraggingTopPanel)
                 imGuiApp?.RequestRender();
-            if (Math.Abs(_animTarget - mouseWheelDelta) < 0.01f)
-                mouseWheelDelta = _animTarget;
+            if (Math.Abs(_animTarget - topPanelReveal) < 0.01f)
+                topPanelReveal = _animTarget;
 
-            if (mouseWheelDelta <= 0.01f && !_wantVisible)
+            if (topPanelReveal <= 0.01f && !_wantVisible)
             {
                 float _indW = 3f;
                 var _indPos = ImGui.GetWindowPos() + new System.Numerics.Vector2(_panelX, 0f);
@@ -515,20 +505,20 @@ namespace ZalmeTro.Guest.Scenes
 
             if (ImGui.IsItemActive() && ImGui.IsMouseDragging(ImGuiMouseButton.Left))
             {
-                if (!isCursorVisible)
+                if (!isDraggingTopPanel)
                 {
-                    isCursorVisible = true;
+                    isDraggingTopPanel = true;
                     var _contentScreenOrigin2 = ImGui.GetWindowPos() + panelPos;
-                    lastMousePosition = io.MousePos - _contentScreenOrigin2;
+                    topPanelDragOffset = io.MousePos - _contentScreenOrigin2;
                 }
-                float _newContentX = io.MousePos.X - lastMousePosition.X - ImGui.GetWindowPos().X;
+                float _newContentX = io.MousePos.X - topPanelDragOffset.X - ImGui.GetWindowPos().X;
                 _newContentX = Math.Clamp(_newContentX, 0f, Math.Max(0f, viewportSize.X - _panelTotalW));
                 float _maxPanelX = viewportSize.X - _panelTotalW;
-                cursorScale = _maxPanelX > 0 ? (_newContentX / _maxPanelX) * 100f : 50f;
+                topPanelPercent = _maxPanelX > 0 ? (_newContentX / _maxPanelX) * 100f : 50f;
             }
-            else if (isCursorVisible)
+            else if (isDraggingTopPanel)
             {
-                isCursorVisible = false;
+                isDraggingTopPanel = false;
                 SaveSettings();
             }
 
@@ -536,7 +526,7 @@ namespace ZalmeTro.Guest.Scenes
             var _contentScreenOrigin = ImGui.GetWindowPos();
             var _bgTopLeft     = _contentScreenOrigin + panelPos;
             var _bgBottomRight = _bgTopLeft + new System.Numerics.Vector2(_panelTotalW, _panelTotalH);
-            clipRect = new System.Numerics.Vector4(_bgTopLeft.X, _bgTopLeft.Y, _panelTotalW, _panelTotalH);
+            topPanelRect = new System.Numerics.Vector4(_bgTopLeft.X, _bgTopLeft.Y, _panelTotalW, _panelTotalH);
             _panelDrawList.AddRectFilled(_bgTopLeft, _bgBottomRight,
                 ImGui.ColorConvertFloat4ToU32(new System.Numerics.Vector4(0.1f, 0.1f, 0.1f, 0.9f)), 10f, ImDrawFlags.RoundCornersBottom);
             float _indicatorH = 3f;
@@ -558,7 +548,7 @@ namespace ZalmeTro.Guest.Scenes
             if (ImGui.Button(settingsId, new System.Numerics.Vector2(_settingsTextW, _panelButtonHeight)))
             {
                 PlayClickSound();
-                fpsMouseStartFailed = !fpsMouseStartFailed; fpsMouseHoldOff = false;
+                isSettingsMenuOpen = !isSettingsMenuOpen; isShutdownMenuOpen = false;
             }
             if (ImGui.IsItemHovered()) ImGui.SetMouseCursor(ImGuiMouseCursor.Hand);
             w += _settingsTextW + buttonGap;
@@ -573,14 +563,14 @@ namespace ZalmeTro.Guest.Scenes
                 if (ImGui.Button(shutdownId, new System.Numerics.Vector2(_shutdownTextW, _panelButtonHeight)))
                 {
                     PlayClickSound();
-                    fpsMouseHoldOff = !fpsMouseHoldOff; fpsMouseStartFailed = false;
+                    isShutdownMenuOpen = !isShutdownMenuOpen; isSettingsMenuOpen = false;
                 }
                 ImGui.PopStyleColor(3);
             }
             else if (ImGui.Button(shutdownId, new System.Numerics.Vector2(_shutdownTextW, _panelButtonHeight)))
             {
                 PlayClickSound();
-                fpsMouseHoldOff = !fpsMouseHoldOff; fpsMouseStartFailed = false;
+                isShutdownMenuOpen = !isShutdownMenuOpen; isSettingsMenuOpen = false;
             }
             if (ImGui.IsItemHovered()) ImGui.SetMouseCursor(ImGuiMouseCursor.Hand);
             w += _shutdownTextW + buttonGap;
@@ -609,7 +599,7 @@ namespace ZalmeTro.Guest.Scenes
             ImGui.PopFont();
 
             // Dropdown for settings menu
-            if (fpsMouseStartFailed)
+            if (isSettingsMenuOpen)
             {
                 float _dropX = panelPos.X;
                 float _dropY = panelPos.Y + _panelTotalH + 5f;
@@ -617,7 +607,7 @@ namespace ZalmeTro.Guest.Scenes
                 DrawSettingsDropdown(uiSnapshot);
             }
 
-            if (fpsMouseHoldOff)
+            if (isShutdownMenuOpen)
             {
                 float _dropX = panelPos.X + h + _settingsTextW + buttonGap;
                 float _dropY = panelPos.Y + _panelTotalH + 5f;
@@ -631,13 +621,13 @@ namespace ZalmeTro.Guest.Scenes
             var origin = ImGui.GetCursorScreenPos();
             ImGui.PushFont(FontRegistry.GetFont(FontRegistry.Role.Body, 14f));
             ImGui.PushStyleVar(ImGuiStyleVar.FramePadding, new System.Numerics.Vector2(8f, 3f));
-            ImGui.PushStyleVar((ImGuiStyleVar)CursorHeightMetric, new System.Numerics.Vector2(0f, 4f));
+            ImGui.PushStyleVar(ImGuiStyleVar.ItemSpacing, new System.Numerics.Vector2(0f, 4f));
             ImGui.PushStyleVar(ImGuiStyleVar.FrameRounding, 8f);
 
             float frameHeight = ImGui.GetFrameHeight();
             float buttonHeight = MathF.Max(24f, frameHeight);
             float dropdownHeight = MathF.Ceiling((hasClipboardFiles ? 6f : 5f) * buttonHeight + 7f * frameHeight + 12f + 56f + 20f);
-            leftPanelRect = new System.Numerics.Vector4(origin.X, origin.Y, 224f, dropdownHeight);
+            settingsMenuRect = new System.Numerics.Vector4(origin.X, origin.Y, 224f, dropdownHeight);
 
             // Swallow clicks on the dropdown background
             ImGui.InvisibleButton("##DropdownBackground", new System.Numerics.Vector2(224f, dropdownHeight));
@@ -668,32 +658,32 @@ namespace ZalmeTro.Guest.Scenes
             ImGui.BeginGroup();
 
             // Quality, frame rate and transport submenus
-            windowPosition = ImGui.GetCursorScreenPos();
+            qualityButtonPos = ImGui.GetCursorScreenPos();
             if (ImGui.Button(uiSnapshot.QualityMenuLabel, new System.Numerics.Vector2(itemWidth, buttonHeight)))
             {
                 PlayClickSound();
-                isClipboardSyncing = !isClipboardSyncing;
+                isQualityMenuOpen = !isQualityMenuOpen;
                 fpsPopupOpen = false;
-                isMessageShown = false;
+                isTransportMenuOpen = false;
             }
             if (ImGui.IsItemHovered()) ImGui.SetMouseCursor(ImGuiMouseCursor.Hand);
 
-            windowSize = ImGui.GetCursorScreenPos();
+            frameRateButtonPos = ImGui.GetCursorScreenPos();
             if (ImGui.Button(uiSnapshot.FrameRateMenuLabel, new System.Numerics.Vector2(itemWidth, buttonHeight)))
             {
                 PlayClickSound();
                 fpsPopupOpen = !fpsPopupOpen;
-                isClipboardSyncing = false;
-                isMessageShown = false;
+                isQualityMenuOpen = false;
+                isTransportMenuOpen = false;
             }
             if (ImGui.IsItemHovered()) ImGui.SetMouseCursor(ImGuiMouseCursor.Hand);
 
-            cursorPosition = ImGui.GetCursorScreenPos();
+            transportButtonPos = ImGui.GetCursorScreenPos();
             if (ImGui.Button(uiSnapshot.TransportMenuLabel, new System.Numerics.Vector2(itemWidth, buttonHeight)))
             {
                 PlayClickSound();
-                isMessageShown = !isMessageShown;
-                isClipboardSyncing = false;
+                isTransportMenuOpen = !isTransportMenuOpen;
+                isQualityMenuOpen = false;
                 fpsPopupOpen = false;
             }
             if (ImGui.IsItemHovered()) ImGui.SetMouseCursor(ImGuiMouseCursor.Hand);
@@ -704,7 +694,7 @@ namespace ZalmeTro.Guest.Scenes
                 ImGui.ColorConvertFloat4ToU32(new System.Numerics.Vector4(0.965f, 0.718f, 0.235f, 0.2f)), 1f);
             ImGui.Dummy(new System.Numerics.Vector2(0f, 4f));
 
-            if (ImGui.Checkbox("통계 표시", ref isWaitingForSession))
+            if (ImGui.Checkbox("통계 표시", ref showStats))
             {
                 SaveSettings();
             }
@@ -717,20 +707,20 @@ namespace ZalmeTro.Guest.Scenes
                 SaveSettings();
             }
 
-            bool cursorValue = isFrameWorkerRunning;
+            bool cursorValue = showCursor;
             if (ImGui.Checkbox("커서 표시", ref cursorValue))
             {
-                isFrameWorkerRunning = cursorValue;
-                remoteRuntime?.SetCursorStreamingEnabled(isFrameWorkerRunning);
+                showCursor = cursorValue;
+                remoteRuntime?.SetCursorStreamingEnabled(showCursor);
                 RefreshScreenAsync(true);
                 SaveSettings();
             }
 
-            bool audioValue = isStreamReady;
+            bool audioValue = soundEnabled;
             if (ImGui.Checkbox("소리", ref audioValue))
             {
-                isStreamReady = audioValue;
-                SetSoundEnabledAsync(isStreamReady);
+                soundEnabled = audioValue;
+                SetSoundEnabledAsync(soundEnabled);
                 SaveSettings();
             }
 
@@ -768,10 +758,10 @@ namespace ZalmeTro.Guest.Scenes
             {
                 PlayClickSound();
                 TriggerRemoteTaskManagerShortcut();
-                fpsMouseStartFailed = false;
-                isClipboardSyncing = false;
+                isSettingsMenuOpen = false;
+                isQualityMenuOpen = false;
                 fpsPopupOpen = false;
-                isMessageShown = false;
+                isTransportMenuOpen = false;
             }
             if (ImGui.IsItemHovered()) ImGui.SetMouseCursor(ImGuiMouseCursor.Hand);
 
@@ -781,10 +771,10 @@ namespace ZalmeTro.Guest.Scenes
                 {
                     PlayClickSound();
                     RequestPaste();
-                    fpsMouseStartFailed = false;
-                    isClipboardSyncing = false;
+                    isSettingsMenuOpen = false;
+                    isQualityMenuOpen = false;
                     fpsPopupOpen = false;
-                    isMessageShown = false;
+                    isTransportMenuOpen = false;
                 }
                 if (ImGui.IsItemHovered())
                 {
@@ -796,7 +786,7 @@ namespace ZalmeTro.Guest.Scenes
             if (ImGui.Button("닫기", new System.Numerics.Vector2(itemWidth, buttonHeight)))
             {
                 PlayClickSound();
-                fpsMouseStartFailed = false;
+                isSettingsMenuOpen = false;
             }
             if (ImGui.IsItemHovered()) ImGui.SetMouseCursor(ImGuiMouseCursor.Hand);
 
@@ -805,19 +795,19 @@ namespace ZalmeTro.Guest.Scenes
             ImGui.PopStyleVar(3);
             ImGui.PopFont();
 
-            if (isClipboardSyncing)
+            if (isQualityMenuOpen)
             {
-                DrawQualityDropdown(windowPosition + new System.Numerics.Vector2(itemWidth, 0f));
+                DrawQualityDropdown(qualityButtonPos + new System.Numerics.Vector2(itemWidth, 0f));
             }
 
             if (fpsPopupOpen)
             {
-                DrawFpsDropdown(windowSize + new System.Numerics.Vector2(itemWidth, 0f));
+                DrawFpsDropdown(frameRateButtonPos + new System.Numerics.Vector2(itemWidth, 0f));
             }
 
-            if (isMessageShown)
+            if (isTransportMenuOpen)
             {
-                DrawProtocolDropdown(cursorPosition + new System.Numerics.Vector2(itemWidth, 0f));
+                DrawProtocolDropdown(transportButtonPos + new System.Numerics.Vector2(itemWidth, 0f));
             }
         }
 
@@ -838,7 +828,7 @@ namespace ZalmeTro.Guest.Scenes
         }
 
         // Schedule shutdown after specified minutes
-        private void UpdateRemainingMinutes(int minutes)
+        private void ScheduleShutdown(int minutes)
         {
             SendScheduledDisconnectAsync(minutes);
         }
