@@ -20,7 +20,7 @@ public class ShutdownNoticeTrackerTests
         Assert.Null(tracker.ProcessSnapshot(new(1_005, "n1", "서버 점검 안내", "t1", "저장하세요", 1_600, false), 5));
 
         // The admin withdraws the deadline while posting a new notice: both, the notice first.
-        Assert.Equal("긴급 공지\n연장되었습니다\n\n" + IniConfig.r,
+        Assert.Equal("긴급 공지\n연장되었습니다\n\n" + SessionNoticeTexts.ScheduledDisconnectCancelled,
             tracker.ProcessSnapshot(new(1_010, "n2", "연장되었습니다", null, null, null, false), 10));
         Assert.Null(tracker.GetRemainingSeconds(10));
         Assert.Null(tracker.BuildCountdownMessage(10));

@@ -101,9 +101,9 @@ internal sealed class RecordingDecoder : IVideoDecoder
         return frames;
     }
 
-    public bool DecodePacket(byte[] data, int length, long captureUtcTicks) => _frames.Writer.TryWrite((data[..length], captureUtcTicks));
+    public bool DecodePacket(byte[] data, int length, long captureUnixUs) => _frames.Writer.TryWrite((data[..length], captureUnixUs));
 
-    public bool DecodeFrame(byte[] data, long captureUtcTicks) => DecodePacket(data, data.Length, captureUtcTicks);
+    public bool DecodeFrame(byte[] data, long captureUnixUs) => DecodePacket(data, data.Length, captureUnixUs);
 
     public bool Initialize() => true;
 

@@ -369,8 +369,7 @@ namespace ZalmeTro.Guest.Audio
 
             var amp = Math.Clamp(amplitude, 0f, 0.9f);
             var twoPi = Math.PI * 2;
-            var duration = seconds;
-            var k = (endHz - startHz) / duration; // Hz per second
+            var k = (endHz - startHz) / seconds; // Hz per second
             var fadeSamples = (int)(sampleRate * 0.005);
             fadeSamples = Math.Min(fadeSamples, totalSamples / 2);
 

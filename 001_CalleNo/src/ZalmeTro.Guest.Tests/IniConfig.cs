@@ -3,8 +3,8 @@ namespace ZalmeTro.Guest.App;
 /// <summary>
 /// Fixed notice texts of the session-time notices.
 /// </summary>
-internal static class IniConfig
+internal static class SessionNoticeTexts
 {
     /// <summary>Shown when an administrator withdraws a scheduled disconnect.</summary>
-    public const string r = "관리자 예약 종료가 취소되었습니다.";
+    public const string ScheduledDisconnectCancelled = "관리자 예약 종료가 취소되었습니다.";
 }

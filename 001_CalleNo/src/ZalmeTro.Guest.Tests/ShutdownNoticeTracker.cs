@@ -45,7 +45,7 @@ internal sealed class ShutdownNoticeTracker
 
         if (hadDeadline && deadlineEpoch == null)
         {
-            result = JoinMessages(result, IniConfig.r);
+            result = JoinMessages(result, SessionNoticeTexts.ScheduledDisconnectCancelled);
         }
 
         return result;

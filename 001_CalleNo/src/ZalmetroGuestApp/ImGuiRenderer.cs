@@ -310,7 +310,7 @@ public partial class ImGuiRenderer : IDisposable
         fontTextureView = device.CreateShaderResourceView(fontTexture);
 
         // With DirectX, the shader resource view pointer is used as the texture ID
-        io.Fonts.SetTexID((IntPtr)fontTextureView.NativePointer);
+        io.Fonts.SetTexID(fontTextureView.NativePointer);
         io.Fonts.ClearTexData();
 
         Console.WriteLine($"[ImGuiRenderer] Font texture created, TexID: {io.Fonts.TexID}");

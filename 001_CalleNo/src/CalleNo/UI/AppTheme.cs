@@ -256,13 +256,13 @@ namespace ZalmeTro.Guest.App
 
                 if (noto != nint.Zero && koreanCompositeSizes.Contains((role, px)))
                 {
-                    var config2 = ImGuiNET.ImGuiNative.ImFontConfig_ImFontConfig();
-                    config2->FontDataOwnedByAtlas = 0;
-                    config2->MergeMode = 1;
-                    config2->OversampleH = 1;
-                    config2->OversampleV = 1;
-                    config2->PixelSnapH = 1;
-                    io.Fonts.AddFontFromMemoryTTF(noto, notoLen, px, config2, koreanRanges);
+                    var mergeConfig = ImGuiNET.ImGuiNative.ImFontConfig_ImFontConfig();
+                    mergeConfig->FontDataOwnedByAtlas = 0;
+                    mergeConfig->MergeMode = 1;
+                    mergeConfig->OversampleH = 1;
+                    mergeConfig->OversampleV = 1;
+                    mergeConfig->PixelSnapH = 1;
+                    io.Fonts.AddFontFromMemoryTTF(noto, notoLen, px, mergeConfig, koreanRanges);
                 }
 
                 fonts[new FontKey(role, px)] = f;

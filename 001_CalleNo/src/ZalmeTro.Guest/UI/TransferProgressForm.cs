@@ -71,7 +71,7 @@ namespace ZalmeTro.Guest.UI
                 Size = new Size(440, 30),
                 Style = ProgressBarStyle.Continuous,
                 Minimum = 0,
-                Maximum = PROGRESS_UPDATE_INTERVAL_MS
+                Maximum = 100
             };
             
             // 속도 레이블
@@ -88,7 +88,7 @@ namespace ZalmeTro.Guest.UI
             btnCancel = new Button
             {
                 Location = new Point(190, 140),
-                Size = new Size(PROGRESS_UPDATE_INTERVAL_MS, 30),
+                Size = new Size(100, 30),
                 Text = "취소",
                 Font = new Font("Segoe UI", 9),
                 FlatStyle = FlatStyle.Flat,
@@ -166,7 +166,7 @@ namespace ZalmeTro.Guest.UI
                 if (totalBytes > 0)
                 {
                     int percentage = (int)((transferredBytes * 100) / totalBytes);
-                    progressBar.Value = Math.Min(percentage, PROGRESS_UPDATE_INTERVAL_MS);
+                    progressBar.Value = Math.Min(percentage, 100);
                 }
                 
                 // 상태 레이블 업데이트
@@ -213,7 +213,7 @@ namespace ZalmeTro.Guest.UI
                     return;
                 }
                 
-                progressBar.Value = PROGRESS_UPDATE_INTERVAL_MS;
+                progressBar.Value = 100;
                 lblStatus.Text = "전송 완료!";
                 lblSpeed.Text = "";
                 btnCancel.Text = "닫기";

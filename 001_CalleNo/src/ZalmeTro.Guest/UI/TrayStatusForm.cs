@@ -169,11 +169,10 @@ public sealed class TrayStatusForm : Form
             }
             using GraphicsPath graphicsPath = new GraphicsPath();
             Rectangle rectangle = new Rectangle(0, 0, base.Width, base.Height);
-            int num = CornerRadius;
-            graphicsPath.AddArc(rectangle.X, rectangle.Y, num, num, 180f, 90f);
-            graphicsPath.AddArc(rectangle.Right - num, rectangle.Y, num, num, 270f, 90f);
-            graphicsPath.AddArc(rectangle.Right - num, rectangle.Bottom - num, num, num, 0f, 90f);
-            graphicsPath.AddArc(rectangle.X, rectangle.Bottom - num, num, num, 90f, 90f);
+            graphicsPath.AddArc(rectangle.X, rectangle.Y, CornerRadius, CornerRadius, 180f, 90f);
+            graphicsPath.AddArc(rectangle.Right - CornerRadius, rectangle.Y, CornerRadius, CornerRadius, 270f, 90f);
+            graphicsPath.AddArc(rectangle.Right - CornerRadius, rectangle.Bottom - CornerRadius, CornerRadius, CornerRadius, 0f, 90f);
+            graphicsPath.AddArc(rectangle.X, rectangle.Bottom - CornerRadius, CornerRadius, CornerRadius, 90f, 90f);
             graphicsPath.CloseFigure();
             base.Region = new Region(graphicsPath);
         }
@@ -203,7 +202,7 @@ public sealed class TrayStatusForm : Form
 
     public void ShowNearTray()
     {
-        Rectangle r = Screen.PrimaryScreen?.WorkingArea ?? Screen.GetWorkingArea((Control)this);
+        Rectangle r = Screen.PrimaryScreen?.WorkingArea ?? Screen.GetWorkingArea(this);
         base.Location = new Point(
             Math.Max(r.Left, r.Right - base.Width - 10), 
             Math.Max(r.Top, r.Bottom - base.Height - 74));

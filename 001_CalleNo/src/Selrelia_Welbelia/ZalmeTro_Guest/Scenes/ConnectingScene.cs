@@ -21,7 +21,7 @@ internal static class TitleCardRenderer
         string cancelLabel)
     {
         var drawList = ImGui.GetWindowDrawList();
-        float scale = Math.Clamp(MathF.Min(size.X / 1200f, size.Y / 675f), 0.72f, 1f);
+        float scale = Math.Clamp(MathF.Min(size.X / ReferenceWidth, size.Y / ReferenceHeight), 0.72f, 1f);
         float spinnerRadius = 22f * scale;
         float spinnerThickness = 3f * scale;
         float spinnerGap = 24f * scale;
@@ -36,7 +36,7 @@ internal static class TitleCardRenderer
         float titlePx = ((size.X < 760f || size.Y < 520f) ? 34 : 40);
         float subPx = ((scale < 0.85f) ? 16 : 18);
         float statusPx = ((scale < 0.85f) ? 16 : 18);
-        float px = ((scale < 0.85f) ? 14 : 16);
+        float cancelPx = ((scale < 0.85f) ? 14 : 16);
         drawList.AddRectFilled(origin, origin + size, UiWidgets.ColorToU32(Palette.Background));
         float maxWidth = Math.Max(160f, size.X - sideMargin * 2f);
         string eyebrowText = Fit(eyebrow, FontRegistry.Role.MonoBold, eyebrowPx, maxWidth);
@@ -80,16 +80,16 @@ internal static class TitleCardRenderer
         if (cancelLabel != null)
         {
             y += cancelGap;
-            ImGui.PushFont(FontRegistry.GetFont(FontRegistry.Role.Mono, px));
-            string cancelText = Fit(cancelLabel, FontRegistry.Role.Mono, px, maxWidth);
+            ImGui.PushFont(FontRegistry.GetFont(FontRegistry.Role.Mono, cancelPx));
+            string cancelText = Fit(cancelLabel, FontRegistry.Role.Mono, cancelPx, maxWidth);
             Vector2 cancelSize = ImGui.CalcTextSize(cancelText);
             float buttonWidth = cancelSize.X + buttonPadding;
             Vector2 buttonMin = new Vector2(x - buttonWidth / 2f, y);
-            Vector2 pMax = new Vector2(x + buttonWidth / 2f, y + buttonHeight);
-            drawList.AddRect(buttonMin, pMax, UiWidgets.ColorToU32(Palette.Border), buttonHeight / 2f, ImDrawFlags.None, 1f);
+            Vector2 buttonMax = new Vector2(x + buttonWidth / 2f, y + buttonHeight);
+            drawList.AddRect(buttonMin, buttonMax, UiWidgets.ColorToU32(Palette.Border), buttonHeight / 2f, ImDrawFlags.None, 1f);
             drawList.AddText(new Vector2(x - cancelSize.X / 2f, y + (buttonHeight - cancelSize.Y) / 2f), UiWidgets.ColorToU32(Palette.TextMuted), cancelText);
             ImGui.PopFont();
-            return new Vector4(buttonMin.X, buttonMin.Y, pMax.X, pMax.Y);
+            return new Vector4(buttonMin.X, buttonMin.Y, buttonMax.X, buttonMax.Y);
         }
         return null;
     }

@@ -2,8 +2,8 @@ using System.Reflection;
 
 namespace ObneFen.Client.Runtime {
     internal static class CodecNegotiator {
-        private const string Legacy = "h264";
-        private const string Compact = "hevc";
+        private const string H264 = "h264";
+        private const string Hevc = "hevc";
 
         /// <summary>Builds the client VideoCodec preference.</summary>
         public static string GetEncoderOptions() {
@@ -20,7 +20,7 @@ namespace ObneFen.Client.Runtime {
         /// replacement fails.
         /// </summary>
         public static Task SwitchDecoderCodec(ZalmeTro.Guest.Runtime.ClientRemoteRuntime runtime, string serverCodec, int serverWidth, int serverHeight) {
-            var target = IsCompact(serverCodec) ? Compact : Legacy;
+            var target = IsHevc(serverCodec) ? Hevc : H264;
             var runtimeType = runtime.GetType();
             var pipelineField = runtimeType.GetField("_pipeline", BindingFlags.Instance | BindingFlags.NonPublic)
                 ?? throw new MissingFieldException(runtimeType.FullName, "_pipeline");
@@ -28,7 +28,7 @@ namespace ObneFen.Client.Runtime {
             var pipelineType = pipeline.GetType();
             var codecField = pipelineType.GetField("_codecName", BindingFlags.Instance | BindingFlags.NonPublic)
                 ?? throw new MissingFieldException(pipelineType.FullName, "_codecName");
-            var current = codecField.GetValue(pipeline) as string ?? Legacy;
+            var current = codecField.GetValue(pipeline) as string ?? H264;
             if (string.Equals(current, target, StringComparison.OrdinalIgnoreCase)) {
                 return Task.CompletedTask;
             }
@@ -47,7 +47,7 @@ namespace ObneFen.Client.Runtime {
             return Task.CompletedTask;
         }
 
-        private static bool IsCompact(string? codec)
+        private static bool IsHevc(string? codec)
             => codec?.Contains("265", StringComparison.OrdinalIgnoreCase) == true
                || codec?.Contains("hevc", StringComparison.OrdinalIgnoreCase) == true;
     }
