@@ -8,7 +8,7 @@ public static class ClipboardPacketSerializer
 {
     public static byte[] Serialize(ClipboardPacket packet)
     {
-        var data = new byte[5 + packet.Data.Length];  // Type (1 byte) + Length (4 bytes) + Data
+        var data = new byte[ClipboardPacket.HeaderSize + packet.Data.Length];  // Type (1 byte) + Length (4 bytes) + Data
 
         int offset = 0;
         data[offset++] = (byte)packet.DataType;
@@ -23,7 +23,7 @@ public static class ClipboardPacketSerializer
 
     public static ClipboardPacket Deserialize(ReadOnlySpan<byte> data)
     {
-        if (data.Length < 5)
+        if (data.Length < ClipboardPacket.HeaderSize)
             throw new ArgumentException("Data too short");
 
         int offset = 0;

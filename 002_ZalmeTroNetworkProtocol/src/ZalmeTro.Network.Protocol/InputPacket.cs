@@ -5,7 +5,7 @@ public static class InputPacketSerializer
 {
     public static unsafe byte[] SerializeMouse(MouseInputPacket packet)
     {
-        var data = new byte[16];
+        var data = new byte[MouseInputPacket.Size];
         fixed (byte* dataPtr = data)
         {
             *(MouseInputPacket*)dataPtr = packet;
@@ -15,7 +15,7 @@ public static class InputPacketSerializer
 
     public static unsafe byte[] SerializeKeyboard(KeyboardInputPacket packet)
     {
-        var data = new byte[8];
+        var data = new byte[KeyboardInputPacket.Size];
         fixed (byte* dataPtr = data)
         {
             *(KeyboardInputPacket*)dataPtr = packet;
@@ -25,9 +25,9 @@ public static class InputPacketSerializer
 
     public static unsafe MouseInputPacket DeserializeMouse(ReadOnlySpan<byte> data)
     {
-        if (data.Length < 16)
+        if (data.Length < MouseInputPacket.Size)
         {
-            throw new ArgumentException($"Data too small for MouseInputPacket (expected {16}, got {data.Length})");
+            throw new ArgumentException($"Data too small for MouseInputPacket (expected {MouseInputPacket.Size}, got {data.Length})");
         }
 
         fixed (byte* dataPtr = &data.GetPinnableReference())
@@ -38,9 +38,9 @@ public static class InputPacketSerializer
 
     public static unsafe KeyboardInputPacket DeserializeKeyboard(ReadOnlySpan<byte> data)
     {
-        if (data.Length < 8)
+        if (data.Length < KeyboardInputPacket.Size)
         {
-            throw new ArgumentException($"Data too small for KeyboardInputPacket (expected {8}, got {data.Length})");
+            throw new ArgumentException($"Data too small for KeyboardInputPacket (expected {KeyboardInputPacket.Size}, got {data.Length})");
         }
 
         fixed (byte* dataPtr = &data.GetPinnableReference())

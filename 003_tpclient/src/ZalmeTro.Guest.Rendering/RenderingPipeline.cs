@@ -22,7 +22,7 @@ public sealed partial class RenderingPipeline : IClipboardLoopGuard, IDisposable
             _nvdecGraphicsRecoveryRetryCount = 0;
         }
 
-        if (_nvdecGraphicsRecoveryRetryCount >= 1)
+        if (_nvdecGraphicsRecoveryRetryCount >= NvdecGraphicsRecoveryRetryLimit)
             return false;
 
         _nvdecGraphicsRecoveryRetryCount++;
@@ -258,7 +258,7 @@ public sealed partial class RenderingPipeline : IClipboardLoopGuard, IDisposable
         _pendingServerResolutionSinceUtc = DateTime.UtcNow;
         _pendingServerResolutionApplyUtc = immediate
             ? _pendingServerResolutionSinceUtc
-            : _pendingServerResolutionSinceUtc.AddMilliseconds(350);
+            : _pendingServerResolutionSinceUtc.AddMilliseconds(ServerResolutionSettleMs);
 
         Console.WriteLine(
             $"[PIPELINE] Scheduled pending server resolution: {targetWidth}x{targetHeight} " +

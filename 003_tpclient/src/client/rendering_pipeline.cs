@@ -42,8 +42,8 @@ namespace ZalmeTro.Guest.Rendering
 
                 int generationId = _streamGenerationId > 0 ? _streamGenerationId : 1;
                 int profileVersion = _streamProfileVersion > 0 ? _streamProfileVersion : 1;
-                byte[] payload = new byte[9];
-                payload[0] = 1;
+                byte[] payload = new byte[GenerationReadyPacket.Size];
+                payload[0] = GenerationReadyPacket.Version;
                 BitConverter.GetBytes(generationId).CopyTo(payload, 1);
                 BitConverter.GetBytes(profileVersion).CopyTo(payload, 5);
                 Console.WriteLine($"📤 [CLIENT] Sending GenerationReady to server (generation={generationId}, profile={profileVersion})");
@@ -427,15 +427,15 @@ namespace ZalmeTro.Guest.Rendering
                 _currentDecodeLatencyMs >= 16.0 ||
                 _currentRenderQueueLatencyMs >= 16.0)
             {
-                return 4;
+                return GPU_PRESSURE_MAX_QUEUE_SIZE;
             }
 
             if (transportLatency >= 28.0)
             {
-                return 5;
+                return GPU_JITTER_MAX_QUEUE_SIZE;
             }
 
-            return 6;
+            return GPU_DEFAULT_MAX_QUEUE_SIZE;
         }
 
         private int GetEffectiveMaxQueueSize()
@@ -445,7 +445,7 @@ namespace ZalmeTro.Guest.Rendering
                 // AMD hybrid already pays for CPU NV12 staging before the upload path.
                 // Keep it closer to the CPU path and let the decode budget drop the backlog
                 // instead of letting stale frames pile up behind an extra GPU queue stage.
-                return 2;
+                return AMD_HYBRID_MAX_QUEUE_SIZE;
             }
 
             if (IsLowLatencyGpuDecodePath())
@@ -453,7 +453,7 @@ namespace ZalmeTro.Guest.Rendering
                 return GetAdaptiveGpuMaxQueueSize();
             }
 
-            return 3;
+            return MAX_QUEUE_SIZE;
         }
 
         private bool ShouldPreferLatestFrameQueue()
@@ -490,8 +490,8 @@ namespace ZalmeTro.Guest.Rendering
             {
                 return GetAdaptiveGpuMaxQueueSize() switch
                 {
-                    5 => Math.Clamp(frameBudgetMs * 6.5, 90.0, 145.0),
-                    6 => Math.Clamp(frameBudgetMs * 5.25, 75.0, 120.0),
+                    GPU_JITTER_MAX_QUEUE_SIZE => Math.Clamp(frameBudgetMs * 6.5, 90.0, 145.0),
+                    GPU_DEFAULT_MAX_QUEUE_SIZE => Math.Clamp(frameBudgetMs * 5.25, 75.0, 120.0),
                     _ => Math.Clamp(frameBudgetMs * 4.0, 55.0, 95.0)
                 };
             }

@@ -25,7 +25,7 @@ namespace ZalmeTro.Guest.Network
         private readonly string _channelName;
 
         private readonly ZalmeTroFrameAssembler _frameAssembler = new ZalmeTroFrameAssembler();
-        private readonly byte[] _headerBuffer = new byte[12];
+        private readonly byte[] _headerBuffer = new byte[PacketHeader.Size];
         private byte[] _payloadBuffer = new byte[65536];
 
         public event Action<PacketType, ReadOnlyMemory<byte>>? OnPacketReceived;
@@ -175,8 +175,8 @@ namespace ZalmeTro.Guest.Network
                 await SendPacketAsync(PacketType.StartAuth, authBytes).ConfigureAwait(false);
 
                 // Wait for auth response
-                var smartAuthTask = Task.Delay(startAuthTimeout ?? TimeSpan.FromSeconds(2));
-                while (!IsAuthenticated && !smartAuthTask.IsCompleted)
+                var authTimeoutTask = Task.Delay(startAuthTimeout ?? TimeSpan.FromSeconds(2));
+                while (!IsAuthenticated && !authTimeoutTask.IsCompleted)
                 {
                     await Task.Delay(50).ConfigureAwait(false);
                 }
@@ -199,7 +199,7 @@ namespace ZalmeTro.Guest.Network
                 while (IsConnectionCurrent(generation))
                 {
                     // 1. Read 12-byte ZalmeTro Header
-                    if (!ReadExact(stream, _headerBuffer, 12) || !IsConnectionCurrent(generation))
+                    if (!ReadExact(stream, _headerBuffer, PacketHeader.Size) || !IsConnectionCurrent(generation))
                         break;
 
                     if (!PacketProtocol.TryParseHeader(_headerBuffer, out header))

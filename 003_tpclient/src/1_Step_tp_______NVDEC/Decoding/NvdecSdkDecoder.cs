@@ -639,7 +639,7 @@ namespace ZalmeTro.Guest.Decoding
                 return false;
 
             // 1. Shared 없이 기본 플래그(0)로 할당
-            if (AttemptPlaneGpuOutputInternal(width, height, (ResourceOptionFlags)0))
+            if (AttemptPlaneGpuOutputInternal(width, height, ResourceOptionFlags.None))
                 return true;
 
             // 2. 실패 시 D3D11_RESOURCE_MISC_SHARED 플래그로 재시도
@@ -714,20 +714,20 @@ namespace ZalmeTro.Guest.Decoding
                         _planeUvKeyedMutexes[i] = _planeUvTextures[i].QueryInterface<IDXGIKeyedMutex>();
                     }
 
-                    var resY = NvdecWrapperApi.Nvdec_RegisterD3D11PlaneTextures(
+                    var registerResult = NvdecWrapperApi.Nvdec_RegisterD3D11PlaneTextures(
                         _handle,
                         i,
                         _planeYTextures[i].NativePointer,
                         _planeUvTextures[i].NativePointer,
                         miscFlags.HasFlag(ResourceOptionFlags.SharedKeyedMutex) ? NvdecWrapperApi.NvdecPlaneRegistrationFlags.RequireKeyedMutex : NvdecWrapperApi.NvdecPlaneRegistrationFlags.None);
-                    if (resY != NvdecWrapperApi.NvdecResult.Success)
+                    if (registerResult != NvdecWrapperApi.NvdecResult.Success)
                     {
                         success = false;
-                        _fallbackReason = $"RegPlaneFail({miscFlags}): {resY}";
-                        OnLog?.Invoke($"[NVDEC-SDK] Nvdec_RegisterD3D11PlaneTextures({i}, {miscFlags}) failed: {resY} ({NvdecWrapperApi.GetLastErrorString(_handle)})");
+                        _fallbackReason = $"RegPlaneFail({miscFlags}): {registerResult}";
+                        OnLog?.Invoke($"[NVDEC-SDK] Nvdec_RegisterD3D11PlaneTextures({i}, {miscFlags}) failed: {registerResult} ({NvdecWrapperApi.GetLastErrorString(_handle)})");
                         EmitDiagnosticSnapshot(
                             "plane_registration_failed",
-                            $"slot={i} misc={miscFlags} result={resY}",
+                            $"slot={i} misc={miscFlags} result={registerResult}",
                             i);
                         break;
                     }
@@ -768,7 +768,7 @@ namespace ZalmeTro.Guest.Decoding
             if (_d3d11Device == null || _handle == IntPtr.Zero) return false;
 
             // 1차 시도 : 원본
-            if (AttemptSingleTextureGpuOutputInternal(width, height, (ResourceOptionFlags)0))
+            if (AttemptSingleTextureGpuOutputInternal(width, height, ResourceOptionFlags.None))
                 return true;
 
             // 2차 시도 : MiscFlags Shared
@@ -936,9 +936,9 @@ namespace ZalmeTro.Guest.Decoding
             }
         }
 
-        public bool DecodeFrame(byte[] data, long captureUtcTicks)
+        public bool DecodeFrame(byte[] data, long captureUnixUs)
         {
-            return DecodePacket(data, data?.Length ?? 0, captureUtcTicks);
+            return DecodePacket(data, data?.Length ?? 0, captureUnixUs);
         }
 
         public bool Initialize()
@@ -972,7 +972,7 @@ namespace ZalmeTro.Guest.Decoding
         {
         }
 
-        public unsafe bool DecodePacket(byte[] data, int length, long captureUtcTicks)
+        public unsafe bool DecodePacket(byte[] data, int length, long captureUnixUs)
         {
             if (_isDisposed) return false;
             if (data == null || length <= 0) return true;
@@ -987,7 +987,7 @@ namespace ZalmeTro.Guest.Decoding
                 // 1. NVDEC 디코딩 요청
                 fixed (byte* ptr = data)
                 {
-                    var res = NvdecWrapperApi.Nvdec_Decode(_handle, (IntPtr)ptr, (uint)length, (ulong)captureUtcTicks);
+                    var res = NvdecWrapperApi.Nvdec_Decode(_handle, (IntPtr)ptr, (uint)length, (ulong)captureUnixUs);
                     if (res != NvdecWrapperApi.NvdecResult.Success) 
                     {
                         _decodeErrors++;
@@ -1079,7 +1079,7 @@ namespace ZalmeTro.Guest.Decoding
                             Data = null,
                             DataLength = 0,
                             Timestamp = 0,
-                            CaptureUtcTicks = (long)frameInfo.pts,
+                            CaptureUnixUs = (long)frameInfo.pts,
                             Texture = tex,
                             PlaneYSRV = planeYSrv,
                             PlaneUVSRV = planeUVSrv,
@@ -1208,7 +1208,7 @@ namespace ZalmeTro.Guest.Decoding
                                 Data = rentedBuffer,
                                 DataLength = (int)frameInfo.dataSize,
                                 Timestamp = 0,
-                                CaptureUtcTicks = (long)frameInfo.pts,
+                                CaptureUnixUs = (long)frameInfo.pts,
                                 Texture = null,
                                 ArrayIndex = 0,
                                 IsGpuFrame = false,

@@ -145,7 +145,7 @@ namespace ZalmeTro.Guest.Rendering
         private double _currentE2ELatencyMs = 0;
         private double _currentUserVisibleLatencyMs = 0;
         private double _currentFreshnessLagMs = 0;
-        private long _currentCaptureUtcTicks = 0;
+        private long _currentCaptureUnixUs = 0;
         private long _pendingTimeSyncRequestClientUnixMs = 0;
         private long _lastTimeSyncRoundTripMs = 0;
         private Timer _timeSyncTimer;

@@ -179,7 +179,7 @@ namespace ZalmeTro.Guest.Rendering
                 // feeds use BT.709.
                 uint stdMatrix = (nv12Desc.Width >= 1280 || nv12Desc.Height > 576) ? 1u : 0u;  // BT.709 HD / BT.601 SD
                 uint nominalRange = inputLimitedRange ? 1u : 2u;
-                var inputColorSpace = new VideoProcessorColorSpace
+                var outputColorSpace = new VideoProcessorColorSpace
                 {
                     Usage = 0,      // VIDEO_USAGE_PLAYBACK_NORMAL
                     RGB_Range = 0,
@@ -187,8 +187,8 @@ namespace ZalmeTro.Guest.Rendering
                     YCbCr_xvYCC = 0,
                     Nominal_Range = 2        // VIDEO_NOMINAL_RANGE_FULL
                 };
-                _videoContext.VideoProcessorSetOutputColorSpace(_processor, inputColorSpace);
-                var outputColorSpace = new VideoProcessorColorSpace
+                _videoContext.VideoProcessorSetOutputColorSpace(_processor, outputColorSpace);
+                var streamColorSpace = new VideoProcessorColorSpace
                 {
                     Usage = 0,      // VIDEO_USAGE_PLAYBACK_NORMAL
                     RGB_Range = 0,
@@ -196,7 +196,7 @@ namespace ZalmeTro.Guest.Rendering
                     YCbCr_xvYCC = 0,
                     Nominal_Range = nominalRange
                 };
-                _videoContext.VideoProcessorSetStreamColorSpace(_processor, 0, outputColorSpace);
+                _videoContext.VideoProcessorSetStreamColorSpace(_processor, 0, streamColorSpace);
 
                 // 8. Set source/destination rectangles within the full array slice.
                 int left = Math.Clamp(visibleLeft, 0, (int)nv12Desc.Width);

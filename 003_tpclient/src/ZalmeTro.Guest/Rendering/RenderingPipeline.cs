@@ -105,8 +105,8 @@ public sealed partial class RenderingPipeline : IClipboardLoopGuard, IDisposable
                 return;
             }
 
-            if (frame.CaptureUtcTicks > 0 && _lastFrameReadyCaptureUnixUs > 0 &&
-                frame.CaptureUtcTicks <= _lastFrameReadyCaptureUnixUs)
+            if (frame.CaptureUnixUs > 0 && _lastFrameReadyCaptureUnixUs > 0 &&
+                frame.CaptureUnixUs <= _lastFrameReadyCaptureUnixUs)
             {
                 DropFrameForLowLatency(
                     "stale_decoded_capture_timestamp",
@@ -121,9 +121,9 @@ public sealed partial class RenderingPipeline : IClipboardLoopGuard, IDisposable
                 _lastFrameReadySourceFrameNumber = frame.SourceFrameNumber;
             }
 
-            if (frame.CaptureUtcTicks > 0)
+            if (frame.CaptureUnixUs > 0)
             {
-                _lastFrameReadyCaptureUnixUs = frame.CaptureUtcTicks;
+                _lastFrameReadyCaptureUnixUs = frame.CaptureUnixUs;
             }
 
             if (!_firstFrameDecoded)
@@ -152,10 +152,10 @@ public sealed partial class RenderingPipeline : IClipboardLoopGuard, IDisposable
                 _currentRenderLatencyMs,
                 _currentPresentLatencyMs);
             double visibleE2ELatencyMs = 0.0;
-            if (frame.CaptureUtcTicks > 0)
+            if (frame.CaptureUnixUs > 0)
             {
                 long nowServerUs = TimeSync.ClientToServerTime(TimeSync.GetCurrentUnixMs()) * 1000L;
-                double serverCaptureDeltaMs = TimeSync.CalculateLatencyMsFromUs(frame.CaptureUtcTicks, nowServerUs);
+                double serverCaptureDeltaMs = TimeSync.CalculateLatencyMsFromUs(frame.CaptureUnixUs, nowServerUs);
                 if (serverCaptureDeltaMs >= 0)
                 {
                     visibleE2ELatencyMs = serverCaptureDeltaMs;

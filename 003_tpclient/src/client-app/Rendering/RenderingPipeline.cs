@@ -351,7 +351,7 @@ namespace ZalmeTro.Guest.Rendering
                 {
                     // Real TCP video frames must be enveloped. Treat parse failures as transport/version
                     // corruption rather than silently passing through ambiguous payloads.
-                    _currentCaptureUtcTicks = 0;
+                    _currentCaptureUnixUs = 0;
                     _currentServerLatencyMs = 0;
                     _currentNetworkLatencyMs = 0;
                     _currentTransportLatencyMs = 0;
@@ -366,18 +366,17 @@ namespace ZalmeTro.Guest.Rendering
                     _currentServerLatencyMs = 0;
                     _currentNetworkLatencyMs = 0;
                     _currentTransportLatencyMs = 0;
-                    _currentCaptureUtcTicks = 0;
+                    _currentCaptureUnixUs = 0;
                 }
                 else
                 {
                     _currentServerLatencyMs = TimeSync.CalculateLatencyMsFromUs(header.CaptureUnixUs, header.EncodeDoneUnixUs);
                     _currentNetworkLatencyMs = EstimateTransportLatencyMs(header.EncodeDoneUnixUs, packetReceiveClientUnixMs);
                     _currentTransportLatencyMs = _currentNetworkLatencyMs;
-                    _currentCaptureUtcTicks = header.CaptureUnixUs;
+                    _currentCaptureUnixUs = header.CaptureUnixUs;
                 }
 
-                var payloadSpan = h264Payload;
-                var payloadBytes = payloadSpan.ToArray();
+                var payloadBytes = h264Payload.ToArray();
                 var h264Size = payloadBytes.Length;
 
                 _lastVideoH264Size = h264Size;
@@ -797,10 +796,10 @@ namespace ZalmeTro.Guest.Rendering
         {
             lock (_decodeTimingLock)
             {
-                if (frame.CaptureUtcTicks > 0 &&
-                    _decodeMetadataByCaptureUs.TryGetValue(frame.CaptureUtcTicks, out metadata))
+                if (frame.CaptureUnixUs > 0 &&
+                    _decodeMetadataByCaptureUs.TryGetValue(frame.CaptureUnixUs, out metadata))
                 {
-                    _decodeMetadataByCaptureUs.Remove(frame.CaptureUtcTicks);
+                    _decodeMetadataByCaptureUs.Remove(frame.CaptureUnixUs);
                     if (metadata.DecodeEndClientUnixMs <= 0)
                     {
                         metadata.DecodeEndClientUnixMs = TimeSync.GetCurrentUnixMs();
@@ -820,7 +819,7 @@ namespace ZalmeTro.Guest.Rendering
                     DecoderDequeueClientUnixMs = _pendingDecoderDequeueClientUnixMs,
                     DecodeStartClientUnixMs = _pendingDecodeStartClientUnixMs,
                     DecodeEndClientUnixMs = _pendingDecodeEndClientUnixMs > 0 ? _pendingDecodeEndClientUnixMs : TimeSync.GetCurrentUnixMs(),
-                    CaptureUnixUs = frame.CaptureUtcTicks,
+                    CaptureUnixUs = frame.CaptureUnixUs,
                     EncodeCompleteUnixUs = 0,
                     TransportLatencyMs = _currentTransportLatencyMs
                 };
@@ -846,9 +845,9 @@ namespace ZalmeTro.Guest.Rendering
                 _lastDecodeEndPacingClientUnixMs = frame.DecodeEndClientUnixMs;
             }
 
-            if (frame.CaptureUtcTicks > 0)
+            if (frame.CaptureUnixUs > 0)
             {
-                _lastCapturePacingUnixUs = frame.CaptureUtcTicks;
+                _lastCapturePacingUnixUs = frame.CaptureUnixUs;
             }
         }
 

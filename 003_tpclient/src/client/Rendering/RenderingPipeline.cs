@@ -25,10 +25,6 @@ namespace ZalmeTro.Guest.Rendering
     /// 완전한 렌더링 파이프라인
     /// ZalmeTro 연결 → H.264 디코딩 → D3D11 표시
     /// </summary>
-    /// <summary>
-    /// 렌더링 파이프라인 - Phase 18 통합
-    /// 적응형 버퍼링 + 동적 FPS + 품질 적응 지원
-    /// </summary>
     public sealed partial class RenderingPipeline : IClipboardLoopGuard, IDisposable
     {
         private void HandleVideoFrame(byte[] frameData, uint frameNumber, bool isKeyframe)
@@ -36,22 +32,22 @@ namespace ZalmeTro.Guest.Rendering
             // ★★★ Keyframe 판단: NAL type 7(SPS)/8(PPS) 포함 여부 ★★★
             // Host keyframe은 SPS+PPS+IDR로 구성됨 (keyframe_has_sps_pps=1)
             // UDP 패킷 순서가 바뀔 수 있으니 패킷 자체의 NAL 정보로 2중 확인
-            bool hasSPS = false, hasPPS = false;
+            bool firstNalIsSps = false, firstNalIsPps = false;
             int nalOffset = TryParseVideoTimestampHeader(frameData, out _, out _) ? 16 : 0;
             if (frameData.Length - nalOffset > 5 && frameData[nalOffset] == 0 && frameData[nalOffset + 1] == 0 && frameData[nalOffset + 2] == 0 && frameData[nalOffset + 3] == 1) {
                 int nalType = frameData[nalOffset + 4] & 0x1F;
-                if (nalType == 7) hasSPS = true;
-                if (nalType == 8) hasPPS = true;
+                if (nalType == 7) firstNalIsSps = true;
+                if (nalType == 8) firstNalIsPps = true;
             }
             else if (frameData.Length - nalOffset > 4 && frameData[nalOffset] == 0 && frameData[nalOffset + 1] == 0 && frameData[nalOffset + 2] == 1) {
                 int nalType = frameData[nalOffset + 3] & 0x1F;
-                if (nalType == 7) hasSPS = true;
-                if (nalType == 8) hasPPS = true;
+                if (nalType == 7) firstNalIsSps = true;
+                if (nalType == 8) firstNalIsPps = true;
             }
 
-            if (!AdvanceRecoveryGate(isKeyframe, hasSPS || hasPPS, "pull"))
+            if (!AdvanceRecoveryGate(isKeyframe, firstNalIsSps || firstNalIsPps, "pull"))
             {
-                if (_waitingForKeyframe && !hasSPS && !hasPPS && ((frameNumber % 30 == 1) || isKeyframe))
+                if (_waitingForKeyframe && !firstNalIsSps && !firstNalIsPps && ((frameNumber % 30 == 1) || isKeyframe))
                 {
                     var waitTimePull = (DateTime.UtcNow - _resolutionChangeStartTime).TotalMilliseconds;
                     string frameTypePull = isKeyframe ? "KeyFrame(No SPS/PPS)" : "P-Frame";
@@ -116,7 +112,7 @@ namespace ZalmeTro.Guest.Rendering
         {
             _lastVideoCaptureUs = captureUnixUs;
             _lastVideoEncodeDoneUs = encodeCompleteUnixUs;
-            _currentCaptureUtcTicks = captureUnixUs;
+            _currentCaptureUnixUs = captureUnixUs;
 
             if (captureUnixUs > 0 && encodeCompleteUnixUs > 0)
             {
@@ -534,7 +530,7 @@ namespace ZalmeTro.Guest.Rendering
             long encodeCompleteUnixUs,
             long packetReceivedClientUnixMs)
         {
-            // Phase 2A fallback until a dedicated transport-clock exchange lands:
+            // Fallback without a dedicated transport-clock exchange:
             // estimate one-way transport by aligning the latest packet receive time
             // with the most recent server encode-complete timestamp.
             var packetReceivedServerUs = TimeSync.ClientToServerTime(packetReceivedClientUnixMs) * 1000;
@@ -549,7 +545,7 @@ namespace ZalmeTro.Guest.Rendering
             double renderLatencyMs,
             double presentLatencyMs)
         {
-            // Bounded user-visible latency for Phase 19 release path.
+            // Bounded user-visible latency.
             // This excludes host/server pipeline-wall time (capture/encode/gpu),
             // because those keep accumulating while traffic is frozen and otherwise
             // make the user latency look broken even when guest queueing is small.
@@ -844,14 +840,13 @@ namespace ZalmeTro.Guest.Rendering
 
             try
             {
-                var task = SendPlannedDisconnectCommandAsync(
+                var ack = SendPlannedDisconnectCommandAsync(
                     new Dictionary<string, object>
                     {
                         ["action"] = "disconnect",
                         ["reason"] = string.IsNullOrWhiteSpace(reason) ? "user" : reason
                     },
-                    timeoutMs);
-                var ack = task.GetAwaiter().GetResult();
+                    timeoutMs).GetAwaiter().GetResult();
                 return ack?.Success == true;
             }
             catch

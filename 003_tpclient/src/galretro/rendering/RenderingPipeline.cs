@@ -253,8 +253,8 @@ public sealed partial class RenderingPipeline : IClipboardLoopGuard, IDisposable
                 long encodeCompleteUnixUs = BitConverter.ToInt64(packet.Data, 8);
                 decodeCaptureUnixUs = captureUnixUs;
                 _currentServerLatencyMs = TimeSync.CalculateLatencyMsFromUs(captureUnixUs, encodeCompleteUnixUs);
-                long encodedFrameNowUs = TimeSync.ClientToServerTime(clientNowMs) * 1000;
-                _currentNetworkLatencyMs = Math.Max(0, TimeSync.CalculateLatencyMsFromUs(encodeCompleteUnixUs, encodedFrameNowUs));
+                long nowServerUs = TimeSync.ClientToServerTime(clientNowMs) * 1000;
+                _currentNetworkLatencyMs = Math.Max(0, TimeSync.CalculateLatencyMsFromUs(encodeCompleteUnixUs, nowServerUs));
 
                 int offset = 16;
                 int length = packet.Data.Length - offset;
@@ -292,7 +292,7 @@ public sealed partial class RenderingPipeline : IClipboardLoopGuard, IDisposable
 
             payloadCopyMs = Stopwatch.GetElapsedTime(payloadCopyTicks).TotalMilliseconds;
 
-            long queueWaitStopwatchStart = Stopwatch.GetTimestamp();
+            long submitStopwatchStart = Stopwatch.GetTimestamp();
             long decoderDequeueClientUnixMs = clientNowMs;
             long decodeStartClientUnixMs = TimeSync.GetCurrentUnixMs();
             lock (_decodeTimingLock)
@@ -305,16 +305,16 @@ public sealed partial class RenderingPipeline : IClipboardLoopGuard, IDisposable
             }
 
             bool decodedFrame;
-            double decodeTotalStartUs = TimeSync.GetHighPrecisionUnixMs();
+            double decodeTotalStartMs = TimeSync.GetHighPrecisionUnixMs();
             lock (_decoderStateLock)
             {
                 decodedFrame = _decoder.DecodePacket(decodeData, h264DataLength, decodeCaptureUnixUs);
             }
 
-            double decodeTotalEndUs = TimeSync.GetHighPrecisionUnixMs();
+            double decodeTotalEndMs = TimeSync.GetHighPrecisionUnixMs();
             long decodeEndClientUnixMs = TimeSync.GetCurrentUnixMs();
-            _currentDecodeLatencyMs = decodeTotalEndUs - decodeTotalStartUs;
-            submitMs = Stopwatch.GetElapsedTime(queueWaitStopwatchStart).TotalMilliseconds;
+            _currentDecodeLatencyMs = decodeTotalEndMs - decodeTotalStartMs;
+            submitMs = Stopwatch.GetElapsedTime(submitStopwatchStart).TotalMilliseconds;
 
             long finalizeStopwatchStart = Stopwatch.GetTimestamp();
             lock (_decodeTimingLock)
@@ -328,7 +328,7 @@ public sealed partial class RenderingPipeline : IClipboardLoopGuard, IDisposable
                 _lastPacketProducedDecodedFrame = true;
                 _consecutivePacketsWithoutDecodedFrame = 0;
                 
-                _framesOut++; // Bug 2 fix: Count output in DecoderThread where Pull-Model logic lives
+                _framesOut++; // Count output here in the decoder thread, where the pull-model logic lives
             }
             else
             {

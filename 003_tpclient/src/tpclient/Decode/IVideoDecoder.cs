@@ -13,13 +13,13 @@ namespace ZalmeTro.Guest.Decoding
     public interface IVideoDecoder : IDisposable
     {
         bool Initialize();
-        bool DecodeFrame(byte[] data, long captureUtcTicks);
+        bool DecodeFrame(byte[] data, long captureUnixUs);
 
         void Flush();
 
         void SetD3D11Device(ID3D11Device device, int width, int height);
 
-        bool DecodePacket(byte[] data, int length, long captureUtcTicks);
+        bool DecodePacket(byte[] data, int length, long captureUnixUs);
 
         event Action<DecodedVideoFrame> OnFrameDecoded;
         event Action<string> OnError;

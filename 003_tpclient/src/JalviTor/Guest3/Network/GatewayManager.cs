@@ -118,7 +118,7 @@ namespace ZalmeTro.Guest.Network
 
         #region Connection
 
-        public async Task<bool> ConnectAndRegisterAsync(string gatewayHost, int gatewayPort, string? userEmail = null)
+        public async Task<bool> ConnectAndRegisterAsync(string gatewayHost, int gatewayPort, string? loginId = null)
         {
             // Prevent concurrent connect attempts (heartbeat, reconnect, foreground can race)
             if (Interlocked.CompareExchange(ref _connectAttemptInFlight, 1, 0) != 0)
@@ -128,7 +128,7 @@ namespace ZalmeTro.Guest.Network
             }
 
             _gatewayPort = gatewayPort > 0 ? gatewayPort : AppConstants.GatewayPort;
-            _userEmail = userEmail;
+            _loginId = loginId;
             _isAnonymous = false;
             RefreshGatewayTargets(gatewayHost);
 
@@ -170,7 +170,7 @@ namespace ZalmeTro.Guest.Network
                 var deviceInfo = new DeviceInfo
                 {
                     DeviceId = GetOrCreateDeviceId(),
-                    LoginId = string.IsNullOrEmpty(_userEmail) ? "Guest" : _userEmail,
+                    LoginId = string.IsNullOrEmpty(_loginId) ? "Guest" : _loginId,
                     LoginNum = null,
                     InsideIp = GetLocalIPAddress(),
                     Mac = GetMacAddress(),
@@ -221,7 +221,7 @@ namespace ZalmeTro.Guest.Network
             }
 
             _gatewayPort = gatewayPort > 0 ? gatewayPort : AppConstants.GatewayPort;
-            _userEmail = null;
+            _loginId = null;
             _isAnonymous = true;
             RefreshGatewayTargets(gatewayHost);
 
@@ -300,7 +300,7 @@ namespace ZalmeTro.Guest.Network
         #region New Backend Flow
 
         /// <summary>
-        /// Request server list from Gateway (new backend flow).
+        /// Request server list from Gateway.
         /// Response: OnServerListReceived event.
         /// </summary>
         public void RequestServerList(string userId, string token)
@@ -310,7 +310,7 @@ namespace ZalmeTro.Guest.Network
         }
 
         /// <summary>
-        /// Request connection with authentication (NEW FLOW).
+        /// Request connection with authentication.
         /// Response: OnConnectInfo event with PC IP and port.
         /// </summary>
         public IDisposable RequestConnectWithAuth(
@@ -738,7 +738,7 @@ namespace ZalmeTro.Guest.Network
                         return;
                     }
 
-                    await ConnectAndRegisterAsync(_gatewayHost, _gatewayPort, _userEmail);
+                    await ConnectAndRegisterAsync(_gatewayHost, _gatewayPort, _loginId);
                 }
                 catch (Exception ex)
                 {
@@ -802,7 +802,7 @@ namespace ZalmeTro.Guest.Network
             Console.WriteLine("[Gateway] Manager disposed");
         }
 
-        private string? _userEmail; // Store for reconnection
+        private string? _loginId; // Store for reconnection
 
         /// <summary>
         /// Get hardware-bound device ID with optional file suffix.

@@ -105,8 +105,7 @@ namespace ZalmeTro.Guest.Config
 
         private static string ResolveString(string section, string key, string fallback)
         {
-            var config = EnsureConfig();
-            var value = config.GetString(section, key);
+            var value = EnsureConfig().GetString(section, key);
             return string.IsNullOrWhiteSpace(value) ? fallback : value.Trim();
         }
 
@@ -123,8 +122,7 @@ namespace ZalmeTro.Guest.Config
 
         private static int ResolveInt(string section, string key, int fallback)
         {
-            var config = EnsureConfig();
-            var value = config.GetInt(section, key);
+            var value = EnsureConfig().GetInt(section, key);
             return value > 0 ? value : fallback;
         }
 
@@ -204,7 +202,7 @@ namespace ZalmeTro.Guest.Config
     }
 
     /// <summary>
-    /// Configuration storage using keyValue file format
+    /// Configuration storage in an INI file (Guest3.ini)
     /// </summary>
     public class ConfigManager
     {

@@ -9,14 +9,14 @@ namespace ZalmeTro.Guest.Decoding
         /// Decode one encoded access unit on the CPU and deliver BGRA frames through OnFrameDecoded.
         /// </summary>
         /// <param name="data">NAL unit data</param>
-        /// <param name="captureUtcTicks">Frame capture timestamp (UTC ticks)</param>
+        /// <param name="captureUnixUs">Frame capture timestamp (Unix microseconds)</param>
         /// <returns>True if at least one frame was decoded</returns>
-        public bool DecodeFrame(byte[] data, long captureUtcTicks)
+        public bool DecodeFrame(byte[] data, long captureUnixUs)
         {
-            return DecodeFrame(data, data?.Length ?? 0, captureUtcTicks);
+            return DecodeFrame(data, data?.Length ?? 0, captureUnixUs);
         }
 
-        private unsafe bool DecodeFrame(byte[] data, int length, long captureUtcTicks)
+        private unsafe bool DecodeFrame(byte[] data, int length, long captureUnixUs)
         {
             if (_isDisposed || data == null || length <= 0 || _codecContext == null || _packet == null || _frame == null)
             {
@@ -25,10 +25,10 @@ namespace ZalmeTro.Guest.Decoding
 
             _decodeAttempts++;
             var pump = new FfmpegPacketPump(this, "[SOFTWARE]", _parserContext, _codecContext, _packet, _frame, null);
-            return pump.Decode(data, Math.Min(length, data.Length), captureUtcTicks, "[SOFTWARE] Decode failed: ", ref _decodeErrors, ref _decodeSuccess) > 0;
+            return pump.Decode(data, Math.Min(length, data.Length), captureUnixUs, "[SOFTWARE] Decode failed: ", ref _decodeErrors, ref _decodeSuccess) > 0;
         }
 
-        unsafe DecodedVideoFrame? FfmpegDecodeHelper.IFrameSink.BuildFrame(long captureUtcTicks)
+        unsafe DecodedVideoFrame? FfmpegDecodeHelper.IFrameSink.BuildFrame(long captureUnixUs)
         {
             int frameWidth = _frame->width;
             int frameHeight = _frame->height;
@@ -45,7 +45,7 @@ namespace ZalmeTro.Guest.Decoding
             _width = frameWidth;
             _height = frameHeight;
 
-            var decoded = FfmpegDecodeHelper.ConvertToBgra(_frame, captureUtcTicks, ref _swsContext, ref _bgraFrame, ref _lastSwsWidth, ref _lastSwsHeight, out string? error);
+            var decoded = FfmpegDecodeHelper.ConvertToBgra(_frame, captureUnixUs, ref _swsContext, ref _bgraFrame, ref _lastSwsWidth, ref _lastSwsHeight, out string? error);
             if (decoded == null)
             {
                 _decodeErrors++;

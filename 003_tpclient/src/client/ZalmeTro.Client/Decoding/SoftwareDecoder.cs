@@ -67,11 +67,11 @@ namespace ZalmeTro.Guest.Decoding
         /// </summary>
         /// <param name="data">NAL unit data</param>
         /// <param name="length">Data length</param>
-        /// <param name="captureUtcTicks">Frame capture timestamp (UTC ticks)</param>
+        /// <param name="captureUnixUs">Frame capture timestamp (Unix microseconds)</param>
         /// <returns>True if frame decoded successfully</returns>
-        public bool DecodePacket(byte[] data, int length, long captureUtcTicks)
+        public bool DecodePacket(byte[] data, int length, long captureUnixUs)
         {
-            return DecodeFrame(data, length, captureUtcTicks);
+            return DecodeFrame(data, length, captureUnixUs);
         }
 
         /// <summary>

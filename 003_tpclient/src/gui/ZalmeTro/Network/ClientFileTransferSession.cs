@@ -72,8 +72,7 @@ public sealed class ClientFileTransferSession : IClientFileTransferSession, IDis
     public async Task RequestClipboardAsync(string? destinationPath)
     {
         var packet = new RequestClipboardPacket { DestinationPath = destinationPath };
-        var payload = packet.Serialize();
-        await SendPacketAsync(PacketType.RequestClipboard, payload).ConfigureAwait(false);
+        await SendPacketAsync(PacketType.RequestClipboard, packet.Serialize()).ConfigureAwait(false);
     }
 
     private void HandlePacketReceived(PacketType type, ReadOnlyMemory<byte> payload)

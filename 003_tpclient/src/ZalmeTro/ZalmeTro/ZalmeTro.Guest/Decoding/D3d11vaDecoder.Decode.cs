@@ -28,7 +28,7 @@ public sealed partial class D3d11vaDecoder
     /// 인코딩된 패킷을 디코더에 전달하고 나온 프레임을 OnFrameDecoded로 내보냅니다.
     /// Returns true when at least one frame was delivered.
     /// </summary>
-    public unsafe bool DecodePacket(byte[] data, int length, long captureUtcTicks)
+    public unsafe bool DecodePacket(byte[] data, int length, long captureUnixUs)
     {
         if (_isDisposed || _isReinitializing || data == null || length <= 0)
         {
@@ -54,7 +54,7 @@ public sealed partial class D3d11vaDecoder
                 {
                     if (_parserContext == null || ShouldBypassParser(data, length))
                     {
-                        framesDelivered += SendPacketAndDrain(input, length, captureUtcTicks, captureUtcTicks, length, ref timings);
+                        framesDelivered += SendPacketAndDrain(input, length, captureUnixUs, captureUnixUs, length, ref timings);
                     }
                     else
                     {
@@ -72,8 +72,8 @@ public sealed partial class D3d11vaDecoder
                                 &parsedSize,
                                 cursor,
                                 remaining,
-                                captureUtcTicks,
-                                captureUtcTicks,
+                                captureUnixUs,
+                                captureUnixUs,
                                 0);
                             timings.ParserSendMs += StopwatchElapsedMs(parseStart);
 
@@ -88,8 +88,8 @@ public sealed partial class D3d11vaDecoder
 
                             if (parsedSize > 0)
                             {
-                                long parsedPts = _parserContext->pts != ffmpeg.AV_NOPTS_VALUE ? _parserContext->pts : captureUtcTicks;
-                                framesDelivered += SendPacketAndDrain(parsedData, parsedSize, parsedPts, captureUtcTicks, length, ref timings);
+                                long parsedPts = _parserContext->pts != ffmpeg.AV_NOPTS_VALUE ? _parserContext->pts : captureUnixUs;
+                                framesDelivered += SendPacketAndDrain(parsedData, parsedSize, parsedPts, captureUnixUs, length, ref timings);
                             }
                             else if (consumed == 0)
                             {
@@ -122,7 +122,7 @@ public sealed partial class D3d11vaDecoder
         }
     }
 
-    private unsafe int SendPacketAndDrain(byte* payload, int size, long pts, long captureUtcTicks, int payloadLength, ref DecodeTimings timings)
+    private unsafe int SendPacketAndDrain(byte* payload, int size, long pts, long captureUnixUs, int payloadLength, ref DecodeTimings timings)
     {
         int framesDelivered = 0;
         _packet->data = payload;
@@ -138,7 +138,7 @@ public sealed partial class D3d11vaDecoder
             if (ret == ffmpeg.AVERROR(ffmpeg.EAGAIN))
             {
                 // Output queue full: drain pending frames, then resubmit.
-                framesDelivered += DrainFrames(captureUtcTicks, payloadLength, ref timings);
+                framesDelivered += DrainFrames(captureUnixUs, payloadLength, ref timings);
 
                 sendStart = Stopwatch.GetTimestamp();
                 ret = ffmpeg.avcodec_send_packet(_codecContext, _packet);
@@ -168,11 +168,11 @@ public sealed partial class D3d11vaDecoder
             ffmpeg.av_packet_unref(_packet);
         }
 
-        framesDelivered += DrainFrames(captureUtcTicks, payloadLength, ref timings);
+        framesDelivered += DrainFrames(captureUnixUs, payloadLength, ref timings);
         return framesDelivered;
     }
 
-    private unsafe int DrainFrames(long captureUtcTicks, int payloadLength, ref DecodeTimings timings)
+    private unsafe int DrainFrames(long captureUnixUs, int payloadLength, ref DecodeTimings timings)
     {
         int framesDelivered = 0;
         long drainStart = Stopwatch.GetTimestamp();
@@ -197,7 +197,7 @@ public sealed partial class D3d11vaDecoder
             try
             {
                 long buildStart = Stopwatch.GetTimestamp();
-                DecodedVideoFrame? decoded = BuildDecodedFrame(captureUtcTicks, payloadLength, ref timings);
+                DecodedVideoFrame? decoded = BuildDecodedFrame(captureUnixUs, payloadLength, ref timings);
                 timings.FrameBuildMs += StopwatchElapsedMs(buildStart);
 
                 if (decoded == null)
@@ -223,7 +223,7 @@ public sealed partial class D3d11vaDecoder
         return framesDelivered;
     }
 
-    private unsafe DecodedVideoFrame? BuildDecodedFrame(long captureUtcTicks, int payloadLength, ref DecodeTimings timings)
+    private unsafe DecodedVideoFrame? BuildDecodedFrame(long captureUnixUs, int payloadLength, ref DecodeTimings timings)
     {
         int frameWidth = _frame->width;
         int frameHeight = _frame->height;
@@ -240,13 +240,13 @@ public sealed partial class D3d11vaDecoder
 
         _width = frameWidth;
         _height = frameHeight;
-        long frameCaptureUtcTicks = _frame->pts != ffmpeg.AV_NOPTS_VALUE ? _frame->pts : captureUtcTicks;
+        long frameCaptureUnixUs = _frame->pts != ffmpeg.AV_NOPTS_VALUE ? _frame->pts : captureUnixUs;
 
         if (format == AVPixelFormat.AV_PIX_FMT_D3D11)
         {
             if (_useGpuPipe)
             {
-                return BuildGpuFrame(frameWidth, frameHeight, frameCaptureUtcTicks, payloadLength, ref timings);
+                return BuildGpuFrame(frameWidth, frameHeight, frameCaptureUnixUs, payloadLength, ref timings);
             }
 
             // CPU NV12 path: download the decoder surface.
@@ -261,7 +261,7 @@ public sealed partial class D3d11vaDecoder
             try
             {
                 ffmpeg.av_frame_copy_props(_transferFrame, _frame);
-                return BuildCpuNv12Frame(_transferFrame, frameCaptureUtcTicks, payloadLength);
+                return BuildCpuNv12Frame(_transferFrame, frameCaptureUnixUs, payloadLength);
             }
             finally
             {
@@ -271,13 +271,13 @@ public sealed partial class D3d11vaDecoder
 
         if (_useCpuNv12Pipe && format == AVPixelFormat.AV_PIX_FMT_NV12)
         {
-            return BuildCpuNv12Frame(_frame, frameCaptureUtcTicks, payloadLength);
+            return BuildCpuNv12Frame(_frame, frameCaptureUnixUs, payloadLength);
         }
 
-        return BuildBgraFrame(_frame, frameCaptureUtcTicks, payloadLength);
+        return BuildBgraFrame(_frame, frameCaptureUnixUs, payloadLength);
     }
 
-    private unsafe DecodedVideoFrame? BuildGpuFrame(int frameWidth, int frameHeight, long captureUtcTicks, int payloadLength, ref DecodeTimings timings)
+    private unsafe DecodedVideoFrame? BuildGpuFrame(int frameWidth, int frameHeight, long captureUnixUs, int payloadLength, ref DecodeTimings timings)
     {
         // D3D11 hw frame: data[0] = ID3D11Texture2D*, data[1] = texture array slice.
         IntPtr texturePtr = (IntPtr)_frame->data[0];
@@ -297,7 +297,7 @@ public sealed partial class D3d11vaDecoder
             if (_interopDevice != null)
             {
                 // The decoder device is not the render device: hand the picture over through the shared final output pool.
-                var finalFrame = TryCreateGpuFinalBgraFrame(surface, arrayIndex, frameWidth, frameHeight, _frame->pts, captureUtcTicks, payloadLength);
+                var finalFrame = TryCreateGpuFinalBgraFrame(surface, arrayIndex, frameWidth, frameHeight, _frame->pts, captureUnixUs, payloadLength);
                 if (finalFrame == null)
                 {
                     TraceDecoderState("gpu_final_output_unavailable", payloadLength, $"{frameWidth}x{frameHeight}", force: true);
@@ -315,7 +315,7 @@ public sealed partial class D3d11vaDecoder
                     frameWidth,
                     frameHeight,
                     _frame->pts,
-                    captureUtcTicks,
+                    captureUnixUs,
                     payloadLength,
                     ref timings.GpuSnapshotCopySubmitMs,
                     ref timings.GpuSnapshotFrameAllocMs);
@@ -351,7 +351,7 @@ public sealed partial class D3d11vaDecoder
                 Data = null,
                 DataLength = frameWidth * frameHeight * 3 / 2,
                 Timestamp = _frame->pts,
-                CaptureUtcTicks = captureUtcTicks,
+                CaptureUnixUs = captureUnixUs,
                 Texture = surface,
                 ArrayIndex = arrayIndex,
                 IsGpuFrame = true,
@@ -386,28 +386,28 @@ public sealed partial class D3d11vaDecoder
         ffmpeg.av_frame_free(&heldFrame);
     }
 
-    private unsafe DecodedVideoFrame? BuildCpuNv12Frame(AVFrame* nv12Frame, long captureUtcTicks, int payloadLength)
+    private unsafe DecodedVideoFrame? BuildCpuNv12Frame(AVFrame* nv12Frame, long captureUnixUs, int payloadLength)
     {
         if ((AVPixelFormat)nv12Frame->format != AVPixelFormat.AV_PIX_FMT_NV12)
         {
-            return BuildBgraFrame(nv12Frame, captureUtcTicks, payloadLength);
+            return BuildBgraFrame(nv12Frame, captureUnixUs, payloadLength);
         }
 
         if (_externalDevice != null)
         {
-            var hybridFrame = TryCreateHybridGpuSnapshotFrame(nv12Frame, captureUtcTicks, payloadLength);
+            var hybridFrame = TryCreateHybridGpuSnapshotFrame(nv12Frame, captureUnixUs, payloadLength);
             if (hybridFrame != null)
             {
                 return hybridFrame;
             }
         }
 
-        return FfmpegDecodeHelper.CopyNv12(nv12Frame, nv12Frame->width, nv12Frame->height, nv12Frame->pts, captureUtcTicks);
+        return FfmpegDecodeHelper.CopyNv12(nv12Frame, nv12Frame->width, nv12Frame->height, nv12Frame->pts, captureUnixUs);
     }
 
-    private unsafe DecodedVideoFrame? BuildBgraFrame(AVFrame* sourceFrame, long captureUtcTicks, int payloadLength)
+    private unsafe DecodedVideoFrame? BuildBgraFrame(AVFrame* sourceFrame, long captureUnixUs, int payloadLength)
     {
-        var decoded = FfmpegDecodeHelper.ConvertToBgra(sourceFrame, captureUtcTicks, ref _swsContext, ref _bgraFrame, ref _lastSwsWidth, ref _lastSwsHeight, out string? error);
+        var decoded = FfmpegDecodeHelper.ConvertToBgra(sourceFrame, captureUnixUs, ref _swsContext, ref _bgraFrame, ref _lastSwsWidth, ref _lastSwsHeight, out string? error);
         if (decoded == null)
         {
             _decodeErrors++;

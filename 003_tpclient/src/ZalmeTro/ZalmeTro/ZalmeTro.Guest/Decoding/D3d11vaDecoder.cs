@@ -629,7 +629,7 @@ public sealed partial class D3d11vaDecoder : IVideoDecoder, IDisposable
         int frameWidth,
         int frameHeight,
         long timestamp,
-        long captureUtcTicks,
+        long captureUnixUs,
         int payloadLength,
         ref double gpuSnapshotCopySubmitMs,
         ref double gpuSnapshotFrameAllocMs)
@@ -686,7 +686,7 @@ public sealed partial class D3d11vaDecoder : IVideoDecoder, IDisposable
                 Data = null,
                 DataLength = frameWidth * frameHeight * 3 / 2,
                 Timestamp = timestamp,
-                CaptureUtcTicks = captureUtcTicks,
+                CaptureUnixUs = captureUnixUs,
                 Texture = snapshotTexture,
                 ArrayIndex = 0,
                 IsGpuFrame = true,
@@ -865,8 +865,8 @@ public sealed partial class D3d11vaDecoder : IVideoDecoder, IDisposable
 
             DisposeGpuFinalOutputPoolLocked();
 
-            var newDecodeRenderTargetBackings = new ID3D11Texture2D[GpuFinalOutputPoolSize];
-            var newRenderTargetBackings = new ID3D11Texture2D[GpuFinalOutputPoolSize];
+            var newDecodeTextures = new ID3D11Texture2D[GpuFinalOutputPoolSize];
+            var newRenderTextures = new ID3D11Texture2D[GpuFinalOutputPoolSize];
             var newSrvs = new ID3D11ShaderResourceView[GpuFinalOutputPoolSize];
             var newRtvs = new ID3D11RenderTargetView[GpuFinalOutputPoolSize];
             var newDecodeMutexes = new IDXGIKeyedMutex[GpuFinalOutputPoolSize];
@@ -889,31 +889,31 @@ public sealed partial class D3d11vaDecoder : IVideoDecoder, IDisposable
             {
                 for (int i = 0; i < GpuFinalOutputPoolSize; i++)
                 {
-                    newDecodeRenderTargetBackings[i] = decoderDevice.CreateTexture2D(desc);
-                    if (newDecodeRenderTargetBackings[i] == null)
+                    newDecodeTextures[i] = decoderDevice.CreateTexture2D(desc);
+                    if (newDecodeTextures[i] == null)
                         throw new InvalidOperationException($"Failed to allocate GPU final output texture #{i}.");
 
-                    newRtvs[i] = decoderDevice.CreateRenderTargetView(newDecodeRenderTargetBackings[i]);
-                    newDecodeMutexes[i] = newDecodeRenderTargetBackings[i].QueryInterface<IDXGIKeyedMutex>();
-                    using (var finalQuery = newDecodeRenderTargetBackings[i].QueryInterface<IDXGIResource1>())
+                    newRtvs[i] = decoderDevice.CreateRenderTargetView(newDecodeTextures[i]);
+                    newDecodeMutexes[i] = newDecodeTextures[i].QueryInterface<IDXGIKeyedMutex>();
+                    using (var dxgiResource = newDecodeTextures[i].QueryInterface<IDXGIResource1>())
                     {
-                        var sharedHandle = finalQuery.CreateSharedHandle(null, SharedResourceFlags.Read | SharedResourceFlags.Write, null);
+                        var sharedHandle = dxgiResource.CreateSharedHandle(null, SharedResourceFlags.Read | SharedResourceFlags.Write, null);
                         if (sharedHandle == IntPtr.Zero)
                             throw new InvalidOperationException($"Failed to obtain shared handle for GPU final output texture #{i}.");
 
                         using var sharedHandleOwner = new Microsoft.Win32.SafeHandles.SafeFileHandle(sharedHandle, ownsHandle: true);
                         using var renderDevice1 = renderDevice.QueryInterface<ID3D11Device1>();
-                        newRenderTargetBackings[i] = renderDevice1.OpenSharedResource1<ID3D11Texture2D>(sharedHandle);
-                        newSrvs[i] = renderDevice.CreateShaderResourceView(newRenderTargetBackings[i]);
-                        newRenderMutexes[i] = newRenderTargetBackings[i].QueryInterface<IDXGIKeyedMutex>();
+                        newRenderTextures[i] = renderDevice1.OpenSharedResource1<ID3D11Texture2D>(sharedHandle);
+                        newSrvs[i] = renderDevice.CreateShaderResourceView(newRenderTextures[i]);
+                        newRenderMutexes[i] = newRenderTextures[i].QueryInterface<IDXGIKeyedMutex>();
 
-                        if (newSrvs[i] == null || newRtvs[i] == null || newDecodeMutexes[i] == null || newRenderTargetBackings[i] == null || newRenderMutexes[i] == null)
+                        if (newSrvs[i] == null || newRtvs[i] == null || newDecodeMutexes[i] == null || newRenderTextures[i] == null || newRenderMutexes[i] == null)
                             throw new InvalidOperationException($"Failed to allocate GPU final output views for texture #{i}.");
                     }
                 }
 
-                _gpuFinalOutputTextures = newDecodeRenderTargetBackings;
-                _gpuFinalOutputRenderTextures = newRenderTargetBackings;
+                _gpuFinalOutputTextures = newDecodeTextures;
+                _gpuFinalOutputRenderTextures = newRenderTextures;
                 _gpuFinalOutputSrvs = newSrvs;
                 _gpuFinalOutputRtvs = newRtvs;
                 _gpuFinalOutputDecodeMutexes = newDecodeMutexes;
@@ -931,8 +931,8 @@ public sealed partial class D3d11vaDecoder : IVideoDecoder, IDisposable
                 foreach (var mutex in newDecodeMutexes) { try { mutex?.Dispose(); } catch { } }
                 foreach (var mutex in newRenderMutexes) { try { mutex?.Dispose(); } catch { } }
                 foreach (var srv in newSrvs) { try { srv?.Dispose(); } catch { } }
-                foreach (var tex in newRenderTargetBackings) { try { tex?.Dispose(); } catch { } }
-                foreach (var tex in newDecodeRenderTargetBackings) { try { tex?.Dispose(); } catch { } }
+                foreach (var tex in newRenderTextures) { try { tex?.Dispose(); } catch { } }
+                foreach (var tex in newDecodeTextures) { try { tex?.Dispose(); } catch { } }
                 return false;
             }
         }
@@ -1296,7 +1296,7 @@ public sealed partial class D3d11vaDecoder : IVideoDecoder, IDisposable
 
     private unsafe DecodedVideoFrame? TryCreateHybridGpuSnapshotFrame(
         AVFrame* nv12Frame,
-        long captureUtcTicks,
+        long captureUnixUs,
         int payloadLength)
     {
         if (_externalDevice == null || nv12Frame == null || nv12Frame->data[0] == null || nv12Frame->data[1] == null)
@@ -1367,7 +1367,7 @@ public sealed partial class D3d11vaDecoder : IVideoDecoder, IDisposable
                 Data = null,
                 DataLength = frameWidth * frameHeight * 3 / 2,
                 Timestamp = nv12Frame->pts,
-                CaptureUtcTicks = captureUtcTicks,
+                CaptureUnixUs = captureUnixUs,
                 Texture = null,
                 PlaneYSRV = ySrv,
                 PlaneUVSRV = uvSrv,
@@ -1410,7 +1410,7 @@ public sealed partial class D3d11vaDecoder : IVideoDecoder, IDisposable
         int frameWidth,
         int frameHeight,
         long timestamp,
-        long captureUtcTicks,
+        long captureUnixUs,
         int payloadLength)
     {
         var gpuWorkDevice = GetGpuWorkDevice();
@@ -1521,7 +1521,7 @@ public sealed partial class D3d11vaDecoder : IVideoDecoder, IDisposable
                 Data = null,
                 DataLength = frameWidth * frameHeight * 4,
                 Timestamp = timestamp,
-                CaptureUtcTicks = captureUtcTicks,
+                CaptureUnixUs = captureUnixUs,
                 Texture = finalRenderTexture,
                 TextureSRV = finalSrv,
                 ArrayIndex = 0,
@@ -1550,9 +1550,9 @@ public sealed partial class D3d11vaDecoder : IVideoDecoder, IDisposable
     /// 디코딩 전용 경로:
     /// 스트림 데이터를 디코더에 전달하여 파싱/디코딩을 수행합니다.
     /// </summary>
-    public bool DecodeFrame(byte[] data, long captureUtcTicks)
+    public bool DecodeFrame(byte[] data, long captureUnixUs)
     {
-        return DecodePacket(data, data.Length, captureUtcTicks);
+        return DecodePacket(data, data.Length, captureUnixUs);
     }
 
     private unsafe string GetErrorString(int errorCode)

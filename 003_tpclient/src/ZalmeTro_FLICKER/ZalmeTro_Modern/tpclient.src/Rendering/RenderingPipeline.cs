@@ -286,7 +286,7 @@ namespace ZalmeTro.Guest.Rendering
                     }
 
                     videoAttachTask = null;
-                    if (!_videoChannelAttached && videoRetryAttempt < 5)
+                    if (!_videoChannelAttached && videoRetryAttempt < AUXILIARY_CHANNEL_RETRY_ATTEMPTS)
                     {
                         nextVideoRetryUtc = DateTime.UtcNow.AddMilliseconds(AuxiliaryChannelRetryDelaysMs[Math.Min(videoRetryAttempt, AuxiliaryChannelRetryDelaysMs.Length - 1)]);
                         videoRetryAttempt++;
@@ -304,7 +304,7 @@ namespace ZalmeTro.Guest.Rendering
                     }
 
                     inputAttachTask = null;
-                    if (!_inputChannelAttached && inputRetryAttempt < 5)
+                    if (!_inputChannelAttached && inputRetryAttempt < AUXILIARY_CHANNEL_RETRY_ATTEMPTS)
                     {
                         nextInputRetryUtc = DateTime.UtcNow.AddMilliseconds(AuxiliaryChannelRetryDelaysMs[Math.Min(inputRetryAttempt, AuxiliaryChannelRetryDelaysMs.Length - 1)]);
                         inputRetryAttempt++;
@@ -337,7 +337,7 @@ namespace ZalmeTro.Guest.Rendering
                     }
 
                     audioFallbackTask = null;
-                    if (audioRequested && !_udpAudioInitialized && !_audioChannelAttached && audioFallbackRetryAttempt < 5)
+                    if (audioRequested && !_udpAudioInitialized && !_audioChannelAttached && audioFallbackRetryAttempt < AUXILIARY_CHANNEL_RETRY_ATTEMPTS)
                     {
                         nextAudioFallbackRetryUtc = DateTime.UtcNow.AddMilliseconds(AuxiliaryChannelRetryDelaysMs[Math.Min(audioFallbackRetryAttempt, AuxiliaryChannelRetryDelaysMs.Length - 1)]);
                         audioFallbackRetryAttempt++;
@@ -350,7 +350,7 @@ namespace ZalmeTro.Guest.Rendering
                 }
 
                 var now = DateTime.UtcNow;
-                if (videoAttachTask == null && !_videoChannelAttached && videoRetryAttempt < 5 && now >= nextVideoRetryUtc)
+                if (videoAttachTask == null && !_videoChannelAttached && videoRetryAttempt < AUXILIARY_CHANNEL_RETRY_ATTEMPTS && now >= nextVideoRetryUtc)
                 {
                     videoAttachTask = TryAttachVideoChannelAsync(
                         host,
@@ -365,7 +365,7 @@ namespace ZalmeTro.Guest.Rendering
                         reconnectGeneration);
                 }
 
-                if (inputAttachTask == null && !_inputChannelAttached && inputRetryAttempt < 5 && now >= nextInputRetryUtc)
+                if (inputAttachTask == null && !_inputChannelAttached && inputRetryAttempt < AUXILIARY_CHANNEL_RETRY_ATTEMPTS && now >= nextInputRetryUtc)
                 {
                     inputAttachTask = TryAttachInputChannelAsync(
                         host,
@@ -390,7 +390,7 @@ namespace ZalmeTro.Guest.Rendering
                     !_udpAudioInitialized &&
                     !_audioChannelAttached &&
                     audioFallbackTask == null &&
-                    audioFallbackRetryAttempt < 5 &&
+                    audioFallbackRetryAttempt < AUXILIARY_CHANNEL_RETRY_ATTEMPTS &&
                     now >= nextAudioFallbackRetryUtc)
                 {
                     _lastAudioTcpFallbackAttemptUtc = now;
@@ -621,9 +621,8 @@ namespace ZalmeTro.Guest.Rendering
                 }
 
                 var startTime = DateTime.UtcNow;
-                var timeout = AuxiliaryChannelAuthResponseTimeout;
 
-                while ((DateTime.UtcNow - startTime) < timeout)
+                while ((DateTime.UtcNow - startTime) < AuxiliaryChannelAuthResponseTimeout)
                 {
                     if (connection.AuthResponseResult != AuthResult.Pending)
                     {
@@ -736,11 +735,7 @@ namespace ZalmeTro.Guest.Rendering
                         var endData = string.IsNullOrWhiteSpace(_screenEndReason)
                             ? Array.Empty<byte>()
                             : System.Text.Encoding.UTF8.GetBytes(_screenEndReason);
-                        var sendTask = _connection.SendPacketAsync(
-                            PacketType.ScreenEnd,
-                            endData
-                        );
-                        sendTask.AsTask().Wait(500);
+                        _connection.SendPacketAsync(PacketType.ScreenEnd, endData).AsTask().Wait(500);
                         Thread.Sleep(100);
                     }
                     else
@@ -804,7 +799,7 @@ namespace ZalmeTro.Guest.Rendering
             var now = DateTime.UtcNow;
             var timeSinceLastFrame = now - _lastFrameReceivedTime;
 
-            if (timeSinceLastFrame.TotalMilliseconds >= 60000)
+            if (timeSinceLastFrame.TotalMilliseconds >= FRAME_WATCHDOG_INTERVAL_MS)
             {
                 Log.Warning($"[WATCHDOG] No frames for {timeSinceLastFrame.TotalSeconds:F1}s! Requesting reinitialization...");
                 Console.WriteLine($"   Total packets received: {_totalPacketsReceived}");

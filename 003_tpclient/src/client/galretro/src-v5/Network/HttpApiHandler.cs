@@ -23,7 +23,7 @@ public class HttpApiHandler : IWebBridgeRequestHandler
     private readonly IWebBridgeSceneFacade _scene;
     private readonly DateTime _startTime;
     private const int TransitionLeaseDurationSeconds = 90;
-    private static readonly HttpClient _htgalreTro = new HttpClient();
+    private static readonly HttpClient _httpClient = new HttpClient();
     private static readonly object TransitionLock = new();
     private static readonly Dictionary<string, HttpApiTransitionCursor> TransitionByToken = new(StringComparer.Ordinal);
 
@@ -480,7 +480,7 @@ public class HttpApiHandler : IWebBridgeRequestHandler
                 transitionStateVersion,
                 transitionLeaseId,
                 transitionLeaseExpiresAtUtc);
-            var response = await _htgalreTro.SendAsync(requestMessage).ConfigureAwait(false);
+            var response = await _httpClient.SendAsync(requestMessage).ConfigureAwait(false);
             var responseText = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
             if (response.IsSuccessStatusCode)
@@ -714,9 +714,7 @@ public class HttpApiHandler : IWebBridgeRequestHandler
             var snapshot = _scene.GetConnectedStatusSnapshot();
             if (snapshot != null)
             {
-                var response = BuildConnectedStatusResponse(snapshot);
-
-                return Task.FromResult(WebBridgeJson.Serialize(response));
+                return Task.FromResult(WebBridgeJson.Serialize(BuildConnectedStatusResponse(snapshot)));
             }
 
             return Task.FromResult(WebBridgeJson.Serialize(new WebBridgeStatusResponse
@@ -828,7 +826,7 @@ public class HttpApiHandler : IWebBridgeRequestHandler
             SessionToken = snapshot.SessionToken
         };
 
-        var response = new WebBridgeStatusResponse
+        return new WebBridgeStatusResponse
         {
             Success = true,
             ClientRunning = true,
@@ -843,7 +841,5 @@ public class HttpApiHandler : IWebBridgeRequestHandler
             },
             SessionInfo = sessionInfo
         };
-
-        return response;
     }
 }

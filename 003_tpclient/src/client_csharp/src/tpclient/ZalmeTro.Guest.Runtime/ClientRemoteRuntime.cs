@@ -320,12 +320,12 @@ public sealed class ClientRemoteRuntime : IDisposable
         return _pipeline.SendGenerationReadyAsync();
     }
 
-    public (double queueLatencyMs, double composeLatencyMs) PumpRenderThreadDecodeOnly()
+    public (double dequeueMs, double decodeMs) PumpRenderThreadDecodeOnly()
     {
         return _pipeline.PumpVideoDecodeOnRenderThread();
     }
 
-    public (double queueLatencyMs, double composeLatencyMs) PumpVideoDecodeOnRenderThread(
+    public (double dequeueMs, double decodeMs) PumpVideoDecodeOnRenderThread(
         int maxPackets = 3,
         double maxBudgetMs = 5)
     {
@@ -571,8 +571,7 @@ public sealed class ClientRemoteRuntime : IDisposable
     public async Task RequestClipboardAsync(string destinationPath)
     {
         var packet = new RequestClipboardPacket { DestinationPath = destinationPath };
-        byte[] payload = packet.Serialize();
-        await SendPacketAsync(PacketType.RequestClipboard, payload).ConfigureAwait(false);
+        await SendPacketAsync(PacketType.RequestClipboard, packet.Serialize()).ConfigureAwait(false);
     }
 
     private static bool IsExtendedKey(ushort vk) => vk

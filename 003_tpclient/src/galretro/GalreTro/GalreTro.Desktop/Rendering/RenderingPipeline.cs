@@ -142,7 +142,7 @@ namespace ZalmeTro.Guest.Rendering
                             }
 
                             var suppressDuringValidation = ShouldSuppressNoDecodeFailoverDuringResolutionValidation();
-                            var suppressDuringRebind = TryGetNoDecodeFailoverSuppressionReason(out var rebindSuppressionReason);
+                            var suppressDuringWindowInteraction = TryGetNoDecodeFailoverSuppressionReason(out var windowInteractionSuppressionReason);
 
                             if (_consecutiveNoDecodeSeconds >= 2 && _waitingForKeyframe && !_decoderReinitializing)
                             {
@@ -153,7 +153,7 @@ namespace ZalmeTro.Guest.Rendering
                                 !_decoderReinitializing &&
                                 !_waitingForKeyframe &&
                                 !suppressDuringValidation &&
-                                !suppressDuringRebind)
+                                !suppressDuringWindowInteraction)
                             {
                                 TryFailoverDecoder($"no_decode_timeout:{_consecutiveNoDecodeSeconds}s", _currentServerWidth, _currentServerHeight);
                             }
@@ -164,10 +164,10 @@ namespace ZalmeTro.Guest.Rendering
                                     $"previous={_pendingDecoderValidationPreviousWidth}x{_pendingDecoderValidationPreviousHeight}, " +
                                     $"droppedPrevious={_pendingDecoderValidationPreviousFrameDropCount})");
                             }
-                            else if (_consecutiveNoDecodeSeconds >= 2 && suppressDuringRebind)
+                            else if (_consecutiveNoDecodeSeconds >= 2 && suppressDuringWindowInteraction)
                             {
                                 Console.WriteLine($"[PIPELINE] Suppressing no-decode failover during window interaction " +
-                                    $"(seconds={_consecutiveNoDecodeSeconds}, reason={rebindSuppressionReason})");
+                                    $"(seconds={_consecutiveNoDecodeSeconds}, reason={windowInteractionSuppressionReason})");
                             }
                         }
                     }
@@ -180,7 +180,6 @@ namespace ZalmeTro.Guest.Rendering
                     var averageFps = totalSeconds > 0 ? _totalFramesDecoded / totalSeconds : 0;
                     var averageBitrate = elapsedSeconds > 0 ? (long)(_bytesInLastSecond * 8 / elapsedSeconds) : 0;
                     var currentFps = elapsedSeconds > 0 ? _framesInLastSecond / elapsedSeconds : 0;
-                    var connectionSpeed = averageBitrate;
                     var assemblerStats = _connection.GetAssemblerStats();
                     var totalDropped = assemblerStats.DuplicateChunks + assemblerStats.OutOfRangeChunks;
                     _totalFramesDropped = totalDropped > int.MaxValue ? int.MaxValue : (int)totalDropped;
@@ -251,7 +250,7 @@ namespace ZalmeTro.Guest.Rendering
                         DecodeSuccess = _decoder.DecodeSuccess,
                         DecodeErrors = _decoder.DecodeErrors,
                         DecodeSuccessRate = _decoder.DecodeSuccessRate,
-                        ConnectionSpeed = connectionSpeed,
+                        ConnectionSpeed = averageBitrate,
                         TotalBytesReceived = _totalBytesReceived,
                         PacketsReceived = _totalPacketsReceived,
                         TotalFrames = _totalFramesReceived,
@@ -352,7 +351,7 @@ namespace ZalmeTro.Guest.Rendering
             }
 
             var now = DateTime.UtcNow;
-            if (_consecutiveLatencyRegressionSamples < 3 ||
+            if (_consecutiveLatencyRegressionSamples < LATENCY_REGRESSION_SAMPLE_THRESHOLD ||
                 (now - _lastLatencyRegressionLogTime) < LatencyRegressionLogCooldown)
             {
                 return;
@@ -388,9 +387,9 @@ namespace ZalmeTro.Guest.Rendering
             _lastVideoEnvelopeParseFailureLogTime = now;
             var prefixLen = Math.Min(4, payload.Length);
             var prefix = prefixLen > 0 ? Convert.ToHexString(payload.Slice(0, prefixLen)) : "EMPTY";
-            var reason = payload.Length < 56
+            var reason = payload.Length < VideoFrameEnvelope.HeaderSize
                 ? "payload_too_small"
-                : (payload.Length >= 4 && BitConverter.ToUInt32(payload.Slice(0, 4)) == 0x32564454 ? "invalid_envelope_header" : "invalid_magic");
+                : (payload.Length >= 4 && BitConverter.ToUInt32(payload.Slice(0, 4)) == VideoFrameEnvelope.Magic ? "invalid_envelope_header" : "invalid_magic");
 
             Log.Warning($"[Phase19Shadow] video_envelope_parse_failed reason={reason} size={payload.Length} prefix={prefix}");
         }
@@ -536,7 +535,7 @@ namespace ZalmeTro.Guest.Rendering
             {
                 try
                 {
-                    const int maxAttempts = 5;
+                    const int maxAttempts = AUXILIARY_CHANNEL_RETRY_ATTEMPTS;
                     for (var attempt = 1; attempt <= maxAttempts; attempt++)
                     {
                         var delay = AuxiliaryChannelRetryDelaysMs[Math.Min(attempt - 1, AuxiliaryChannelRetryDelaysMs.Length - 1)];

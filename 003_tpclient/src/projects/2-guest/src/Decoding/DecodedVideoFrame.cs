@@ -173,7 +173,7 @@ namespace ZalmeTro.Guest.Decoding
         public byte[]? Data { get; init; }
         public required int DataLength { get; init; }
         public required long Timestamp { get; init; }
-        public long CaptureUtcTicks { get; init; }
+        public long CaptureUnixUs { get; init; }
         public long PacketReceiveClientUnixMs { get; set; }
         public long DecoderDequeueClientUnixMs { get; set; }
         public long DecodeStartClientUnixMs { get; set; }

@@ -15,7 +15,7 @@ namespace ZalmeTro.Guest.Decoding
         /// </summary>
         internal interface IFrameSink
         {
-            DecodedVideoFrame? BuildFrame(long captureUtcTicks);
+            DecodedVideoFrame? BuildFrame(long captureUnixUs);
             Action<string>? ErrorHandler { get; }
             Action<DecodedVideoFrame>? FrameHandler { get; }
         }
@@ -38,7 +38,7 @@ namespace ZalmeTro.Guest.Decoding
         /// <summary>
         /// Copies the NV12 planes of a system-memory frame into a pooled CPU buffer.
         /// </summary>
-        internal static DecodedVideoFrame CopyNv12(AVFrame* source, int frameWidth, int frameHeight, long timestamp, long captureUtcTicks)
+        internal static DecodedVideoFrame CopyNv12(AVFrame* source, int frameWidth, int frameHeight, long timestamp, long captureUnixUs)
         {
             int ySize = frameWidth * frameHeight;
             int uvRows = frameHeight / 2;
@@ -50,14 +50,14 @@ namespace ZalmeTro.Guest.Decoding
                 CopyRows(source->data[1], source->linesize[1], dst + ySize, frameWidth, uvRows);
             }
 
-            return CpuFrame(frameWidth, frameHeight, buffer, dataLength, timestamp, captureUtcTicks, DecodedVideoFrameFormat.Nv12Cpu);
+            return CpuFrame(frameWidth, frameHeight, buffer, dataLength, timestamp, captureUnixUs, DecodedVideoFrameFormat.Nv12Cpu);
         }
 
         /// <summary>
         /// Converts a frame to BGRA through the decoder's cached sws context and BGRA frame (re-allocated when the size changes),
         /// then copies it into a pooled CPU buffer. Returns null with the reason in error when the converter or the frame can't be had.
         /// </summary>
-        internal static DecodedVideoFrame? ConvertToBgra(AVFrame* source, long captureUtcTicks, ref SwsContext* swsContext, ref AVFrame* bgraFrame, ref int lastSwsWidth, ref int lastSwsHeight, out string? error)
+        internal static DecodedVideoFrame? ConvertToBgra(AVFrame* source, long captureUnixUs, ref SwsContext* swsContext, ref AVFrame* bgraFrame, ref int lastSwsWidth, ref int lastSwsHeight, out string? error)
         {
             int frameWidth = source->width;
             int frameHeight = source->height;
@@ -103,7 +103,7 @@ namespace ZalmeTro.Guest.Decoding
                 CopyRows(bgraFrame->data[0], bgraFrame->linesize[0], dst, rowBytes, frameHeight);
             }
 
-            return CpuFrame(frameWidth, frameHeight, buffer, dataLength, source->pts, captureUtcTicks, DecodedVideoFrameFormat.Bgra32);
+            return CpuFrame(frameWidth, frameHeight, buffer, dataLength, source->pts, captureUnixUs, DecodedVideoFrameFormat.Bgra32);
         }
 
         internal static string GetErrorString(int errorCode)
@@ -121,7 +121,7 @@ namespace ZalmeTro.Guest.Decoding
             }
         }
 
-        private static DecodedVideoFrame CpuFrame(int frameWidth, int frameHeight, byte[] buffer, int dataLength, long timestamp, long captureUtcTicks, DecodedVideoFrameFormat format)
+        private static DecodedVideoFrame CpuFrame(int frameWidth, int frameHeight, byte[] buffer, int dataLength, long timestamp, long captureUnixUs, DecodedVideoFrameFormat format)
         {
             return new DecodedVideoFrame
             {
@@ -136,7 +136,7 @@ namespace ZalmeTro.Guest.Decoding
                 Data = buffer,
                 DataLength = dataLength,
                 Timestamp = timestamp,
-                CaptureUtcTicks = captureUtcTicks,
+                CaptureUnixUs = captureUnixUs,
                 Texture = null,
                 ArrayIndex = 0,
                 IsGpuFrame = false,
@@ -154,7 +154,7 @@ namespace ZalmeTro.Guest.Decoding
         /// Sends one encoded access unit (split by the parser when there is one) and returns how many frames were delivered;
         /// counts into the decoder's error and success counters.
         /// </summary>
-        internal int Decode(byte[] data, int length, long captureUtcTicks, string exceptionPrefix, ref int decodeErrors, ref int decodeSuccess)
+        internal int Decode(byte[] data, int length, long captureUnixUs, string exceptionPrefix, ref int decodeErrors, ref int decodeSuccess)
         {
             int framesDelivered = 0;
             try
@@ -163,7 +163,7 @@ namespace ZalmeTro.Guest.Decoding
                 {
                     if (parser == null)
                     {
-                        framesDelivered += SendPacketAndDrain(input, length, captureUtcTicks, captureUtcTicks, ref decodeErrors, ref decodeSuccess);
+                        framesDelivered += SendPacketAndDrain(input, length, captureUnixUs, captureUnixUs, ref decodeErrors, ref decodeSuccess);
                     }
                     else
                     {
@@ -173,7 +173,7 @@ namespace ZalmeTro.Guest.Decoding
                         {
                             byte* parsedData = null;
                             int parsedSize = 0;
-                            int consumed = ffmpeg.av_parser_parse2(parser, codec, &parsedData, &parsedSize, cursor, remaining, captureUtcTicks, captureUtcTicks, 0);
+                            int consumed = ffmpeg.av_parser_parse2(parser, codec, &parsedData, &parsedSize, cursor, remaining, captureUnixUs, captureUnixUs, 0);
                             if (consumed < 0)
                             {
                                 decodeErrors++;
@@ -185,7 +185,7 @@ namespace ZalmeTro.Guest.Decoding
                             remaining -= consumed;
                             if (parsedSize > 0)
                             {
-                                framesDelivered += SendPacketAndDrain(parsedData, parsedSize, parser->pts != ffmpeg.AV_NOPTS_VALUE ? parser->pts : captureUtcTicks, captureUtcTicks, ref decodeErrors, ref decodeSuccess);
+                                framesDelivered += SendPacketAndDrain(parsedData, parsedSize, parser->pts != ffmpeg.AV_NOPTS_VALUE ? parser->pts : captureUnixUs, captureUnixUs, ref decodeErrors, ref decodeSuccess);
                             }
                             else if (consumed == 0)
                             {
@@ -204,7 +204,7 @@ namespace ZalmeTro.Guest.Decoding
             return framesDelivered;
         }
 
-        private int SendPacketAndDrain(byte* payload, int size, long pts, long captureUtcTicks, ref int decodeErrors, ref int decodeSuccess)
+        private int SendPacketAndDrain(byte* payload, int size, long pts, long captureUnixUs, ref int decodeErrors, ref int decodeSuccess)
         {
             int framesDelivered = 0;
             packet->data = payload;
@@ -216,7 +216,7 @@ namespace ZalmeTro.Guest.Decoding
                 if (ret == ffmpeg.AVERROR(ffmpeg.EAGAIN))
                 {
                     // Output queue full: drain pending frames, then resubmit.
-                    framesDelivered += DrainFrames(captureUtcTicks, ref decodeErrors, ref decodeSuccess);
+                    framesDelivered += DrainFrames(captureUnixUs, ref decodeErrors, ref decodeSuccess);
                     ret = ffmpeg.avcodec_send_packet(codec, packet);
                 }
 
@@ -233,10 +233,10 @@ namespace ZalmeTro.Guest.Decoding
                 ffmpeg.av_packet_unref(packet);
             }
 
-            return framesDelivered + DrainFrames(captureUtcTicks, ref decodeErrors, ref decodeSuccess);
+            return framesDelivered + DrainFrames(captureUnixUs, ref decodeErrors, ref decodeSuccess);
         }
 
-        private int DrainFrames(long captureUtcTicks, ref int decodeErrors, ref int decodeSuccess)
+        private int DrainFrames(long captureUnixUs, ref int decodeErrors, ref int decodeSuccess)
         {
             int framesDelivered = 0;
             while (true)
@@ -256,7 +256,7 @@ namespace ZalmeTro.Guest.Decoding
 
                 try
                 {
-                    var decoded = sink.BuildFrame(frame->pts != ffmpeg.AV_NOPTS_VALUE ? frame->pts : captureUtcTicks);
+                    var decoded = sink.BuildFrame(frame->pts != ffmpeg.AV_NOPTS_VALUE ? frame->pts : captureUnixUs);
                     if (decoded == null)
                     {
                         continue;

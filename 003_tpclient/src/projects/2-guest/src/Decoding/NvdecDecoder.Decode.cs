@@ -9,7 +9,7 @@ namespace ZalmeTro.Guest.Decoding
         /// Decode one encoded access unit through CUVID and deliver CPU NV12 frames (uploaded by the renderer).
         /// Returns true when at least one frame was delivered.
         /// </summary>
-        public bool DecodePacket(byte[] data, int length, long captureUtcTicks)
+        public bool DecodePacket(byte[] data, int length, long captureUnixUs)
         {
             if (_isDisposed || data == null || length <= 0 || _codecContext == null || _packet == null || _hwFrame == null || _swFrame == null)
             {
@@ -18,10 +18,10 @@ namespace ZalmeTro.Guest.Decoding
 
             _decodeAttempts++;
             var pump = new FfmpegPacketPump(this, "[NVDEC]", _parserContext, _codecContext, _packet, _hwFrame, _swFrame);
-            return pump.Decode(data, Math.Min(length, data.Length), captureUtcTicks, "[NVDEC] Decode exception: ", ref _decodeErrors, ref _decodeSuccess) > 0;
+            return pump.Decode(data, Math.Min(length, data.Length), captureUnixUs, "[NVDEC] Decode exception: ", ref _decodeErrors, ref _decodeSuccess) > 0;
         }
 
-        DecodedVideoFrame? FfmpegDecodeHelper.IFrameSink.BuildFrame(long captureUtcTicks)
+        DecodedVideoFrame? FfmpegDecodeHelper.IFrameSink.BuildFrame(long captureUnixUs)
         {
             AVFrame* source = _hwFrame;
             if (_hwFrame->hw_frames_ctx != null)
@@ -54,7 +54,7 @@ namespace ZalmeTro.Guest.Decoding
 
             _width = frameWidth;
             _height = frameHeight;
-            return FfmpegDecodeHelper.CopyNv12(source, frameWidth, frameHeight, _hwFrame->pts, captureUtcTicks);
+            return FfmpegDecodeHelper.CopyNv12(source, frameWidth, frameHeight, _hwFrame->pts, captureUnixUs);
         }
 
         Action<string>? FfmpegDecodeHelper.IFrameSink.ErrorHandler => OnError;

@@ -63,10 +63,10 @@ namespace ZalmeTro.Guest.Decoding
         {
         }
 
-        public bool DecodeFrame(byte[] data, long captureUtcTicks)
+        public bool DecodeFrame(byte[] data, long captureUnixUs)
         {
             // IVideoDecoder interface override
-            return DecodePacket(data, data.Length, captureUtcTicks);
+            return DecodePacket(data, data.Length, captureUnixUs);
         }
 
         public bool Initialize()

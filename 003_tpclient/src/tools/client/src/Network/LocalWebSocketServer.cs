@@ -425,8 +425,7 @@ public class LocalWebSocketServer : IDisposable
                 case "connect":
                     if (hasData)
                     {
-                        var dataRawText = dataElement.GetRawText();
-                        var connectResponse = await _requestHandler.HandleConnectAsync(dataRawText);
+                        var connectResponse = await _requestHandler.HandleConnectAsync(dataElement.GetRawText());
                         
                         // After successful connection, bring the window up
                         try
@@ -459,8 +458,7 @@ public class LocalWebSocketServer : IDisposable
                 case "getPcList":
                     if (hasData)
                     {
-                        var dataRawText = dataElement.GetRawText();
-                        return await _requestHandler.HandleGetPcListAsync(dataRawText);
+                        return await _requestHandler.HandleGetPcListAsync(dataElement.GetRawText());
                     }
                     return WebBridgeJson.Serialize(new WebBridgeErrorResponse("INVALID_REQUEST", "Missing data (franchiseId required)"));
                 

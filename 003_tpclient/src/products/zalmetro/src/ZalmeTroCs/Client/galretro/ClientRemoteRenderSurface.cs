@@ -40,7 +40,7 @@ public sealed class ClientRemoteRenderSurface : IDisposable
     private ID3D11ShaderResourceView? _videoSRV;
     private ID3D11RenderTargetView? _videoRTV;
     private DecodedVideoFrame? _activeDirectGpuFrame;
-    private ID3D11Texture2D? _decoderTexture;
+    private ID3D11Texture2D? _intermediateNv12Texture;
     private ID3D11ShaderResourceView? _ySRV_cached;
     private ID3D11ShaderResourceView? _uvSRV_cached;
     private DecodedVideoFrame? _pendingFrame;
@@ -208,9 +208,9 @@ public sealed class ClientRemoteRenderSurface : IDisposable
                     frame.Dispose();
                     return false;
                 }
-                if (frame.CaptureUtcTicks > 0 &&
+                if (frame.CaptureUnixUs > 0 &&
                     _lastPendingCaptureUnixUs > 0 &&
-                    frame.CaptureUtcTicks <= _lastPendingCaptureUnixUs)
+                    frame.CaptureUnixUs <= _lastPendingCaptureUnixUs)
                 {
                     frame.Dispose();
                     return false;
@@ -240,9 +240,9 @@ public sealed class ClientRemoteRenderSurface : IDisposable
                 {
                     _lastPendingSourceFrameNumber = frame.SourceFrameNumber;
                 }
-                if (frame.CaptureUtcTicks > 0)
+                if (frame.CaptureUnixUs > 0)
                 {
-                    _lastPendingCaptureUnixUs = frame.CaptureUtcTicks;
+                    _lastPendingCaptureUnixUs = frame.CaptureUnixUs;
                 }
             }
             return true;
@@ -304,9 +304,9 @@ public sealed class ClientRemoteRenderSurface : IDisposable
         {
             _lastDisplayedSourceFrameNumber = Math.Max(_lastDisplayedSourceFrameNumber, frame.SourceFrameNumber);
         }
-        if (frame.CaptureUtcTicks > 0)
+        if (frame.CaptureUnixUs > 0)
         {
-            _lastDisplayedCaptureUnixUs = Math.Max(_lastDisplayedCaptureUnixUs, frame.CaptureUtcTicks);
+            _lastDisplayedCaptureUnixUs = Math.Max(_lastDisplayedCaptureUnixUs, frame.CaptureUnixUs);
         }
     }
 
@@ -663,9 +663,9 @@ public sealed class ClientRemoteRenderSurface : IDisposable
         ServerHeight = frameHeight;
         VideoWidth = Math.Max(1, visibleWidth > 0 ? visibleWidth : frameWidth);
         VideoHeight = Math.Max(1, visibleHeight > 0 ? visibleHeight : frameHeight);
-        if (frame.CaptureUtcTicks > 0)
+        if (frame.CaptureUnixUs > 0)
         {
-            _lastFrameCaptureTime = frame.CaptureUtcTicks;
+            _lastFrameCaptureTime = frame.CaptureUnixUs;
         }
 
         var finalizeStart = Stopwatch.GetTimestamp();
@@ -841,7 +841,7 @@ public sealed class ClientRemoteRenderSurface : IDisposable
 
             var copyStart = Stopwatch.GetTimestamp();
             _host.Context.CopySubresourceRegion(
-                _decoderTexture!,
+                _intermediateNv12Texture!,
                 0,
                 0,
                 0,
@@ -933,7 +933,7 @@ public sealed class ClientRemoteRenderSurface : IDisposable
                     height: frameHeight,
                     dynamicUsage: true);
                 metrics.VideoRecreateLatencyMs += ElapsedMs(intermediateStart);
-                if (_decoderTexture == null)
+                if (_intermediateNv12Texture == null)
                 {
                     return false;
                 }
@@ -948,7 +948,7 @@ public sealed class ClientRemoteRenderSurface : IDisposable
                     frame.IsGpuFrame,
                     frame.FrameFormat.ToString());
                 var copyStart = Stopwatch.GetTimestamp();
-                var target = _decoderTexture;
+                var target = _intermediateNv12Texture;
                 var mapped = _host.Context.Map(target, 0, Vortice.Direct3D11.MapMode.WriteDiscard);
                 try
                 {
@@ -959,12 +959,12 @@ public sealed class ClientRemoteRenderSurface : IDisposable
 
                         var srcY = srcP;
                         var srcUV = srcP + (frameWidth * frameHeight);
-                        var rowBytesY = frameWidth * frameHeight;
-                        var rowBytesUV = (frameHeight / 2) * frameWidth;
+                        var yPlaneBytes = frameWidth * frameHeight;
+                        var uvPlaneBytes = (frameHeight / 2) * frameWidth;
 
                         if (dstPitch == frameWidth)
                         {
-                            System.Buffer.MemoryCopy(srcY, dstP, rowBytesY, rowBytesY);
+                            System.Buffer.MemoryCopy(srcY, dstP, yPlaneBytes, yPlaneBytes);
                         }
                         else
                         {
@@ -975,7 +975,7 @@ public sealed class ClientRemoteRenderSurface : IDisposable
                         var dstUV = dstP + (dstPitch * frameHeight);
                         if (dstPitch == frameWidth)
                         {
-                            System.Buffer.MemoryCopy(srcUV, dstUV, rowBytesUV, rowBytesUV);
+                            System.Buffer.MemoryCopy(srcUV, dstUV, uvPlaneBytes, uvPlaneBytes);
                         }
                         else
                         {
@@ -1107,9 +1107,9 @@ public sealed class ClientRemoteRenderSurface : IDisposable
                 : 0.0;
         _frameCount++;
 
-        if (frame.CaptureUtcTicks > 0)
+        if (frame.CaptureUnixUs > 0)
         {
-            _lastFrameCaptureTime = frame.CaptureUtcTicks;
+            _lastFrameCaptureTime = frame.CaptureUnixUs;
         }
 
         NativeCrashDiagnostics.RecordDecoderState(
@@ -1325,11 +1325,11 @@ public sealed class ClientRemoteRenderSurface : IDisposable
         height = Math.Max(1, height);
         var usage = dynamicUsage ? ResourceUsage.Dynamic : ResourceUsage.Default;
         var cpu = dynamicUsage ? CpuAccessFlags.Write : CpuAccessFlags.None;
-        if (_decoderTexture == null ||
-            _decoderTexture.Description.Width != width ||
-            _decoderTexture.Description.Height != height ||
-            _decoderTexture.Description.Usage != usage ||
-            _decoderTexture.Description.CPUAccessFlags != cpu)
+        if (_intermediateNv12Texture == null ||
+            _intermediateNv12Texture.Description.Width != width ||
+            _intermediateNv12Texture.Description.Height != height ||
+            _intermediateNv12Texture.Description.Usage != usage ||
+            _intermediateNv12Texture.Description.CPUAccessFlags != cpu)
         {
             DisposeIntermediateNv12Resources();
             var descNv12 = new Texture2DDescription
@@ -1345,13 +1345,13 @@ public sealed class ClientRemoteRenderSurface : IDisposable
                 CPUAccessFlags = cpu,
                 MiscFlags = ResourceOptionFlags.None
             };
-            _decoderTexture = _host.Device.CreateTexture2D(descNv12);
+            _intermediateNv12Texture = _host.Device.CreateTexture2D(descNv12);
         }
     }
 
     private void EnsureIntermediateNv12Srvs()
     {
-        if (_decoderTexture == null || (_ySRV_cached != null && _uvSRV_cached != null))
+        if (_intermediateNv12Texture == null || (_ySRV_cached != null && _uvSRV_cached != null))
         {
             return;
         }
@@ -1368,8 +1368,8 @@ public sealed class ClientRemoteRenderSurface : IDisposable
             ViewDimension = ShaderResourceViewDimension.Texture2D,
             Texture2D = new Texture2DShaderResourceView { MipLevels = 1 }
         };
-        _ySRV_cached = _host.Device.CreateShaderResourceView(_decoderTexture, ySrvDesc);
-        _uvSRV_cached = _host.Device.CreateShaderResourceView(_decoderTexture, uvSrvDesc);
+        _ySRV_cached = _host.Device.CreateShaderResourceView(_intermediateNv12Texture, ySrvDesc);
+        _uvSRV_cached = _host.Device.CreateShaderResourceView(_intermediateNv12Texture, uvSrvDesc);
     }
 
     private void DisposeScreenOwnedVideoResources()
@@ -1392,8 +1392,8 @@ public sealed class ClientRemoteRenderSurface : IDisposable
         _uvSRV_cached?.Dispose();
         _uvSRV_cached = null;
 
-        _decoderTexture?.Dispose();
-        _decoderTexture = null;
+        _intermediateNv12Texture?.Dispose();
+        _intermediateNv12Texture = null;
     }
 
     private void DisposeActiveDirectGpuFrame()
@@ -1602,8 +1602,8 @@ public sealed class ClientRemoteRenderSurface : IDisposable
         readyToPickupMs = frame.FrameReadyClientUnixMs > 0 && frame.RenderPickupClientUnixMs > frame.FrameReadyClientUnixMs
             ? Math.Max(0L, frame.RenderPickupClientUnixMs - frame.FrameReadyClientUnixMs)
             : 0L;
-        captureAdvanceMs = frame.CaptureUtcTicks > 0 && _lastFrameCaptureTime > 0 && frame.CaptureUtcTicks > _lastFrameCaptureTime
-            ? Math.Max(0L, (frame.CaptureUtcTicks - _lastFrameCaptureTime) / 1000L)
+        captureAdvanceMs = frame.CaptureUnixUs > 0 && _lastFrameCaptureTime > 0 && frame.CaptureUnixUs > _lastFrameCaptureTime
+            ? Math.Max(0L, (frame.CaptureUnixUs - _lastFrameCaptureTime) / 1000L)
             : 0L;
         if (_activeDirectGpuFrame == null || !HasCurrentDisplayVideoFrame)
         {
@@ -1808,9 +1808,9 @@ public sealed class ClientRemoteRenderSurface : IDisposable
             return true;
         }
 
-        return frame.CaptureUtcTicks > 0 &&
+        return frame.CaptureUnixUs > 0 &&
                _lastDisplayedCaptureUnixUs > 0 &&
-               frame.CaptureUtcTicks <= _lastDisplayedCaptureUnixUs;
+               frame.CaptureUnixUs <= _lastDisplayedCaptureUnixUs;
     }
 
     private bool TryGetLateReadyOwnershipOnlyE2EMs(DecodedVideoFrame frame, out double e2eReadyMs)
@@ -1832,7 +1832,7 @@ public sealed class ClientRemoteRenderSurface : IDisposable
         {
             return false;
         }
-        if (frame.CaptureUtcTicks <= 0 || frame.FrameReadyClientUnixMs <= 0)
+        if (frame.CaptureUnixUs <= 0 || frame.FrameReadyClientUnixMs <= 0)
         {
             return false;
         }
@@ -1840,7 +1840,7 @@ public sealed class ClientRemoteRenderSurface : IDisposable
         var serverUnixTimeAtReadyMs = ZalmeTro.Network.Protocol.TimeSync.ClientToServerTime(frame.FrameReadyClientUnixMs);
         var readyServerUtcMicroseconds = serverUnixTimeAtReadyMs * 1000L;
         e2eReadyMs = ZalmeTro.Network.Protocol.TimeSync.CalculateLatencyMsFromUs(
-            frame.CaptureUtcTicks,
+            frame.CaptureUnixUs,
             readyServerUtcMicroseconds);
         return e2eReadyMs > OwnershipOnlyLateReadyE2EDropThresholdMs;
     }
