@@ -1,4 +1,4 @@
-// Stand-in for autoupdate.exe, the updater that UpdateChecker (001_CalleNo/src/client-remote/src/Update/UpdateChecker.cs)
+// Stand-in for autoupdate.exe, the updater that UpdateChecker (001_CalleNo/src/ObneFen.Client/Services/UpdateChecker.cs)
 // starts from beside the app when the web site announces a newer version; no project of the product builds one.
 //   autoupdate <target executable>
 // It reads new.upt beside the target (what UpdateChecker wrote: the site's ver.txt, i.e. version, package size in bytes

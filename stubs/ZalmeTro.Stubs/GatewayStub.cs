@@ -1,4 +1,4 @@
-// Stand-in for the ZalmeTro gateway server that GatewayClient (002, zennonex/gateway/GatewayClient.cs) talks to:
+// Stand-in for the ZalmeTro gateway server that GatewayClient (002, src/ZalmeTro.Shared/Gateway/GatewayClient.cs) talks to:
 // TCP on 127.0.0.1, one JSON object per line, {"event": name, "data": ..., "meta": ...} in both directions.
 // Handles what GatewayManager (003) sends: device registration (-> uniqueId, publicip), heartbeat, pong,
 // requestServerList, requestPcsByFranchise, tryConnectLogin (-> connectInfo or error), guestSessionRebind and

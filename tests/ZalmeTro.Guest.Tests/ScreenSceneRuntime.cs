@@ -10,9 +10,9 @@ using ZalmeTro.Shared.Gateway;
 namespace ZalmeTro.Guest.Tests;
 
 /// <summary>
-/// ClientRemoteRuntime built and wired as ScreenScene does it: its constructor (remote/CalleNo/Scenes/ScreenScene.cs:
+/// ClientRemoteRuntime built and wired as ScreenScene does it: its constructor (ScreenScene.EnterAndRender.cs:
 /// "h264", graphics acceleration on, cursor streaming on, video protocol 0), then InitializeAndConnectAsync
-/// (Scenes/ScreenScene.cs: the file-transfer session that follows the control connection, Initialize, ConnectAsync with
+/// (ScreenScene.Connect.cs: the file-transfer session that follows the control connection, Initialize, ConnectAsync with
 /// the scene's arguments: the gateway's connect info, as the lobby hands it on). Replaced, because they need Windows: the
 /// window host (no window, no Direct3D device), the decoder Initialize builds (Direct3D/NVDEC/FFmpeg: a RecordingDecoder),
 /// the AudioPlayer's WinMM output (its Initialize fails at opening it, after making the Opus decoder and the buffer: the

@@ -1,42 +1,26 @@
-using System;
-using System.Collections.Generic;
-using System.Text;
+// ZalmeTro.Shared/Network/Protocol/ClipboardPacket.cs
+// 클립보드 전송을 위한 패킷 구조 정의
 
 namespace ZalmeTro.Network.Protocol;
 
-public static class ClipboardPacketSerializer
+/// <summary>
+/// 클립보드 데이터 타입
+/// </summary>
+public enum ClipboardDataType : byte
 {
-    public static byte[] Serialize(ClipboardPacket packet)
-    {
-        var data = new byte[ClipboardPacket.HeaderSize + packet.Data.Length];  // Type (1 byte) + Length (4 bytes) + Data
+    Text = 1,        // UTF-8 문자열
+    Image = 2,       // 이미지
+    Files = 3        // 파일 목록
+}
 
-        int offset = 0;
-        data[offset++] = (byte)packet.DataType;
+/// <summary>
+/// 클립보드 패킷 헤더
+/// </summary>
+public struct ClipboardPacket
+{
+    public ClipboardDataType DataType;  // 1 byte
+    public byte[] Data;                  // Variable length
 
-        BitConverter.GetBytes(packet.Data.Length).CopyTo(data, offset);
-        offset += 4;
-
-        packet.Data.CopyTo(data, offset);
-
-        return data;
-    }
-
-    public static ClipboardPacket Deserialize(ReadOnlySpan<byte> data)
-    {
-        if (data.Length < ClipboardPacket.HeaderSize)
-            throw new ArgumentException("Data too short");
-
-        int offset = 0;
-
-        ClipboardPacket packet = default;
-
-        packet.DataType = (ClipboardDataType)data[offset++];
-
-        int length = BitConverter.ToInt32(data.Slice(offset, 4));
-        offset += 4;
-
-        packet.Data = data.Slice(offset, length).ToArray();
-
-        return packet;
-    }
+    // 헤더 크기 (데이터 제외): DataType(1) + DataLength(4) = 5 bytes
+    public const int HeaderSize = 5;
 }
