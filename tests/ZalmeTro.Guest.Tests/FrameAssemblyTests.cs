@@ -1,11 +1,12 @@
 using ZalmeTro.Network.Protocol;
+using ZalmeTro.PcRoom.Network;
 
 namespace ZalmeTro.Guest.Tests;
 
 /// <summary>ZalmeTroFrameAssembler (002), the reassembly TcpConnection runs on every chunk it reads.</summary>
 public class FrameAssemblyTests
 {
-    private static byte[] Bytes(int length, int seed)
+    internal static byte[] Bytes(int length, int seed)
     {
         var data = new byte[length];
         new Random(seed).NextBytes(data);
@@ -42,5 +43,24 @@ public class FrameAssemblyTests
         Assert.Equal(new[] { ping, file, screen }, completed);
         var stats = assembler.GetStats();
         Assert.Equal((3L, 1L, 1L), (stats.CompletedFrames, stats.DuplicateChunks, stats.OutOfRangeChunks));
+    }
+}
+
+/// <summary>ReedSolomonFEC (002): a frame's lost packets rebuilt from the parity packets that reached the guest.</summary>
+public class ReedSolomonFecTests
+{
+    [Fact]
+    public void ALostPartialPacketIsRebuiltAtItsLengthWhileAnotherGroupsParityIsLost()
+    {
+        var data = Enumerable.Range(1, 5).Select(i => FrameAssemblyTests.Bytes(i == 5 ? 300 : 1200, i)).ToList();
+        var parity = ReedSolomonFEC.EncodeFEC(data, 2).Select(p => (byte[]?)p).ToList();   // groups {0, 2, 4} and {1, 3}
+        var received = data.Select(p => (byte[]?)p).ToList();
+        received[4] = null;   // the final partial packet
+        parity[1] = null;
+
+        var (success, rebuilt) = ReedSolomonFEC.DecodeFEC(received, parity, data.Count);
+
+        Assert.True(success);
+        Assert.Equal(data, rebuilt);
     }
 }

@@ -1,3 +1,5 @@
+using System.Buffers.Binary;
+
 namespace ZalmeTro.PcRoom.Network;
 
 /// <summary>
@@ -6,9 +8,12 @@ namespace ZalmeTro.PcRoom.Network;
 /// <remarks>
 /// 각 그룹의 첫 번째 데이터에 다른 모든 데이터를 XOR하여 FEC 패킷을 생성합니다.
 /// 그룹 내 1개 패킷 손실까지 복구 가능합니다.
+/// FEC 패킷 앞 4바이트는 그룹 데이터 길이의 XOR이며, 복구한 패킷을 원래 길이로 자르는 데 씁니다.
 /// </remarks>
 public sealed class ReedSolomonFEC
 {
+    private const int LengthPrefixSize = sizeof(int);
+
     /// <summary>
     /// 데이터 패킷으로부터 FEC 패킷 생성
     /// </summary>
@@ -35,15 +40,16 @@ public sealed class ReedSolomonFEC
         // 각 FEC 그룹 생성
         for (int fecIndex = 0; fecIndex < fecCount; fecIndex++)
         {
-            var fecPacket = new byte[maxSize];
+            var fecPacket = new byte[LengthPrefixSize + maxSize];
 
             // 이 FEC 패킷이 담당하는 데이터 패킷들을 XOR
             for (int i = fecIndex; i < dataPackets.Count; i += fecCount)
             {
                 var data = dataPackets[i];
+                BinaryPrimitives.WriteInt32LittleEndian(fecPacket, BinaryPrimitives.ReadInt32LittleEndian(fecPacket) ^ data.Length);
                 for (int j = 0; j < data.Length; j++)
                 {
-                    fecPacket[j] ^= data[j];
+                    fecPacket[LengthPrefixSize + j] ^= data[j];
                 }
             }
 
@@ -57,12 +63,12 @@ public sealed class ReedSolomonFEC
     /// FEC 패킷을 사용하여 손실된 데이터 패킷 복구
     /// </summary>
     /// <param name="allPackets">수신된 모든 패킷 (null은 손실된 패킷)</param>
-    /// <param name="fecPackets">수신된 FEC 패킷</param>
+    /// <param name="fecPackets">수신된 FEC 패킷 (null은 손실된 FEC 패킷)</param>
     /// <param name="totalDataPackets">총 데이터 패킷 개수</param>
     /// <returns>복구 성공 여부와 복구된 패킷 리스트</returns>
     public static (bool success, List<byte[]> recoveredPackets) DecodeFEC(
         List<byte[]?> allPackets,
-        List<byte[]> fecPackets,
+        List<byte[]?> fecPackets,
         int totalDataPackets)
     {
         if (allPackets.Count != totalDataPackets)
@@ -103,14 +109,14 @@ public sealed class ReedSolomonFEC
         foreach (int lostIdx in lostIndices)
         {
             int fecIdx = lostIdx % fecCount;
-            if (fecIdx >= fecPackets.Count)
+            if (fecPackets[fecIdx] == null)
                 continue;
 
             // 같은 그룹에 손실이 2개 이상이면 복구 불가
             if (lostIndices.Count(idx => idx % fecCount == fecIdx) > 1)
                 continue;
 
-            var fecData = fecPackets[fecIdx];
+            var fecData = fecPackets[fecIdx]!;
             var recovered = new byte[fecData.Length];
             Array.Copy(fecData, recovered, fecData.Length);
 
@@ -120,14 +126,15 @@ public sealed class ReedSolomonFEC
                 if (i != lostIdx && allPackets[i] != null)
                 {
                     var otherData = allPackets[i]!;
-                    for (int j = 0; j < Math.Min(recovered.Length, otherData.Length); j++)
+                    BinaryPrimitives.WriteInt32LittleEndian(recovered, BinaryPrimitives.ReadInt32LittleEndian(recovered) ^ otherData.Length);
+                    for (int j = 0; j < Math.Min(recovered.Length - LengthPrefixSize, otherData.Length); j++)
                     {
-                        recovered[j] ^= otherData[j];
+                        recovered[LengthPrefixSize + j] ^= otherData[j];
                     }
                 }
             }
 
-            allPackets[lostIdx] = recovered;
+            allPackets[lostIdx] = recovered.AsSpan(LengthPrefixSize, BinaryPrimitives.ReadInt32LittleEndian(recovered)).ToArray();
         }
 
         // 복구 완료 확인
