@@ -586,9 +586,9 @@ namespace ZalmeTro.Guest.Rendering
                     try
                     {
                         var fullPath = Path.GetFullPath(Path.Combine(packet.DestinationPath, file.RelativePath));
-                        if (!ClipboardFilePayload.IsUnderDirectory(packet.DestinationPath, fullPath))
+                        if (!ClipboardFilePayload.IsUnderDirectory(ClipboardPasteDestination, fullPath))
                         {
-                            Console.WriteLine($"[CLIPBOARD] Skipped {file.RelativePath}: outside {packet.DestinationPath}");
+                            Console.WriteLine($"[CLIPBOARD] Skipped {file.RelativePath}: outside {ClipboardPasteDestination}");
                             continue;
                         }
 

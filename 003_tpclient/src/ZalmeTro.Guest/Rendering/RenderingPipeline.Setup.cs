@@ -292,6 +292,7 @@ namespace ZalmeTro.Guest.Rendering
         public ClipboardMonitor ClipboardMonitor => _clipboardMonitor;
         public event Action<List<string>> OnClipboardFileNotification;
         public event Action<int, long> OnClipboardPasteComplete;
+        public string ClipboardPasteDestination { get; set; } = string.Empty;
 
         public event Action<DecodedVideoFrame> OnFrameReady;
         public event Action<string> OnError;

@@ -571,6 +571,7 @@ public sealed class ClientRemoteRuntime : IDisposable
     public async Task RequestClipboardAsync(string destinationPath)
     {
         var packet = new RequestClipboardPacket { DestinationPath = destinationPath };
+        _pipeline.ClipboardPasteDestination = destinationPath;
         await SendPacketAsync(PacketType.RequestClipboard, packet.Serialize()).ConfigureAwait(false);
     }
 
