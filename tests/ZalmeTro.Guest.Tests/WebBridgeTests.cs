@@ -23,6 +23,7 @@ public class WebBridgeTests : IDisposable
     internal static async Task<ClientWebSocket> OpenAsync(string query = "")
     {
         var ws = new ClientWebSocket();
+        ws.Options.SetRequestHeader("Origin", GuestIni.SiteOrigin);   // a page of the product web site
         await ws.ConnectAsync(new Uri($"ws://localhost:{GuestIni.BridgePort}/{query}"), CancellationToken.None).WaitAsync(Timeout);
         return ws;
     }

@@ -157,6 +157,15 @@ public class LocalWebSocketServer : IDisposable
         {
             // Log client's address
             var clientAddress = context.Request.RemoteEndPoint?.ToString() ?? "unknown";
+
+            // Browsers name the page's origin: only the product web site's pages may use the bridge
+            var origin = context.Request.Headers["Origin"];
+            if (!string.IsNullOrEmpty(origin) && !AppConstants.BrowserAutoLaunchOrigins.Contains(origin, StringComparer.OrdinalIgnoreCase))
+            {
+                context.Response.StatusCode = 403;
+                context.Response.Close();
+                return;
+            }
             
             var wsContext = await context.AcceptWebSocketAsync(subProtocol: null);
             ws = wsContext.WebSocket;
